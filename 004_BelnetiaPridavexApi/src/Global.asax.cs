@@ -1,0 +1,15 @@
+using System.Web;
+using System.Web.Http;
+
+namespace Belnetia.Pridavex.Api
+{
+    public class WebApiApplication : System.Web.HttpApplication
+    {
+        protected void Application_Start()
+        {
+            // Routes and formatters must be registered at startup before the first request is
+            // served.
+            GlobalConfiguration.Configure(WebApiConfig.Register);
+        }
+    }
+}

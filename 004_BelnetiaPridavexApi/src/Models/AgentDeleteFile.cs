@@ -1,0 +1,18 @@
+using Belnetia.Pridavex.Common.Models;
+using Newtonsoft.Json;
+using Belnetia.Pridavex.Common.Serializers;
+
+
+namespace Belnetia.Pridavex.Api.Models
+{
+  /// <summary>
+  /// Request to delete one item under RelativePath on the given agent.
+  /// </summary>
+  public class AgentDeleteFile
+  {
+    public string AgentGuid { get; set; }
+    public string RelativePath { get; set; }
+    public string ItemToDelete { get; set; }
+  }
+
+}

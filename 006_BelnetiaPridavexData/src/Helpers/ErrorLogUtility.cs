@@ -1,0 +1,82 @@
+namespace Belnetia.Pridavex.Data.Helpers
+{
+  using System;
+  using Belnetia.Pridavex.Data.Models;
+
+  public sealed class ErrorLogUtility
+  {
+    /// <summary>
+    /// Parses a pipe-separated log line whose fields are timestamp, level, caller and line number.
+    /// Extra fields are ignored, and any parse failure returns null.
+    /// </summary>
+    public ErrorLog ConvertToErrorLog(string logLine, decimal serverGuid)
+    {
+      try
+      {
+        ErrorLog errorLog = new ErrorLog();
+        errorLog.KServerGuid = serverGuid;
+        // RemoveEmptyEntries drops empty fields, so the fields after an empty one move into
+        // earlier positions.
+        string[] logSplit = logLine.Split(new[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
+        for (int iCount = 0; iCount < logSplit.Length; iCount++)
+        {
+          switch (iCount)
+          {
+            case 0:
+              {
+                var errUtil = new ErrorLogUtility();
+                // A timestamp that cannot be read gives -1 rather than throwing.
+                var unixTimeStamp = errUtil.ConvertToUnixTimeStampSeconds(logSplit[iCount]);
+                errorLog.UnixTimeStampSeconds = unixTimeStamp;
+              }
+
+              break;
+            case 1:
+              errorLog.Level = logSplit[iCount];
+              break;
+            case 2:
+              errorLog.Caller = logSplit[iCount];
+              break;
+            case 3:
+              errorLog.LineNumber = Convert.ToInt32(logSplit[iCount]);
+              break;
+          }
+        }
+
+        return errorLog;
+      }
+      catch
+      {
+        // if we had some problem with parsing the log then just skip it. 
+        return null;
+      }
+    }
+
+    /// <summary>
+    /// Converts the KServer Log date-time format to unix time stamp format
+    /// </summary>
+    /// <param name="logEventTimeStamp">KServer log date-time</param>
+    /// <returns>return seconds value</returns>
+    public long ConvertToUnixTimeStampSeconds(string logEventTimeStamp)
+    {
+      // -1 marks a timestamp that is missing or cannot be parsed.
+      if(string.IsNullOrEmpty(logEventTimeStamp))
+      {
+        return -1;
+      }
+
+      try
+      {
+        // Strings without an offset are read as local time and then converted to UTC.
+        var dateTimeTicks = Convert.ToDateTime(logEventTimeStamp).ToUniversalTime();
+        DateTimeOffset ticks = DateTimeOffset.FromFileTime(dateTimeTicks.ToFileTimeUtc());
+
+        return ticks.ToUnixTimeSeconds();
+      }
+      catch
+      {
+        return -1;
+      }
+    }
+  }
+}

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Belnetia.Pridavex.Data.Helpers
+{
+    public static class StringExtensions
+    {
+        /// <summary>
+        /// Cuts the string into pieces of size length; the last piece holds what is left, so
+        /// "abcdefg" with size 3 gives "abc", "def", "g". A size of zero or less never ends the
+        /// loop.
+        /// </summary>
+        public static string[] Split(string str, int size)
+        {
+            List<string> chunks = new List<string>();
+            for (int jj = 0; jj < str.Length; jj += size)
+            {
+                chunks.Add(str.Substring(jj, Math.Min(size, str.Length - jj)));
+            }
+            return chunks.ToArray();
+        }
+    }
+}
