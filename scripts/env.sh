@@ -5,3 +5,10 @@ export BELNETIA_INSTALL="${BELNETIA_INSTALL:-$REPO/.install}"
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$BELNETIA_INSTALL/registry}"
 # Lets the code's backslash paths work under Mono.
 export MONO_IOMAP=all
+# The service-control stand-in (002): one file per service, named after it and holding its status.
+export BELNETIA_SERVICES="${BELNETIA_SERVICES:-$BELNETIA_INSTALL/services}"
+# The web site's port on 127.0.0.1, and the port between nginx and the ASP.NET FastCGI server.
+export BELNETIA_SITE_PORT="${BELNETIA_SITE_PORT:-8080}"
+export BELNETIA_FASTCGI_PORT="${BELNETIA_FASTCGI_PORT:-9000}"
+# The stand-in database (PostgreSQL, Npgsql connection string) that every program and test uses.
+export BELNETIA_DB="${BELNETIA_DB:-Host=127.0.0.1;Port=5432;Database=ksubscribers;Username=postgres;Password=postgres}"

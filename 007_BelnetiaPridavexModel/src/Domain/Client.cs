@@ -27,6 +27,19 @@ namespace Belnetia.Pridavex.Model.Domain
         public const int StatusId_RegistryFailure = 12;
 
         /// <summary>
+        /// The host's agent online codes, as stored in OnlineStatus.
+        /// </summary>
+        public enum Online
+        {
+            NotInstalled = -1,
+            Offline = 0,
+            LoggedIn = 1,
+            Idle = 2,
+            NoActivity = 198,
+            NoActivity2 = 199
+        }
+
+        /// <summary>
         /// This class provides definitions for substatus text values that are stored in Client.Status as status texts.
         /// Semantics are stored in StatusId to allow UI to compare the same way as with the
         /// old UiStatusMap approach.

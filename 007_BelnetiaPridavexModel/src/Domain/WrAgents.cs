@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Belnetia.Pridavex.Common.Models;
-using Belnetia.Pridavex.Model.Client;
+using static Belnetia.Pridavex.Model.Domain.Client;
 
 namespace Belnetia.Pridavex.Model.Domain
 {
@@ -85,9 +85,9 @@ namespace Belnetia.Pridavex.Model.Domain
             {
                 // Any single nonzero flag among threats, attention, expiry or infection makes it
                 // count as installed with problems.
-                if (StatusId == (int)Client.Status.Installed && (ThreatCount > 0 || AttentionRequired > 0 || Expired > 0 || Infected > 0))
+                if (StatusId == Client.StatusId_Installed && (ThreatCount > 0 || AttentionRequired > 0 || Expired > 0 || Infected > 0))
                     return 0;
-                if (StatusId == (int)Client.Status.Installed)
+                if (StatusId == Client.StatusId_Installed)
                     return 1;
                 return -1;
             }
@@ -116,26 +116,23 @@ namespace Belnetia.Pridavex.Model.Domain
                 var extrastuff = "";
                 switch (this.StatusId)
                 {
-                    case (int)Client.Status.None:
+                    case Client.StatusId_InvalidSiteKey:
                         constyle = "<span style=\"color: red\">Invalid Belnetia site key Assigned</span>&nbsp;&nbsp;";
                         break;
-                    case (int)Client.Status.NoSiteKey:
+                    case Client.StatusId_NoSiteKey:
                         constyle = "<span style=\"color: red\">No Belnetia site key Assigned</span>&nbsp;&nbsp;";
                         break;
-                    case (int) Client.Status.RePending:
-                        constyle = "";
-                        break;
-                    case (int)Client.Status.Installing:
+                    case Client.StatusId_Installing:
                         // Sub-status detail shows only when the parsed sub-status belongs to the
                         // same main status; a stale sub-status from another state is ignored.
-                        if (SubStatus.StatusId == (int)Client.Status.Installing)
+                        if (SubStatus.StatusId == Client.StatusId_Installing)
                         {
                             switch (SubStatus.SubStatusText)
                             {
-                                case SubStatus.InstalledCheck:
+                                case SubStatus.InstalledCheckStatus:
                                     extrastuff = "<br><span style=\"color: orange\">...checking install</span>&nbsp;&nbsp;";
                                     break;
-                                case SubStatus.Reinstalling:
+                                case SubStatus.ReInstallingStatus:
                                     // Reinstall attempts are shown out of 3.
                                     extrastuff = $"<br><span style=\"color: orange\">...reinstalling ({PendingOrCountOfN(SubStatus.Count, 3)})</span>&nbsp;&nbsp;";
                                     break;
@@ -143,18 +140,18 @@ namespace Belnetia.Pridavex.Model.Domain
                         }
                         constyle = "<span style=\"color: orange\">Installing...</span>&nbsp;&nbsp;" + extrastuff;
                         break;
-                    case (int)Client.Status.Installed:
+                    case Client.StatusId_Installed:
                         var extraorange = false;
-                        if (SubStatus.StatusId == (int)Client.Status.Installed)
+                        if (SubStatus.StatusId == Client.StatusId_Installed)
                         {
                             switch (SubStatus.SubStatusText)
                             {
-                                case SubStatus.ApiDataErrorSiteKeyValidating:
+                                case SubStatus.SiteKeyValidatingStatus:
                                     extraorange = true;
                                     // Site key validation attempts are shown out of 2.
                                     extrastuff = $"<br><span style=\"color: orange\">...validating site key ({PendingOrCountOfN(SubStatus.Count, 2)})</span>&nbsp;&nbsp;";
                                     break;
-                                case SubStatus.ApiDataErrorSiteKeyValidatingFailed:
+                                case SubStatus.SiteKeyValidatingFailed:
                                     extraorange = true;
                                     extrastuff = "<br><span style=\"color: red\">...site key validation failed</span>&nbsp;&nbsp;";
                                     break;
@@ -164,31 +161,31 @@ namespace Belnetia.Pridavex.Model.Domain
                         // of green.
                         constyle = $"<span style=\"color: {(extraorange ? "orange" : "green")}\">Installed</span>&nbsp;&nbsp;" + extrastuff;
                         break;
-                    case (int)Client.Status.InstallFailed:
+                    case Client.StatusId_InstallFailure:
                         constyle = $"<span style=\"color: red\">Installation Failed</span>&nbsp;&nbsp;";
                         break;
-                    case (int)Client.Status.UnistallFailed:
+                    case Client.StatusId_UninstallFailure:
                         constyle = $"<span style=\"color: red\">Uninstallation Failed</span>&nbsp;&nbsp;";
                         break;
-                    case (int)Client.Status.Uninstalling:
-                        if (SubStatus.StatusId == (int)Client.Status.Uninstalling)
+                    case Client.StatusId_Uninstalling:
+                        if (SubStatus.StatusId == Client.StatusId_Uninstalling)
                         {
                             switch (SubStatus.SubStatusText)
                             {
-                                case SubStatus.InstalledCheck:
+                                case SubStatus.InstalledCheckStatus:
                                     extrastuff = "<br><span style=\"color: orange\">...checking install</span>&nbsp;&nbsp;";
                                     break;
-                                case SubStatus.ReUninstalling:
+                                case SubStatus.ReUninstallingStatus:
                                     extrastuff = $"<br><span style=\"color: orange\">...re-uninstalling ({PendingOrCountOfN(SubStatus.Count, 3)})</span>&nbsp;&nbsp;";
                                     break;
                             }
                         }
                         constyle = "<span style=\"color: orange\">Uninstalling...</span>&nbsp;&nbsp;" + extrastuff;
                         break;
-                    case (int)Client.Status.Uninstalled:
+                    case Client.StatusId_Uninstalled:
                         constyle = $"<span style=\"color: red\">Uninstalled</span>&nbsp;&nbsp;";
                         break;
-                    case (int)Client.Status.WrUninstallKeyFail:
+                    case Client.StatusId_RegistryFailure:
                         constyle = "<span style=\"color: red\">Belnetia Registry Failure</span>&nbsp;&nbsp;";
                         break;
                 }
