@@ -1,14 +1,26 @@
 #!/bin/bash
 # Builds the solution and lays out the install folder: the registry key that gives the install root,
-# <root>/Common/config and <root>/Web/Belnetia/bin.
+# <root>/Common/config, the web site <root>/Web/Belnetia with its bin, the host's WebPages/install and
+# DBinstall folders that ApplySchema reads, and the stand-in database (created once, empty of plug-in tables).
 set -e
 source "$(dirname "$0")/env.sh"
 cd "$REPO"
 dotnet build -nologo -v q Backend.slnx
 ROOT="$BELNETIA_INSTALL/CaldaTec"
 KEY="$MONO_REGISTRY_PATH/LocalMachine/system/currentcontrolset/services/kserver.exe"
-mkdir -p "$KEY" "$ROOT/Common/config" "$ROOT/Web/Belnetia/bin"
+mkdir -p "$KEY" "$ROOT/Common/config" "$ROOT/Web/Belnetia/bin" "$BELNETIA_INSTALL/WebPages"
 printf '<values>\n<value name="ImagePath" type="string">%s\\Kserver.exe</value>\n</values>\n' "$BELNETIA_INSTALL" > "$KEY/values.xml"
 cp 012_BelnetiaRMMQScheduler/config/*.xml "$ROOT/Common/config/"
-for dll in 0*/bin/Debug/net48/*.dll; do cp "$dll" "$ROOT/Web/Belnetia/bin/"; done
-echo "installed in $ROOT"
+# The scheduler (012) runs from its own folder; its older logging library must not replace the site's.
+for dll in 0*/bin/Debug/net48/*.dll; do case "$dll" in 012_*) ;; *) cp "$dll" "$ROOT/Web/Belnetia/bin/" ;; esac; done
+cp 004_BelnetiaPridavexApi/Global.asax 004_BelnetiaPridavexApi/Web.config "$ROOT/Web/Belnetia/"
+cp -r 004_BelnetiaPridavexApi/install "$BELNETIA_INSTALL/WebPages/"
+cp -r 004_BelnetiaPridavexApi/DBinstall "$BELNETIA_INSTALL/"
+db() { echo "$BELNETIA_DB" | tr ';' '\n' | sed -n "s/^$1=//Ip" | head -1; }
+export PGHOST="$(db Host)" PGPORT="$(db Port)" PGUSER="$(db Username)" PGPASSWORD="$(db Password)"
+DB="$(db Database)"
+if ! psql -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname='$DB'" | grep -q 1; then
+    createdb "$DB"
+    PGOPTIONS="-c client_min_messages=warning" psql -q -v ON_ERROR_STOP=1 -d "$DB" -f stubs/sql/host_functions.sql -f stubs/sql/host.sql
+fi
+echo "installed in $BELNETIA_INSTALL"

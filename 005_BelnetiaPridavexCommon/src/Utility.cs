@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace Belnetia.Pridavex.Common
 {
-    public class Utility
+    public static class Utility
     {
         public static long ToUnixTimeUtc(DateTime date)
         {
@@ -11,13 +11,13 @@ namespace Belnetia.Pridavex.Common
             return Convert.ToInt64((date.ToUniversalTime() - epoch).TotalSeconds);
         }
 
-        public static long ToUnixTime(DateTime date)
+        public static long ToUnixTime(this DateTime date)
         {
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
             return Convert.ToInt64((date - epoch).TotalSeconds);
         }
 
-        public static DateTime FromUnixTime(long unixTime)
+        public static DateTime FromUnixTime(this long unixTime)
         {
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return epoch.AddSeconds(unixTime);

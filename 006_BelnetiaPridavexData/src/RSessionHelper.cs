@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.Common;
 using Pridavex.Commons.DataAccess.ADO;
 using NLog;
-using Belnetia.Pridavex.Common.Helpers.Config;
 using Belnetia.Pridavex.Common.Models;
 
 

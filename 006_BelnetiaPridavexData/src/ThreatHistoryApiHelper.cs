@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using Newtonsoft.Json;
 using NLog;
-using Belnetia.Pridavex.Common.Helpers.Config;
 using Belnetia.Pridavex.Data.UnityApi;
 using Belnetia.Pridavex.Model.API;
 

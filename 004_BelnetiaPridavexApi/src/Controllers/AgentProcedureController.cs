@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Web.Http;
-using Pridavex.Components.AgentProcedure.Commons.TerminalServer.LogParameters;
 using NLog;
 using Belnetia.Pridavex.Api.Helpers;
 using Belnetia.Pridavex.Api.Models;

@@ -1,6 +1,4 @@
 using Pridavex.Commons.DataAccess.ADO;
-using Belnetia.Pridavex.Api.BLL;
-using Belnetia.Pridavex.Api.Code.Models.Models;
 using Belnetia.Pridavex.Api.Models;
 using NLog;
 using System;
@@ -13,7 +11,6 @@ using System.Reflection;
 using System.Web;
 using Belnetia.Pridavex.Common.Helpers;
 using Belnetia.Pridavex.Common.Models;
-using Belnetia.Pridavex.Data.DAL;
 using Belnetia.Pridavex.Data.Helpers;
 using IdName = Belnetia.Pridavex.Common.Models.IdName;
 using DataPridavexHelper = Belnetia.Pridavex.Data.Helpers.PridavexHelper;
@@ -198,7 +195,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             // find it.
             if (rowsPerPage == 0)
             {                
-                var adminHelper = new AdminHelper();
+                var adminHelper = new Belnetia.Pridavex.Common.Helpers.AdminHelper();
                 var appDefaults = new AppAdminWebDefault
                 {
                     AdminId = userInfo.AdminId,
@@ -284,7 +281,7 @@ namespace Belnetia.Pridavex.Api.Helpers
 
                 ADOGateway.ExecuteNonQuery(sqlStatement, dbParameters);
 
-                var adminHelper = new AdminHelper();
+                var adminHelper = new Belnetia.Pridavex.Common.Helpers.AdminHelper();
                 adminHelper.SetAdminRowsPerPage(userInfo, "all", rowsPerPage);
 
                 return new ResultInfo

@@ -1,6 +1,5 @@
 using Belnetia.Pridavex.Common.Models;
 using Newtonsoft.Json;
-using Belnetia.Pridavex.Common.Serializers;
 
 
 namespace Belnetia.Pridavex.Api.Models

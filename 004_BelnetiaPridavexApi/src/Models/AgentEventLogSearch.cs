@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Belnetia.Pridavex.Common.Models;
 using Newtonsoft.Json;
-using Belnetia.Pridavex.Common.Serializers;
 namespace Belnetia.Pridavex.Api.Models
 {
     /// <summary>

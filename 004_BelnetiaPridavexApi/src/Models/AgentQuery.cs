@@ -10,7 +10,6 @@ using System.Linq;
 using System.Web;
 using NLog;
 using Newtonsoft.Json;
-using Belnetia.Pridavex.Common.Serializers;
 
 namespace Belnetia.Pridavex.Api.Models
 {

@@ -7,6 +7,7 @@ using Pridavex.Commons.DataAccess.ADO;
 using NLog;
 using Belnetia.Pridavex.Api.Helpers;
 using Belnetia.Pridavex.Common;
+using SessionHelper = Belnetia.Pridavex.Api.Helpers.SessionHelper;
 
 namespace Belnetia.Pridavex.Api.Models
 {

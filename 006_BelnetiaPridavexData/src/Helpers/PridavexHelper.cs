@@ -7,9 +7,7 @@ using System.Linq;
 using NLog;
 
 using Pridavex.Commons;
-using Pridavex.Commons.Utilities;
 using Pridavex.Commons.DataAccess.ADO;
-using Pridavex.Commons.Cryptography;
 
 using Belnetia.Pridavex.Common;
 

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Runtime.Caching;
 using Belnetia.Pridavex.Common.Models;
 using Belnetia.Pridavex.Data.Models;
+using Belnetia.Pridavex.Api.Models;
 
 namespace Belnetia.Pridavex.Data.Helpers
 {

@@ -1,3 +1,5 @@
+using Belnetia.Pridavex.Api.Models;
+
 namespace Belnetia.Pridavex.Data.Models
 {
     /// <summary>

@@ -2,6 +2,7 @@ namespace Belnetia.Pridavex.Data.Models
 {
   using System.Collections.Generic;
   using Belnetia.Pridavex.Common.Models;
+  using AuditRsltMemory = Belnetia.Pridavex.Api.Models.Simm;
 
   /// <summary>
   /// Holds the memory audit rows for one endpoint, with the row count and total memory figures.

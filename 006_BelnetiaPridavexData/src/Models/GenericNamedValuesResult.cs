@@ -2,6 +2,7 @@ namespace Belnetia.Pridavex.Data.Models
 {
   using System.Collections.Generic;
   using Belnetia.Pridavex.Common.Models;
+  using Belnetia.Pridavex.Api.Models;
 
   /// <summary>
   /// A generic key, label and value triple for showing audit details.

@@ -1,0 +1,1 @@
+IF SCHEMA_ID(N'belnetia') IS NULL EXEC(N'CREATE SCHEMA belnetia')

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Belnetia.Pridavex.Api.WebApiApplication" Language="C#" %>

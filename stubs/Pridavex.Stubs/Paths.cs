@@ -1,0 +1,28 @@
+// Stand-in for the host vendor's Pridavex.Commons.Utility.Paths.PridavexPaths: the host's install folders.
+// The host's folder is the one holding its server program, named by the registry value
+// HKLM\SYSTEM\CurrentControlSet\Services\Kserver.exe\ImagePath (scripts/install.sh writes it into Mono's
+// registry, so the folder is $BELNETIA_INSTALL); its web pages lie in WebPages below it.
+using System.IO;
+using Microsoft.Win32;
+
+namespace Pridavex.Commons.Utility.Paths
+{
+    public static class PridavexPaths
+    {
+        public static string GetPathPridavexRoot()
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Kserver.exe\\"))
+            {
+                var imagePath = (string)key?.GetValue("ImagePath");
+                if (string.IsNullOrEmpty(imagePath))
+                    throw new DirectoryNotFoundException("The host's ImagePath registry value is not set");
+                return imagePath.Substring(0, imagePath.Replace('/', '\\').LastIndexOf('\\'));
+            }
+        }
+
+        public static string GetPathWebPages()
+        {
+            return Path.Combine(GetPathPridavexRoot(), "WebPages");
+        }
+    }
+}

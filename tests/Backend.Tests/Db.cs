@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using Npgsql;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// A fresh stand-in database for the test run: BELNETIA_DB's database name with "_test", rebuilt from
+    /// stubs/sql/host_functions.sql and stubs/sql/host.sql, with the plug-in schema applied; BELNETIA_DB then points at it for this process.
+    /// </summary>
+    public sealed class Db
+    {
+        public readonly Belnetia.Pridavex.Common.Models.ResultInfo FirstApply;
+
+        public Db()
+        {
+            var cs = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("BELNETIA_DB")
+                ?? "Host=127.0.0.1;Port=5432;Database=ksubscribers;Username=postgres;Password=postgres");
+            if (!cs.Database.EndsWith("_test")) cs.Database += "_test";
+            var admin = new NpgsqlConnectionStringBuilder(cs.ConnectionString) { Database = "postgres", Pooling = false };
+            Exec(admin.ConnectionString, $"DROP DATABASE IF EXISTS \"{cs.Database}\" WITH (FORCE)");
+            Exec(admin.ConnectionString, $"CREATE DATABASE \"{cs.Database}\"");
+            var dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "Backend.slnx"))) dir = Path.GetDirectoryName(dir);
+            foreach (var f in new[] { "host_functions.sql", "host.sql" })
+            {
+                var file = Path.Combine(dir, "stubs", "sql", f);
+                if (File.Exists(file)) Exec(admin.ConnectionString.Replace("Database=postgres", "Database=" + cs.Database), File.ReadAllText(file));
+            }
+            Environment.SetEnvironmentVariable("BELNETIA_DB", cs.ConnectionString);
+            // The plug-in's own schema, as the site's ApplySchema job creates it from the install folder.
+            FirstApply = new Belnetia.Pridavex.Api.Helpers.PridavexHelper().ApplySchema("belnetia");
+        }
+
+        static void Exec(string connectionString, string sql)
+        {
+            using (var conn = new NpgsqlConnection(connectionString))
+            {
+                conn.Open();
+                using (var cmd = new NpgsqlCommand(sql, conn)) cmd.ExecuteNonQuery();
+            }
+        }
+    }
+
+    /// <summary>Tests that use the database share it and run one at a time.</summary>
+    [CollectionDefinition("db", DisableParallelization = true)]
+    public class DbCollection : ICollectionFixture<Db> { }
+}
