@@ -6,10 +6,10 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
-    /// A fresh stand-in database for the test run: BELNETIA_DB's database name with "_test", rebuilt from
+    /// A fresh stand-in database for the test run, dropped after it: BELNETIA_DB's database name with "_test_" and the process id, rebuilt from
     /// stubs/sql/host_functions.sql and stubs/sql/host.sql, with the plug-in schema applied; BELNETIA_DB then points at it for this process.
     /// </summary>
-    public sealed class Db
+    public sealed class Db : IDisposable
     {
         public readonly Belnetia.Pridavex.Common.Models.ResultInfo FirstApply;
 
@@ -17,8 +17,10 @@ namespace Backend.Tests
         {
             var cs = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("BELNETIA_DB")
                 ?? "Host=127.0.0.1;Port=5432;Database=ksubscribers;Username=postgres;Password=postgres");
-            if (!cs.Database.EndsWith("_test")) cs.Database += "_test";
+            cs.Database += "_test_" + System.Diagnostics.Process.GetCurrentProcess().Id;
             var admin = new NpgsqlConnectionStringBuilder(cs.ConnectionString) { Database = "postgres", Pooling = false };
+            _admin = admin.ConnectionString;
+            _name = cs.Database;
             Exec(admin.ConnectionString, $"DROP DATABASE IF EXISTS \"{cs.Database}\" WITH (FORCE)");
             Exec(admin.ConnectionString, $"CREATE DATABASE \"{cs.Database}\"");
             var dir = AppContext.BaseDirectory;
@@ -31,6 +33,14 @@ namespace Backend.Tests
             Environment.SetEnvironmentVariable("BELNETIA_DB", cs.ConnectionString);
             // The plug-in's own schema, as the site's ApplySchema job creates it from the install folder.
             FirstApply = new Belnetia.Pridavex.Api.Helpers.PridavexHelper().ApplySchema("belnetia");
+        }
+
+        private readonly string _admin, _name;
+
+        public void Dispose()
+        {
+            NpgsqlConnection.ClearAllPools();
+            Exec(_admin, $"DROP DATABASE IF EXISTS \"{_name}\" WITH (FORCE)");
         }
 
         static void Exec(string connectionString, string sql)
