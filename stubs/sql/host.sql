@@ -31,7 +31,7 @@ CREATE TABLE dbo.appSession (
     sessionExpiration timestamp
 );
 CREATE TABLE dbo.wsSession (sessionId numeric(26,0) PRIMARY KEY, appSessionId int, lastActivity timestamp);
-CREATE TABLE dbo.siteParams (sessionPeriod int);
+CREATE TABLE dbo.siteParams (sessionPeriod int, servername citext);
 
 -- 1 when the session's admin works in the master scope.
 CREATE FUNCTION dbo.fn_CheckSuperRole(p_appSessionId numeric) RETURNS int LANGUAGE sql STABLE AS $$
@@ -43,3 +43,56 @@ $$;
 CREATE TABLE dbo.scriptIdTab (scriptId int PRIMARY KEY, scriptName citext);
 CREATE TABLE dbo.scriptIf (scriptId int, ifIndex int);
 CREATE TABLE dbo.scriptThenElse (scriptId int, stepIndex int);
+
+-- Agent logs, the server's user-profile folder, audit inventory
+-- The host keeps its agent and Windows event logs in one table a day (errorlogYYYYMMDD, nteventlogYYYYMMDD) and
+-- makes a new pair each day: createLogDayTables(lastDay, days) makes the pairs for the days up to lastDay.
+CREATE FUNCTION dbo.createLogDayTables(lastDay date, days int) RETURNS void LANGUAGE plpgsql AS $$
+DECLARE d text;
+BEGIN
+  FOR i IN 0 .. days - 1 LOOP
+    d := to_char(lastDay - i, 'YYYYMMDD');
+    EXECUTE format('CREATE TABLE IF NOT EXISTS dbo.errorlog%s (agentGuid numeric(26,0), eventTime timestamp, description citext)', d);
+    EXECUTE format('CREATE TABLE IF NOT EXISTS dbo.nteventlog%s (agentGuid numeric(26,0), eventTime timestamp, logType int,
+      eventType int, eventId citext, source citext, category citext, username citext, message citext)', d);
+  END LOOP;
+END $$;
+CREATE TABLE dbo.eventlogtype (eventlogtypeid int PRIMARY KEY, displayname citext);
+CREATE TABLE dbo.configlog (agentGuid numeric(26,0), eventTime timestamp, description citext);
+CREATE TABLE dbo.adminNotesLog (id serial PRIMARY KEY, agentGuid numeric(26,0), eventTime timestamp, description citext, sessionAdmin citext);
+CREATE TABLE dbo.rcLog (agentGuid numeric(26,0), eventTime timestamp, duration int, description citext, type int, adminName citext);
+CREATE SCHEMA IF NOT EXISTS PridavexRemoteControl;
+CREATE TABLE PridavexRemoteControl.vRemoteControlLog (agentGuid numeric(26,0), LastLoggedOnUser citext, startTime timestamp,
+  adminName citext, lastActiveTime timestamp, sessionType citext, status citext, duration citext);
+CREATE TABLE dbo.serverInfo (servername citext, userProfiles citext);
+CREATE TABLE dbo.users (agentGuid numeric(26,0) PRIMARY KEY, tzOffsetMin int, agentInstGuid numeric(26,0));
+CREATE TABLE dbo.userIpInfo (agentGuid numeric(26,0) PRIMARY KEY, computerName citext, ipAddress citext, subnetMask citext,
+  defaultGateway citext, dnsServer1 citext, dnsServer2 citext, dnsServer3 citext, dnsServer4 citext, dhcpEnabled int,
+  dhcpServer citext, winsEnabled int, primaryWinsServer citext, secondaryWinsServer citext, connectionGatewayIp citext,
+  ipv6Address citext, osType citext, osInfo citext, majorVersion int, minorVersion int, macAddr citext, loginName citext);
+CREATE TABLE dbo.auditRsltSmbios (agentGuid numeric(26,0) PRIMARY KEY, manufacturer citext, productName citext, version citext,
+  sysSerialNumber citext, chassisSerialNum citext, chassisAssetTag citext, extBusSpeed citext, maxMemModSize citext,
+  memSlots citext, chassisManuf citext, chassisType citext, chassisVer citext, mbManf citext, mbProduct citext,
+  mbVersion citext, mbSerial citext);
+CREATE TABLE dbo.auditRsltCpu (agentGuid numeric(26,0), cpuDesc citext, cpuSpeedMHz int, cpuCount int, ramMBytes int);
+CREATE TABLE dbo.auditRsltDisks (agentGuid numeric(26,0), locked int, driveLetter citext, freeMBytes int, totalMBytes int,
+  type citext, volumeName citext, formatType citext);
+CREATE TABLE dbo.auditRsltHwDrives (agentGuid numeric(26,0), locked int, manufacturer citext, productName citext,
+  revision citext, deviceType int);
+CREATE TABLE dbo.auditRsltLicense (agentGuid numeric(26,0), publisher citext, productName citext, licenseCode citext,
+  version citext, installDate citext, productKey citext);
+CREATE TABLE dbo.auditRsltStartupApps (agentGuid numeric(26,0), locked int, appName citext, appCommand citext, userName citext);
+CREATE TABLE dbo.auditRsltPrinters (agentGuid numeric(26,0), locked int, printerName citext, portName citext, model citext,
+  status int, attributes int);
+CREATE TABLE dbo.auditRsltApps (agentGuid numeric(26,0), productName citext, version citext, applicationName citext,
+  manufacturer citext, description citext, lastModifiedDate timestamp, size int, dirPath citext, flags int,
+  baseAudit int, lastAudit int);
+CREATE TABLE dbo.auditRsltSecurityProducts (agentGuid numeric(26,0), locked int, productType int, productName citext,
+  manufacturer citext, version citext, isActive int, isUpToDate int, productState int);
+CREATE TABLE dbo.auditRsltUserAccounts (agentGuid numeric(26,0), locked int, logonName citext, fullName citext,
+  description citext, isDisabled int, isLockedOut int, isPasswordRequired int, isPasswordExpired int,
+  isPasswordChangeable int, homeDir citext);
+CREATE TABLE dbo.auditRsltPort (agentGuid numeric(26,0), intRefDes citext, extRefDes citext, extConType citext, portType citext);
+CREATE TABLE dbo.auditRsltDiskPartitions (id serial PRIMARY KEY, agentGuid numeric(26,0), partitionName citext, type citext,
+  diskIndex int, partitionIndex int, size int, isPrimaryPartition int, isBootable int, isActiveBootPartition int,
+  health int, fragmentationLevel int);

@@ -46,10 +46,12 @@ namespace Pridavex.Commons.DataAccess.ADO
                 {
                     int e = End(a, i + 1);
                     var args = TSqlParser.SplitTop(a.GetRange(i + 2, e - i - 2), ",");
-                    var repl = new List<Tok> { new Tok(TokKind.Word, "cast", c.Space), new Tok(TokKind.Punct, "(", false) };
+                    // style 108 gives the time of day, hh:mi:ss
+                    bool hms = args.Count > 2 && args[2].Count == 1 && args[2][0].Text == "108";
+                    var repl = new List<Tok> { new Tok(TokKind.Word, hms ? "to_char" : "cast", c.Space), new Tok(TokKind.Punct, "(", false) };
                     repl.AddRange(args[1]);
-                    repl.Add(W("as"));
-                    repl.AddRange(MapTypes(args[0]));
+                    if (hms) { repl.Add(new Tok(TokKind.Punct, ",", false)); repl.Add(new Tok(TokKind.Str, "'HH24:MI:SS'", true)); }
+                    else { repl.Add(W("as")); repl.AddRange(MapTypes(args[0])); }
                     repl.Add(new Tok(TokKind.Punct, ")", false));
                     a.RemoveRange(i, e - i + 1);
                     a.InsertRange(i, repl);
