@@ -27,6 +27,7 @@ CREATE TABLE dbo.appSession (
     appSessionId int PRIMARY KEY,
     adminId int,
     partitionId numeric(26,0) DEFAULT 1,
+    adminGroupId int,
     adminScopeFK numeric(26,0),
     sessionExpiration timestamp
 );
@@ -41,5 +42,83 @@ $$;
 
 -- Agent procedures
 CREATE TABLE dbo.scriptIdTab (scriptId int PRIMARY KEY, scriptName citext);
-CREATE TABLE dbo.scriptIf (scriptId int, ifIndex int);
+CREATE TABLE dbo.scriptIf (scriptId int, ifIndex int, scriptDescription citext);
 CREATE TABLE dbo.scriptThenElse (scriptId int, stepIndex int);
+
+-- Agent procedures: catalogue tree, queue, schedule, status and log
+-- The functions each admin group may use (ids such as 8009 my, 8010 public, 8015 shared procedures).
+CREATE TABLE dbo.adminGroupFunction (adminGroupId int, functionId int);
+CREATE FUNCTION dbo.fn_CheckAccess(p_adminGroupId int, p_functionId int) RETURNS int LANGUAGE sql STABLE AS $$
+    SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.adminGroupFunction
+                             WHERE adminGroupId = p_adminGroupId AND functionId = p_functionId) THEN 1 ELSE 0 END
+$$;
+-- The procedure tree (treePresFK 3): folder nodes named by ref; procedure nodes (treeNodeTypeFK 15101) point at
+-- scriptIdTab. A root folder (parentId NULL) is private to ownerId (searchTypeFK 1), public (2) or shared (3).
+CREATE TABLE tree.treeNode (
+    id int PRIMARY KEY,
+    parentId int,
+    ref citext,
+    treePresFK int,
+    partitionId numeric(26,0) DEFAULT 1,
+    treeNodeTypeFK int,
+    treeNodeObjectFK int,
+    searchTypeFK int,
+    ownerId int
+);
+-- The procedures of one kind (1 private to the admin, 2 public, 3 shared) in the partition, with their folder path.
+CREATE FUNCTION AgentProcedures.fn_SearchTree(p_searchType int, p_adminId int, p_partitionId numeric)
+RETURNS TABLE (ItemName citext, ItemType int, OpenClose int, SubLevel int, AdminId int, Id int, DisplayOrder int,
+               OwnerId int, FullPath text, DisplayPath text, SearchTypeId int, SearchType text)
+LANGUAGE sql STABLE AS $$
+    WITH RECURSIVE f AS (
+        SELECT n.id, n.ref::text AS path, n.ownerId, 1 AS lvl FROM tree.treeNode n
+        WHERE n.parentId IS NULL AND n.treePresFK = 3 AND n.partitionId = p_partitionId AND n.searchTypeFK = p_searchType
+          AND (p_searchType <> 1 OR n.ownerId = p_adminId)
+        UNION ALL
+        SELECT c.id, f.path || '.' || c.ref, f.ownerId, f.lvl + 1 FROM tree.treeNode c JOIN f ON c.parentId = f.id
+        WHERE c.treeNodeTypeFK IS DISTINCT FROM 15101)
+    SELECT s.scriptName, 15101, 0, f.lvl, p_adminId, s.scriptId, NULL::int, f.ownerId, f.path, replace(f.path, '.', '/'),
+           p_searchType, CASE p_searchType WHEN 1 THEN 'Private' WHEN 2 THEN 'Public' ELSE 'Shared' END
+    FROM f JOIN tree.treeNode p ON p.parentId = f.id AND p.treeNodeTypeFK = 15101
+    JOIN dbo.scriptIdTab s ON s.scriptId = p.treeNodeObjectFK
+$$;
+-- Queued (schedType 2, run now) and scheduled (0) procedures per agent; execPeriod in seconds.
+CREATE TABLE dbo.scriptAssignment (
+    scriptId int,
+    agentGuid numeric(26,0),
+    execScriptTime timestamp,
+    runCount int,
+    execPeriod int,
+    schedType int,
+    runAtTime int,
+    monthPeriod int,
+    actionAdmin citext
+);
+CREATE TABLE dbo.scriptStatus (scriptId int, agentGuid numeric(26,0), lastExecTime timestamp, lastExecStatus citext, actionAdmin citext);
+CREATE TABLE dbo.scriptLog (agentGuid numeric(26,0), scriptId int, scriptName citext, eventTime timestamp, description citext, actionAdmin citext);
+-- The message engine's view of the next run of each procedure event, over the procedure queue.
+CREATE VIEW hermes.vScriptEventStatus AS
+    SELECT scriptId, agentGuid, execScriptTime AS nextRunTime, schedType, runAtTime, actionAdmin, NULL::citext AS ScheduledItemName
+    FROM dbo.scriptAssignment;
+-- Texts in the admin's language (adminDefaults.langId, or the given language when not 0); the text itself when none.
+CREATE TABLE dbo.xlateText (langId int, source citext, translation citext);
+CREATE FUNCTION dbo.xlate(p_text text, p_langId int, p_adminId int) RETURNS citext LANGUAGE sql STABLE AS $$
+    SELECT COALESCE((SELECT t.translation FROM dbo.xlateText t WHERE t.source = p_text AND t.langId = COALESCE(NULLIF(p_langId, 0),
+        (SELECT d.langId FROM dbo.adminIdTab a JOIN dbo.adminDefaults d ON d.adminName = a.adminName WHERE a.adminId = p_adminId))), p_text)
+$$;
+-- The recurrence of a procedure scheduled for an agent, as text in the admin's language.
+CREATE FUNCTION dbo.fn_GetScheduledScriptLocalizedInfo(p_scriptId int, p_agentGuid numeric, p_adminId int)
+RETURNS TABLE (recurrenceLstr citext) LANGUAGE sql STABLE AS $$
+    SELECT CASE WHEN schedType = 2 THEN dbo.xlate('Run Now', 0, p_adminId)
+                WHEN runCount = 1 THEN dbo.xlate('Once', 0, p_adminId)
+                WHEN monthPeriod <> 0 THEN monthPeriod || ' ' || dbo.xlate('Month', 0, p_adminId)
+                WHEN execPeriod % 86400 = 0 THEN execPeriod / 86400 || ' ' || dbo.xlate('Day', 0, p_adminId)
+                ELSE execPeriod / 3600 || ' ' || dbo.xlate('Hour', 0, p_adminId) END
+    FROM dbo.scriptAssignment WHERE scriptId = p_scriptId AND agentGuid = p_agentGuid
+$$;
+-- The same for a scheduled item named by its procedure name.
+CREATE FUNCTION dbo.fn_GetScheduledTaskLocalizedInfo(p_name text, p_agentGuid numeric, p_adminId int)
+RETURNS TABLE (recurrenceLstr citext) LANGUAGE sql STABLE AS $$
+    SELECT r.recurrenceLstr FROM dbo.scriptIdTab s, dbo.fn_GetScheduledScriptLocalizedInfo(s.scriptId, p_agentGuid, p_adminId) r
+    WHERE s.scriptName = p_name
+$$;

@@ -168,7 +168,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                 if (resultInfo.Success)
                 {
                     var parameters = new DbParameter[1];
-                    parameters[0] = ADOGateway.CreateParameter("@appSessionId", DbType.Int32, sessionId);
+                    parameters[0] = ADOGateway.CreateParameter("@appSessionId", DbType.Int32, adminInfo.SessionId);
                     var ds = ADOGateway.FillDataTable(@"
                         DECLARE
                             @sessionAdminId int,
@@ -269,14 +269,14 @@ namespace Belnetia.Pridavex.Api.Controllers
                                     }
                                 }
                                 folderParent = folder;
-                                var item = new AdminScriptTree()
-                                {
-                                    id = row["Id"].ToString(),
-                                    parent = folderParent,
-                                    text = row["ItemName"].ToString()
-                                };
-                                results.Add(item);
                             }
+                            var item = new AdminScriptTree()
+                            {
+                                id = row["Id"].ToString(),
+                                parent = folderParent,
+                                text = row["ItemName"].ToString()
+                            };
+                            results.Add(item);
                         }
                     }
 
@@ -320,7 +320,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                 if (resultInfo.Success)
                 {
                     var parameters = new DbParameter[1];
-                    parameters[0] = ADOGateway.CreateParameter("@appSessionId", DbType.Int32, sessionId);
+                    parameters[0] = ADOGateway.CreateParameter("@appSessionId", DbType.Int32, adminInfo.SessionId);
                     var ds = ADOGateway.FillDataTable(@"
                     DECLARE
                         @sessionAdminId int,

@@ -86,6 +86,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                 }
             }
 
+            CaseDateTime(a);
             // DELETE tbl WHERE .. -> DELETE FROM tbl WHERE ..
             if (first == "delete" && a.Count > 1 && !a[1].Is("from")) a.Insert(1, W("from"));
             // INSERT tbl (..) -> INSERT INTO tbl (..)
@@ -115,6 +116,38 @@ namespace Pridavex.Commons.DataAccess.ADO
                 else outToks.Add(c);
             }
             return TSqlLexer.Join(outToks);
+        }
+
+        // A CASE with a DATEADD result is a datetime in T-SQL, its other results converted: cast them to timestamp.
+        static void CaseDateTime(List<Tok> a)
+        {
+            for (int i = a.Count - 1; i >= 0; i--)
+            {
+                if (!a[i].Is("case")) continue;
+                var branches = new List<int[]>();
+                int d = 0, cd = 0, open = -1;
+                for (int k = i + 1; k < a.Count; k++)
+                {
+                    if (a[k].IsP("(")) d++; else if (a[k].IsP(")")) d--;
+                    else if (a[k].Is("case")) cd++;
+                    else if (a[k].Is("end") && cd > 0) cd--;
+                    else if (d == 0 && cd == 0 && (a[k].Is("when") || a[k].Is("else") || a[k].Is("end")))
+                    {
+                        if (open > 0) branches.Add(new[] { open, k });
+                        open = a[k].Is("else") ? k + 1 : -1;
+                        if (a[k].Is("end")) break;
+                    }
+                    else if (d == 0 && cd == 0 && a[k].Is("then")) open = k + 1;
+                }
+                if (!branches.Any(b => a[b[0]].Is("dateadd"))) continue;
+                for (int b = branches.Count - 1; b >= 0; b--)
+                {
+                    int s = branches[b][0], e = branches[b][1];
+                    if (a[s].Is("dateadd") || a[s].Is("null")) continue;
+                    a.InsertRange(e, new[] { W("as"), W("timestamp"), new Tok(TokKind.Punct, ")", false) });
+                    a.InsertRange(s, new[] { W("cast"), new Tok(TokKind.Punct, "(", false) });
+                }
+            }
         }
 
         // Index of the ')' that closes the '(' at index open.
@@ -299,6 +332,16 @@ namespace Pridavex.Commons.DataAccess.ADO
             }
             a.RemoveRange(start, end - start);
             a.InsertRange(start, list);
+            // Later UNION branches take the first one's names: "alias = expr" there is just expr.
+            bool inList = false; d = 0;
+            for (int k = start + list.Count; k + 1 < a.Count; k++)
+            {
+                if (a[k].IsP("(")) d++; else if (a[k].IsP(")")) d--;
+                else if (d == 0 && a[k].Is("select") && (a[k - 1].Is("union") || a[k - 1].Is("all"))) inList = true;
+                else if (d == 0 && a[k].Is("from")) inList = false;
+                else if (inList && d == 0 && (a[k - 1].IsP(",") || a[k - 1].Is("select")) && (a[k].Kind == TokKind.Word || a[k].Kind == TokKind.Ident) && a[k + 1].IsP("="))
+                { a.RemoveRange(k, 2); k--; }
+            }
             // ORDER BY Alias refers to the quoted output name.
             int ob = -1; d = 0;
             for (int k = start + list.Count; k < a.Count; k++)
