@@ -10,5 +10,8 @@ export BELNETIA_SERVICES="${BELNETIA_SERVICES:-$BELNETIA_INSTALL/services}"
 # The web site's port on 127.0.0.1, and the port between nginx and the ASP.NET FastCGI server.
 export BELNETIA_SITE_PORT="${BELNETIA_SITE_PORT:-8080}"
 export BELNETIA_FASTCGI_PORT="${BELNETIA_FASTCGI_PORT:-9000}"
+# The console API stand-in (stubs/Console) on 127.0.0.1: its port, and its data file of accounts, sites, endpoints and threats.
+export BELNETIA_CONSOLE_PORT="${BELNETIA_CONSOLE_PORT:-8210}"
+export BELNETIA_CONSOLE_DATA="${BELNETIA_CONSOLE_DATA:-$BELNETIA_INSTALL/console.json}"
 # The stand-in database (PostgreSQL, Npgsql connection string) that every program and test uses.
 export BELNETIA_DB="${BELNETIA_DB:-Host=127.0.0.1;Port=5432;Database=ksubscribers;Username=postgres;Password=postgres}"

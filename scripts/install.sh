@@ -13,6 +13,9 @@ printf '<values>\n<value name="ImagePath" type="string">%s\\Kserver.exe</value>\
 cp 012_BelnetiaRMMQScheduler/config/*.xml "$ROOT/Common/config/"
 # The scheduler (012) runs from its own folder; its older logging library must not replace the site's.
 for dll in 0*/bin/Debug/net48/*.dll; do case "$dll" in 012_*) ;; *) cp "$dll" "$ROOT/Web/Belnetia/bin/" ;; esac; done
+# The data layer's settings, with the console API pointing at the stand-in's port.
+sed "s#http://127.0.0.1:8210#http://127.0.0.1:$BELNETIA_CONSOLE_PORT#" 006_BelnetiaPridavexData/bin/Debug/net48/Belnetia.Pridavex.Data.dll.config \
+    > "$ROOT/Web/Belnetia/bin/Belnetia.Pridavex.Data.dll.config"
 cp 004_BelnetiaPridavexApi/Global.asax 004_BelnetiaPridavexApi/Web.config "$ROOT/Web/Belnetia/"
 cp -r 004_BelnetiaPridavexApi/install "$BELNETIA_INSTALL/WebPages/"
 cp -r 004_BelnetiaPridavexApi/DBinstall "$BELNETIA_INSTALL/"

@@ -1,6 +1,7 @@
 // Stand-in for the host vendor's Pridavex.Commons.DataAccess.ADO.SQLHelper: only the members the plug-in calls,
 // answered from the connection ADOGateway uses.
 using System;
+using System.Data;
 using Npgsql;
 
 namespace Pridavex.Commons.DataAccess.ADO
@@ -22,6 +23,16 @@ namespace Pridavex.Commons.DataAccess.ADO
             var host = GetDatabaseServerName() ?? "";
             return host.StartsWith("/") || host == "localhost" || host == "127.0.0.1" || host == "::1"
                 || string.Equals(host, Environment.MachineName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>True when the host's audit of the agent (dbo.userIpInfo.osInfo) names a 64-bit system.</summary>
+        public static bool IsOS64bit(string agentGuid) => IsOS64bit(Convert.ToDecimal(agentGuid));
+
+        public static bool IsOS64bit(decimal agentGuid)
+        {
+            var osInfo = ADOGateway.ExecuteScalarString("select osInfo from dbo.userIpInfo where agentGuid=@agentGuid",
+                ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, agentGuid)) ?? "";
+            return osInfo.Contains("64");
         }
     }
 }

@@ -43,3 +43,8 @@ $$;
 CREATE TABLE dbo.scriptIdTab (scriptId int PRIMARY KEY, scriptName citext);
 CREATE TABLE dbo.scriptIf (scriptId int, ifIndex int);
 CREATE TABLE dbo.scriptThenElse (scriptId int, stepIndex int);
+
+-- The console API client (006 BelnetiaApiHelper, EndpointRemediationHelper): the agent's audit (computer name,
+-- OS) and its label with the online state.
+CREATE TABLE dbo.userIpInfo (agentGuid numeric(26,0) PRIMARY KEY, computerName citext, ipAddress citext, macAddr citext, osType citext, osInfo citext);
+CREATE TABLE dbo.vAgentLabel (agentGuid numeric(26,0) PRIMARY KEY, agentGuidStr citext, displayName citext, online int, currentLogin citext, transitionTime timestamp);

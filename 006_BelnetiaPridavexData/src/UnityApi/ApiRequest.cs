@@ -18,6 +18,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
         {
             _unitySess = new SessionManager();
             _unityApi = new Belnetia.Pridavex.Model.API.UnityApi();
+            _unityApi.Url = BelnetiaHelper.GetAppConfigSetting("UnityApi-Url", _unityApi.Url);
             UnityApiHelper _unityHelper = new UnityApiHelper();
             _userAgent = _unityHelper.GetUserAgentValue();
         }
@@ -61,8 +62,10 @@ namespace Belnetia.Pridavex.Data.UnityApi
                     return webClient.DownloadString(endpointUrl);
                 }
             }
-            catch (Exception)
+            catch (WebException exc)
             {
+                // A refused token is dropped, so the next call gets a new one.
+                _unitySess.ProcessUnityApiWebException(exc, partitionId, System.Reflection.MethodBase.GetCurrentMethod().Name);
                 throw;
             }
         }

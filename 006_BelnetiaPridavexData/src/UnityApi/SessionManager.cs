@@ -30,7 +30,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
         public SessionManager()
         {
             Belnetia.Pridavex.Model.API.UnityApi unityApi = new Belnetia.Pridavex.Model.API.UnityApi();
-            _apiUrl = unityApi.Url;
+            _apiUrl = BelnetiaHelper.GetAppConfigSetting("UnityApi-Url", unityApi.Url);
             UnityApiHelper _unityHelper = new UnityApiHelper();
             _userAgent = _unityHelper.GetUserAgentValue();
         }
@@ -66,11 +66,9 @@ namespace Belnetia.Pridavex.Data.UnityApi
 
         public virtual string ProcessUnityApiWebException(WebException exc, decimal partitionId, string method)
         {
-            int statusValue = Convert.ToInt32(exc.Status);
-
-            if (statusValue == (int)HttpStatusCode.Unauthorized)
+            if ((exc.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
             {
-                GetBelnetiaApiToken(partitionId);
+                ClearAuthTokenCache(partitionId);
             }
             else
             {

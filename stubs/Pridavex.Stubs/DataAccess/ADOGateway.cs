@@ -21,8 +21,10 @@ namespace Pridavex.Commons.DataAccess.ADO
         static string ConnectionString =>
             Environment.GetEnvironmentVariable("BELNETIA_DB") ?? "Host=127.0.0.1;Port=5432;Database=ksubscribers;Username=postgres;Password=postgres";
 
+        // A UTC DateTime is stored as its clock time, as SQL Server's datetime does (Npgsql refuses UTC for timestamp).
         public static DbParameter CreateParameter(string name, DbType type, object value) =>
-            new NpgsqlParameter { ParameterName = name, DbType = type, Value = value ?? DBNull.Value };
+            new NpgsqlParameter { ParameterName = name, DbType = type,
+                Value = value is DateTime d && d.Kind == DateTimeKind.Utc ? DateTime.SpecifyKind(d, DateTimeKind.Unspecified) : value ?? DBNull.Value };
 
         static TSqlRunner Run(string sql, DbParameter[] parameters)
         {
