@@ -174,3 +174,6 @@ RETURNS TABLE (recurrenceLstr citext) LANGUAGE sql STABLE AS $$
     SELECT r.recurrenceLstr FROM dbo.scriptIdTab s, dbo.fn_GetScheduledScriptLocalizedInfo(s.scriptId, p_agentGuid, p_adminId) r
     WHERE s.scriptName = p_name
 $$;
+-- The console API client (006 BelnetiaApiHelper, EndpointRemediationHelper): the agent's audit (computer name,
+-- OS: dbo.userIpInfo above) and its label with the online state.
+CREATE TABLE dbo.vAgentLabel (agentGuid numeric(26,0) PRIMARY KEY, agentGuidStr citext, displayName citext, online int, currentLogin citext, transitionTime timestamp);
