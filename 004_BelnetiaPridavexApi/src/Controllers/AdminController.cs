@@ -39,7 +39,7 @@ namespace Belnetia.Pridavex.Api.Controllers
             if (s.SessionId == "-1")
             {
                 Logger.Debug("{0}-{1}", "AdminRunNowProcResult", s.SessionInfo);
-                return new AdminRunNowProcResult { LogMessage = s.SessionInfo };
+                return new AdminRunNowProcResult { Success = false, LogMessage = s.SessionInfo };
             }
             var adminHelper = new Belnetia.Pridavex.Api.Helpers.AdminHelper();
             return adminHelper.GetAdminRunNowList(s.AdminId);
@@ -51,7 +51,7 @@ namespace Belnetia.Pridavex.Api.Controllers
             if (s.SessionId == "-1")
             {
                 Logger.Debug("{0}-{1}", "GetAdminRunNowAgentList", s.SessionInfo);
-                return new AdminRunNowProcAgentStatusResult(){LogMessage = s.SessionInfo};
+                return new AdminRunNowProcAgentStatusResult(){Success = false, LogMessage = s.SessionInfo};
             }
             var adminHelper = new Belnetia.Pridavex.Api.Helpers.AdminHelper();
             // agentGuid arrives as text and must hold a decimal number; Convert.ToDecimal throws

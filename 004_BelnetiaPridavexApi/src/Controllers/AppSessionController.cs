@@ -37,7 +37,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                 Logger.Debug("{0}-{1}", "ExpireAdminSession", sessionInfo.SessionInfo);
                 return new ResultInfo { Success = false, LogMessage = sessionInfo.SessionInfo };
             }
-            return _sh.ExpireAdminSession(adminId, sessionId);
+            return _sh.ExpireAdminSession(adminId, sessionInfo.WsSessionId);
         }
 
         // /?sessionid or /0
@@ -51,7 +51,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                 Logger.Debug("{0}-{1}", "ExpireSession", sessionInfo.SessionInfo);
                 return new ResultInfo { Success = false, LogMessage = sessionInfo.SessionInfo };
             }
-            return _sh.ExpireSession(sessionId);
+            return _sh.ExpireSession(sessionInfo.WsSessionId);
         }
 
         /////////////////////////////////////////////////////////////
@@ -75,7 +75,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                 return new ResultInfo { Success = false, LogMessage = sessionInfo.SessionInfo };
             }
 
-            _sh.ExtendWebServiceSessionTimeout(sessionId);
+            _sh.ExtendWebServiceSessionTimeout(sessionInfo.WsSessionId);
             return new ResultInfo { Success = true };
         }
 
@@ -90,7 +90,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                 return new ResultInfo { Success = false, LogMessage = sessionInfo.SessionInfo };
             }
 
-            _sh.ExtendSessionTimeout(sessionId);
+            _sh.ExtendSessionTimeout(sessionInfo.SessionId);
             return new ResultInfo { Success = true };
         }
 

@@ -63,9 +63,8 @@ namespace Belnetia.Pridavex.Api.Helpers
         }
 
         /// <summary>
-        /// Writes themeskinid, not the themeid column that GetAdminThemeId reads. Updates only and
-        /// inserts nothing, so an administrator with no appadmindefaults row gets Success = true
-        /// with nothing changed.
+        /// Writes themeskinid, not the themeid column that GetAdminThemeId reads. An administrator
+        /// with no appadmindefaults row gets one.
         /// </summary>
         public ResultInfo SetAdminThemeSkin(int adminId, long themeId)
         {
@@ -79,7 +78,10 @@ namespace Belnetia.Pridavex.Api.Helpers
                 parameters[1] = ADOGateway.CreateParameter("@themeId", DbType.Int32, themeId);
 
                 //execute updatesql
-                string execSql = @"update belnetia.appadmindefaults set themeskinid=@themeId where adminId=@adminId";
+                string execSql = @"if not exists(select adminId from belnetia.appadmindefaults where adminId=@adminId)
+                                insert belnetia.appadmindefaults (adminId, themeskinid) values (@adminId, @themeId)
+                            else
+                                update belnetia.appadmindefaults set themeskinid=@themeId where adminId=@adminId";
                 ADOGateway.ExecuteNonQuery(execSql, parameters);
 
                 return new ResultInfo()
@@ -178,6 +180,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 return new AdminRunNowProcResult()
                 {
+                    Success = false,
                     UserMessage = string.Format("Error trying to retrieve the run now agent procudures for adminId({0})", adminId),
                     LogMessage = string.Format("Error Message: {0}", ex.Message),
                     CallStack = string.Format("Call Stack: {0}", ex.StackTrace),
@@ -213,6 +216,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 return new ResultInfo()
                 {
+                    Success = false,
                     UserMessage = string.Format("Error trying to remove scriptId({1}) and adminId({0}) from agent procedure admin favorites.", adminId, scriptId),
                     LogMessage = string.Format("Error Message: {0}", ex.Message),
                     CallStack = string.Format("Call Stack: {0}", ex.StackTrace)
@@ -270,6 +274,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 return new AdminRunNowProcAgentStatusResult()
                 {
+                    Success = false,
                     UserMessage = string.Format("Error trying to retrieve the run now agent procudures for adminId({0})", adminId),
                     LogMessage = string.Format("Error Message: {0}", ex.Message),
                     CallStack = string.Format("Call Stack: {0}", ex.StackTrace),
@@ -411,7 +416,7 @@ namespace Belnetia.Pridavex.Api.Helpers
                     execSql = @"IF NOT Exists(select id from dbo.adminRunNow where adminId=@adminId and partitionid=@partitionId and scriptId=@scriptId)
                             BEGIN
 	                            INSERT INTO dbo.adminRunNow (adminId, scriptId, displayOrder, partitionId)
-	                            SELECT @adminId, @scriptId, max(displayOrder) + 1, @partitionId
+	                            SELECT @adminId, @scriptId, ISNULL(max(displayOrder), 0) + 1, @partitionId
 	                              FROM dbo.adminrunnow
 	                             WHERE adminId=@adminId and partitionid=@partitionId
                             END";
@@ -426,6 +431,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 return new ResultInfo()
                 {
+                    Success = false,
                     UserMessage = string.Format("Error trying to save favorite scripts to adminId({0}).", userInfo.AdminId),
                     LogMessage = string.Format("Error Message: {0}", ex.Message),
                     CallStack = string.Format("Call Stack: {0}", ex.StackTrace)

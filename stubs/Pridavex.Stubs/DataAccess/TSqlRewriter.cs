@@ -86,6 +86,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                 }
             }
 
+            if ((first == "update" || first == "delete") && a.Count > 2 && !a[1].Is("from")) JoinTarget(a, first == "delete");
             // DELETE tbl WHERE .. -> DELETE FROM tbl WHERE ..
             if (first == "delete" && a.Count > 1 && !a[1].Is("from")) a.Insert(1, W("from"));
             // INSERT tbl (..) -> INSERT INTO tbl (..)
@@ -155,6 +156,45 @@ namespace Pridavex.Commons.DataAccess.ADO
             return r;
         }
 
+        // UPDATE x SET .. FROM t1 AS y JOIN t2 AS x ON c WHERE w -> UPDATE t2 AS x SET .. FROM t1 AS y WHERE (c) AND (w);
+        // DELETE x FROM t1 AS x JOIN t2 AS y ON c .. -> DELETE FROM t1 AS x USING t2 AS y WHERE (c) ..
+        static void JoinTarget(List<Tok> a, bool delete)
+        {
+            int from = -1, where = a.Count, d = 0;
+            for (int i = 2; i < a.Count; i++)
+            {
+                if (a[i].IsP("(")) d++; else if (a[i].IsP(")")) d--;
+                else if (d == 0 && a[i].Is("from") && from < 0) from = i;
+                else if (d == 0 && a[i].Is("where") && from > 0) { where = i; break; }
+            }
+            if (from < 0 || (delete ? from != 2 : !a[2].Is("set"))) return;
+            var items = new List<List<Tok>> { new List<Tok>() };
+            for (int i = from + 1; i < where; i++)
+            {
+                if (a[i].Is("inner") && i + 1 < where && a[i + 1].Is("join")) continue;
+                if (a[i].Is("join")) items.Add(new List<Tok>()); else items[items.Count - 1].Add(a[i]);
+            }
+            int t = items.FindIndex(it => { int on = it.FindIndex(x => x.Is("on")), e = on < 0 ? it.Count : on; return e > 0 && it[e - 1].Text.Equals(a[1].Text, StringComparison.OrdinalIgnoreCase); });
+            if (t < 0 || items.Count < 2) return;
+            var cond = new List<Tok>();
+            int k = t > 0 ? t : 1, onAt = items[k].FindIndex(x => x.Is("on"));
+            if (onAt < 0) return;
+            cond.AddRange(items[k].Skip(onAt + 1));
+            items[k].RemoveRange(onAt, items[k].Count - onAt);
+            var target = items[t];
+            items.RemoveAt(t);
+            if (!target.Exists(x => x.Is("as")) && target.Count > 1 && !target[target.Count - 2].IsP(".")) target.Insert(target.Count - 1, W("as"));
+            var r = new List<Tok> { a[0] };
+            if (delete) r.Add(W("from"));
+            r.AddRange(target);
+            if (!delete) r.AddRange(a.GetRange(2, from - 2));
+            r.Add(W(delete ? "using" : "from"));
+            for (int i = 0; i < items.Count; i++) { if (i > 0) r.Add(W("join")); r.AddRange(items[i]); }
+            r.Add(W("where")); r.Add(new Tok(TokKind.Punct, "(")); r.AddRange(cond); r.Add(new Tok(TokKind.Punct, ")"));
+            if (where < a.Count) { r.Add(W("and")); r.Add(new Tok(TokKind.Punct, "(")); r.AddRange(a.Skip(where + 1)); r.Add(new Tok(TokKind.Punct, ")")); }
+            a.Clear(); a.AddRange(r);
+        }
+
         // SET t.col = .. -> SET col = .. (PostgreSQL names the target's columns bare).
         static void DropSetQualifiers(List<Tok> a)
         {
@@ -166,7 +206,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                 if (a[i].Is("set")) inSet = true;
                 else if (a[i].Is("from") || a[i].Is("where") || a[i].Is("when") || a[i].Is("output")) inSet = false;
                 if (inSet && (a[i].Is("set") || a[i].IsP(",")) && i + 4 < a.Count && a[i + 2].IsP(".") && a[i + 4].IsP("="))
-                    a.RemoveRange(i + 1, 2);
+                { a.RemoveRange(i + 1, 2); a[i + 1].Space = true; }
             }
         }
 

@@ -50,7 +50,7 @@ namespace Pridavex.Commons.DataAccess.ADO
             {
                 tx?.Dispose();
                 tx = null;
-                foreach (var t in tables.Values) Query("drop table if exists " + t, null);
+                foreach (var t in tables.Values) Query("drop table if exists " + t.Substring(1) + " cascade", null);
             }
         }
 
@@ -142,9 +142,12 @@ namespace Pridavex.Commons.DataAccess.ADO
                     var name = "tv_" + tv.Var.TrimStart('@') + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
                     var toks = TSqlLexer.Lex("create table " + name + " (");
                     toks.AddRange(tv.Columns);
-                    toks.Add(new Tok(TokKind.Punct, ")"));
+                    toks.AddRange(TSqlLexer.Lex(", tv_ord bigserial)"));
                     Query("create temp" + Translate(toks, false).Substring("create".Length), null);
-                    tables[tv.Var] = name;
+                    // Read through a view in insertion order, as SQL Server's table variables give their rows.
+                    var cols = Scalar("select string_agg(quote_ident(attname), ',' order by attnum) from pg_attribute where attrelid = $1::regclass and attnum > 0 and not attisdropped and attname <> 'tv_ord'", new[] { Param(NpgsqlDbType.Text, name) });
+                    Query("create temp view v" + name + " as select " + cols + " from " + name + " order by tv_ord", null);
+                    tables[tv.Var] = "v" + name;
                     break;
                 }
                 case DeclareCursor dc:
