@@ -43,7 +43,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                     return ah.GetFilteredAgents(adminInfo, draw, start, limit, sortingProperty, sortingDir);
                 }
 
-                return new AgentListResult() { Success = false, LogMessage = resultInfo.LogMessage };
+                return new AgentListResult() { Success = false, LogMessage = resultInfo.UserMessage };
             }
             catch (Exception ex)
             {
@@ -107,7 +107,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
                 var ah = new AgentHelper();
 
-                var results = ah.GetFilteredAgents(sessionInfo, view, group, name, start, limit, 100,"DisplayName","ASC");
+                var results = ah.GetFilteredAgents(sessionInfo, view, group, name, draw, start, limit,"DisplayName","ASC");
 
                 return results;
             }
@@ -419,7 +419,7 @@ namespace Belnetia.Pridavex.Api.Controllers
             var sh = new SessionHelper();
             var resultInfo = sh.ValidateSession(sessionid, "GetAgent");
 
-            if (resultInfo.SessionId == "-1")
+            if (resultInfo == null)
             {
                 return new AgentListResult() { Success = false, UserMessage = "GetAgent: Invalid session" };
             }
@@ -449,7 +449,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                 sessionId = qs["sessionId"].ToString();
                 sessionInfo = sh.ValidateSession(sessionId, "GetMachineCounterList");
 
-                if (sessionInfo.SessionId == "-1")
+                if (sessionInfo == null)
                 {
                     return null;
                 }
@@ -629,7 +629,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                             orderBy = " order by ui.osinfo";
                             break;
                         case "online":
-                            orderBy = " order by ui.online";
+                            orderBy = " order by va.online";
                             break;
                         default:
                             orderBy = " order by mt.displayName";
@@ -668,7 +668,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                     Success = false,
                     Total = 0,
                     Data = null,
-                    LogMessage = resultInfo.LogMessage
+                    LogMessage = resultInfo.UserMessage
                 };
             }
             catch (Exception ex)

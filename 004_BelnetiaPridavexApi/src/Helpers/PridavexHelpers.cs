@@ -231,19 +231,19 @@ namespace Belnetia.Pridavex.Api.Helpers
 
                 // The filter is shown to users with '*' wildcards and stored with SQL '%'
                 // wildcards. GetRSession turns it back, so "web*" is saved as "web%".
-                var dbParameters = new DbParameter[] { ADOGateway.CreateParameter("@name", DbType.String, name.Replace("*", "%")), ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId), ADOGateway.CreateParameter("@viewId", DbType.Decimal, viewId), ADOGateway.CreateParameter("@sessionId", DbType.Decimal, userInfo.SessionId), ADOGateway.CreateParameter("@adminId", DbType.Decimal, userInfo.AdminId), ADOGateway.CreateParameter("@rowsPerPage", DbType.Int32, rowsPerPage) };
+                var dbParameters = new DbParameter[] { ADOGateway.CreateParameter("@name", DbType.String, name.Replace("*", "%")), ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId), ADOGateway.CreateParameter("@viewId", DbType.Decimal, viewId), ADOGateway.CreateParameter("@sessionId", DbType.Decimal, userInfo.SessionId), ADOGateway.CreateParameter("@adminId", DbType.Decimal, userInfo.AdminId), ADOGateway.CreateParameter("@rowsPerPage", DbType.Int32, rowsPerPage), ADOGateway.CreateParameter("@partitionId", DbType.Decimal, userInfo.PartitionId) };
                 // The MERGE matches on adminId alone, so each administrator keeps exactly one row.
                 // A new session overwrites the previous session's id and filters instead of adding
                 // a second row.
                 const string sqlStatement = @"MERGE belnetia.rSession AS Target
-                            USING (SELECT @name as name, @groupId as groupId, @viewId as viewId, @sessionId as sessionId, @adminId as adminId, @rowsPerPage as rowsPerPage) AS Source
+                            USING (SELECT @name as name, @groupId as groupId, @viewId as viewId, @sessionId as sessionId, @adminId as adminId, @rowsPerPage as rowsPerPage, @partitionId as partitionId) AS Source
                             ON (Target.adminId = Source.adminId)
                             WHEN MATCHED THEN
                                 UPDATE SET Target.SessionId = Source.sessionId, Target.FilterName = Source.name, Target.FilterGroupId = Source.groupId,
-                                        Target.FilterViewId = Source.viewId, Target.RowsPerPage = Source.rowsPerPage
+                                        Target.FilterViewId = Source.viewId, Target.RowsPerPage = Source.rowsPerPage, Target.PartitionId = Source.partitionId
                             WHEN NOT MATCHED BY TARGET THEN
-                                INSERT (AdminId, SessionId, filterName, filterGroupId, filterViewId, rowsPerPage)
-                                VALUES (Source.adminId, Source.sessionId, Source.name, Source.groupId, Source.viewId, Source.rowsPerPage)
+                                INSERT (AdminId, SessionId, filterName, filterGroupId, filterViewId, rowsPerPage, PartitionId)
+                                VALUES (Source.adminId, Source.sessionId, Source.name, Source.groupId, Source.viewId, Source.rowsPerPage, Source.partitionId)
                             OUTPUT $action;";
 
                 ADOGateway.ExecuteNonQuery(sqlStatement, dbParameters);

@@ -166,7 +166,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                 if (a[i].Is("set")) inSet = true;
                 else if (a[i].Is("from") || a[i].Is("where") || a[i].Is("when") || a[i].Is("output")) inSet = false;
                 if (inSet && (a[i].Is("set") || a[i].IsP(",")) && i + 4 < a.Count && a[i + 2].IsP(".") && a[i + 4].IsP("="))
-                    a.RemoveRange(i + 1, 2);
+                { a.RemoveRange(i + 1, 2); a[i + 1].Space = true; }
             }
         }
 
