@@ -13,5 +13,7 @@ export BELNETIA_FASTCGI_PORT="${BELNETIA_FASTCGI_PORT:-9000}"
 # The console API stand-in (stubs/Console) on 127.0.0.1: its port, and its data file of accounts, sites, endpoints and threats.
 export BELNETIA_CONSOLE_PORT="${BELNETIA_CONSOLE_PORT:-8210}"
 export BELNETIA_CONSOLE_DATA="${BELNETIA_CONSOLE_DATA:-$BELNETIA_INSTALL/console.json}"
+# The folder where the message engine's stand-in (Dispatcher.Send) records each dispatched alert as an XML file.
+export BELNETIA_ALERTS="${BELNETIA_ALERTS:-$BELNETIA_INSTALL/alerts}"
 # The stand-in database (PostgreSQL, Npgsql connection string) that every program and test uses.
 export BELNETIA_DB="${BELNETIA_DB:-Host=127.0.0.1;Port=5432;Database=ksubscribers;Username=postgres;Password=postgres}"

@@ -10,9 +10,11 @@ ROOT="$BELNETIA_INSTALL/CaldaTec"
 KEY="$MONO_REGISTRY_PATH/LocalMachine/system/currentcontrolset/services/kserver.exe"
 mkdir -p "$KEY" "$ROOT/Common/config" "$ROOT/Web/Belnetia/bin" "$BELNETIA_INSTALL/WebPages"
 printf '<values>\n<value name="ImagePath" type="string">%s\\Kserver.exe</value>\n</values>\n' "$BELNETIA_INSTALL" > "$KEY/values.xml"
-cp 012_BelnetiaRMMQScheduler/config/*.xml "$ROOT/Common/config/"
+cp 012_BelnetiaRMMQScheduler/config/*.xml 013_PridavexPluginsTelsaTia/config/*.config "$ROOT/Common/config/"
 # The scheduler (012) runs from its own folder; its older logging library must not replace the site's.
 for dll in 0*/bin/Debug/net48/*.dll; do case "$dll" in 012_*) ;; *) cp "$dll" "$ROOT/Web/Belnetia/bin/" ;; esac; done
+# The message engine's stand-in (runner of the message consumers, scripts/consumer.sh) beside the plug-in's assemblies.
+cp stubs/Hermes/bin/Debug/net48/Hermes.exe "$ROOT/Web/Belnetia/bin/"
 # The data layer's settings, with the console API pointing at the stand-in's port.
 sed "s#http://127.0.0.1:8210#http://127.0.0.1:$BELNETIA_CONSOLE_PORT#" 006_BelnetiaPridavexData/bin/Debug/net48/Belnetia.Pridavex.Data.dll.config \
     > "$ROOT/Web/Belnetia/bin/Belnetia.Pridavex.Data.dll.config"

@@ -81,7 +81,7 @@ namespace Belnetia.Pridavex.Alerts
             // System alerts use agent GUID 0, so duplicate and rearm checks for them are shared
             // across the whole default partition.
             decimal agentGuid = 0;
-            var partitionId = BelnetiaAlerts.DefaultPartitionId;
+            var partitionId = Model.BelnetiaAlerts.DefaultPartitionId;
             return TryQueueBelnetiaAlert(partitionId, alertId, agentGuid, additionalTemplateParameters);
         }
 

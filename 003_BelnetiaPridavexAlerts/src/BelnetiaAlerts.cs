@@ -8,7 +8,6 @@ using System.Data.Common;
 using System.Data;
 using Pridavex.AppFoundation;
 using System.Reflection;
-using Belnetia.RMM.Logging;
 using AlertExCommon = Pridavex.AlertMgmtEx.Common;
 
 namespace Belnetia.Pridavex.Alerts

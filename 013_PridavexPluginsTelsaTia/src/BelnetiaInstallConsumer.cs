@@ -9,6 +9,7 @@ using Pridavex.Plugins.TelsaTia.Models;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
 using Belnetia.Pridavex.Utlity.Helpers;
+using DataTasks = Belnetia.Pridavex.Data.DataTasks; // 006 and 013 Helpers both have a DataTasks; the data layer's, as the uninstall consumers use
 
 namespace Pridavex.Plugins.TelsaTia
 {

@@ -2,8 +2,10 @@
 // The host's folder is the one holding its server program, named by the registry value
 // HKLM\SYSTEM\CurrentControlSet\Services\Kserver.exe\ImagePath (scripts/install.sh writes it into Mono's
 // registry, so the folder is $BELNETIA_INSTALL); its web pages lie in WebPages below it.
+// The agents' user-profile folder is the host's setting in dbo.serverInfo.
 using System.IO;
 using Microsoft.Win32;
+using Pridavex.Commons.DataAccess.ADO;
 
 namespace Pridavex.Commons.Utility.Paths
 {
@@ -18,6 +20,12 @@ namespace Pridavex.Commons.Utility.Paths
                     throw new DirectoryNotFoundException("The host's ImagePath registry value is not set");
                 return imagePath.Substring(0, imagePath.Replace('/', '\\').LastIndexOf('\\'));
             }
+        }
+
+        /// <summary>The agents' user-profile folder of this server (dbo.serverInfo.userProfiles of siteParams' server).</summary>
+        public static string GetPathUserProfiles()
+        {
+            return ADOGateway.ExecuteScalarString("select s.userProfiles from dbo.serverInfo s join dbo.siteParams p on p.servername = s.servername");
         }
 
         public static string GetPathWebPages()

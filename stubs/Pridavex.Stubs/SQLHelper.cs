@@ -25,6 +25,11 @@ namespace Pridavex.Commons.DataAccess.ADO
                 || string.Equals(host, Environment.MachineName, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>The agent's partition (dbo.machNameTab), as text; null for an unknown agent.</summary>
+        public static string GetAgentPartitionId(string agentGuid) =>
+            ADOGateway.ExecuteScalarString("select partitionId from dbo.machNameTab where agentGuid=@agentGuid",
+                ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, Convert.ToDecimal(agentGuid)));
+
         /// <summary>True when the host's audit of the agent (dbo.userIpInfo.osInfo) names a 64-bit system.</summary>
         public static bool IsOS64bit(string agentGuid) => IsOS64bit(Convert.ToDecimal(agentGuid));
 

@@ -15,7 +15,8 @@ CREATE TABLE dbo.machNameTab (
     machName citext,
     groupName citext,
     machGroupGuid numeric(26,0),
-    partitionId numeric(26,0) DEFAULT 1
+    partitionId numeric(26,0) DEFAULT 1,
+    displayName citext
 );
 
 -- Admins and sessions
@@ -185,3 +186,11 @@ CREATE TABLE dbo.adminRunNow (
     displayOrder int,
     partitionId numeric(26,0)
 );
+-- Alerts and message consumers (003, 013): machine groups with their organization, the host's
+-- default alert e-mail templates and a partition's own ones, and the host's 26-digit id generator.
+CREATE TABLE dbo.machGroup (machGroupGuid numeric(26,0) PRIMARY KEY, orgFK numeric(26,0));
+CREATE TABLE dbo.alertTemplateDefault (id int PRIMARY KEY, subject citext, body citext);
+CREATE TABLE dbo.alertTemplate (id int, subject citext, body citext, partitionId numeric(26,0));
+CREATE FUNCTION dbo.fn_GenerateKid() RETURNS numeric(26,0) LANGUAGE sql VOLATILE AS $$
+    SELECT (1e25 + floor(random() * 9e25))::numeric(26,0)
+$$;

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.Common;
 using System.Reflection;
 using Belnetia.Pridavex.Data;
-using Belnetia.Logging;
 
 namespace Pridavex.Plugins.TelsaTia.Helpers
 {

@@ -8,10 +8,8 @@ using Belnetia.Pridavex.Alerts;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Model;
 using Belnetia.Pridavex.Model.Domain;
-using Belnetia.RMM.Logging;
 using Belnetia.Pridavex.Utlity;
 using Belnetia.Pridavex.Common;
-using Belnetia.Pridavex.Model.Response;
 using System.Data.Common;
 
 namespace Pridavex.Plugins.TelsaTia.Helpers

@@ -20,7 +20,7 @@ namespace Pridavex.Commons.DataAccess.ADO
     internal sealed class Block : Stmt { public List<Stmt> Body = new List<Stmt>(); }
     internal sealed class TranStmt : Stmt { public string Op; }
     internal sealed class ExecStmt : Stmt { public string Proc; public List<KeyValuePair<string, List<Tok>>> Args = new List<KeyValuePair<string, List<Tok>>>(); }
-    internal sealed class CreateProc : Stmt { public string Name; public string Source; }
+    internal sealed class CreateProc : Stmt { public string Name; public string Source; public bool Function; }
     internal sealed class NoOp : Stmt { }
 
     internal sealed class TSqlParser
@@ -132,7 +132,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                     return op;
                 }
                 case "create":
-                    if (Peek(1) != null && (Peek(1).Is("procedure") || Peek(1).Is("proc")))
+                    if (Peek(1) != null && (Peek(1).Is("procedure") || Peek(1).Is("proc") || Peek(1).Is("function")))
                     {
                         int from = i;
                         i += 2;
@@ -140,7 +140,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                         while (Cur != null && (Cur.Kind == TokKind.Word || Cur.Kind == TokKind.Ident || Cur.IsP(".")) && !Cur.Is("as")) { name.Add(Cur); i++; }
                         var src = TSqlLexer.Join(t.Skip(from));
                         i = t.Count; // a procedure runs to the end of the batch
-                        return new CreateProc { Name = TSqlLexer.Join(name.Select(x => new Tok(x.Kind, x.Text, false))), Source = src };
+                        return new CreateProc { Name = TSqlLexer.Join(name.Select(x => new Tok(x.Kind, x.Text, false))), Source = src, Function = t[from + 1].Is("function") };
                     }
                     return new SqlStmt { Toks = ReadSimple("create") };
                 case "return":

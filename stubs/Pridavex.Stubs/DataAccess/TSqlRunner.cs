@@ -1,7 +1,8 @@
 // Part of the stand-in for the host vendor's ADOGateway: runs a parsed T-SQL batch statement by statement on
 // PostgreSQL, keeping the batch's @variables, table variables and cursors here and passing the variables to
 // each statement as parameters. A T-SQL procedure (CREATE PROCEDURE) is kept as a PostgreSQL procedure whose
-// comment holds its T-SQL; EXEC and ExecuteNonQuerySProc run that T-SQL through this runner.
+// comment holds its T-SQL; EXEC and ExecuteNonQuerySProc run that T-SQL through this runner. An inline table-valued
+// function (CREATE FUNCTION .. RETURNS TABLE AS RETURN (select ..)) becomes a PostgreSQL SQL function.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -186,6 +187,9 @@ namespace Pridavex.Commons.DataAccess.ADO
                     else
                         RunProc(ex.Proc, ex.Args);
                     break;
+                case CreateProc cf when cf.Function:
+                    CreateFunction(cf);
+                    break;
                 case CreateProc cp:
                 {
                     var body = "create or replace procedure " + cp.Name + "() language plpgsql as $tsql$ begin raise exception 'T-SQL procedure: run it through ADOGateway'; end $tsql$";
@@ -194,6 +198,31 @@ namespace Pridavex.Commons.DataAccess.ADO
                     break;
                 }
             }
+        }
+
+        // CREATE FUNCTION name(@p type, ..) RETURNS TABLE AS RETURN (select ..): a PostgreSQL SQL function returning the
+        // columns of the select (their types read from the select run with no rows), its parameters in order as $1, $2 ..
+        void CreateFunction(CreateProc cf)
+        {
+            var all = TSqlLexer.Lex(cf.Source);
+            int open = all.FindIndex(x => x.IsP("(")), returns = all.FindIndex(x => x.Is("returns"));
+            var head = all.GetRange(open + 1, returns - open - 2);
+            var body = all.Skip(all.FindIndex(x => x.Is("return")) + 1).ToList();
+            if (body.Count > 1 && body[0].IsP("(") && body[body.Count - 1].IsP(")")) body = body.GetRange(1, body.Count - 2);
+            var inner = new TSqlRunner(conn, null) { tx = tx };
+            if (head.Count > 0) inner.Exec(TSqlParser.Parse("declare " + TSqlLexer.Join(head)).Single());
+            var cols = new List<string>();
+            using (var cmd = new NpgsqlCommand("select * from (" + inner.Translate(body, false) + ") q limit 0", conn, tx))
+            {
+                foreach (var p in inner.pending) cmd.Parameters.Add(p);
+                using (var r = cmd.ExecuteReader())
+                    for (int k = 0; k < r.FieldCount; k++) cols.Add("\"" + r.GetName(k) + "\" " + r.GetDataTypeName(k));
+            }
+            var names = head.Where(x => x.Kind == TokKind.Var).Select(x => x.Text).ToList();
+            var args = names.Select(n => TSqlRewriter.MapType(head[head.FindIndex(x => x.Text == n) + 1].Text)).ToList();
+            var text = TSqlRewriter.Translate(body, (n, typed) => "$" + (names.FindIndex(x => x.Equals(n, StringComparison.OrdinalIgnoreCase)) + 1), false);
+            Query("create or replace function " + cf.Name + "(" + string.Join(", ", args) + ") returns table(" + string.Join(", ", cols)
+                + ") language sql stable as $tsql$ " + text + " $tsql$", null);
         }
 
         void Set(string name, object value)
