@@ -66,6 +66,13 @@ namespace Pridavex.Commons.DataAccess.ADO
                     while (i < n && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '@' || sql[i] == '#' || sql[i] == '$')) i++;
                     t = new Tok(TokKind.Var, sql.Substring(start, i - start));
                 }
+                else if (c == '$' && i + 1 < n && char.IsDigit(sql[i + 1]))
+                {
+                    // A money literal ($1601600108): its number.
+                    i++;
+                    while (i < n && (char.IsDigit(sql[i]) || sql[i] == '.')) i++;
+                    t = new Tok(TokKind.Num, sql.Substring(start + 1, i - start - 1));
+                }
                 else if (char.IsLetter(c) || c == '_' || c == '#' || c == '$')
                 {
                     while (i < n && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '#' || sql[i] == '$')) i++;
