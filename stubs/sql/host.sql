@@ -270,3 +270,10 @@ CREATE FUNCTION dbo.fn_getMachineFilterViews(p_adminId numeric)
 RETURNS TABLE (viewId int, viewName citext) LANGUAGE sql STABLE AS $$
     SELECT v.viewId, v.viewName FROM dbo.viewDef v WHERE v.adminId = p_adminId OR v.shareAll = 1
 $$;
+-- Alerts and message consumers (003, 013; machine groups above): the host's
+-- default alert e-mail templates and a partition's own ones, and the host's 26-digit id generator.
+CREATE TABLE dbo.alertTemplateDefault (id int PRIMARY KEY, subject citext, body citext);
+CREATE TABLE dbo.alertTemplate (id int, subject citext, body citext, partitionId numeric(26,0));
+CREATE FUNCTION dbo.fn_GenerateKid() RETURNS numeric(26,0) LANGUAGE sql VOLATILE AS $$
+    SELECT (1e25 + floor(random() * 9e25))::numeric(26,0)
+$$;
