@@ -17,6 +17,7 @@ CREATE OR REPLACE FUNCTION dbo.getdate() RETURNS timestamp LANGUAGE sql AS 'sele
 CREATE OR REPLACE FUNCTION dbo.getutcdate() RETURNS timestamp LANGUAGE sql AS $$select timezone('utc', now())$$;
 CREATE OR REPLACE FUNCTION dbo.newid() RETURNS uuid LANGUAGE sql AS 'select gen_random_uuid()';
 CREATE OR REPLACE FUNCTION dbo.len(s text) RETURNS int LANGUAGE sql IMMUTABLE AS $$select length(rtrim(s))$$;
+CREATE OR REPLACE FUNCTION dbo.datalength(s text) RETURNS int LANGUAGE sql IMMUTABLE AS $$select octet_length(s)$$;
 
 -- DATEADD(part, n, date): the rewriter passes the part as a string.
 CREATE OR REPLACE FUNCTION dbo.dateadd(part text, n numeric, d timestamp) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$

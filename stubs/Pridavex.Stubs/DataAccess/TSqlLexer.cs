@@ -66,6 +66,13 @@ namespace Pridavex.Commons.DataAccess.ADO
                     while (i < n && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '@' || sql[i] == '#' || sql[i] == '$')) i++;
                     t = new Tok(TokKind.Var, sql.Substring(start, i - start));
                 }
+                else if (c == '$' && i + 1 < n && char.IsDigit(sql[i + 1]))
+                {
+                    // a money literal ($12.50) is the number
+                    start = ++i;
+                    while (i < n && (char.IsDigit(sql[i]) || sql[i] == '.')) i++;
+                    t = new Tok(TokKind.Num, sql.Substring(start, i - start));
+                }
                 else if (char.IsLetter(c) || c == '_' || c == '#' || c == '$')
                 {
                     while (i < n && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '#' || sql[i] == '$')) i++;

@@ -51,7 +51,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                     var repl = new List<Tok> { new Tok(TokKind.Word, hms ? "to_char" : "cast", c.Space), new Tok(TokKind.Punct, "(", false) };
                     repl.AddRange(args[1]);
                     if (hms) { repl.Add(new Tok(TokKind.Punct, ",", false)); repl.Add(new Tok(TokKind.Str, "'HH24:MI:SS'", true)); }
-                    else { repl.Add(W("as")); repl.AddRange(MapTypes(args[0])); }
+                    else { repl.Add(W("as")); var t = MapTypes(args[0]); t[0].Space = true; repl.AddRange(t); }
                     repl.Add(new Tok(TokKind.Punct, ")", false));
                     a.RemoveRange(i, e - i + 1);
                     a.InsertRange(i, repl);
