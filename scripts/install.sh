@@ -17,6 +17,7 @@ for dll in 0*/bin/Debug/net48/*.dll; do case "$dll" in 012_*) ;; *) cp "$dll" "$
 sed "s#http://127.0.0.1:8210#http://127.0.0.1:$BELNETIA_CONSOLE_PORT#" 006_BelnetiaPridavexData/bin/Debug/net48/Belnetia.Pridavex.Data.dll.config \
     > "$ROOT/Web/Belnetia/bin/Belnetia.Pridavex.Data.dll.config"
 cp 004_BelnetiaPridavexApi/Global.asax 004_BelnetiaPridavexApi/Web.config "$ROOT/Web/Belnetia/"
+cp -r 009_BelnetiaPridavexWeb/Views "$ROOT/Web/Belnetia/"
 cp -r 004_BelnetiaPridavexApi/install "$BELNETIA_INSTALL/WebPages/"
 cp -r 004_BelnetiaPridavexApi/DBinstall "$BELNETIA_INSTALL/"
 db() { echo "$BELNETIA_DB" | tr ';' '\n' | sed -n "s/^$1=//Ip" | head -1; }

@@ -1,5 +1,7 @@
 using System.Web;
 using System.Web.Http;
+using System.Web.Mvc;
+using System.Web.Routing;
 
 namespace Belnetia.Pridavex.Api
 {
@@ -10,6 +12,7 @@ namespace Belnetia.Pridavex.Api
             // Routes and formatters must be registered at startup before the first request is
             // served.
             GlobalConfiguration.Configure(WebApiConfig.Register);
+            RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}", new { controller = "Home", action = "Index", id = UrlParameter.Optional });
         }
     }
 }

@@ -13,6 +13,7 @@ CREATE SCHEMA IF NOT EXISTS agentprocedures;
 CREATE TABLE dbo.machNameTab (
     agentGuid numeric(26,0) PRIMARY KEY,
     machName citext,
+    displayName citext,
     groupName citext,
     machGroupGuid numeric(26,0),
     partitionId numeric(26,0) DEFAULT 1
@@ -66,16 +67,19 @@ CREATE SCHEMA IF NOT EXISTS PridavexRemoteControl;
 CREATE TABLE PridavexRemoteControl.vRemoteControlLog (agentGuid numeric(26,0), LastLoggedOnUser citext, startTime timestamp,
   adminName citext, lastActiveTime timestamp, sessionType citext, status citext, duration citext);
 CREATE TABLE dbo.serverInfo (servername citext, userProfiles citext);
-CREATE TABLE dbo.users (agentGuid numeric(26,0) PRIMARY KEY, tzOffsetMin int, agentInstGuid numeric(26,0));
+CREATE TABLE dbo.users (agentGuid numeric(26,0) PRIMARY KEY, tzOffsetMin int, agentInstGuid numeric(26,0),
+  contactName citext, contactEmail citext, contactPhone citext, contactNotes citext, firstCheckin timestamp, agentVersion int,
+  primaryKServer citext, KServerPort int, secondaryKServer citext, secondaryKServerPort int, kserverFastRevisit int,
+  workgroupDomainType int, workgroupDomainName citext, dnsComputerName citext, agentTempDir citext);
 CREATE TABLE dbo.userIpInfo (agentGuid numeric(26,0) PRIMARY KEY, computerName citext, ipAddress citext, subnetMask citext,
   defaultGateway citext, dnsServer1 citext, dnsServer2 citext, dnsServer3 citext, dnsServer4 citext, dhcpEnabled int,
   dhcpServer citext, winsEnabled int, primaryWinsServer citext, secondaryWinsServer citext, connectionGatewayIp citext,
-  ipv6Address citext, osType citext, osInfo citext, majorVersion int, minorVersion int, macAddr citext, loginName citext);
+  ipv6Address citext, osType citext, osInfo citext, majorVersion int, minorVersion int, macAddr citext, loginName citext, lastLoginName citext);
 CREATE TABLE dbo.auditRsltSmbios (agentGuid numeric(26,0) PRIMARY KEY, manufacturer citext, productName citext, version citext,
   sysSerialNumber citext, chassisSerialNum citext, chassisAssetTag citext, extBusSpeed citext, maxMemModSize citext,
   memSlots citext, chassisManuf citext, chassisType citext, chassisVer citext, mbManf citext, mbProduct citext,
-  mbVersion citext, mbSerial citext);
-CREATE TABLE dbo.auditRsltCpu (agentGuid numeric(26,0), cpuDesc citext, cpuSpeedMHz int, cpuCount int, ramMBytes int);
+  mbVersion citext, mbSerial citext, procManuf citext, procVersion citext, procCrntSpeed citext);
+CREATE TABLE dbo.auditRsltCpu (agentGuid numeric(26,0), cpuDesc citext, cpuSpeedMHz int, cpuCount int, ramMBytes int, resultGroup int, locked int);
 CREATE TABLE dbo.auditRsltDisks (agentGuid numeric(26,0), locked int, driveLetter citext, freeMBytes int, totalMBytes int,
   type citext, volumeName citext, formatType citext);
 CREATE TABLE dbo.auditRsltHwDrives (agentGuid numeric(26,0), locked int, manufacturer citext, productName citext,
@@ -185,3 +189,37 @@ CREATE TABLE dbo.adminRunNow (
     displayOrder int,
     partitionId numeric(26,0)
 );
+
+-- Web (009): organisations and machine groups in the admin's scope, their site keys, exclusion views, machine quick view
+CREATE TABLE dbo.org (id numeric(26,0) PRIMARY KEY, orgName citext, partitionId numeric(26,0) DEFAULT 1);
+-- groupName is the full dotted name ("org.group.sub"); parentGroupGuid is NULL for a top group of the organisation.
+CREATE TABLE dbo.machGroup (machGroupGuid numeric(26,0) PRIMARY KEY, groupName citext, parentGroupGuid numeric(26,0),
+  orgFK numeric(26,0), partitionId numeric(26,0) DEFAULT 1);
+-- The machine groups a scope other than 'Master' may see ('Master' sees every group of the partition).
+CREATE TABLE dbo.scopeMachGroup (scopeRef citext, machGroupGuid numeric(26,0));
+CREATE FUNCTION dbo.fn_GetScopedMachGroupsForFilter(p_partitionId numeric, p_scopeName text, p_filter text)
+RETURNS TABLE (MachGroupGuid numeric(26,0), MachGroup_Ref citext) LANGUAGE sql STABLE AS $$
+    SELECT g.machGroupGuid, g.groupName FROM dbo.machGroup g WHERE g.partitionId = p_partitionId
+      AND (p_scopeName = 'Master' OR g.machGroupGuid IN (SELECT machGroupGuid FROM dbo.scopeMachGroup WHERE scopeRef = p_scopeName))
+$$;
+-- The organisations of the partition that own a group in the scope (all of them for 'Master').
+CREATE FUNCTION dbo.fn_GetScopedOrganizationsForFilter(p_partitionId numeric, p_scopeName text)
+RETURNS TABLE (ID numeric(26,0), OrgName citext) LANGUAGE sql STABLE AS $$
+    SELECT o.id, o.orgName FROM dbo.org o WHERE o.partitionId = p_partitionId
+      AND (p_scopeName = 'Master' OR o.id IN (SELECT g.orgFK FROM dbo.fn_GetScopedMachGroupsForFilter(p_partitionId, p_scopeName, NULL) s
+                                              JOIN dbo.machGroup g ON g.machGroupGuid = s.MachGroupGuid))
+$$;
+-- The group and every group below it.
+CREATE FUNCTION dbo.fn_GetChildMachGroups(p_groupId numeric) RETURNS TABLE (machGroupGuid numeric(26,0)) LANGUAGE sql STABLE AS $$
+    WITH RECURSIVE t AS (SELECT g.machGroupGuid FROM dbo.machGroup g WHERE g.machGroupGuid = p_groupId
+        UNION SELECT g.machGroupGuid FROM dbo.machGroup g JOIN t ON g.parentGroupGuid = t.machGroupGuid)
+    SELECT machGroupGuid FROM t
+$$;
+CREATE TABLE dbo.viewdef (viewId int PRIMARY KEY, viewName citext);
+CREATE TABLE dbo.agentCountry (agentGuid numeric(26,0) PRIMARY KEY, gatewayCountry citext);
+CREATE TABLE dbo.agentState (agentGuid numeric(26,0) PRIMARY KEY, online int, offlineTime timestamp);
+CREATE TABLE dbo.userLogon (agentGuid numeric(26,0) PRIMARY KEY, loginName citext, disableTicket int);
+CREATE TABLE dbo.lastReboot (agentGuid numeric(26,0) PRIMARY KEY, rebootTime timestamp);
+CREATE TABLE dbo.vproInventory (vProInventoryId int PRIMARY KEY, agentGuid numeric(26,0));
+-- The admin's quick-view columns (comma-separated column ids; empty for all).
+CREATE TABLE dbo.adminHomeDefaults (adminId int PRIMARY KEY, agentDashCol citext);

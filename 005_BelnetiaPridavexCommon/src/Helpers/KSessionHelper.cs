@@ -312,13 +312,13 @@ namespace Belnetia.Pridavex.Common.Helpers
                 {
                     var msg = $"{MethodBase.GetCurrentMethod().Name}- Invalid Session - object Null";
                     Logger.Debug(msg);
-                    return new ResultInfo() { Success = false, UserMessage = msg };
+                    return new ResultInfo() { Success = false, LogMessage = msg };
                 }
                 if (userInfo.SessionId == "-1")
                 {
                     var msg = $"{MethodBase.GetCurrentMethod().Name}- Invalid Session: [{userInfo.SessionInfo}]";
                     Logger.Debug(msg);
-                    return new ResultInfo() { Success = false, UserMessage = msg };
+                    return new ResultInfo() { Success = false, LogMessage = msg };
                 }
                 return new ResultInfo() { Success = true };
             }
@@ -328,7 +328,7 @@ namespace Belnetia.Pridavex.Common.Helpers
                 // returns earlier in the try block.
                 var msg = $"{MethodBase.GetCurrentMethod().Name}- Invalid Session: [{userInfo.SessionInfo}]: Error [{e.Message}]";
                 Logger.Debug(msg);
-                return new ResultInfo() { Success = false, UserMessage = msg };
+                return new ResultInfo() { Success = false, LogMessage = msg };
             }            
         }
 

@@ -11,7 +11,7 @@ namespace Belnetia.Pridavex.Data.Helpers
         /// "abcdefg" with size 3 gives "abc", "def", "g". A size of zero or less never ends the
         /// loop.
         /// </summary>
-        public static string[] Split(string str, int size)
+        public static string[] Split(this string str, int size)
         {
             List<string> chunks = new List<string>();
             for (int jj = 0; jj < str.Length; jj += size)

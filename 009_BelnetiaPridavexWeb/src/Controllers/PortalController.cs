@@ -6,6 +6,7 @@ using NLog;
 using Belnetia.Pridavex.Common.Helpers;
 using Belnetia.Pridavex.Common.Models;
 using Belnetia.Pridavex.Data.Helpers;
+using Belnetia.Pridavex.Model;
 using Belnetia.Pridavex.Model.API;
 using Belnetia.Pridavex.Model.Domain;
 using Belnetia.Pridavex.Model.DTO;
@@ -269,7 +270,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 				}
 				var settingsHelper = new SettingsHelper();
 
-				PortalApiSettings dbResult = settingsHelper.GetBelnetiaApiSettings(authInfo.PartitionId);
+				PortalApiSettings dbResult = settingsHelper.GetBelnetiaApiSettings(authInfo.PartitionId, false);
 				// Success reflects only whether a record was found, so a partition without API
 				// settings yields Success = false and no exception.
 				return new ResultInfo<PortalApiSettings>(dbResult, dbResult != null);

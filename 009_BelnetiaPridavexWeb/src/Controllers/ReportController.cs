@@ -3,14 +3,12 @@ using System.Net.Http;
 using System.Reflection;
 using System.Web;
 using System.Web.Http;
-using Pridavex.Commons.Logging;
 using Belnetia.Pridavex.Common.Helpers;
 using Belnetia.Pridavex.Common.Models;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Models;
 using Belnetia.Pridavex.Model;
 using Belnetia.Pridavex.Model.DTO;
-using Belnetia.RMM.Logging;
 using NLog;
 
 namespace Belnetia.Pridavex.Web.Controllers

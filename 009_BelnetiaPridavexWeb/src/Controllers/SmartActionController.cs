@@ -2,12 +2,10 @@ using System;
 using System.Reflection;
 using System.Web;
 using System.Web.Http;
-using Pridavex.Commons.Logging;
 using Belnetia.Pridavex.Common.Helpers;
 using Belnetia.Pridavex.Data.Helpers;
 using Belnetia.Pridavex.Data.Models;
 using NLog;
-using Belnetia.RMM.Logging;
 
 namespace Belnetia.Pridavex.Web.Controllers
 {
