@@ -73,16 +73,19 @@ CREATE SCHEMA IF NOT EXISTS PridavexRemoteControl;
 CREATE TABLE PridavexRemoteControl.vRemoteControlLog (agentGuid numeric(26,0), LastLoggedOnUser citext, startTime timestamp,
   adminName citext, lastActiveTime timestamp, sessionType citext, status citext, duration citext);
 CREATE TABLE dbo.serverInfo (servername citext, userProfiles citext);
-CREATE TABLE dbo.users (agentGuid numeric(26,0) PRIMARY KEY, tzOffsetMin int, agentInstGuid numeric(26,0));
+CREATE TABLE dbo.users (agentGuid numeric(26,0) PRIMARY KEY, tzOffsetMin int, agentInstGuid numeric(26,0),
+  contactName citext, contactEmail citext, contactPhone citext, contactNotes citext, firstCheckin timestamp, agentVersion int,
+  primaryKServer citext, KServerPort int, secondaryKServer citext, secondaryKServerPort int, kserverFastRevisit int,
+  workgroupDomainType int, workgroupDomainName citext, dnsComputerName citext, agentTempDir citext);
 CREATE TABLE dbo.userIpInfo (agentGuid numeric(26,0) PRIMARY KEY, computerName citext, ipAddress citext, subnetMask citext,
   defaultGateway citext, dnsServer1 citext, dnsServer2 citext, dnsServer3 citext, dnsServer4 citext, dhcpEnabled int,
   dhcpServer citext, winsEnabled int, primaryWinsServer citext, secondaryWinsServer citext, connectionGatewayIp citext,
-  ipv6Address citext, osType citext, osInfo citext, majorVersion int, minorVersion int, macAddr citext, loginName citext);
+  ipv6Address citext, osType citext, osInfo citext, majorVersion int, minorVersion int, macAddr citext, loginName citext, lastLoginName citext);
 CREATE TABLE dbo.auditRsltSmbios (agentGuid numeric(26,0) PRIMARY KEY, manufacturer citext, productName citext, version citext,
   sysSerialNumber citext, chassisSerialNum citext, chassisAssetTag citext, extBusSpeed citext, maxMemModSize citext,
   memSlots citext, chassisManuf citext, chassisType citext, chassisVer citext, mbManf citext, mbProduct citext,
-  mbVersion citext, mbSerial citext);
-CREATE TABLE dbo.auditRsltCpu (agentGuid numeric(26,0), cpuDesc citext, cpuSpeedMHz int, cpuCount int, ramMBytes int);
+  mbVersion citext, mbSerial citext, procManuf citext, procVersion citext, procCrntSpeed citext);
+CREATE TABLE dbo.auditRsltCpu (agentGuid numeric(26,0), cpuDesc citext, cpuSpeedMHz int, cpuCount int, ramMBytes int, resultGroup int, locked int);
 CREATE TABLE dbo.auditRsltDisks (agentGuid numeric(26,0), locked int, driveLetter citext, freeMBytes int, totalMBytes int,
   type citext, volumeName citext, formatType citext);
 CREATE TABLE dbo.auditRsltHwDrives (agentGuid numeric(26,0), locked int, manufacturer citext, productName citext,
@@ -192,7 +195,7 @@ CREATE TABLE dbo.adminRunNow (
 
 -- Agent lists, pickers and the saved machine filter (004 Agent, OrgGroup, PridavexVsa, RSession controllers)
 CREATE TABLE dbo.agentState (agentGuid numeric(26,0) PRIMARY KEY, online int DEFAULT 0, currentLogin citext, toolTipNotes citext,
-    transitionTime timestamp);
+    transitionTime timestamp, offlineTime timestamp);
 -- An agent's label: its name from machNameTab, its state from agentState.
 CREATE VIEW dbo.vAgentLabel AS
     SELECT m.agentGuid, m.displayName, coalesce(s.online, 0) AS online, m.agentGuidStr, s.currentLogin, s.toolTipNotes, s.transitionTime
@@ -259,8 +262,8 @@ RETURNS TABLE (agentGuid numeric(26,0)) LANGUAGE sql STABLE AS $$
     WHERE m.partitionId = p_partitionId
 $$;
 CREATE FUNCTION dbo.fn_GetScopedOrganizationsForFilter(p_partitionId numeric, p_scopeName text)
-RETURNS TABLE (id numeric(26,0), org_ref citext) LANGUAGE sql STABLE AS $$
-    SELECT o.id, o.ref FROM kasadmin.org o
+RETURNS TABLE (id numeric(26,0), org_ref citext, OrgName citext) LANGUAGE sql STABLE AS $$
+    SELECT o.id, o.ref, o.ref FROM kasadmin.org o
     WHERE o.partitionId = p_partitionId
       AND (p_scopeName::citext = 'Master' OR EXISTS (SELECT 1 FROM dbo.fn_GetScopedMachGroupsForFilter(p_partitionId, p_scopeName, NULL) g
                                               JOIN dbo.machGroup mg ON mg.machGroupGuid = g.machGroupGuid WHERE mg.orgFK = o.id))
@@ -277,3 +280,16 @@ CREATE TABLE dbo.alertTemplate (id int, subject citext, body citext, partitionId
 CREATE FUNCTION dbo.fn_GenerateKid() RETURNS numeric(26,0) LANGUAGE sql VOLATILE AS $$
     SELECT (1e25 + floor(random() * 9e25))::numeric(26,0)
 $$;
+-- Web (009): machine quick view (organisations, groups, scoped functions and views above)
+-- The group and every group below it.
+CREATE FUNCTION dbo.fn_GetChildMachGroups(p_groupId numeric) RETURNS TABLE (machGroupGuid numeric(26,0)) LANGUAGE sql STABLE AS $$
+    WITH RECURSIVE t AS (SELECT g.machGroupGuid FROM dbo.machGroup g WHERE g.machGroupGuid = p_groupId
+        UNION SELECT g.machGroupGuid FROM dbo.machGroup g JOIN t ON g.parentGroupGuid = t.machGroupGuid)
+    SELECT machGroupGuid FROM t
+$$;
+CREATE TABLE dbo.agentCountry (agentGuid numeric(26,0) PRIMARY KEY, gatewayCountry citext);
+CREATE TABLE dbo.userLogon (agentGuid numeric(26,0) PRIMARY KEY, loginName citext, disableTicket int);
+CREATE TABLE dbo.lastReboot (agentGuid numeric(26,0) PRIMARY KEY, rebootTime timestamp);
+CREATE TABLE dbo.vproInventory (vProInventoryId int PRIMARY KEY, agentGuid numeric(26,0));
+-- The admin's quick-view columns (comma-separated column ids; empty for all).
+CREATE TABLE dbo.adminHomeDefaults (adminId int PRIMARY KEY, agentDashCol citext);

@@ -43,7 +43,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                     return ah.GetFilteredAgents(adminInfo, draw, start, limit, sortingProperty, sortingDir);
                 }
 
-                return new AgentListResult() { Success = false, LogMessage = resultInfo.UserMessage };
+                return new AgentListResult() { Success = false, LogMessage = resultInfo.LogMessage };
             }
             catch (Exception ex)
             {
@@ -668,7 +668,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                     Success = false,
                     Total = 0,
                     Data = null,
-                    LogMessage = resultInfo.UserMessage
+                    LogMessage = resultInfo.LogMessage
                 };
             }
             catch (Exception ex)
