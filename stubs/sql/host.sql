@@ -15,12 +15,13 @@ CREATE TABLE dbo.machNameTab (
     machName citext,
     groupName citext,
     machGroupGuid numeric(26,0),
-    partitionId numeric(26,0) DEFAULT 1
+    partitionId numeric(26,0) DEFAULT 1,
+    displayName citext
 );
 
 -- Admins and sessions
 CREATE TABLE dbo.adminIdTab (adminId int PRIMARY KEY, adminName citext, partitionId numeric(26,0) DEFAULT 1);
-CREATE TABLE dbo.administrators (adminName citext PRIMARY KEY, sessionExpiration timestamp);
+CREATE TABLE dbo.administrators (adminName citext PRIMARY KEY, sessionExpiration timestamp, currentpartitionId numeric(26,0));
 CREATE TABLE dbo.adminScope (id numeric(26,0) PRIMARY KEY, ref citext);
 CREATE TABLE dbo.adminDefaults (adminName citext PRIMARY KEY, tzClientMinOffset int, langId int);
 CREATE TABLE dbo.appSession (
@@ -29,10 +30,16 @@ CREATE TABLE dbo.appSession (
     partitionId numeric(26,0) DEFAULT 1,
     adminGroupId int,
     adminScopeFK numeric(26,0),
-    sessionExpiration timestamp
+    sessionExpiration timestamp,
+    machineIdFil citext,
+    groupIdFil citext,
+    startRow int DEFAULT 0,
+    rowPerPage int DEFAULT 0,
+    activeViewId numeric(26,0) DEFAULT 0
 );
 CREATE TABLE dbo.wsSession (sessionId numeric(26,0) PRIMARY KEY, appSessionId int, lastActivity timestamp);
-CREATE TABLE dbo.siteParams (sessionPeriod int, servername citext);
+CREATE TABLE dbo.siteParams (sessionPeriod int, servername citext, vsaversion int, webserveraddr citext, ostype citext, osinfo citext,
+  kserverguid numeric(26,0));
 
 -- 1 when the session's admin works in the master scope.
 CREATE FUNCTION dbo.fn_CheckSuperRole(p_appSessionId numeric) RETURNS int LANGUAGE sql STABLE AS $$
@@ -65,7 +72,8 @@ CREATE TABLE dbo.rcLog (agentGuid numeric(26,0), eventTime timestamp, duration i
 CREATE SCHEMA IF NOT EXISTS PridavexRemoteControl;
 CREATE TABLE PridavexRemoteControl.vRemoteControlLog (agentGuid numeric(26,0), LastLoggedOnUser citext, startTime timestamp,
   adminName citext, lastActiveTime timestamp, sessionType citext, status citext, duration citext);
-CREATE TABLE dbo.serverInfo (servername citext, userProfiles citext);
+CREATE TABLE dbo.serverInfo (servername citext, userProfiles citext, activedesks int, serverip citext, listenport int, kserverpath citext,
+  maxdesks int, kserverlanipaddr citext, kserverlancomputername citext, expiration timestamp);
 CREATE TABLE dbo.users (agentGuid numeric(26,0) PRIMARY KEY, tzOffsetMin int, agentInstGuid numeric(26,0));
 CREATE TABLE dbo.userIpInfo (agentGuid numeric(26,0) PRIMARY KEY, computerName citext, ipAddress citext, subnetMask citext,
   defaultGateway citext, dnsServer1 citext, dnsServer2 citext, dnsServer3 citext, dnsServer4 citext, dhcpEnabled int,
@@ -185,3 +193,49 @@ CREATE TABLE dbo.adminRunNow (
     displayOrder int,
     partitionId numeric(26,0)
 );
+-- The data layer (006 BelnetiaHelper, SettingsHelper, PridavexDatabase): organisations and machine groups (each may
+-- have a parent), the machines an admin scope sees ('Master' sees all; others the groups given in adminScopeMachGroup),
+-- the host's temp values, and the SQL Server built-ins sp_helpdb and SERVERPROPERTY.
+CREATE TABLE kasadmin.org (id numeric(26,0) PRIMARY KEY, ref citext, parentId numeric(26,0), partitionId numeric(26,0) DEFAULT 1);
+CREATE TABLE dbo.machGroup (machGroupGuid numeric(26,0) PRIMARY KEY, groupName citext, orgFK numeric(26,0),
+  parentGroupGuid numeric(26,0), partitionId numeric(26,0) DEFAULT 1);
+CREATE TABLE dbo.adminScopeMachGroup (scopeRef citext, machGroupGuid numeric(26,0));
+CREATE TABLE dbo.tempData (tempName citext, tempValue citext, creationDate timestamp);
+-- The organisation and the organisations below it.
+CREATE FUNCTION dbo.fn_getchildorgs(p_orgId numeric) RETURNS TABLE (orgid numeric(26,0)) LANGUAGE sql STABLE AS $$
+    WITH RECURSIVE o AS (SELECT id FROM kasadmin.org WHERE id = p_orgId
+        UNION SELECT c.id FROM kasadmin.org c JOIN o ON c.parentId = o.id)
+    SELECT id FROM o
+$$;
+-- The groups (one id or a comma list) and the groups below them.
+CREATE FUNCTION dbo.fn_GetChildMachGroups(p_groups text) RETURNS TABLE (machGroupGuid numeric(26,0)) LANGUAGE sql STABLE AS $$
+    WITH RECURSIVE g AS (SELECT m.machGroupGuid FROM dbo.machGroup m WHERE m.machGroupGuid::text = ANY (string_to_array(replace(p_groups, ' ', ''), ','))
+        UNION SELECT c.machGroupGuid FROM dbo.machGroup c JOIN g ON c.parentGroupGuid = g.machGroupGuid)
+    SELECT machGroupGuid FROM g
+$$;
+CREATE FUNCTION dbo.fn_GetChildMachGroups(p_group numeric) RETURNS TABLE (machGroupGuid numeric(26,0)) LANGUAGE sql STABLE AS $$
+    SELECT * FROM dbo.fn_GetChildMachGroups(p_group::text)
+$$;
+CREATE FUNCTION dbo.fn_GetScopedMachinesForFilter(p_partitionId numeric, p_scopeName text, p_filter numeric)
+RETURNS TABLE (agentGuid numeric(26,0)) LANGUAGE sql STABLE AS $$
+    SELECT m.agentGuid FROM dbo.machNameTab m WHERE m.partitionId = p_partitionId AND (p_scopeName = 'Master'
+        OR m.machGroupGuid IN (SELECT c.machGroupGuid FROM dbo.adminScopeMachGroup s, dbo.fn_GetChildMachGroups(s.machGroupGuid) c
+                               WHERE s.scopeRef = p_scopeName))
+$$;
+-- sp_helpdb <name>: one cursor per result set (the database; its files), read through ADOGateway.ExecuteDbDataReader.
+-- The host's database is this one; its data file is named <name>_dat, with the size in KB.
+CREATE FUNCTION dbo.sp_helpdb(p_name text) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE db refcursor; files refcursor;
+BEGIN
+    OPEN db FOR SELECT p_name AS name, round(pg_database_size(current_database()) / 1048576.0, 2) || ' MB' AS db_size,
+        pg_get_userbyid(d.datdba)::text AS owner, d.oid::int AS dbid, NULL::text AS created, NULL::text AS status, 150 AS compatibility_level
+        FROM pg_database d WHERE d.datname = current_database();
+    RETURN NEXT db;
+    OPEN files FOR SELECT p_name || '_dat' AS name, 1 AS fileid, current_setting('data_directory') AS filename, 'PRIMARY' AS filegroup,
+        pg_database_size(current_database()) / 1024 || ' KB' AS size, 'Unlimited' AS maxsize, '0 KB' AS growth, 'data only' AS usage;
+    RETURN NEXT files;
+END $$;
+-- SERVERPROPERTY: the server's version stands for its product version and level.
+CREATE FUNCTION dbo.serverproperty(p_name text) RETURNS text LANGUAGE sql STABLE AS $$
+    SELECT CASE WHEN lower(p_name) IN ('productversion', 'productlevel') THEN current_setting('server_version') END
+$$;

@@ -45,6 +45,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                 int start = i;
                 Tok t;
                 if ((c == 'N' || c == 'n') && i + 1 < n && sql[i + 1] == '\'') { i++; start = i; c = '\''; }
+                if (c == '$' && i + 1 < n && char.IsDigit(sql[i + 1])) { i++; start = i; c = sql[i]; } // a money literal
                 if (c == '\'')
                 {
                     i++;

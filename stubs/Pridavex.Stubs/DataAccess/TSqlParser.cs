@@ -21,6 +21,8 @@ namespace Pridavex.Commons.DataAccess.ADO
     internal sealed class TranStmt : Stmt { public string Op; }
     internal sealed class ExecStmt : Stmt { public string Proc; public List<KeyValuePair<string, List<Tok>>> Args = new List<KeyValuePair<string, List<Tok>>>(); }
     internal sealed class CreateProc : Stmt { public string Name; public string Source; }
+    // CREATE FUNCTION name (@p type, ..) RETURNS TABLE AS RETURN (select) | RETURNS type AS BEGIN RETURN (expr) END
+    internal sealed class CreateFunc : Stmt { public string Name; public List<string> Params = new List<string>(), Types = new List<string>(); public string Returns; public List<Tok> Body; }
     internal sealed class NoOp : Stmt { }
 
     internal sealed class TSqlParser
@@ -142,6 +144,22 @@ namespace Pridavex.Commons.DataAccess.ADO
                         i = t.Count; // a procedure runs to the end of the batch
                         return new CreateProc { Name = TSqlLexer.Join(name.Select(x => new Tok(x.Kind, x.Text, false))), Source = src };
                     }
+                    if (Peek(1) != null && Peek(1).Is("function"))
+                    {
+                        i += 2;
+                        var f = new CreateFunc();
+                        var name = new List<Tok>();
+                        while (!Cur.IsP("(")) { name.Add(new Tok(Cur.Kind, Cur.Text, false)); i++; }
+                        f.Name = TSqlLexer.Join(name);
+                        foreach (var p in SplitTop(ReadParens(), ",")) if (p.Count > 1) { f.Params.Add(p[0].Text); f.Types.Add(p[1].Text); }
+                        i++; // RETURNS
+                        f.Returns = Cur.Lower;
+                        while (!Cur.Is("return")) i++; // (n) AS BEGIN
+                        f.Body = t.Skip(i + 1).ToList();
+                        if (f.Body.Count > 1 && f.Body[f.Body.Count - 1].Is("end") && t[i - 1].Is("begin")) f.Body.RemoveAt(f.Body.Count - 1);
+                        i = t.Count; // a function runs to the end of the batch
+                        return f;
+                    }
                     return new SqlStmt { Toks = ReadSimple("create") };
                 case "return":
                 case "go":
@@ -151,6 +169,8 @@ namespace Pridavex.Commons.DataAccess.ADO
                     i++; ReadExpr(false);
                     return new NoOp();
                 default:
+                    // a procedure named first in the batch runs without EXEC
+                    if (i == 0 && !Starts.Contains(c.Lower) && !c.Is("with")) return Exec(false);
                     return new SqlStmt { Toks = ReadSimple(c.Lower) };
             }
         }
@@ -186,9 +206,9 @@ namespace Pridavex.Commons.DataAccess.ADO
             return b.Body.Count == 1 ? b.Body[0] : b;
         }
 
-        Stmt Exec()
+        Stmt Exec(bool keyword = true)
         {
-            i++;
+            if (keyword) i++;
             var s = new ExecStmt();
             if (Cur != null && Cur.IsP("("))
             {
@@ -213,6 +233,8 @@ namespace Pridavex.Commons.DataAccess.ADO
                 if (a.Count == 0) continue;
                 if (a.Count > 2 && a[0].Kind == TokKind.Var && a[1].IsP("="))
                     s.Args.Add(new KeyValuePair<string, List<Tok>>(a[0].Text, a.Skip(2).ToList()));
+                else if (a.Count == 1 && a[0].Kind == TokKind.Word && !a[0].Is("null") && !a[0].Is("default"))
+                    s.Args.Add(new KeyValuePair<string, List<Tok>>(null, new List<Tok> { new Tok(TokKind.Str, "'" + a[0].Text + "'") })); // a bare name is a string
                 else
                     s.Args.Add(new KeyValuePair<string, List<Tok>>(null, a));
             }

@@ -37,6 +37,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                     if (i < a.Count) a[i].Space = c.Space;
                     i--; continue;
                 }
+                if (c.Kind == TokKind.Var && c.Text.Equals("@@version", StringComparison.OrdinalIgnoreCase)) { a[i] = new Tok(TokKind.Word, "version()", c.Space); continue; }
                 if (c.Is("isnull") && next != null && next.IsP("(")) { a[i] = new Tok(TokKind.Word, "coalesce", c.Space); continue; }
                 if (c.Is("current_timestamp")) { a[i] = new Tok(TokKind.Word, "localtimestamp", c.Space); continue; }
                 if ((c.Is("dateadd") || c.Is("datediff") || c.Is("datepart") || c.Is("datename")) && next != null && next.IsP("(") && i + 2 < a.Count && a[i + 2].Kind == TokKind.Word)
@@ -51,7 +52,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                     var repl = new List<Tok> { new Tok(TokKind.Word, hms ? "to_char" : "cast", c.Space), new Tok(TokKind.Punct, "(", false) };
                     repl.AddRange(args[1]);
                     if (hms) { repl.Add(new Tok(TokKind.Punct, ",", false)); repl.Add(new Tok(TokKind.Str, "'HH24:MI:SS'", true)); }
-                    else { repl.Add(W("as")); repl.AddRange(MapTypes(args[0])); }
+                    else { repl.Add(W("as")); var type = MapTypes(args[0]); type[0] = new Tok(type[0].Kind, type[0].Text); repl.AddRange(type); }
                     repl.Add(new Tok(TokKind.Punct, ")", false));
                     a.RemoveRange(i, e - i + 1);
                     a.InsertRange(i, repl);

@@ -95,7 +95,19 @@ namespace Pridavex.Commons.DataAccess.ADO
 
         public NpgsqlDataReader Reader(string sql)
         {
-            var q = (SqlStmt)TSqlParser.Parse(sql).Single();
+            var s = TSqlParser.Parse(sql).Single();
+            if (s is ExecStmt ex)
+            {
+                // A host procedure with result sets is a function giving one cursor per set; they stay open in the
+                // reader's transaction.
+                var call = TSqlLexer.Lex("select * from " + ex.Proc + "(");
+                foreach (var a in ex.Args) { if (call.Count > 5) call.Add(new Tok(TokKind.Punct, ",", false)); call.AddRange(a.Value); }
+                call.Add(new Tok(TokKind.Punct, ")", false));
+                tx = conn.BeginTransaction();
+                var sets = Query(call, false, false).Rows.Cast<DataRow>().Select(r => "fetch all from \"" + r[0] + "\"");
+                return new NpgsqlCommand(string.Join("; ", sets), conn, tx).ExecuteReader();
+            }
+            var q = (SqlStmt)s;
             var cmd = new NpgsqlCommand(Translate(q.Toks, true), conn);
             foreach (var p in pending) cmd.Parameters.Add(p);
             return cmd.ExecuteReader();
@@ -186,6 +198,25 @@ namespace Pridavex.Commons.DataAccess.ADO
                     else
                         RunProc(ex.Proc, ex.Args);
                     break;
+                case CreateFunc cf:
+                {
+                    // A PostgreSQL SQL function; its parameters are $1.., the columns of a table function those of its query.
+                    var types = cf.Types.Select(x => TSqlRewriter.MapType(x.ToLowerInvariant())).ToList();
+                    var body = cf.Body;
+                    if (cf.Returns == "table" && body[0].IsP("(") && body[body.Count - 1].IsP(")")) body = body.GetRange(1, body.Count - 2);
+                    if (cf.Returns != "table") body.Insert(0, new Tok(TokKind.Word, "select"));
+                    string Sql(Func<int, string> arg) => TSqlRewriter.Translate(body, (name, typed) => arg(cf.Params.FindIndex(x => x.Equals(name, StringComparison.OrdinalIgnoreCase))), false);
+                    var returns = TSqlRewriter.MapType(cf.Returns);
+                    if (cf.Returns == "table")
+                    {
+                        var probe = "fn_probe_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                        Query("create temp view " + probe + " as " + Sql(k => "null::" + types[k]), null);
+                        returns = "table (" + Scalar("select string_agg(quote_ident(attname) || ' ' || format_type(atttypid, atttypmod), ', ' order by attnum) from pg_attribute where attrelid = $1::regclass and attnum > 0", new[] { Param(NpgsqlDbType.Text, probe) }) + ")";
+                        Query("drop view " + probe, null);
+                    }
+                    Query("create function " + cf.Name + "(" + string.Join(", ", types) + ") returns " + returns + " language sql stable as $tsql$ " + Sql(k => "$" + (k + 1)) + " $tsql$", null);
+                    break;
+                }
                 case CreateProc cp:
                 {
                     var body = "create or replace procedure " + cp.Name + "() language plpgsql as $tsql$ begin raise exception 'T-SQL procedure: run it through ADOGateway'; end $tsql$";
