@@ -249,7 +249,7 @@ namespace Belnetia.Pridavex.Data
                 return new WRAgentListResult
                 {
                     Success = false,
-                    LogMessage = query.Query,
+                    LogMessage = query?.Query,
                     UserMessage = ex.Message
                 };
             }
@@ -472,8 +472,8 @@ namespace Belnetia.Pridavex.Data
                         Managed = Convert.ToInt32(row["Managed"]),
                         PolicyName = row["PolicyName"].ToString(),
                         Version = row["Version"].ToString(),
-                        UpdateTime = Convert.IsDBNull(row["LastScan"]) ? 0 :
-                            Common.Utility.ToUnixTime(Convert.ToDateTime(row["LastScan"].ToString())),
+                        UpdateTime = Convert.IsDBNull(row["UpdateTime"]) ? 0 :
+                            Common.Utility.ToUnixTime(Convert.ToDateTime(row["UpdateTime"].ToString())),
                         LastDeepScan = Convert.IsDBNull(row["lastdeepscan"]) ? 0 :
                             Common.Utility.ToUnixTime(Convert.ToDateTime(row["lastdeepscan"].ToString())),
                         InstanceMID = row["InstanceMID"].ToString(),
@@ -1129,16 +1129,14 @@ namespace Belnetia.Pridavex.Data
             var counterNoPortal = 0;
             var counterInstall = 0;
             var counterBadPortal = 0;
-            // portalId and portalKey are declared outside the loop and only assigned when a row is
-            // found. An agent with no portal row therefore inherits the previous agent's key and
-            // id instead of being treated as having no key.
-            var portalId = "";
-            var portalKey = "";
             var endPointOsType = "";
             try
             {
                 foreach (var clientId in idArray)
                 {
+                    // An agent with no portal row has no key.
+                    var portalId = "";
+                    var portalKey = "";
                     var q = "select id, portalkey from belnetia.fnGetAgentPortalRow(@agentGuid)";
                     DbParameter[] sqlParameters =
                     {

@@ -29,7 +29,7 @@ namespace Belnetia.Pridavex.Data.SqlQueries
                         cs.hostname, isnull(cs.attentionrequired, 0) as attentionrequired, isnull(cs.infected, 0) as infected, 
                         isnull(cs.managed, 0) as managed, cs.eventdate, cs.expirationdate,
                         isnull(cs.isexpired, 0) as isexpired, isnull(cs.threatsremoved, 0) as threatsremoved, 
-                        isnull(cs.lastthreatseen, 0) as lastthreatseen,
+                        cs.lastthreatseen,
                         isnull(cs.latestthreat, '') as latestthreat,
                         cs.updatetime as lastseendate, cs.lastscan as lastscandate,
                         isnull(cs.datastatus, 0) as datastatus, cs.PolicyId, cs.PolicyName

@@ -1,6 +1,6 @@
 // Part of the stand-in for the host vendor's ADOGateway: cuts a T-SQL batch into the statements the plug-in
 // uses (plain SQL, DECLARE, SET, SELECT @v =, IF/ELSE, WHILE, BEGIN..END, transactions, EXEC, cursors,
-// CREATE PROCEDURE) so that TSqlRunner can run them one by one.
+// CREATE PROCEDURE, CREATE FUNCTION) so that TSqlRunner can run them one by one.
 using System;
 using System.Collections.Generic;
 using System.Linq;

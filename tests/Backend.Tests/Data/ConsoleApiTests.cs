@@ -22,7 +22,7 @@ namespace Backend.Tests.Data
             {'ClientId':'c1','ClientSecret':'s1','UserName':'ann@x','Password':'sso','GsmKeys':['GSM1']}],
           'Sites':[{'GsmKey':'GSM1','SiteId':'S1','SiteName':'One','AccountKeyCode':'AAAA-BBBB'}],
           'Endpoints':[{'SiteId':'S1','EndpointId':'E1','HostName':'PC1','PolicyId':'P1','PolicyName':'Default',
-            'Status':{'HostName':'PC1','BasicInfo':{'ActiveThreats':2,'Version':'9.1','Infected':true},'ExtendedInfo':{'DaysRemaining':30},
+            'Status':{'HostName':'PC1','BasicInfo':{'ActiveThreats':2,'Version':'9.1','Infected':true,'StatusRefreshTime':'2026-01-02T03:04:05Z'},'ExtendedInfo':{'DaysRemaining':30},
               'EnabledFeatures':{'ProtectionEnabled':true},'Scheduling':{},'TimesAndStats':{'ScanCount':5},'OSAndVersions':{'InternalIP':'10.0.0.5'}}}],
           'Threats':[{'SiteId':'S1','EndpointId':'E1','HostName':'PC1','FileName':'new.exe','MalwareGroup':'Trojan','LastSeen':'NOW'},
             {'SiteId':'S1','EndpointId':'E1','HostName':'PC1','FileName':'old.exe','MalwareGroup':'Worm','LastSeen':'OLD'}]}";
@@ -124,6 +124,24 @@ namespace Backend.Tests.Data
 
             _api.UpdateEndpointPolicy(new EndpointSummary { HostName = "PC1", PolicyId = "P2", PolicyName = "Strict" }, 1);
             Assert.Equal("Strict", Scalar("select PolicyName from belnetia.ClientStatus where ClientId = 101"));
+        }
+
+        [Fact]
+        public void StatusInfoOfOneAgentIsRefreshedFromTheConsole()
+        {
+            ADOGateway.ExecuteNonQuery("delete from machNameTab; insert into machNameTab (agentGuid, displayName) values (101, 'pc1')");
+            var s = new BelnetiaHelper().GetStatusInfo(new Belnetia.Pridavex.Common.Models.AdminSessionInfo { PartitionId = 1 }, "101").ClientStatus;
+            Assert.Equal("PC1 2 pc1 True", $"{s.Hostname} {s.ActiveThreats} {s.DisplayName} {s.UpdateTime > 0 && s.LastScan == 0}");
+            Assert.Equal("new.exe", Scalar("select string_agg(FileName, ',') from belnetia.ThreatHistory where ClientId = 101"));
+        }
+
+        [Fact]
+        public void SitesAreValidatedAgainstTheConsole()
+        {
+            ADOGateway.ExecuteNonQuery(@"update belnetia.PortalInfo set SiteId = null, IsValid = 0;
+                insert into belnetia.PortalInfo (Id, PortalKey, SiteId, PartitionId, IsValid) values (newid(), 'ZZZZ', 'S9', 1, 1)");
+            new SettingsHelper().ValidateSites(1);
+            Assert.Equal("AAAA-BBBB:S1:1 ZZZZ::0", Scalar("select string_agg(PortalKey || ':' || coalesce(SiteId, '') || ':' || IsValid, ' ' order by PortalKey) from belnetia.PortalInfo"));
         }
 
         [Fact]
