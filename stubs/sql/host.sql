@@ -22,7 +22,7 @@ CREATE TABLE dbo.machNameTab (
 
 -- Admins and sessions
 CREATE TABLE dbo.adminIdTab (adminId int PRIMARY KEY, adminName citext, partitionId numeric(26,0) DEFAULT 1);
-CREATE TABLE dbo.administrators (adminName citext PRIMARY KEY, sessionExpiration timestamp);
+CREATE TABLE dbo.administrators (adminName citext PRIMARY KEY, sessionExpiration timestamp, currentpartitionId numeric(26,0));
 CREATE TABLE dbo.adminScope (id numeric(26,0) PRIMARY KEY, ref citext);
 CREATE TABLE dbo.adminDefaults (adminName citext PRIMARY KEY, tzClientMinOffset int, langId int);
 CREATE TABLE dbo.appSession (
@@ -39,7 +39,8 @@ CREATE TABLE dbo.appSession (
     rowPerPage int DEFAULT 10
 );
 CREATE TABLE dbo.wsSession (sessionId numeric(26,0) PRIMARY KEY, appSessionId int, lastActivity timestamp);
-CREATE TABLE dbo.siteParams (sessionPeriod int, servername citext);
+CREATE TABLE dbo.siteParams (sessionPeriod int, servername citext, vsaversion int, webserveraddr citext, ostype citext, osinfo citext,
+  kserverguid numeric(26,0));
 
 -- 1 when the session's admin works in the master scope.
 CREATE FUNCTION dbo.fn_CheckSuperRole(p_appSessionId numeric) RETURNS int LANGUAGE sql STABLE AS $$
@@ -72,7 +73,8 @@ CREATE TABLE dbo.rcLog (agentGuid numeric(26,0), eventTime timestamp, duration i
 CREATE SCHEMA IF NOT EXISTS PridavexRemoteControl;
 CREATE TABLE PridavexRemoteControl.vRemoteControlLog (agentGuid numeric(26,0), LastLoggedOnUser citext, startTime timestamp,
   adminName citext, lastActiveTime timestamp, sessionType citext, status citext, duration citext);
-CREATE TABLE dbo.serverInfo (servername citext, userProfiles citext);
+CREATE TABLE dbo.serverInfo (servername citext, userProfiles citext, activedesks int, serverip citext, listenport int, kserverpath citext,
+  maxdesks int, kserverlanipaddr citext, kserverlancomputername citext, expiration timestamp);
 CREATE TABLE dbo.users (agentGuid numeric(26,0) PRIMARY KEY, tzOffsetMin int, agentInstGuid numeric(26,0),
   contactName citext, contactEmail citext, contactPhone citext, contactNotes citext, firstCheckin timestamp, agentVersion int,
   primaryKServer citext, KServerPort int, secondaryKServer citext, secondaryKServerPort int, kserverFastRevisit int,
@@ -200,7 +202,7 @@ CREATE TABLE dbo.agentState (agentGuid numeric(26,0) PRIMARY KEY, online int DEF
 CREATE VIEW dbo.vAgentLabel AS
     SELECT m.agentGuid, m.displayName, coalesce(s.online, 0) AS online, m.agentGuidStr, s.currentLogin, s.toolTipNotes, s.transitionTime
     FROM dbo.machNameTab m LEFT JOIN dbo.agentState s ON s.agentGuid = m.agentGuid;
-CREATE TABLE kasadmin.org (id numeric(26,0) PRIMARY KEY, ref citext, partitionId numeric(26,0) DEFAULT 1);
+CREATE TABLE kasadmin.org (id numeric(26,0) PRIMARY KEY, ref citext, parentId numeric(26,0), partitionId numeric(26,0) DEFAULT 1);
 CREATE TABLE dbo.machGroup (
     machGroupGuid numeric(26,0) PRIMARY KEY,
     groupName citext,
@@ -281,15 +283,44 @@ CREATE FUNCTION dbo.fn_GenerateKid() RETURNS numeric(26,0) LANGUAGE sql VOLATILE
     SELECT (1e25 + floor(random() * 9e25))::numeric(26,0)
 $$;
 -- Web (009): machine quick view (organisations, groups, scoped functions and views above)
--- The group and every group below it.
-CREATE FUNCTION dbo.fn_GetChildMachGroups(p_groupId numeric) RETURNS TABLE (machGroupGuid numeric(26,0)) LANGUAGE sql STABLE AS $$
-    WITH RECURSIVE t AS (SELECT g.machGroupGuid FROM dbo.machGroup g WHERE g.machGroupGuid = p_groupId
-        UNION SELECT g.machGroupGuid FROM dbo.machGroup g JOIN t ON g.parentGroupGuid = t.machGroupGuid)
-    SELECT machGroupGuid FROM t
-$$;
 CREATE TABLE dbo.agentCountry (agentGuid numeric(26,0) PRIMARY KEY, gatewayCountry citext);
 CREATE TABLE dbo.userLogon (agentGuid numeric(26,0) PRIMARY KEY, loginName citext, disableTicket int);
 CREATE TABLE dbo.lastReboot (agentGuid numeric(26,0) PRIMARY KEY, rebootTime timestamp);
 CREATE TABLE dbo.vproInventory (vProInventoryId int PRIMARY KEY, agentGuid numeric(26,0));
 -- The admin's quick-view columns (comma-separated column ids; empty for all).
 CREATE TABLE dbo.adminHomeDefaults (adminId int PRIMARY KEY, agentDashCol citext);
+-- The data layer (006 BelnetiaHelper, SettingsHelper, PridavexDatabase; organisations, groups and scopes above): the
+-- organisations and groups below one, the host's temp values, and the SQL Server built-ins sp_helpdb and SERVERPROPERTY.
+CREATE TABLE dbo.tempData (tempName citext, tempValue citext, creationDate timestamp);
+-- The organisation and the organisations below it.
+CREATE FUNCTION dbo.fn_getchildorgs(p_orgId numeric) RETURNS TABLE (orgid numeric(26,0)) LANGUAGE sql STABLE AS $$
+    WITH RECURSIVE o AS (SELECT id FROM kasadmin.org WHERE id = p_orgId
+        UNION SELECT c.id FROM kasadmin.org c JOIN o ON c.parentId = o.id)
+    SELECT id FROM o
+$$;
+-- The groups (one id or a comma list) and the groups below them.
+CREATE FUNCTION dbo.fn_GetChildMachGroups(p_groups text) RETURNS TABLE (machGroupGuid numeric(26,0)) LANGUAGE sql STABLE AS $$
+    WITH RECURSIVE g AS (SELECT m.machGroupGuid FROM dbo.machGroup m WHERE m.machGroupGuid::text = ANY (string_to_array(replace(p_groups, ' ', ''), ','))
+        UNION SELECT c.machGroupGuid FROM dbo.machGroup c JOIN g ON c.parentGroupGuid = g.machGroupGuid)
+    SELECT machGroupGuid FROM g
+$$;
+CREATE FUNCTION dbo.fn_GetChildMachGroups(p_group numeric) RETURNS TABLE (machGroupGuid numeric(26,0)) LANGUAGE sql STABLE AS $$
+    SELECT * FROM dbo.fn_GetChildMachGroups(p_group::text)
+$$;
+-- sp_helpdb <name>: one cursor per result set (the database; its files), read through ADOGateway.ExecuteDbDataReader.
+-- The host's database is this one; its data file is named <name>_dat, with the size in KB.
+CREATE FUNCTION dbo.sp_helpdb(p_name text) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE db refcursor; files refcursor;
+BEGIN
+    OPEN db FOR SELECT p_name AS name, round(pg_database_size(current_database()) / 1048576.0, 2) || ' MB' AS db_size,
+        pg_get_userbyid(d.datdba)::text AS owner, d.oid::int AS dbid, NULL::text AS created, NULL::text AS status, 150 AS compatibility_level
+        FROM pg_database d WHERE d.datname = current_database();
+    RETURN NEXT db;
+    OPEN files FOR SELECT p_name || '_dat' AS name, 1 AS fileid, current_setting('data_directory') AS filename, 'PRIMARY' AS filegroup,
+        pg_database_size(current_database()) / 1024 || ' KB' AS size, 'Unlimited' AS maxsize, '0 KB' AS growth, 'data only' AS usage;
+    RETURN NEXT files;
+END $$;
+-- SERVERPROPERTY: the server's version stands for its product version and level.
+CREATE FUNCTION dbo.serverproperty(p_name text) RETURNS text LANGUAGE sql STABLE AS $$
+    SELECT CASE WHEN lower(p_name) IN ('productversion', 'productlevel') THEN current_setting('server_version') END
+$$;

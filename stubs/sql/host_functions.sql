@@ -16,6 +16,9 @@ SET search_path = dbo, public;
 CREATE OR REPLACE FUNCTION dbo.getdate() RETURNS timestamp LANGUAGE sql AS 'select localtimestamp';
 CREATE OR REPLACE FUNCTION dbo.getutcdate() RETURNS timestamp LANGUAGE sql AS $$select timezone('utc', now())$$;
 CREATE OR REPLACE FUNCTION dbo.newid() RETURNS uuid LANGUAGE sql AS 'select gen_random_uuid()';
+-- ISNULL: the value's type wins, as in SQL Server; 0 for a datetime is 1900-01-01.
+CREATE OR REPLACE FUNCTION dbo.isnull(v anycompatible, d anycompatible) RETURNS anycompatible LANGUAGE sql IMMUTABLE AS 'select coalesce(v, d)';
+CREATE OR REPLACE FUNCTION dbo.isnull(v timestamp, d int) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$select coalesce(v, timestamp '1900-01-01' + d * interval '1 day')$$;
 CREATE OR REPLACE FUNCTION dbo.len(s text) RETURNS int LANGUAGE sql IMMUTABLE AS $$select length(rtrim(s))$$;
 CREATE OR REPLACE FUNCTION dbo.datalength(s text) RETURNS int LANGUAGE sql IMMUTABLE AS $$select octet_length(s)$$;
 

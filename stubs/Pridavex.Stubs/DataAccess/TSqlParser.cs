@@ -1,6 +1,6 @@
 // Part of the stand-in for the host vendor's ADOGateway: cuts a T-SQL batch into the statements the plug-in
 // uses (plain SQL, DECLARE, SET, SELECT @v =, IF/ELSE, WHILE, BEGIN..END, transactions, EXEC, cursors,
-// CREATE PROCEDURE) so that TSqlRunner can run them one by one.
+// CREATE PROCEDURE, CREATE FUNCTION) so that TSqlRunner can run them one by one.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +20,9 @@ namespace Pridavex.Commons.DataAccess.ADO
     internal sealed class Block : Stmt { public List<Stmt> Body = new List<Stmt>(); }
     internal sealed class TranStmt : Stmt { public string Op; }
     internal sealed class ExecStmt : Stmt { public string Proc; public List<KeyValuePair<string, List<Tok>>> Args = new List<KeyValuePair<string, List<Tok>>>(); }
-    internal sealed class CreateProc : Stmt { public string Name; public string Source; public bool Function; }
+    internal sealed class CreateProc : Stmt { public string Name; public string Source; }
+    // CREATE FUNCTION name (@p type, ..) RETURNS TABLE AS RETURN (select) | RETURNS type AS BEGIN RETURN (expr) END
+    internal sealed class CreateFunc : Stmt { public string Name; public List<string> Params = new List<string>(), Types = new List<string>(); public string Returns; public List<Tok> Body; }
     internal sealed class NoOp : Stmt { }
 
     internal sealed class TSqlParser
@@ -132,7 +134,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                     return op;
                 }
                 case "create":
-                    if (Peek(1) != null && (Peek(1).Is("procedure") || Peek(1).Is("proc") || Peek(1).Is("function")))
+                    if (Peek(1) != null && (Peek(1).Is("procedure") || Peek(1).Is("proc")))
                     {
                         int from = i;
                         i += 2;
@@ -140,7 +142,23 @@ namespace Pridavex.Commons.DataAccess.ADO
                         while (Cur != null && (Cur.Kind == TokKind.Word || Cur.Kind == TokKind.Ident || Cur.IsP(".")) && !Cur.Is("as")) { name.Add(Cur); i++; }
                         var src = TSqlLexer.Join(t.Skip(from));
                         i = t.Count; // a procedure runs to the end of the batch
-                        return new CreateProc { Name = TSqlLexer.Join(name.Select(x => new Tok(x.Kind, x.Text, false))), Source = src, Function = t[from + 1].Is("function") };
+                        return new CreateProc { Name = TSqlLexer.Join(name.Select(x => new Tok(x.Kind, x.Text, false))), Source = src };
+                    }
+                    if (Peek(1) != null && Peek(1).Is("function"))
+                    {
+                        i += 2;
+                        var f = new CreateFunc();
+                        var name = new List<Tok>();
+                        while (!Cur.IsP("(")) { name.Add(new Tok(Cur.Kind, Cur.Text, false)); i++; }
+                        f.Name = TSqlLexer.Join(name);
+                        foreach (var p in SplitTop(ReadParens(), ",")) if (p.Count > 1) { f.Params.Add(p[0].Text); f.Types.Add(p[1].Text); }
+                        i++; // RETURNS
+                        f.Returns = Cur.Lower;
+                        while (!Cur.Is("return")) i++; // (n) AS BEGIN
+                        f.Body = t.Skip(i + 1).ToList();
+                        if (f.Body.Count > 1 && f.Body[f.Body.Count - 1].Is("end") && t[i - 1].Is("begin")) f.Body.RemoveAt(f.Body.Count - 1);
+                        i = t.Count; // a function runs to the end of the batch
+                        return f;
                     }
                     return new SqlStmt { Toks = ReadSimple("create") };
                 case "return":
@@ -151,6 +169,8 @@ namespace Pridavex.Commons.DataAccess.ADO
                     i++; ReadExpr(false);
                     return new NoOp();
                 default:
+                    // a procedure named first in the batch runs without EXEC
+                    if (i == 0 && !Starts.Contains(c.Lower) && !c.Is("with")) return Exec(false);
                     return new SqlStmt { Toks = ReadSimple(c.Lower) };
             }
         }
@@ -186,9 +206,9 @@ namespace Pridavex.Commons.DataAccess.ADO
             return b.Body.Count == 1 ? b.Body[0] : b;
         }
 
-        Stmt Exec()
+        Stmt Exec(bool keyword = true)
         {
-            i++;
+            if (keyword) i++;
             var s = new ExecStmt();
             if (Cur != null && Cur.IsP("("))
             {
@@ -213,6 +233,8 @@ namespace Pridavex.Commons.DataAccess.ADO
                 if (a.Count == 0) continue;
                 if (a.Count > 2 && a[0].Kind == TokKind.Var && a[1].IsP("="))
                     s.Args.Add(new KeyValuePair<string, List<Tok>>(a[0].Text, a.Skip(2).ToList()));
+                else if (a.Count == 1 && a[0].Kind == TokKind.Word && !a[0].Is("null") && !a[0].Is("default"))
+                    s.Args.Add(new KeyValuePair<string, List<Tok>>(null, new List<Tok> { new Tok(TokKind.Str, "'" + a[0].Text + "'") })); // a bare name is a string
                 else
                     s.Args.Add(new KeyValuePair<string, List<Tok>>(null, a));
             }

@@ -37,7 +37,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                     if (i < a.Count) a[i].Space = c.Space;
                     i--; continue;
                 }
-                if (c.Is("isnull") && next != null && next.IsP("(")) { a[i] = new Tok(TokKind.Word, "coalesce", c.Space); continue; }
+                if (c.Kind == TokKind.Var && c.Text.Equals("@@version", StringComparison.OrdinalIgnoreCase)) { a[i] = new Tok(TokKind.Word, "version()", c.Space); continue; }
                 if (c.Is("current_timestamp")) { a[i] = new Tok(TokKind.Word, "localtimestamp", c.Space); continue; }
                 if ((c.Is("dateadd") || c.Is("datediff") || c.Is("datepart") || c.Is("datename")) && next != null && next.IsP("(") && i + 2 < a.Count && a[i + 2].Kind == TokKind.Word)
                 { a[i + 2] = new Tok(TokKind.Str, "'" + a[i + 2].Lower + "'", a[i + 2].Space); continue; }

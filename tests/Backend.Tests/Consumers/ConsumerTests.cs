@@ -11,7 +11,8 @@ namespace Backend.Tests.Consumers
         public void AutoInstallQueuesTheInstallCheckForAgentsOfOptedInPortalsNotYetClients()
         {
             ADOGateway.ExecuteNonQuery(@"delete from belnetia.PortalInfo; delete from belnetia.Clients; delete from machNameTab; delete from machGroup;
-                delete from userIpInfo; delete from scriptAssignment;
+                delete from userIpInfo; delete from scriptAssignment; delete from kasadmin.org;
+                insert into kasadmin.org (id, ref) values (5, 'acme'), (6, 'beta');
                 insert into machGroup (machGroupGuid, orgFK) values (11, 5), (12, 6);
                 insert into machNameTab (agentGuid, machGroupGuid, partitionId) values (101, 11, 1), (102, 11, 1), (103, 12, 1), (104, 11, 1);
                 insert into userIpInfo (agentGuid, osType, osInfo) values (101, 'Windows 10', 'x64'), (102, 'Windows 10', 'x64'), (103, 'Windows 10', 'x64'),
