@@ -31,5 +31,6 @@ http {
 CONF
 nohup fastcgi-mono-server4 --applications=/:"$SITE" --socket=tcp:127.0.0.1:$BELNETIA_FASTCGI_PORT > "$RUN/fastcgi.log" 2>&1 &
 echo $! > "$RUN/fastcgi.pid"
+for i in $(seq 100); do (echo > /dev/tcp/127.0.0.1/$BELNETIA_FASTCGI_PORT) 2>/dev/null && break; sleep 0.2; done
 nginx -c "$RUN/nginx.conf"
 echo "site on http://127.0.0.1:$BELNETIA_SITE_PORT/"
