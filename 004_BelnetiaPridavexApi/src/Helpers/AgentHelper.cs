@@ -658,7 +658,7 @@ namespace Belnetia.Pridavex.Api.Helpers
                     filter += " AND nt.eventtype in (" + SqlUtility.SqlSanitize(agentLog.EventLogCategory) + ") ";
                 }
 
-                var sql = string.Format(@"SELECT TOP 7 name FROM sys.tables WHERE name <= '{0}' AND name LIKE 'nteventlog%' ORDER BY name DESC", thisMonth);
+                var sql = string.Format(@"SELECT TOP 7 name FROM sys.tables WHERE name <= '{0}' ORDER BY name DESC", thisMonth);
 
                 var result = ADOGateway.FillDataTable(sql);
 
@@ -746,7 +746,7 @@ namespace Belnetia.Pridavex.Api.Helpers
                 {
                     filter += " AND description like @search";
                 }
-                var sql = string.Format(@"SELECT TOP 7 name FROM sys.tables WHERE name <= '{0}' AND name LIKE 'errorlog%' ORDER BY name DESC", thisMonth);
+                var sql = string.Format(@"SELECT TOP 7 name FROM sys.tables WHERE name <= '{0}' ORDER BY name DESC", thisMonth);
 
                 var result = ADOGateway.FillDataTable(sql);
 

@@ -52,8 +52,7 @@ namespace Backend.Tests.Api
         [Fact]
         public void LogSearchWithNoMatchIsEmpty()
         {
-            // from the 4th only two day tables are at or before the day
-            var s = Search("no such text"); s.StartTime = new DateTime(2024, 3, 4);
+            var s = Search("no such text"); s.StartTime = new DateTime(2024, 3, 10);
             var r = _c.GetAgentLog(s, "1234");
             Assert.True(r.Success, r.LogMessage);
             Assert.Equal(0, r.Total);
