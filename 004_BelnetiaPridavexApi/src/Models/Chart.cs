@@ -1,13 +1,8 @@
 using System.Collections.Generic;
+using Belnetia.Pridavex.Common.Models;
 
 namespace Belnetia.Pridavex.Api.Models
 {
-    public class SeriesIntValueTimeTic
-    {
-        public long TimeTic { get; set; }
-        public int Value { get; set; }
-    }
-
     public class ChartCollection
     {
         public int Total { get; set; }
@@ -18,6 +13,6 @@ namespace Belnetia.Pridavex.Api.Models
     {
         public int Id { get; set; }
         public string Title { get; set; }
-        public IList<SeriesIntValueTimeTic> Data { get; set; }
+        public IList<DashboardStats> Data { get; set; }
     }
 }

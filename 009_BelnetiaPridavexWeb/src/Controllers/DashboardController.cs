@@ -6,7 +6,6 @@ using System.Data;
 using System.Data.SqlClient;
 using NLog;
 
-using Belnetia.Pridavex.Common.Authentication;
 using Belnetia.Pridavex.Common.Helpers;
 using Belnetia.Pridavex.Common.Models;
 using Belnetia.Pridavex.Data;
@@ -84,7 +83,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 
         #region + Get Active Threat Count for PC filter +
 
-        public int GetActiveThreat(string groupId)
+        public int GetActiveThreat(string groupId, string type = null)
         {
             string strSql = String.Empty;
             bool isPcFilter = Convert.ToDecimal(groupId) > 0;
@@ -92,9 +91,9 @@ namespace Belnetia.Pridavex.Web.Controllers
             if (isPcFilter)
             {
                 //Sum all the active threats for single pc case
-                strSql = @"SELECT Sum(ActiveThreats) AS ActiveThreats
+                strSql = string.Format(@"SELECT Sum(ActiveThreats) AS ActiveThreats
                   FROM belnetia.ClientStatus AS CS
-                WHERE CS.[groupGuid] = @groupId";
+                WHERE CS.[groupGuid] {0}", (type == "o") ? "in (select machGroupGuid from machgroup where orgFK=@groupId)" : "= @groupId");
             }
             else
             {
@@ -116,7 +115,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 
         #region + Get the Threats Removed for the PC filter +
         
-        public int GetThreatsRemoved(string groupId)
+        public int GetThreatsRemoved(string groupId, string type = null)
         {
             string strSql = string.Empty;
             bool isPcFilter = Convert.ToDecimal(groupId) > 0;
@@ -124,9 +123,9 @@ namespace Belnetia.Pridavex.Web.Controllers
             if (isPcFilter)
             {
                 //Sum all the TotalThreats for single pc
-                strSql = @"SELECT Sum(ThreatsRemoved) AS ThreatsRemoved
+                strSql = string.Format(@"SELECT Sum(ThreatsRemoved) AS ThreatsRemoved
                   FROM belnetia.ClientStatus AS CS
-                WHERE CS.[groupGuid] = @groupId";
+                WHERE CS.[groupGuid] {0}", (type == "o") ? "in (select machGroupGuid from machgroup where orgFK=@groupId)" : "= @groupId");
             }
             else
             {
@@ -260,12 +259,15 @@ namespace Belnetia.Pridavex.Web.Controllers
                                             WHERE wr.StatusId = 3";
             if (isPcFilter)
             {
-                actualSql =
+                string groupFilter = (type == "o")
+                    ? "mt.machGroupGuid in (select machGroupGuid from machgroup where orgFK=@groupId)"
+                    : "mt.machGroupGuid = @groupId";
+                actualSql = string.Format(
                     @"SELECT COUNT(*) FROM machNameTab mt INNER JOIN belnetia.clients wr ON wr.id=mt.agentguid
-                                            WHERE mt.machGroupGuid = @groupId";
-                failSql =
+                                            WHERE {0}", groupFilter);
+                failSql = string.Format(
                     @"SELECT COUNT(*) FROM machNameTab mt INNER JOIN belnetia.clients wr ON wr.id=mt.agentguid
-                                            WHERE mt.machGroupGuid = @groupId AND wr.StatusId = 3";
+                                            WHERE {0} AND wr.StatusId = 3", groupFilter);
             }
 
             var actualActiveClientInstalls = ADOGateway.ExecuteScalarInt(actualSql,
@@ -285,13 +287,13 @@ namespace Belnetia.Pridavex.Web.Controllers
 
             #region + Total Threats Removed +
 
-            var removalCountInt = GetThreatsRemoved(groupId);
+            var removalCountInt = GetThreatsRemoved(groupId, type);
 
             #endregion
 
             #region + Get Active Threat +
 
-            var activeThreats = GetActiveThreat(groupId);
+            var activeThreats = GetActiveThreat(groupId, type);
 
             #endregion  
 
