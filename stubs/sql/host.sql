@@ -324,3 +324,22 @@ END $$;
 CREATE FUNCTION dbo.serverproperty(p_name text) RETURNS text LANGUAGE sql STABLE AS $$
     SELECT CASE WHEN lower(p_name) IN ('productversion', 'productlevel') THEN current_setting('server_version') END
 $$;
+-- Web (009) console API settings: the message engine's scheduled events (the endpoint it runs, every IntervalIncrement
+-- of its interval type), their run instances, and the interval types.
+CREATE TABLE hermes.Event (EventID serial PRIMARY KEY, EventDesc citext, EventEndpoint citext, Data citext, EventIntervalTypeID int,
+    EffectiveDate timestamp, ExpirationDate timestamp, IntervalIncrement int, Active int, PartitionId numeric(26,0));
+CREATE TABLE hermes.EventInstance (EventInstanceID serial PRIMARY KEY, EventID int);
+CREATE TABLE hermes.EventInstanceHistory (EventInstanceID int, EventID int);
+CREATE VIEW hermes.vEventIntervalTypes AS
+    SELECT * FROM (VALUES (1, 'System'::citext, 'MINUTE'::citext), (2, 'System', 'HOUR')) t (EventIntervalTypeId, EventTypeDesc, IntervalTypeDesc);
+-- EXEC Hermes.AddUpdateEvent with named arguments; EventID 0 (the plug-in's only form) adds the event.
+CREATE PROCEDURE hermes.AddUpdateEvent(EventID int, EventDesc text, EventEndpoint text, Data text, DataFileSpec text,
+    EventIntervalTypeID int, EffectiveDate timestamp, ExpirationDate timestamp, IntervalIncrement int,
+    CreateOwnerCalendarEntries boolean, NotifyOwnerOnStartAndCompletion boolean, NotifySubscribersOnCompletion boolean,
+    OwnerUserName text, OwnerCoveredPAssword text, StartNotificationNote text, CompletionNotificationNote text,
+    SuspenseIntervalTypeID int, SuspenseIntervalIncrement int, SuspenseExpirationEventID int, SuspenseExpirationNote text,
+    ErrorEventID int, errorNote text, PreparationEventID int, PreparationEventData text, Active boolean, UpdatedBy text,
+    OrgCalendarScheduleID int, RunCount int, PartitionId numeric) LANGUAGE sql AS $$
+    INSERT INTO hermes.Event (EventDesc, EventEndpoint, Data, EventIntervalTypeID, EffectiveDate, ExpirationDate, IntervalIncrement, Active, PartitionId)
+    VALUES (EventDesc, EventEndpoint, Data, EventIntervalTypeID, EffectiveDate, ExpirationDate, IntervalIncrement, Active::int, PartitionId)
+$$;

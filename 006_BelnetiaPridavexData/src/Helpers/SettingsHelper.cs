@@ -436,7 +436,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 
 					// When no row exists yet, the enabled-only insert creates a row with no
 					// credentials.
-					sql = @"if not exists(select 1 from belnetia.PortalSsoSettings where kaseyaadminid=@adminId)
+					sql = @"if not exists(select 1 from belnetia.PortalSsoSettings where PridavexAdminId=@adminId)
 	                                BEGIN
 		                                INSERT INTO [belnetia].[portalssosettings] ([PridavexAdminId], [ssoEnabled])
 		                                VALUES (@adminId, @ssoEnabled)
@@ -445,7 +445,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 	                                BEGIN
 		                                UPDATE belnetia.portalssosettings SET
                                                 ssoenabled = @ssoEnabled
-                                        WHERE kaseyaadminid = @adminId
+                                        WHERE PridavexAdminId = @adminId
 	                                END";
 				}
 				else
@@ -457,7 +457,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 					ADOGateway.CreateParameter("@password", DbType.String, crypto.Encrypt(ssoSettings.Password)),
 					ADOGateway.CreateParameter("@ssoEnabled", DbType.Int32, ssoSettings.SsoEnabled) };
 
-					sql = @"if not exists(select 1 from belnetia.PortalSsoSettings where kaseyaadminid=@adminId)
+					sql = @"if not exists(select 1 from belnetia.PortalSsoSettings where PridavexAdminId=@adminId)
 	                                BEGIN
 		                                INSERT INTO [belnetia].[portalssosettings] ([PridavexAdminId], [UserName], [Password], [ssoEnabled])
 		                                VALUES (@adminId, @userName, @password, @ssoEnabled)
@@ -468,7 +468,7 @@ namespace Belnetia.Pridavex.Data.Helpers
                                                 username = @userName,
                                                 password = @password,
                                                 ssoenabled = @ssoEnabled
-                                        WHERE kaseyaadminid = @adminId
+                                        WHERE PridavexAdminId = @adminId
 	                                END";
 				}
 
@@ -1034,14 +1034,14 @@ namespace Belnetia.Pridavex.Data.Helpers
 			{
 				var crypto = new Crypto();
 				var adoParms = new[] { ADOGateway.CreateParameter("@adminId", DbType.Int32, adminId) };
-				var dt = ADOGateway.FillDataTable(@"select kaseyaadminid, username, password, isnull(ssoenabled, 0) as ssoenabled from belnetia.portalssosettings 
-                                where kaseyaadminid=@adminId", adoParms);
+				var dt = ADOGateway.FillDataTable(@"select PridavexAdminId, username, password, isnull(ssoenabled, 0) as ssoenabled from belnetia.portalssosettings 
+                                where PridavexAdminId=@adminId", adoParms);
 
 				if (dt.Rows.Count > 0)
 				{
 					PortalSsoSettings settings = new PortalSsoSettings
 					{
-						PridavexAdminId = Convert.ToInt32(dt.Rows[0]["kaseyaadminid"]),
+						PridavexAdminId = Convert.ToInt32(dt.Rows[0]["PridavexAdminId"]),
 						Password = includePassword || testCredentials ? crypto.Decrypt(dt.Rows[0]["password"].ToString()) : null,
 						UserName = crypto.Decrypt(dt.Rows[0]["username"].ToString()),
 						SsoEnabled = Convert.ToInt32(dt.Rows[0]["ssoenabled"])
@@ -1189,7 +1189,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 			try
 			{
 				var adoParms = new[] { ADOGateway.CreateParameter("@adminId", DbType.Int32, adminId) };
-				ADOGateway.ExecuteNonQuery(@"DELETE FROM belnetia.PortalSsoSettings WHERE kaseyaadminid=@adminId", adoParms);
+				ADOGateway.ExecuteNonQuery(@"DELETE FROM belnetia.PortalSsoSettings WHERE PridavexAdminId=@adminId", adoParms);
 
 				string logMessage = string.Format("Successfully Deleted Admin Belnetia Console Settings for: {0}", adminId);
 				Logger.Debug(logMessage);

@@ -271,8 +271,8 @@ namespace Belnetia.Pridavex.Web.Controllers
 				var settingsHelper = new SettingsHelper();
 
 				PortalApiSettings dbResult = settingsHelper.GetBelnetiaApiSettings(authInfo.PartitionId, false);
-				// Success reflects only whether a record was found, so a partition without API
-				// settings yields Success = false and no exception.
+				// A partition without API settings gets empty defaults (CredStatus "disabled"),
+				// without its secret and password.
 				return new ResultInfo<PortalApiSettings>(dbResult, dbResult != null);
 			}
 			catch (Exception exc)

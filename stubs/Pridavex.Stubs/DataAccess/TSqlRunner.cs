@@ -132,7 +132,7 @@ namespace Pridavex.Commons.DataAccess.ADO
                         if (c.IsP("(")) d++; else if (c.IsP(")")) d--;
                         else if (d == 0 && c.Is("from")) list = false;
                         if (list && d == 0 && c.Kind == TokKind.Var && i + 1 < sa.Toks.Count && sa.Toks[i + 1].IsP("=") && (sa.Toks[i - 1].Is("select") || sa.Toks[i - 1].IsP(",") || sa.Toks[i - 1].IsP(")") || sa.Toks[i - 1].Kind == TokKind.Num))
-                        { targets.Add(c.Text); i++; continue; }
+                        { targets.Add(c.Text); i++; if (i + 1 < sa.Toks.Count) sa.Toks[i + 1].Space = true; continue; } // @v=x: x apart from SELECT
                         toks.Add(c);
                     }
                     var dt = Query(toks, false, false);
