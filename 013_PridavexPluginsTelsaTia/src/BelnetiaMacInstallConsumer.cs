@@ -9,6 +9,7 @@ using Pridavex.Plugins.TelsaTia.Models;
 using Microsoft.SqlServer.Server;
 using NLog;
 using Belnetia.Pridavex.Data;
+using DataTasks = Belnetia.Pridavex.Data.DataTasks; // 006 and 013 Helpers both have a DataTasks; the data layer's, as the uninstall consumers use
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Globalization;

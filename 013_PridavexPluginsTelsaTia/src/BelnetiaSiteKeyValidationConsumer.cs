@@ -5,7 +5,7 @@ using Pridavex.Plugins.TelsaTia.Models;
 using Belnetia.Pridavex.Common;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
-using Belnetia.Pridavex.Model.Domain.Client;
+using static Belnetia.Pridavex.Model.Domain.Client;
 
 namespace Pridavex.Plugins.TelsaTia
 {

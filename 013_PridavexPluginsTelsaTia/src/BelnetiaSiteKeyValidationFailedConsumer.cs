@@ -6,7 +6,7 @@ using Pridavex.Commons.DataAccess.ADO;
 using Pridavex.Plugins.TelsaTia.Models;
 using NLog;
 using Belnetia.Pridavex.Data;
-using Belnetia.Pridavex.Model.Domain.Client;
+using static Belnetia.Pridavex.Model.Domain.Client;
 using Belnetia.Pridavex.Data.Helpers;
 
 

@@ -7,7 +7,7 @@ using Pridavex.Commons.Utility.Paths;
 using Pridavex.Plugins.TelsaTia.Models;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
-using Belnetia.Pridavex.Model.Domain.Client;
+using static Belnetia.Pridavex.Model.Domain.Client;
 
 namespace Pridavex.Plugins.TelsaTia
 {

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using Pridavex.Commons.DataAccess.ADO;
 
 using Belnetia.Pridavex.Utlity.Helpers;
+using Belnetia.Pridavex.Common;
 using Belnetia.Pridavex.Common.Managers;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
@@ -66,6 +67,9 @@ namespace Pridavex.Plugins.TelsaTia
             return applePlist;
         }
 
+        /// <summary>The status file's report; ProcessRegistry reads the Windows form.</summary>
+        protected virtual ApplePlist ParseStatus(string file) => ParsePlistStatus(file);
+
         /// <summary>
         /// Returns true only when every database write has run; any exception, or a missing file,
         /// records data status 101 for the agent instead of 100.
@@ -75,7 +79,7 @@ namespace Pridavex.Plugins.TelsaTia
             bool returnedResult = false;
             try
             {
-                ApplePlist applePlist = ParsePlistStatus(file);
+                ApplePlist applePlist = ParseStatus(file);
                 if (applePlist == null)
                 {
                     BelnetiaHelper.SetDataStatus(agentGuid, 101, 1m);

@@ -12,7 +12,7 @@ using System.IO;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
 using Belnetia.Pridavex.Alerts;
-using Belnetia.Pridavex.Model.Domain.Client;
+using static Belnetia.Pridavex.Model.Domain.Client;
 
 namespace Pridavex.Plugins.TelsaTia
 {

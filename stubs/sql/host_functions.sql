@@ -68,6 +68,11 @@ CREATE OR REPLACE FUNCTION dbo.datediff(part text, a timestamp, b timestamp) RET
 DO $$ BEGIN
   CREATE OPERATOR dbo.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+-- A string compared with a number is converted to the number, as in T-SQL.
+CREATE OR REPLACE FUNCTION dbo.citext_eq_numeric(a citext, b numeric) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'select a::text::numeric = b';
+DO $$ BEGIN
+  CREATE OPERATOR dbo.= (LEFTARG = citext, RIGHTARG = numeric, FUNCTION = dbo.citext_eq_numeric);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
 
 -- Catalog views and functions the schema scripts test (names compare case-insensitively).
 CREATE OR REPLACE VIEW dbo.sysobjects AS

@@ -99,6 +99,15 @@ namespace Belnetia.Pridavex.Model.Domain
             public const string SiteKeyInvalidStatus = "apiDataErrorSiteKeyInvalid";
 
             /// <summary>
+            /// The StatusId values that the site key and uninstall results test or set.
+            /// </summary>
+            public enum SubStatusIds
+            {
+                EndpointOk = StatusId_Installed,
+                EndpointRemovalFailedId = StatusId_UninstallFailure
+            }
+
+            /// <summary>
             /// parses a status text
             /// </summary>
             /// <param name="statusText"></param>
