@@ -35,7 +35,7 @@ namespace Pridavex.Plugins.TelsaTia
             RequestData reqDataObj = Deserializer.DeserializeToRequestDataObject(hermes.MTTransaction.Request.Data);
             reqDataObj.PartitionId = SQLHelper.GetAgentPartitionId(reqDataObj.AgentGuid);
 
-            string pathLogFile = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\webrootinstall.log", reqDataObj.AgentGuid));
+            string pathLogFile = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\belnetiainstall.log", reqDataObj.AgentGuid));
             string pathWasInstalled = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\wasInstalled.log", reqDataObj.AgentGuid));
             string pathIsInstalled = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\isInstalled.log", reqDataObj.AgentGuid));
 

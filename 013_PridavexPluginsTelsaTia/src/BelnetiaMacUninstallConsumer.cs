@@ -32,7 +32,7 @@ namespace Pridavex.Plugins.TelsaTia
             RequestData reqDataObj = Deserializer.DeserializeToRequestDataObject(hermes.MTTransaction.Request.Data);
             reqDataObj.PartitionId = SQLHelper.GetAgentPartitionId(reqDataObj.AgentGuid);
 
-            string pathLogFile = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\webrootuninstall.log", reqDataObj.AgentGuid));
+            string pathLogFile = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\belnetiauninstall.log", reqDataObj.AgentGuid));
             Logger.Debug("Start - Uninstall log consumer for agent[{0}]", reqDataObj.AgentGuid);
             try
             {

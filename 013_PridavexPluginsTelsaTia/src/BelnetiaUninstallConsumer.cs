@@ -57,7 +57,7 @@ namespace Pridavex.Plugins.TelsaTia
                 reqDataObj.PartitionId = SQLHelper.GetAgentPartitionId(reqDataObj.AgentGuid);
                 string profilesFolder = PridavexPaths.GetPathUserProfiles();
                 string sourceFile = Path.Combine(profilesFolder,
-                    $"{reqDataObj.AgentGuid}\\getfiles\\belnetia\\webrootuninstall.log");
+                    $"{reqDataObj.AgentGuid}\\getfiles\\belnetia\\belnetiauninstall.log");
 
                 Logger.Debug("Start - Uninstall log consumer for agent[{0}]", reqDataObj.AgentGuid);
                 try

@@ -73,6 +73,11 @@ CREATE OR REPLACE FUNCTION dbo.citext_eq_numeric(a citext, b numeric) RETURNS bo
 DO $$ BEGIN
   CREATE OPERATOR dbo.= (LEFTARG = citext, RIGHTARG = numeric, FUNCTION = dbo.citext_eq_numeric);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+-- LIKE on a number matches its text, as in T-SQL.
+CREATE OR REPLACE FUNCTION dbo.int_like(a int, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'select a::text LIKE b';
+DO $$ BEGIN
+  CREATE OPERATOR dbo.~~ (LEFTARG = int, RIGHTARG = text, FUNCTION = dbo.int_like);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
 
 -- Catalog views and functions the schema scripts test (names compare case-insensitively).
 CREATE OR REPLACE VIEW dbo.sysobjects AS
