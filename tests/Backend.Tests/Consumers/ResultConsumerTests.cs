@@ -37,7 +37,11 @@ namespace Backend.Tests.Consumers
             new MonitorAlertRepo().UpsertMonitorAlertProfile(1, profile);
         }
 
-        public void Dispose() { if (Directory.Exists(_profiles)) Directory.Delete(_profiles, true); }
+        public void Dispose()
+        {
+            ADOGateway.ExecuteNonQuery("delete from serverInfo");
+            if (Directory.Exists(_profiles)) Directory.Delete(_profiles, true);
+        }
 
         static bool Run(string consumer, int agent, string rows = "") => Hermes.Runner.Create("belnetia.TelsaTia." + consumer,
             $"<rows><kServerRow name=\"agentGuid\" value=\"{agent}\"/>{rows}</rows>").Process();
