@@ -9,6 +9,7 @@ using Pridavex.Plugins.TelsaTia.Models;
 using Microsoft.SqlServer.Server;
 using NLog;
 using Belnetia.Pridavex.Data;
+using DataTasks = Belnetia.Pridavex.Data.DataTasks; // 006 and 013 Helpers both have a DataTasks; the data layer's, as the uninstall consumers use
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Globalization;
@@ -34,7 +35,7 @@ namespace Pridavex.Plugins.TelsaTia
             RequestData reqDataObj = Deserializer.DeserializeToRequestDataObject(hermes.MTTransaction.Request.Data);
             reqDataObj.PartitionId = SQLHelper.GetAgentPartitionId(reqDataObj.AgentGuid);
 
-            string pathLogFile = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\webrootinstall.log", reqDataObj.AgentGuid));
+            string pathLogFile = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\belnetiainstall.log", reqDataObj.AgentGuid));
             string pathWasInstalled = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\wasInstalled.log", reqDataObj.AgentGuid));
             string pathIsInstalled = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\isInstalled.log", reqDataObj.AgentGuid));
 

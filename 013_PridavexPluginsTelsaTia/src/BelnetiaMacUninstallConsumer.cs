@@ -11,6 +11,7 @@ using Pridavex.Plugins.TelsaTia.Models;
 using Microsoft.SqlServer.Server;
 using NLog;
 using Belnetia.Pridavex.Data;
+using DataTasks = Belnetia.Pridavex.Data.DataTasks; // 006 and 013 Helpers both have a DataTasks; the data layer's sets the status text too
 
 namespace Pridavex.Plugins.TelsaTia
 {
@@ -31,7 +32,7 @@ namespace Pridavex.Plugins.TelsaTia
             RequestData reqDataObj = Deserializer.DeserializeToRequestDataObject(hermes.MTTransaction.Request.Data);
             reqDataObj.PartitionId = SQLHelper.GetAgentPartitionId(reqDataObj.AgentGuid);
 
-            string pathLogFile = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\webrootuninstall.log", reqDataObj.AgentGuid));
+            string pathLogFile = Path.Combine(PridavexPaths.GetPathUserProfiles(), string.Format("{0}\\getfiles\\belnetia\\belnetiauninstall.log", reqDataObj.AgentGuid));
             Logger.Debug("Start - Uninstall log consumer for agent[{0}]", reqDataObj.AgentGuid);
             try
             {

@@ -68,6 +68,16 @@ CREATE OR REPLACE FUNCTION dbo.datediff(part text, a timestamp, b timestamp) RET
 DO $$ BEGIN
   CREATE OPERATOR dbo.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+-- A string compared with a number is converted to the number, as in T-SQL.
+CREATE OR REPLACE FUNCTION dbo.citext_eq_numeric(a citext, b numeric) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'select a::text::numeric = b';
+DO $$ BEGIN
+  CREATE OPERATOR dbo.= (LEFTARG = citext, RIGHTARG = numeric, FUNCTION = dbo.citext_eq_numeric);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+-- LIKE on a number matches its text, as in T-SQL.
+CREATE OR REPLACE FUNCTION dbo.int_like(a int, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'select a::text LIKE b';
+DO $$ BEGIN
+  CREATE OPERATOR dbo.~~ (LEFTARG = int, RIGHTARG = text, FUNCTION = dbo.int_like);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
 
 -- Catalog views and functions the schema scripts test (names compare case-insensitively).
 CREATE OR REPLACE VIEW dbo.sysobjects AS
