@@ -44,11 +44,11 @@ namespace Belnetia.Pridavex.Tasks.Jobs
                     }
                 }
 
+                // This list starts as every cached id. Ids that are found again for any pair are
+                // removed from it, so whatever remains is stale.
+                var cachedEndpointsIds = helper.GetAll(-1);
                 foreach (var item in listDuplicateMachineIds)
                 {
-                    // This list starts as every cached id in the partition. Ids that are found
-                    // again are removed from it, so whatever remains is stale.
-                    var cachedEndpointsIds = helper.GetAll(item.PartitionId);
 
                     // Find EndPoints with a given MIDs
                     var endpoints = midHealthCheckHelper.GetEndPointsFromMids(item.DeviceMID, item.InstanceMID, item.PartitionId);
@@ -70,15 +70,13 @@ namespace Belnetia.Pridavex.Tasks.Jobs
                             Logger.Error(ex, "Failed to add {0} to duplicateMidEndpoints; error: {1}", endpoint.Id, ex);
                         }
                     }
+                }
 
-                    // Remove endpoint from DuplicateMidEndpoints table
-                    foreach (var endpointId in cachedEndpointsIds)
-                    {
-                        // Deletes entries that no longer share this MID pair. If several pairs
-                        // exist in one partition, each pass deletes the ids that were not found
-                        // for its own pair.
-                        helper.Delete(endpointId, item.PartitionId);
-                    }
+                // Remove endpoint from DuplicateMidEndpoints table
+                foreach (var endpointId in cachedEndpointsIds)
+                {
+                    // Deletes entries that no longer share any MID pair.
+                    helper.Delete(endpointId);
                 }
 
                 Logger.Info("Finished MID Collisions HealthCheck Task...");

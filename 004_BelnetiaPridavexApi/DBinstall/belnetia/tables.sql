@@ -17,7 +17,6 @@ IF OBJECT_ID(N'belnetia.ClientStatus') IS NULL
 CREATE TABLE belnetia.ClientStatus (
     Id uniqueidentifier NOT NULL PRIMARY KEY,
     ClientId numeric(26,0),
-    PartitionId numeric(26,0),
     GroupGuid numeric(26,0),
     EventDate datetime,
     DaysRemaining int,
