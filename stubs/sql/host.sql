@@ -242,7 +242,7 @@ CREATE TABLE dbo.viewDef (
 CREATE FUNCTION dbo.viewDef_filterView() RETURNS trigger LANGUAGE plpgsql AS $$
 BEGIN
     EXECUTE format('CREATE OR REPLACE VIEW dbo.fvFilterView%s AS
-        SELECT m.agentGuid FROM dbo.machNameTab m JOIN dbo.viewDef v ON v.viewId = %s
+        SELECT m.agentGuid, m.displayName, m.partitionId FROM dbo.machNameTab m JOIN dbo.viewDef v ON v.viewId = %s
         WHERE (v.useMachFil = 0 OR m.displayName LIKE replace(v.overMachFil, ''*'', ''%%'') || ''%%'')
           AND (v.useGroupFil = 0 OR m.groupName = v.groupIdFil OR m.groupName LIKE v.groupIdFil || ''.%%'')', NEW.viewId, NEW.viewId);
     RETURN NEW;

@@ -104,5 +104,7 @@ CREATE OR REPLACE VIEW information_schema_ci.tables AS
 CREATE OR REPLACE VIEW information_schema_ci.columns AS
   SELECT table_schema::citext AS table_schema, table_name::citext AS table_name, column_name::citext AS column_name,
          data_type::citext AS data_type FROM information_schema.columns;
+CREATE OR REPLACE VIEW information_schema_ci.views AS
+  SELECT table_schema::citext AS table_schema, table_name::citext AS table_name FROM information_schema.views;
 CREATE OR REPLACE VIEW information_schema_ci.routines AS
   SELECT routine_schema::citext AS routine_schema, routine_name::citext AS routine_name, routine_type::citext AS routine_type FROM information_schema.routines;
