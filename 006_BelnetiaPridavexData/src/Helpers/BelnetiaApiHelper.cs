@@ -133,7 +133,6 @@ namespace Belnetia.Pridavex.Data.Helpers
                 var e = JsonConvert.DeserializeObject<Endpoint>(new ApiRequest().RunUnityGet(partitionId, $"service/api/console/gsm/{gsmKey}/sites/{siteId}/endpoints/{endpoint.EndpointId}"));
                 var parameters = new List<DbParameter>
                 {
-                    Column("PartitionId", DbType.Decimal, partitionId),
                     Column("DaysRemaining", DbType.Int32, e.ExtendedInfo.DaysRemaining),
                     Column("ExpirationDate", DbType.DateTime, e.ExtendedInfo.ExpirationDate),
                     Column("IsExpired", DbType.Int32, e.ExtendedInfo.IsExpired),
@@ -217,7 +216,7 @@ END", parameters.ToArray());
         public void UpdateEndpointPolicy(EndpointSummary endpoint, decimal partitionId)
         {
             ADOGateway.ExecuteNonQuery(@"UPDATE belnetia.ClientStatus SET PolicyId=@policyId, PolicyName=@policyName
-WHERE PartitionId=@partitionId AND HostName=@hostName", new[]
+WHERE ClientId IN (SELECT Id FROM belnetia.Clients WHERE PartitionId=@partitionId) AND HostName=@hostName", new[]
             {
                 ADOGateway.CreateParameter("@policyId", DbType.String, endpoint.PolicyId),
                 ADOGateway.CreateParameter("@policyName", DbType.String, endpoint.PolicyName),
