@@ -163,7 +163,7 @@ namespace Backend.Tests.Consumers
         public void MissingStatusFileSetsDataStatus101AndQueuesAlert6204()
         {
             Client(101, 2);
-            ADOGateway.ExecuteNonQuery("insert into belnetia.ClientStatus (Id, ClientId, PartitionId, EventDate) values (newid(), 101, 1, getutcdate())");
+            ADOGateway.ExecuteNonQuery("insert into belnetia.ClientStatus (Id, ClientId, EventDate) values (newid(), 101, getutcdate())");
             Assert.True(Run("BelnetiaRegistryStatusConsumer", 101));
             Assert.Equal("101", Q("select DataStatus from belnetia.ClientStatus"));
             Assert.Equal("101", Q("select AgentGuid from belnetia.AlertJobQueue where AlertId = 6204"));

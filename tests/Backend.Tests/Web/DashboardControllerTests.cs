@@ -23,8 +23,8 @@ namespace Backend.Tests.Web
                 insert into machGroup (machGroupGuid, groupName, orgFK, partitionId) values (100, 'a', 10, 1), (101, 'a.sub', 10, 1), (110, 'b', 11, 1);
                 insert into machNameTab (agentGuid, machName, machGroupGuid, partitionId) values (500, 'pc1', 101, 1), (501, 'pc2', 110, 1), (502, 'pc3', 100, 1), (503, 'pc4', 101, 1);
                 insert into belnetia.clients (id, partitionId, statusId) values (500, 1, 2), (501, 1, 3), (502, 1, 3);
-                insert into belnetia.ClientStatus (id, clientId, partitionId, groupGuid, threatsRemoved, activeThreats) values
-                    (gen_random_uuid(), 500, 1, 101, 4, 1), (gen_random_uuid(), 501, 1, 110, 2, 3), (gen_random_uuid(), 502, 1, 100, 6, 0);
+                insert into belnetia.ClientStatus (id, clientId, groupGuid, threatsRemoved, activeThreats) values
+                    (gen_random_uuid(), 500, 101, 4, 1), (gen_random_uuid(), 501, 110, 2, 3), (gen_random_uuid(), 502, 100, 6, 0);
                 insert into belnetia.DashboardStats (statId, eventTime, value, partitionId, groupGuid) values
                     (2, '2026-01-01', 1, 1, 101), (2, '2026-01-02', 3, 1, 101), (2, '2026-01-02', 5, 1, 110), (2, '2026-01-01', 2, 1, 100),
                     (7, '2026-01-02', 4, 1, 101), (8, '2026-01-02', 2, 1, 110), (3, '2026-01-02', 1, 1, 110), (10, '2026-01-02', 9, 1, 101)");
