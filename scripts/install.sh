@@ -15,8 +15,8 @@ cp 012_BelnetiaRMMQScheduler/config/*.xml 013_PridavexPluginsTelsaTia/config/*.c
 for dll in 0*/bin/Debug/net48/*.dll; do case "$dll" in 012_*) ;; *) cp "$dll" "$ROOT/Web/Belnetia/bin/" ;; esac; done
 # The message engine's stand-in (runner of the message consumers, scripts/consumer.sh) beside the plug-in's assemblies.
 cp stubs/Hermes/bin/Debug/net48/Hermes.exe "$ROOT/Web/Belnetia/bin/"
-# The data layer's settings, with the console API pointing at the stand-in's port.
-sed "s#http://127.0.0.1:8210#http://127.0.0.1:$BELNETIA_CONSOLE_PORT#" 006_BelnetiaPridavexData/bin/Debug/net48/Belnetia.Pridavex.Data.dll.config \
+# The data layer's settings, with the console API and the metrics server pointing at the stand-ins' ports.
+sed -e "s#http://127.0.0.1:8210#http://127.0.0.1:$BELNETIA_CONSOLE_PORT#" -e "s#http://127.0.0.1:8310#http://127.0.0.1:$BELNETIA_METRICS_PORT#" 006_BelnetiaPridavexData/bin/Debug/net48/Belnetia.Pridavex.Data.dll.config \
     > "$ROOT/Web/Belnetia/bin/Belnetia.Pridavex.Data.dll.config"
 cp 004_BelnetiaPridavexApi/Global.asax 004_BelnetiaPridavexApi/Web.config "$ROOT/Web/Belnetia/"
 cp -r 009_BelnetiaPridavexWeb/Views "$ROOT/Web/Belnetia/"

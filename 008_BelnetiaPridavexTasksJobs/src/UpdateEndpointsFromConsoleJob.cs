@@ -43,30 +43,26 @@ namespace Belnetia.Pridavex.Tasks.Jobs
                     //Check if Api PSEUDO-Valid Credentials
                     if (!settingsHelper.IsUnityApiEnabled(partitionId))
                     {
-                        // Returning here also skips every partition after this one, not just the
-                        // current partition.
                         Logger.Info("API is NOT Enabled for {0}...Finished UpdateEndpointsFromConsoleJob.", partitionId);
-                        return Task.FromResult(0);
+                        continue;
                     }
 
 					Logger.Info("API is Enabled for {0}.", partitionId);
 
                     //Get GSM
 					var gsmKey = settingsHelper.GetGsmKey(partitionId);
-                    // A missing key ends the whole job silently, with no log entry, and also skips
-                    // the remaining partitions.
+                    // A missing key skips the partition silently, with no log entry.
                     if (string.IsNullOrEmpty(gsmKey))
                     {
-                        return Task.FromResult(0);
+                        continue;
                     }
 
                     //Get Site List
 					var siteList = portalInfoHelper.GetSiteIdList(partitionId);
-                    // A null site list likewise ends the job for all remaining partitions.
                     if (siteList == null)
                     {
                         Logger.Info("No Sites have been found...Finished UpdateEndpointsFromConsoleJob.");
-                        return Task.FromResult(0);
+                        continue;
                     }
 
 					Logger.Debug("Started updating endpoints for all sites [{0}] of partition[{1}]", siteList.Count, partitionId);

@@ -343,3 +343,5 @@ CREATE PROCEDURE hermes.AddUpdateEvent(EventID int, EventDesc text, EventEndpoin
     INSERT INTO hermes.Event (EventDesc, EventEndpoint, Data, EventIntervalTypeID, EffectiveDate, ExpirationDate, IntervalIncrement, Active, PartitionId)
     VALUES (EventDesc, EventEndpoint, Data, EventIntervalTypeID, EffectiveDate, ExpirationDate, IntervalIncrement, Active::int, PartitionId)
 $$;
+-- Jobs (008) product metrics: the host's partitions and their type ('client' for a customer's).
+CREATE TABLE dbo.partnerPartitions (partitionId numeric(26,0) PRIMARY KEY, partitionType citext);

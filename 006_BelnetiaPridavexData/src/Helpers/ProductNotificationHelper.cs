@@ -41,7 +41,7 @@ namespace Belnetia.Pridavex.Data.Helpers
           Headers = { { "Content-Type", "application/json" } },
           QueryString = { { "id", id.ToString() }, { "tk", ticks.ToString() } }
         };
-        var result = wc.DownloadString("https://metrics.example/rmm.metrics/api/notifications/getnotifications");
+        var result = wc.DownloadString(BelnetiaHelper.GetAppConfigSetting("product-notification-server-url", @"https://metrics.example/rmm.metrics/api/notifications/getnotifications", 120));
         var notifications = JsonConvert.DeserializeObject<Notifications>(result);
         wc.Dispose();
 

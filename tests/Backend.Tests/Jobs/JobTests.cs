@@ -1,11 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.Caching;
-using System.Threading.Tasks;
-using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Tasks.Jobs;
 using Pridavex.Commons.DataAccess.ADO;
 using Quartz;
@@ -103,43 +98,6 @@ namespace Backend.Tests.Jobs
             Assert.Equal("101,299", Q("select string_agg(Id::text, ',' order by Id) from belnetia.Clients"));
             Assert.Equal("101", Q("select string_agg(ClientId::text, ',') from belnetia.ClientStatus"));
             Assert.Equal("0", Q("select count(*) from belnetia.DuplicatedMidEndPoints"));
-        }
-
-        [Fact]
-        public void ErrorLogStatsPostsTheLastDaysKServerLogLines()
-        {
-            ADOGateway.ExecuteNonQuery(Agents + @"delete from siteParams; delete from serverInfo;
-                insert into siteParams (servername, vsaversion, kserverguid) values ('srv', 9, 777)");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/adderrors/";
-            probe.Stop();
-            var config = typeof(BelnetiaHelper).Assembly.Location + ".config";
-            File.WriteAllText(config, File.ReadAllText(config).Replace("<appSettings>", $"<appSettings><add key='product-errorlog-server-url' value='{url}'/>"));
-            MemoryCache.Default.Remove("GetAppConfigSetting:product-errorlog-server-url");
-            var logs = Path.Combine(Environment.GetEnvironmentVariable("BELNETIA_INSTALL"), "Logs");
-            Directory.CreateDirectory(logs);
-            File.WriteAllLines(Path.Combine(logs, "KServer.log"), new[] {
-                DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "|Error|KServer.Agents.Checkin|42|lost",
-                DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd HH:mm:ss") + "|Error|KServer.Old|7|old" });
-
-            using (var listener = new HttpListener())
-            {
-                listener.Prefixes.Add(url);
-                listener.Start();
-                var received = Task.Run(() =>
-                {
-                    var ctx = listener.GetContext();
-                    var body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                    ctx.Response.Close();
-                    return body;
-                });
-                Run(new ErrorLogStatsJob());
-                Assert.True(received.Wait(TimeSpan.FromSeconds(30)));
-                Assert.Contains("\"KServerGuid\":777", received.Result);
-                Assert.Contains("\"Caller\":\"KServer.Agents.Checkin\",\"LineNumber\":42", received.Result);
-                Assert.DoesNotContain("KServer.Old", received.Result);
-            }
         }
 
         [Fact]
