@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Runtime.Caching;
 using Belnetia.Console.Stubs;
 using Belnetia.Pridavex.Common;
 using Belnetia.Pridavex.Data;
@@ -34,18 +32,9 @@ namespace Backend.Tests.Data
         public ConsoleApiTests()
         {
             WriteData(3600);
-            var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _console = new ConsoleServer(port, _file);
+            _console = new ConsoleServer(StandIns.FreePort(), _file);
             _console.Start();
-            // The data layer's settings file, pointing at this stand-in.
-            File.WriteAllText(typeof(BelnetiaHelper).Assembly.Location + ".config",
-                $"<configuration><appSettings><add key='UnityApi-Url' value='{_console.Url}'/></appSettings></configuration>");
-            MemoryCache.Default.Remove("GetAppConfigSetting:UnityApi-Url");
-            MemoryCache.Default.Remove("wrgsmkey-1");
-            new SessionManager().ClearAuthTokenCache(1);
+            StandIns.Settings("UnityApi-Url", _console.Url);
 
             var crypto = new Crypto();
             ADOGateway.ExecuteNonQuery(@"delete from belnetia.PortalApiSettings; delete from belnetia.PortalInfo; delete from belnetia.Clients;

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.Caching;
 using Belnetia.Console.Stubs;
 using Belnetia.Metrics.Stubs;
 using Belnetia.Pridavex.Common;
@@ -28,8 +26,6 @@ namespace Backend.Tests.Jobs
             {'SiteId':'S1','EndpointId':'E2','HostName':'PC2','PolicyName':'Default','Status':" + Status + @"}],
           'Threats':[{'SiteId':'S1','EndpointId':'E1','HostName':'PC1','FileName':'new.exe','LastSeen':'NOW'},
             {'SiteId':'S1','EndpointId':'E1','HostName':'PC1','FileName':'old.exe','LastSeen':'OLD'}]}";
-        static readonly string[] Keys = { "UnityApi-Url", "UnityApi-ConsoleGetEndpoints-PageSize", "product-metrics-server-url",
-            "product-notification-server-url", "product-errorlog-server-url" };
 
         readonly string _dir = Path.Combine(Path.GetTempPath(), "jobs" + Guid.NewGuid().ToString("N"));
         readonly ConsoleServer _console;
@@ -39,15 +35,14 @@ namespace Backend.Tests.Jobs
         {
             Directory.CreateDirectory(_dir);
             File.WriteAllText(Path.Combine(_dir, "console.json"), Data.Replace("NOW", DateTime.UtcNow.AddHours(-2).ToString("o")).Replace("OLD", DateTime.UtcNow.AddDays(-10).ToString("o")));
-            _console = new ConsoleServer(FreePort(), Path.Combine(_dir, "console.json"));
+            _console = new ConsoleServer(StandIns.FreePort(), Path.Combine(_dir, "console.json"));
             _console.Start();
-            _metrics = new MetricsServer(FreePort(), Path.Combine(_dir, "notifications.json"), Path.Combine(_dir, "posts"));
+            _metrics = new MetricsServer(StandIns.FreePort(), Path.Combine(_dir, "notifications.json"), Path.Combine(_dir, "posts"));
             _metrics.Start();
             var api = _metrics.Url + "/rmm.metrics/api/";
-            var values = new[] { _console.Url, "1", api + "plugins/createplugininfo", api + "notifications/getnotifications", api + "errorlogs/adderrors" };
-            File.WriteAllText(typeof(BelnetiaHelper).Assembly.Location + ".config", "<configuration><appSettings>" +
-                string.Concat(Keys.Select((k, i) => $"<add key='{k}' value='{values[i]}'/>")) + "</appSettings></configuration>");
-            ClearCache();
+            StandIns.Settings("UnityApi-Url", _console.Url, "UnityApi-ConsoleGetEndpoints-PageSize", "1",
+                "product-metrics-server-url", api + "plugins/createplugininfo", "product-notification-server-url", api + "notifications/getnotifications",
+                "product-errorlog-server-url", api + "errorlogs/adderrors");
             var crypto = new Crypto();
             ADOGateway.ExecuteNonQuery(@"delete from belnetia.PortalApiSettings; delete from belnetia.PortalInfo; delete from belnetia.Clients;
                 delete from belnetia.ClientStatus; delete from belnetia.ThreatHistory; delete from belnetia.WrTempData; delete from userIpInfo;
@@ -61,27 +56,10 @@ namespace Backend.Tests.Jobs
                 ADOGateway.CreateParameter("@p", System.Data.DbType.String, crypto.Encrypt("p1")));
         }
 
-        static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        static void ClearCache()
-        {
-            foreach (var k in Keys) MemoryCache.Default.Remove("GetAppConfigSetting:" + k);
-            MemoryCache.Default.Remove("wrgsmkey-1");
-            new SessionManager().ClearAuthTokenCache(1);
-        }
-
         public void Dispose()
         {
             _console.Dispose();
             _metrics.Dispose();
-            ClearCache();
             Directory.Delete(_dir, true);
         }
 

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Sockets;
-using System.Runtime.Caching;
 using System.Web;
 using Belnetia.Console.Stubs;
 using Belnetia.Pridavex.Common;
@@ -30,17 +28,9 @@ namespace Backend.Tests.Web
         public ConsoleSettingsTests()
         {
             File.WriteAllText(_file, Data);
-            var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _console = new ConsoleServer(port, _file);
+            _console = new ConsoleServer(StandIns.FreePort(), _file);
             _console.Start();
-            File.WriteAllText(typeof(BelnetiaHelper).Assembly.Location + ".config",
-                $"<configuration><appSettings><add key='UnityApi-Url' value='{_console.Url}'/></appSettings></configuration>");
-            MemoryCache.Default.Remove("GetAppConfigSetting:UnityApi-Url");
-            MemoryCache.Default.Remove("wrgsmkey-1");
-            new SessionManager().ClearAuthTokenCache(1);
+            StandIns.Settings("UnityApi-Url", _console.Url);
 
             ADOGateway.ExecuteNonQuery(@"delete from siteParams; delete from appSession; delete from adminIdTab; delete from administrators;
                 delete from adminScope; delete from belnetia.PortalApiSettings; delete from belnetia.PortalSsoSettings; delete from belnetia.PortalInfo;
