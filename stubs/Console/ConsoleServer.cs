@@ -16,15 +16,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
-using System.Threading;
 using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Belnetia.Console.Stubs
 {
-    public class ConsoleServer : IDisposable
+    public class ConsoleServer : LoopbackServer
     {
         private class Token
         {
@@ -33,34 +31,15 @@ namespace Belnetia.Console.Stubs
             public DateTime Expires;
         }
 
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _dataFile;
         private readonly Dictionary<string, Token> _tokens = new Dictionary<string, Token>();
 
         /// <summary>The grant types of the tokens given, in order.</summary>
         public List<string> Grants { get; } = new List<string>();
 
-        public string Url { get; }
-
-        public ConsoleServer(int port, string dataFile)
+        public ConsoleServer(int port, string dataFile) : base(port)
         {
             _dataFile = dataFile;
-            Url = $"http://127.0.0.1:{port}";
-            _listener.Prefixes.Add(Url + "/");
-        }
-
-        public void Start()
-        {
-            _listener.Start();
-            new Thread(() =>
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = _listener.GetContext(); } catch (Exception) { return; }
-                    ThreadPool.QueueUserWorkItem(_ => Answer(context));
-                }
-            }) { IsBackground = true }.Start();
         }
 
         /// <summary>Forgets every token given, as the console does when it revokes them.</summary>
@@ -69,28 +48,23 @@ namespace Belnetia.Console.Stubs
             lock (_tokens) { _tokens.Clear(); }
         }
 
-        public void Dispose()
-        {
-            _listener.Close();
-        }
-
-        private void Answer(HttpListenerContext context)
+        protected override (int, string) Answer(HttpListenerRequest request)
         {
             int status;
             object body;
             try
             {
                 var data = JObject.Parse(File.ReadAllText(_dataFile));
-                var path = context.Request.Url.AbsolutePath.Trim('/').Split('/');
-                if (context.Request.HttpMethod == "POST" && string.Join("/", path) == "auth/token")
+                var path = request.Url.AbsolutePath.Trim('/').Split('/');
+                if (request.HttpMethod == "POST" && string.Join("/", path) == "auth/token")
                 {
                     string form;
-                    using (var reader = new StreamReader(context.Request.InputStream)) { form = reader.ReadToEnd(); }
+                    using (var reader = new StreamReader(request.InputStream)) { form = reader.ReadToEnd(); }
                     (status, body) = GrantToken(data, HttpUtility.ParseQueryString(form));
                 }
                 else
                 {
-                    (status, body) = Get(data, path, context.Request);
+                    (status, body) = Get(data, path, request);
                 }
             }
             catch (Exception ex)
@@ -98,11 +72,7 @@ namespace Belnetia.Console.Stubs
                 (status, body) = (500, Error(500, ex.Message));
             }
 
-            var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            return (status, JsonConvert.SerializeObject(body));
         }
 
         private (int, object) GrantToken(JObject data, System.Collections.Specialized.NameValueCollection form)

@@ -10,50 +10,31 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Belnetia.Console.Stubs;
 using Newtonsoft.Json.Linq;
 
 namespace Belnetia.Metrics.Stubs
 {
-    public class MetricsServer : IDisposable
+    public class MetricsServer : LoopbackServer
     {
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _dataFile;
         private readonly string _postsFolder;
         private int _posts;
 
-        public string Url { get; }
-
-        public MetricsServer(int port, string dataFile, string postsFolder)
+        public MetricsServer(int port, string dataFile, string postsFolder) : base(port)
         {
             _dataFile = dataFile;
             _postsFolder = postsFolder;
-            Url = $"http://127.0.0.1:{port}";
-            _listener.Prefixes.Add(Url + "/");
         }
 
-        public void Start()
+        public override void Start()
         {
             Directory.CreateDirectory(_postsFolder);
-            _listener.Start();
-            new Thread(() =>
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = _listener.GetContext(); } catch (Exception) { return; }
-                    ThreadPool.QueueUserWorkItem(_ => Answer(context));
-                }
-            }) { IsBackground = true }.Start();
+            base.Start();
         }
 
-        public void Dispose()
+        protected override (int, string) Answer(HttpListenerRequest request)
         {
-            _listener.Close();
-        }
-
-        private void Answer(HttpListenerContext context)
-        {
-            var request = context.Request;
             var name = request.Url.Segments[request.Url.Segments.Length - 1].Trim('/').ToLowerInvariant();
             int status = 200;
             string body = "";
@@ -88,11 +69,7 @@ namespace Belnetia.Metrics.Stubs
                 (status, body) = (ex is Newtonsoft.Json.JsonException ? 400 : 500, ex.Message);
             }
 
-            var bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            return (status, body);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Belnetia.Metrics.Stubs
             var posts = args.Length > 2 ? args[2] : Environment.GetEnvironmentVariable("BELNETIA_METRICS_POSTS");
             var server = new MetricsServer(port, dataFile, posts);
             server.Start();
-            Console.WriteLine($"metrics stand-in on {server.Url}, notifications {dataFile}, posts in {posts}");
+            System.Console.WriteLine($"metrics stand-in on {server.Url}, notifications {dataFile}, posts in {posts}");
             Thread.Sleep(Timeout.Infinite);
         }
     }
