@@ -18,14 +18,8 @@ namespace Backend.Tests.Api
         public AgentLogTests()
         {
             // admin ann, 60 minutes behind the server; day tables 2024-03-03..10 (the lookup takes 04..10)
-            ADOGateway.ExecuteNonQuery(@"delete from siteParams; delete from appSession; delete from adminIdTab; delete from administrators;
-                delete from adminScope; delete from adminDefaults; delete from serverInfo;
-                insert into siteParams (sessionPeriod, servername) values (600, 'srv');
-                insert into adminScope (id, ref) values (3, 'Master');
-                insert into adminIdTab (adminId, adminName) values (7, 'ann');
-                insert into administrators (adminName) values ('ann');
+            ADOGateway.ExecuteNonQuery(Db.AdminSession + @"delete from serverInfo; update siteParams set servername = 'srv';
                 insert into adminDefaults (adminName, tzClientMinOffset, langId) values ('ann', -60, 2);
-                insert into appSession (appSessionId, adminId, partitionId, adminScopeFK) values (1234, 7, 1, 3);
                 select createLogDayTables('2024-03-10', 8)");
         }
 

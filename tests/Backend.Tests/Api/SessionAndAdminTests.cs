@@ -16,15 +16,9 @@ namespace Backend.Tests.Api
     {
         public SessionAndAdminTests()
         {
-            ADOGateway.ExecuteNonQuery(@"delete from siteParams; delete from appSession; delete from wsSession; delete from adminIdTab;
-                delete from administrators; delete from adminScope; delete from adminDefaults; delete from adminRunNow; delete from scriptIdTab;
+            ADOGateway.ExecuteNonQuery(Db.AdminSession + @"delete from adminRunNow; delete from scriptIdTab;
                 delete from scriptThenElse; delete from scriptStatus; delete from scriptAssignment;
                 delete from belnetia.appadmindefaults; delete from belnetia.appadminwebdefaults;
-                insert into siteParams (sessionPeriod) values (600);
-                insert into adminScope (id, ref) values (3, 'Master');
-                insert into adminIdTab (adminId, adminName) values (7, 'ann');
-                insert into administrators (adminName) values ('ann');
-                insert into appSession (appSessionId, adminId, partitionId, adminScopeFK) values (1234, 7, 1, 3);
                 insert into wsSession (sessionId, appSessionId) values (98765432101234, 1234);
                 insert into scriptIdTab (scriptId, scriptName) values (12, 'Lock'), (40, 'Reboot'), (1405, 'Lock Workstation')");
             // With a context set, Mono reads config sections through the web host, which needs the app's paths.

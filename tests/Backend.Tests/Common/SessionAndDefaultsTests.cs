@@ -13,14 +13,8 @@ namespace Backend.Tests.Common
     {
         public SessionAndDefaultsTests()
         {
-            ADOGateway.ExecuteNonQuery(@"delete from siteParams; delete from appSession; delete from wsSession; delete from adminIdTab;
-                delete from administrators; delete from adminScope; delete from adminDefaults; delete from belnetia.appadminwebdefaults;
-                insert into siteParams (sessionPeriod) values (600);
-                insert into adminScope (id, ref) values (3, 'Master');
-                insert into adminIdTab (adminId, adminName) values (7, 'ann');
-                insert into administrators (adminName) values ('ann');
+            ADOGateway.ExecuteNonQuery(Db.AdminSession + @"delete from belnetia.appadminwebdefaults;
                 insert into adminDefaults (adminName, tzClientMinOffset, langId) values ('ann', -60, 2);
-                insert into appSession (appSessionId, adminId, partitionId, adminScopeFK) values (1234, 7, 1, 3);
                 insert into wsSession (sessionId, appSessionId) values (98765432101234, 1234)");
         }
 

@@ -32,14 +32,8 @@ namespace Backend.Tests.Web
             _console.Start();
             StandIns.Settings("UnityApi-Url", _console.Url);
 
-            ADOGateway.ExecuteNonQuery(@"delete from siteParams; delete from appSession; delete from adminIdTab; delete from administrators;
-                delete from adminScope; delete from belnetia.PortalApiSettings; delete from belnetia.PortalSsoSettings; delete from belnetia.PortalInfo;
+            ADOGateway.ExecuteNonQuery(Db.AdminSession + @"delete from belnetia.PortalApiSettings; delete from belnetia.PortalSsoSettings; delete from belnetia.PortalInfo;
                 delete from hermes.Event; delete from belnetia.AlertJobQueue;
-                insert into siteParams (sessionPeriod) values (600);
-                insert into adminScope (id, ref) values (3, 'Master');
-                insert into adminIdTab (adminId, adminName) values (7, 'ann');
-                insert into administrators (adminName) values ('ann');
-                insert into appSession (appSessionId, adminId, partitionId, adminScopeFK) values (1234, 7, 1, 3);
                 insert into belnetia.PortalInfo (Id, PortalKey, PartitionId, IsValid) values (newid(), 'AAAA-BBBB', 1, 0), (newid(), 'ZZZZ', 1, 1)");
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".appPath", AppContext.BaseDirectory);

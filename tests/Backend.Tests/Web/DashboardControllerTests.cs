@@ -12,14 +12,8 @@ namespace Backend.Tests.Web
     {
         public DashboardControllerTests()
         {
-            ADOGateway.ExecuteNonQuery(@"delete from siteParams; delete from appSession; delete from adminIdTab; delete from administrators;
-                delete from adminScope; delete from kasadmin.org; delete from machGroup; delete from machNameTab; delete from belnetia.clients;
+            ADOGateway.ExecuteNonQuery(Db.AdminSession + @"delete from kasadmin.org; delete from machGroup; delete from machNameTab; delete from belnetia.clients;
                 delete from belnetia.ClientStatus; delete from belnetia.DashboardStats;
-                insert into siteParams (sessionPeriod) values (600);
-                insert into adminScope (id, ref) values (3, 'Master');
-                insert into adminIdTab (adminId, adminName) values (7, 'ann');
-                insert into administrators (adminName) values ('ann');
-                insert into appSession (appSessionId, adminId, partitionId, adminScopeFK) values (1234, 7, 1, 3);
                 insert into machGroup (machGroupGuid, groupName, orgFK, partitionId) values (100, 'a', 10, 1), (101, 'a.sub', 10, 1), (110, 'b', 11, 1);
                 insert into machNameTab (agentGuid, machName, machGroupGuid, partitionId) values (500, 'pc1', 101, 1), (501, 'pc2', 110, 1), (502, 'pc3', 100, 1), (503, 'pc4', 101, 1);
                 insert into belnetia.clients (id, partitionId, statusId) values (500, 1, 2), (501, 1, 3), (502, 1, 3);

@@ -18,16 +18,10 @@ namespace Backend.Tests.Web
     {
         public WebControllerTests()
         {
-            ADOGateway.ExecuteNonQuery(@"delete from siteParams; delete from appSession; delete from adminIdTab; delete from administrators;
-                delete from adminScope; delete from kasadmin.org; delete from machGroup; delete from machNameTab; delete from agentState;
+            ADOGateway.ExecuteNonQuery(Db.AdminSession + @"delete from kasadmin.org; delete from machGroup; delete from machNameTab; delete from agentState;
                 delete from userIpInfo; delete from scriptAssignment; delete from belnetia.portalinfo; delete from belnetia.exclusionrules;
                 delete from viewdef; delete from belnetia.clients; delete from belnetia.threathistory; delete from belnetia.notifications;
                 delete from belnetia.wrtempdata; delete from belnetia.portalapisettings;
-                insert into siteParams (sessionPeriod) values (600);
-                insert into adminScope (id, ref) values (3, 'Master');
-                insert into adminIdTab (adminId, adminName) values (7, 'ann');
-                insert into administrators (adminName) values ('ann');
-                insert into appSession (appSessionId, adminId, partitionId, adminScopeFK) values (1234, 7, 1, 3);
                 insert into kasadmin.org (id, ref, partitionId) values (10, 'Acme', 1), (11, 'Beta', 1), (12, 'Other', 2);
                 insert into machGroup (machGroupGuid, groupName, parentGroupGuid, orgFK, partitionId) values
                     (100, 'acme.root', null, 10, 1), (101, 'acme.root.sub', 100, 10, 1), (110, 'beta.root', null, 11, 1);
