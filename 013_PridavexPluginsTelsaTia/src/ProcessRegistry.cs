@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Text.RegularExpressions;
 
-using Pridavex.Commons.DataAccess.ADO;
-
 using Belnetia.Pridavex.Common;
 using Belnetia.Pridavex.Common.Managers;
+using Belnetia.Pridavex.Data.Helpers;
 
 namespace Pridavex.Plugins.TelsaTia
 {
@@ -55,15 +53,7 @@ namespace Pridavex.Plugins.TelsaTia
 
                     threat.TryGetValue("EventTime", out var eventTime);
                     threat.TryGetValue("Infection", out var infection);
-                    ADOGateway.ExecuteNonQuery(@"IF NOT EXISTS (SELECT 1 FROM belnetia.ThreatHistory WHERE ClientId=@clientId AND EventTime=@eventTime AND FileName=@fileName)
-    INSERT INTO belnetia.ThreatHistory (Id, ClientId, EventTime, FileName, Infection) VALUES (NEWID(), @clientId, @eventTime, @fileName, @infection)",
-                        new[]
-                        {
-                            ADOGateway.CreateParameter("@clientId", DbType.Decimal, agentGuid),
-                            ADOGateway.CreateParameter("@eventTime", DbType.DateTime, Utility.FromUnixTime(Convert.ToInt64(eventTime))),
-                            ADOGateway.CreateParameter("@fileName", DbType.String, fileName),
-                            ADOGateway.CreateParameter("@infection", DbType.String, infection ?? "")
-                        });
+                    BelnetiaApiHelper.StoreThreat(Convert.ToDecimal(agentGuid), Utility.FromUnixTime(Convert.ToInt64(eventTime)), Convert.ToString(fileName), Convert.ToString(infection ?? ""));
                 }
 
                 return true;

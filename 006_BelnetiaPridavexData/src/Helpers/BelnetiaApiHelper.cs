@@ -296,15 +296,21 @@ WHERE cl.Id=@agentGuid", ADOGateway.CreateParameter("@agentGuid", DbType.Decimal
 
         private static bool StoreThreat(string clientId, ThreatHistory threat)
         {
+            return StoreThreat(Convert.ToDecimal(clientId), threat.LastSeen ?? threat.FirstSeen, threat.FileName, threat.MalwareGroup);
+        }
+
+        /// <summary>Stores one threat of the client in belnetia.ThreatHistory unless it is there already; true when stored.</summary>
+        public static bool StoreThreat(decimal clientId, DateTime? eventTime, string fileName, string infection)
+        {
             return ADOGateway.ExecuteNonQuery(@"IF NOT EXISTS (SELECT 1 FROM belnetia.ThreatHistory WHERE ClientId=@clientId AND EventTime=@eventTime AND FileName=@fileName)
 BEGIN
     INSERT INTO belnetia.ThreatHistory (Id, ClientId, EventTime, FileName, Infection) VALUES (NEWID(), @clientId, @eventTime, @fileName, @infection)
 END", new[]
             {
-                ADOGateway.CreateParameter("@clientId", DbType.Decimal, Convert.ToDecimal(clientId)),
-                ADOGateway.CreateParameter("@eventTime", DbType.DateTime, threat.LastSeen ?? threat.FirstSeen),
-                ADOGateway.CreateParameter("@fileName", DbType.String, threat.FileName),
-                ADOGateway.CreateParameter("@infection", DbType.String, threat.MalwareGroup),
+                ADOGateway.CreateParameter("@clientId", DbType.Decimal, clientId),
+                ADOGateway.CreateParameter("@eventTime", DbType.DateTime, eventTime),
+                ADOGateway.CreateParameter("@fileName", DbType.String, fileName),
+                ADOGateway.CreateParameter("@infection", DbType.String, infection),
             }) > 0;
         }
 
