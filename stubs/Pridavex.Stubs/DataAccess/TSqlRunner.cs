@@ -1,8 +1,8 @@
 // Part of the stand-in for the host vendor's ADOGateway: runs a parsed T-SQL batch statement by statement on
 // PostgreSQL, keeping the batch's @variables, table variables and cursors here and passing the variables to
 // each statement as parameters. A T-SQL procedure (CREATE PROCEDURE) is kept as a PostgreSQL procedure whose
-// comment holds its T-SQL; EXEC and ExecuteNonQuerySProc run that T-SQL through this runner. An inline table-valued
-// function (CREATE FUNCTION .. RETURNS TABLE AS RETURN (select ..)) becomes a PostgreSQL SQL function.
+// comment holds its T-SQL; EXEC and ExecuteNonQuerySProc run that T-SQL through this runner. A function (CREATE
+// FUNCTION .. RETURNS TABLE AS RETURN (select ..), or a scalar one with a single RETURN) becomes a PostgreSQL SQL function.
 using System;
 using System.Collections.Generic;
 using System.Data;
