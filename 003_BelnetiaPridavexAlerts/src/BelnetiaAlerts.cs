@@ -94,7 +94,7 @@ namespace Belnetia.Pridavex.Alerts
             if (alertConfig != null)
             {
                 // May return null; the null is passed on, so reading DisplayName in the helper
-                // throws, and the catch there logs it at Debug level and no alert is sent.
+                // throws, and the catch there logs it as an error and no alert is sent.
                 AgentInfo agentInfo = GetAgentInfo(agentGuid);
 
                 bool isAlertEnabled = false;
@@ -135,16 +135,16 @@ namespace Belnetia.Pridavex.Alerts
                     AlertExHelpers.AddTemplateParameter(templateParams, "ts", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
 
                     this.GenerateAlert(alertConfig.AlertId, agentInfo.AgentGuid.ToString(), templateParams, alertConfig.CreateAlarm,
-                                        alertConfig.CreateTicket, alertConfig.SendEmail, alertConfig.EmailAddresses, alertConfig.ScriptId, alertConfig.ScriptMachineId);
+                                        alertConfig.CreateTicket, alertConfig.SendEmail, alertConfig.EmailAddresses, alertConfig.RunScript ? alertConfig.ScriptId : 0, alertConfig.ScriptMachineId);
 
                     Logger.Info("Created new alert request AlertId[{0}]; Agent[{1}-{2}]", alertConfig.AlertId, agentInfo.AgentGuid, agentInfo.DisplayName);
                 }
             }
             catch (Exception ex)
             {
-                // Failures in building or sending are logged only at Debug level and not rethrown,
+                // Failures in building or sending are logged as errors and not rethrown,
                 // so the public CreateAlert never throws because of dispatch.
-                Logger.Debug("[{0}]: Error creating new alert AlertId[{1}]; Agent[{2}-{3}]; Error[{4}]", MethodBase.GetCurrentMethod().Name, alertConfig.AlertId,
+                Logger.Error("[{0}]: Error creating new alert AlertId[{1}]; Agent[{2}-{3}]; Error[{4}]", MethodBase.GetCurrentMethod().Name, alertConfig.AlertId,
                                 agentInfo != null ? agentInfo.AgentGuid : 0m, agentInfo != null ? agentInfo.DisplayName : null, ex.Message);
             }
         }
@@ -202,8 +202,8 @@ namespace Belnetia.Pridavex.Alerts
         private void GenerateAlert(int alertId, string agentGuid, TemplateParameters templateParams, bool bAlarm,
                                                                 bool bTicket, bool bEmail, string emailAddresses, int scriptId, decimal scriptAgentGuid)
         {
-            // Dispatches only if at least one action would fire; RunScript is ignored and a
-            // positive scriptId alone turns the script action on.
+            // Dispatches only if at least one action would fire; a positive scriptId (0 when the
+            // profile's RunScript is off) turns the script action on.
             if (bAlarm | bTicket | bEmail | (scriptId > 0))
             {
                 AgentAlertEx alertEx = AlertExUtil.CreateAgentAlertEx(alertId, agentGuid);

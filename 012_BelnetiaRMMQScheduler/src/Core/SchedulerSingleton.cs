@@ -65,7 +65,7 @@ namespace Belnetia.RMM.QScheduler.Core
 
 		public void Schedule(IJobDetail jobDetails, ITrigger trigger)
 		{
-			_scheduler.ScheduleJob(jobDetails, trigger);
+			_scheduler.ScheduleJob(jobDetails, trigger).GetAwaiter().GetResult();
 		}
 	}
 }

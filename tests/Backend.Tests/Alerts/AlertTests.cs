@@ -124,6 +124,12 @@ namespace Backend.Tests.Alerts
             Assert.Equal("AgentAlert", (string)alert.Attribute("class"));
             Assert.Equal("6201|101|1", string.Join("|", alert.Descendants("AlertEx").Single().Attributes().Skip(1).Select(a => a.Value)));
             Assert.Contains(alert.Descendants("TemplateParameter"), p => (string)p.Attribute("value") == "pc1.grp");
+
+            // A script configured while the profile's run-script flag is off is not run.
+            ADOGateway.ExecuteNonQuery("update belnetia.MonitorAlertProfile set scriptId = 40, runScript = 0");
+            new BelnetiaAlerts().CreateAlert(6201, 101, 1);
+            Assert.Equal(2, Sent().Count);
+            Assert.All(Sent(), a => Assert.Empty(a.Descendants("Script")));
         }
     }
 }

@@ -24,6 +24,11 @@ namespace Backend.Tests.Scheduler
         public Task Execute(IJobExecutionContext context) { Ran = true; return Task.CompletedTask; }
     }
 
+    public class TwiceJob : IJob
+    {
+        public Task Execute(IJobExecutionContext context) { return Task.CompletedTask; }
+    }
+
     public class SchedulerTests
     {
         private static XmlNode Assembly(string jobs)
@@ -59,6 +64,14 @@ namespace Backend.Tests.Scheduler
             var fallback = SchedTask.GetJobInterval(Assembly("<J><interval type=\"w\" day=\"monday\">1</interval></J>"), "J");
             Assert.Equal(DayOfWeek.Sunday, fallback.day);
             Assert.Equal(2, fallback.at.Hour);
+        }
+
+        [Fact]
+        public void SchedulingAJobWhoseIdentityExistsFails()
+        {
+            var node = Assembly("<TwiceJob><interval type=\"h\">12</interval></TwiceJob>");
+            new SchedTask(new TwiceJob()).Schedule(node);
+            Assert.Contains("TwiceJob", Assert.Throws<Exception>(() => new SchedTask(new TwiceJob()).Schedule(node)).Message);
         }
 
         [Fact]
