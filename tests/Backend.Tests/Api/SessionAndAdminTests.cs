@@ -64,6 +64,11 @@ namespace Backend.Tests.Api
             Assert.True(c.ExpireAdminSession("7", "1234").Success);
             Assert.Equal("0", Scalar("select count(*) from wsSession"));
             Assert.Equal("1", Scalar("select count(*) from appSession where sessionExpiration <= localtimestamp"));
+
+            // By cookie ("0"): the cookie session's web-service session goes too, whichever admin's sessions are expired.
+            ADOGateway.ExecuteNonQuery("insert into wsSession (sessionId, appSessionId) values (98765432106666, 1234)");
+            Assert.True(c.ExpireAdminSession("8", "0").Success);
+            Assert.Equal("0", Scalar("select count(*) from wsSession"));
         }
 
         [Fact]
