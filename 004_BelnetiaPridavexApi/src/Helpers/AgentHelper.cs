@@ -975,6 +975,10 @@ namespace Belnetia.Pridavex.Api.Helpers
                     if(relativePath.ToLowerInvariant().Contains("docs") || relativePath.ToLowerInvariant().Contains("getfiles"))
                     {
                         var agentUserProfileFolder = $"{PridavexHelper.GetUserProfilesPath()}\\{agentGuid}\\{relativePath}";
+                        if (!IsInFolder(agentUserProfileFolder, $"{PridavexHelper.GetUserProfilesPath()}\\{agentGuid}"))
+                        {
+                            return dirContentsResult;
+                        }
                         dirContentsResult.UserProfilesPhysicalPath = agentUserProfileFolder;
 
                         if (Directory.Exists(agentUserProfileFolder))
@@ -1031,7 +1035,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             var agentUserProfileFolder = $"{PridavexHelper.GetUserProfilesPath()}\\{agentGuid}\\{relativePath}";
             var itemToDeletePhysicalPath = $"{agentUserProfileFolder}\\{itemToDelete}";
 
-            if (Directory.Exists(agentUserProfileFolder))
+            if (Directory.Exists(agentUserProfileFolder) && IsInFolder(itemToDeletePhysicalPath, $"{PridavexHelper.GetUserProfilesPath()}\\{agentGuid}"))
             {
                 if (itemToDelete.IndexOf(".", StringComparison.Ordinal) >= 0)
                 {
@@ -1079,6 +1083,15 @@ namespace Belnetia.Pridavex.Api.Helpers
                 resultInfo.LogMessage = string.Format("Could not delete item [{0}]", itemToDeletePhysicalPath);
             }
             return resultInfo;
+        }
+
+        /// <summary>
+        /// True when path, with its "." and ".." segments resolved, lies below folder.
+        /// </summary>
+        private static bool IsInFolder(string path, string folder)
+        {
+            var root = Path.GetFullPath(folder.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
         private static void DeleteDirectory(string targetDir)
