@@ -528,7 +528,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                     ui.ipAddress, ui.macAddr from vAgentLabel va
                     JOIN machNameTab mt ON mt.agentGuid = va.agentGuid {groupFilter} {viewJoin}
                     JOIN userIpInfo ui ON ui.agentGuid = va.agentGuid
-                    WHERE mt.partitionId=@partitionId";
+                    WHERE mt.partitionId=1";
             if (!string.IsNullOrEmpty(search))
             {
                 query += @" AND (mt.displayName like @displayName OR ui.computerName like @computerName OR ui.osType like @osType OR ui.osInfo like @osInfo OR ui.IpAddress like @ipAddress)";
@@ -901,6 +901,15 @@ namespace Belnetia.Pridavex.Api.Controllers
                 {
                     LogMessage = sessionInfo.SessionInfo
                 };
+            }
+
+            var parameters = new DbParameter[3];
+            parameters[0] = ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, Convert.ToDecimal(agentFiles.AgentGuid));
+            parameters[1] = ADOGateway.CreateParameter("@partitionId", DbType.Decimal, sessionInfo.PartitionId);
+            parameters[2] = ADOGateway.CreateParameter("@scopeName", DbType.String, sessionInfo.ScopeName);
+            if (ADOGateway.ExecuteScalarInt("select count(*) from dbo.fn_GetScopedMachinesForFilter( @partitionId, @scopeName, NULL ) sc where sc.agentGuid = @agentGuid", parameters) == 0)
+            {
+                return new ResultInfo { Success = false, LogMessage = string.Format("Agent [{0}] is not in the session's scope", agentFiles.AgentGuid) };
             }
 
             var ah = new AgentHelper();

@@ -119,7 +119,7 @@ namespace Backend.Tests.Api
         }
 
         [Fact]
-        public void DeleteFileAndFolderInUserProfile()
+        public void DeleteFileAndFolderInUserProfileOfAnAgentInScope()
         {
             var root = Path.Combine(Path.GetTempPath(), "profiles" + Guid.NewGuid().ToString("N"));
             var docs = Path.Combine(root, Agent, "docs");
@@ -127,6 +127,12 @@ namespace Backend.Tests.Api
             File.WriteAllText(Path.Combine(docs, "a.txt"), "a");
             File.WriteAllText(Path.Combine(docs, "old", "sub", "b.txt"), "b");
             ADOGateway.ExecuteNonQuery("insert into serverInfo values ('srv', @p)", ADOGateway.CreateParameter("@p", System.Data.DbType.String, root));
+            // The agent in ann's partition 1, agent 555 in partition 2.
+            ADOGateway.ExecuteNonQuery($@"delete from machGroup; delete from machNameTab; insert into machGroup (machGroupGuid, partitionId) values (100, 1), (200, 2);
+                insert into machNameTab (agentGuid, machGroupGuid, partitionId) values ({Agent}, 100, 1), (555, 200, 2)");
+            var other = Path.Combine(root, "555", "docs", "c.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(other));
+            File.WriteAllText(other, "c");
             try
             {
                 var file = _c.DeleteUserProfileItem(new AgentDeleteFile { AgentGuid = Agent, RelativePath = "docs", ItemToDelete = "a.txt" }, "1234");
@@ -135,6 +141,8 @@ namespace Backend.Tests.Api
                 Assert.True(dir.Success, dir.LogMessage);
                 Assert.Empty(Directory.GetFileSystemEntries(docs));
                 Assert.False(_c.DeleteUserProfileItem(new AgentDeleteFile { AgentGuid = Agent, RelativePath = "docs", ItemToDelete = "old" }, "1234").Success);
+                Assert.False(_c.DeleteUserProfileItem(new AgentDeleteFile { AgentGuid = "555", RelativePath = "docs", ItemToDelete = "c.txt" }, "1234").Success);
+                Assert.True(File.Exists(other));
             }
             finally { Directory.Delete(root, true); }
         }
