@@ -528,7 +528,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                     ui.ipAddress, ui.macAddr from vAgentLabel va
                     JOIN machNameTab mt ON mt.agentGuid = va.agentGuid {groupFilter} {viewJoin}
                     JOIN userIpInfo ui ON ui.agentGuid = va.agentGuid
-                    WHERE mt.partitionId=1";
+                    WHERE mt.partitionId=@partitionId";
             if (!string.IsNullOrEmpty(search))
             {
                 query += @" AND (mt.displayName like @displayName OR ui.computerName like @computerName OR ui.osType like @osType OR ui.osInfo like @osInfo OR ui.IpAddress like @ipAddress)";
@@ -603,14 +603,15 @@ namespace Belnetia.Pridavex.Api.Controllers
                     var takeCtr = Convert.ToInt32(limit);
                     var skipCtr = Convert.ToInt32(start);
 
-                    var parameters = new DbParameter[1];
+                    var parameters = new DbParameter[2];
                     parameters[0] = ADOGateway.CreateParameter("@displayName", DbType.String, search.Replace('*', '%') + "%");
+                    parameters[1] = ADOGateway.CreateParameter("@partitionId", DbType.Decimal, adminInfo.PartitionId);
                     query = @"select va.displayName, va.online, va.agentGuidStr, va.currentLogin,
                         mt.machGroupGuid, ui.computerName, ui.osInfo, ui.osType, ui.defaultGateway,
                         ui.ipAddress, ui.macAddr from vAgentLabel va
                         JOIN machNameTab mt ON mt.agentGuid = va.agentGuid
                         JOIN userIpInfo ui ON ui.agentGuid = va.agentGuid
-                        WHERE mt.partitionId=1";
+                        WHERE mt.partitionId=@partitionId";
                     if (!string.IsNullOrEmpty(search))
                     {
                         query += " AND mt.displayName like @displayName";

@@ -84,6 +84,11 @@ namespace Backend.Tests.Api
             var paged = c.GetAgentList("1234", "1", "0", "2", "", "online", "DESC");
             Assert.Equal(4, paged.Total);
             Assert.Equal(new[] { "old.acme.root", "web2.beta.root" }, Names(paged.Data));
+            // An admin of partition 2 gets that partition's agents.
+            ADOGateway.ExecuteNonQuery(@"update appSession set partitionId = 2 where appSessionId = 1235;
+                insert into machNameTab (agentGuid, machName, displayName, partitionId) values (3001, 'web3', 'web3.other.root', 2);
+                insert into userIpInfo (agentGuid, computerName) values (3001, 'WEB3')");
+            Assert.Equal(new[] { "web3.other.root" }, Names(c.GetAgentList("1235").Data));
 
             JqueryDataTablePager Grid(string query)
             {
