@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
 
@@ -32,9 +33,9 @@ namespace Belnetia.Pridavex.Api.Models
 				var request = ControllerContext.HttpContext.Request;
 
 				string callback = request["callback"];
-				if (string.IsNullOrEmpty(callback))
+				if (string.IsNullOrEmpty(callback) || !Regex.IsMatch(callback, @"^[A-Za-z_$][A-Za-z0-9_$]*(\.[A-Za-z_$][A-Za-z0-9_$]*)*$"))
 				{
-					throw new Exception("Callback function name must be provided in the request!");
+					throw new Exception("Callback function name (letters, digits, _, $ and dots) must be provided in the request!");
 				}
 				response.ContentType = "application/x-javascript";
 				if (Data != null)
