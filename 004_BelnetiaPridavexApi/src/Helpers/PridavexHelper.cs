@@ -582,23 +582,20 @@ namespace Belnetia.Pridavex.Api.Helpers
                         }
 
                         // This follows the same rule for triggers: a leading "create trigger"
-                        // without a "drop trigger" in the first 200 characters causes a plain drop
-                        // of the named trigger. There is no existence check here, so the drop
-                        // throws on a first install, and that file is then logged as failed by the
-                        // catch below.
+                        // without a "drop trigger" in the first 200 characters drops the named
+                        // trigger first when it exists, so a first install creates it.
                         if (map.Type.ToLower() == "trigger" && sql.Substring(0, Math.Min(200, sql.Length)).ToLower().IndexOf("create trigger", StringComparison.Ordinal) > -1 && sql.Substring(0, Math.Min(200, sql.Length)).ToLower().IndexOf("drop trigger", StringComparison.Ordinal) == -1)
                         {
-                            ADOGateway.ExecuteNonQuery($"drop trigger {map.Name}; ");
+                            ADOGateway.ExecuteNonQuery($"IF OBJECT_ID(@name) IS NOT NULL drop trigger {map.Name}; ", ADOGateway.CreateParameter("@name", DbType.String, map.Name));
                             Logger.Debug("[ApplySchema] - Execute Drop TYPE: {0}; NAME: {1}; FILE: {2}", map.Type, map.Name, map.FilePath);
                             sbLog.AppendLine($"Execute Drop TYPE: {map.Type}; NAME: {map.Name}; FILE: {map.FilePath}");
                         }
 
-                        // This follows the same rule for functions. As with triggers, the drop is
-                        // unconditional, so a missing function makes the drop throw and that file
-                        // is skipped and logged as failed.
+                        // This follows the same rule for functions. As with triggers, the function
+                        // is dropped only when it exists.
                         if (map.Type.ToLower() == "function" && sql.Substring(0, Math.Min(200, sql.Length)).ToLower().IndexOf("create function", StringComparison.Ordinal) > -1 && sql.Substring(0, Math.Min(200, sql.Length)).ToLower().IndexOf("drop function", StringComparison.Ordinal) == -1)
                         {
-                            ADOGateway.ExecuteNonQuery($"drop function {map.Name}; ");
+                            ADOGateway.ExecuteNonQuery($"IF OBJECT_ID(@name) IS NOT NULL drop function {map.Name}; ", ADOGateway.CreateParameter("@name", DbType.String, map.Name));
                             Logger.Debug("[ApplySchema] - Execute Drop TYPE: {0}; NAME: {1}; FILE: {2}", map.Type, map.Name, map.FilePath);
                             sbLog.AppendLine($"Execute Drop TYPE: {map.Type}; NAME: {map.Name}; FILE: {map.FilePath}");
                         }

@@ -1,5 +1,8 @@
+using System.IO;
 using Belnetia.Pridavex.Api.Controllers;
+using Belnetia.Pridavex.Api.Helpers;
 using Pridavex.Commons.DataAccess.ADO;
+using Pridavex.Commons.Utility.Paths;
 using Xunit;
 
 namespace Backend.Tests.Api
@@ -23,6 +26,30 @@ namespace Backend.Tests.Api
             Assert.True(again.Success);
             Assert.DoesNotContain("***Failed", again.LogMessage);
             Assert.Contains("not found", new PridavexVsaController().ApplySchema("other").LogMessage);
+        }
+
+        [Fact]
+        public void FunctionFileThatOnlyCreatesItIsInstalledFirstTimeAndAgain()
+        {
+            // A schema folder of the install whose function file does not drop the function itself.
+            var dir = Path.Combine(PridavexPaths.GetPathPridavexRoot(), "DBinstall", "createonly");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "map.xml"), "<map><File ObjType=\"Function\" ObjName=\"belnetia.fnTwice\">fnTwice.sql</File></map>");
+            File.WriteAllText(Path.Combine(dir, "fnTwice.sql"), "CREATE FUNCTION belnetia.fnTwice(@n int)\nRETURNS int\nAS\nBEGIN\n    RETURN @n * 2\nEND\n");
+            try
+            {
+                foreach (var run in new[] { "first", "second" })
+                {
+                    var r = new PridavexHelper().ApplySchemaCore("createonly", "none.xml", false);
+                    Assert.DoesNotContain("***Failed", r.LogMessage);
+                    Assert.Equal(8, ADOGateway.ExecuteScalarInt("select belnetia.fnTwice(4)"));
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+                ADOGateway.ExecuteNonQuery("IF OBJECT_ID(N'belnetia.fnTwice') IS NOT NULL DROP FUNCTION belnetia.fnTwice");
+            }
         }
     }
 }
