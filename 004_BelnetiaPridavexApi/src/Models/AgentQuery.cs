@@ -78,12 +78,12 @@ namespace Belnetia.Pridavex.Api.Models
         {
             var safeIdList = GetSafeIdList();
             // With selectAll the listed GUIDs are removed from the full match; without it only
-            // listed GUIDs are kept. An empty list adds no clause either way.
+            // listed GUIDs are kept, so an empty selection matches no agent.
             var whereGuidIn = safeIdList.Length > 0 ? $"AND mt.agentGuid NOT IN ({safeIdList})" : "";
 
             if (!selectAll)
             {
-                whereGuidIn = safeIdList.Length > 0 ? $"AND mt.agentGuid IN ({safeIdList})" : "";
+                whereGuidIn = safeIdList.Length > 0 ? $"AND mt.agentGuid IN ({safeIdList})" : "AND 1=0";
             }
    
             return $@"
