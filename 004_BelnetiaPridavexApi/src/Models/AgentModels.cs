@@ -114,7 +114,7 @@ namespace Belnetia.Pridavex.Api.Models
             _d.Add(13, @"CASE WHEN i.dhcpEnabled=2 THEN 'DHCP disabled' WHEN i.dhcpEnabled=1 THEN i.dhcpServer ELSE 'DHCP data not available' END");
             _d.Add(14, @"CASE WHEN i.winsEnabled=2 THEN 'WINS disabled' WHEN i.winsEnabled=1 THEN i.primaryWinsServer ELSE 'WINS data not available' END");
             _d.Add(15, @"CASE WHEN i.winsEnabled=2 THEN 'WINS disabled' WHEN i.winsEnabled=1 THEN i.secondaryWinsServer ELSE 'WINS data not available' END");
-            _d.Add(16, @"CASE WHEN (b.procVersion IS NOT null OR DATALENGTH(b.procVersion)=0 OR b.procManuf LIKE '%intel%' OR b.procVersion LIKE '%intel%' OR b.procManuf LIKE '%pentium%' OR b.procVersion LIKE '%pentium%' OR b.procManuf LIKE '%celeron%' OR b.procVersion LIKE '%celeron%') THEN c.cpuDesc ELSE ISNULL(b.procVersion,'') END");
+            _d.Add(16, @"CASE WHEN (b.procVersion IS null OR DATALENGTH(b.procVersion)=0 OR b.procManuf LIKE '%intel%' OR b.procVersion LIKE '%intel%' OR b.procManuf LIKE '%pentium%' OR b.procVersion LIKE '%pentium%' OR b.procManuf LIKE '%celeron%' OR b.procVersion LIKE '%celeron%') THEN c.cpuDesc ELSE ISNULL(b.procVersion,'') END");
             // When the BIOS speed text is present and the stored MHz is zero, the last four
             // characters are cut off before converting; with a shorter or non-numeric string the
             // CONVERT fails at query time.

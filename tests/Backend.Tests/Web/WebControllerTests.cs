@@ -98,9 +98,13 @@ namespace Backend.Tests.Web
         [Fact]
         public void MachineQuickView()
         {
+            ADOGateway.ExecuteNonQuery(@"delete from auditRsltSmbios; delete from auditRsltCpu;
+                insert into auditRsltSmbios (agentGuid, procManuf, procVersion) values (500, 'AMD', 'AMD Ryzen 7 5800X');
+                insert into auditRsltCpu (agentGuid, cpuDesc, resultGroup, locked) values (500, 'x64 Family 25', 1, 0)");
             var r = new SmartActionController().GetMachineInfo("1234", 500);
             Assert.Equal("PC1", r.Data.Single(d => d.Label == "Computer Name").Value);
             Assert.Equal("pc1.acme.root.sub", r.Data.Single(d => d.Key == "req_displayName").Value);
+            Assert.Equal("AMD Ryzen 7 5800X", r.Data.Single(d => d.Label == "CPU Type").Value);
         }
 
         [Fact]
