@@ -73,7 +73,7 @@ namespace Belnetia.Pridavex.Api.Models
                 }
             }
 
-            string expGroup = string.Format(@"and (a.machGroupGuid in ({0}) or g.orgFK in ({0}))", SqlUtility.SqlSanitize(group));
+            string expGroup = (group == null || group == "0" || group.Length == 0) ? string.Empty : string.Format(@"and (a.machGroupGuid in ({0}) or a.machGroupGuid in (select g.machGroupGuid from dbo.machGroup g where g.orgFK in ({0})))", SqlUtility.SqlSanitize(group));
             if (includeTypes && deviceTypes != null && deviceTypes.Length > 0) 
             {
                  expGroup += string.Format(@" and t.parentAssetTypeFK not in ({0})", SqlUtility.SqlSanitize(deviceTypes));
