@@ -262,7 +262,7 @@ namespace Belnetia.Pridavex.Api.Helpers
                     IpV6Address = "",
                     MacAddress = "",
                     SubnetMask = ""
-                }).FirstOrDefault();
+                }).FirstOrDefault() ?? new IpInfo();
 
                 info.Success = true;
                 return info;
