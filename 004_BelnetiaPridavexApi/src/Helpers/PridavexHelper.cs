@@ -461,14 +461,13 @@ namespace Belnetia.Pridavex.Api.Helpers
         public ResultInfo ApplySchema(string productName)
         {
             // The product name is matched without regard to case. Any unknown name returns a
-            // result with Success left at its default and a failure message, and nothing is
-            // installed.
+            // result with Success false and a failure message, and nothing is installed.
             switch (productName.ToLower())
             {
                 case "belnetia":
                     return ApplySchemaCore("belnetia", "kaddon_belnetia.xml", true);
                 default:
-                    return new ResultInfo {LogMessage = $"Failure - product[{productName}] not found"};
+                    return new ResultInfo {Success = false, LogMessage = $"Failure - product[{productName}] not found"};
             }
         }
 

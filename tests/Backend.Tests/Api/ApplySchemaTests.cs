@@ -25,7 +25,9 @@ namespace Backend.Tests.Api
             var again = new PridavexVsaController().ApplySchema("Belnetia");
             Assert.True(again.Success);
             Assert.DoesNotContain("***Failed", again.LogMessage);
-            Assert.Contains("not found", new PridavexVsaController().ApplySchema("other").LogMessage);
+            var other = new PridavexVsaController().ApplySchema("other");
+            Assert.False(other.Success);
+            Assert.Contains("not found", other.LogMessage);
         }
 
         [Fact]
