@@ -603,14 +603,15 @@ namespace Belnetia.Pridavex.Api.Controllers
                     var takeCtr = Convert.ToInt32(limit);
                     var skipCtr = Convert.ToInt32(start);
 
-                    var parameters = new DbParameter[1];
+                    var parameters = new DbParameter[2];
                     parameters[0] = ADOGateway.CreateParameter("@displayName", DbType.String, search.Replace('*', '%') + "%");
+                    parameters[1] = ADOGateway.CreateParameter("@partitionId", DbType.Decimal, adminInfo.PartitionId);
                     query = @"select va.displayName, va.online, va.agentGuidStr, va.currentLogin,
                         mt.machGroupGuid, ui.computerName, ui.osInfo, ui.osType, ui.defaultGateway,
                         ui.ipAddress, ui.macAddr from vAgentLabel va
                         JOIN machNameTab mt ON mt.agentGuid = va.agentGuid
                         JOIN userIpInfo ui ON ui.agentGuid = va.agentGuid
-                        WHERE mt.partitionId=1";
+                        WHERE mt.partitionId=@partitionId";
                     if (!string.IsNullOrEmpty(search))
                     {
                         query += " AND mt.displayName like @displayName";
@@ -901,6 +902,15 @@ namespace Belnetia.Pridavex.Api.Controllers
                 {
                     LogMessage = sessionInfo.SessionInfo
                 };
+            }
+
+            var parameters = new DbParameter[3];
+            parameters[0] = ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, Convert.ToDecimal(agentFiles.AgentGuid));
+            parameters[1] = ADOGateway.CreateParameter("@partitionId", DbType.Decimal, sessionInfo.PartitionId);
+            parameters[2] = ADOGateway.CreateParameter("@scopeName", DbType.String, sessionInfo.ScopeName);
+            if (ADOGateway.ExecuteScalarInt("select count(*) from dbo.fn_GetScopedMachinesForFilter( @partitionId, @scopeName, NULL ) sc where sc.agentGuid = @agentGuid", parameters) == 0)
+            {
+                return new ResultInfo { Success = false, LogMessage = string.Format("Agent [{0}] is not in the session's scope", agentFiles.AgentGuid) };
             }
 
             var ah = new AgentHelper();
