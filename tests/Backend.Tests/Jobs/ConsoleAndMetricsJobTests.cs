@@ -100,14 +100,14 @@ namespace Backend.Tests.Jobs
         }
 
         [Fact]
-        public void UpdateEndpointsPagesInEachSitesPoliciesAfterSkippingAPartitionWithoutTheApi()
+        public void UpdateEndpointsPagesInEachSitesPoliciesAfterSkippingPartitionsWithoutTheApiOrAKey()
         {
-            ADOGateway.ExecuteNonQuery(@"insert into belnetia.PortalInfo (Id, PortalKey, SiteId, PartitionId) values (newid(), 'AAAA-BBBB', 'S1', 2);
-                insert into belnetia.Clients (Id, PartitionId, StatusId) values (201, 2, 2);
-                insert into belnetia.PortalApiSettings (PartitionId, ApiEnabled, GsmKey) values (2, 0, 'GSM1');
-                insert into belnetia.ClientStatus (Id, ClientId, HostName, PolicyName) values (newid(), 101, 'PC1', 'Old'), (newid(), 102, 'PC2', 'Old'), (newid(), 201, 'PC1', 'Old')");
+            ADOGateway.ExecuteNonQuery(@"insert into belnetia.PortalInfo (Id, PortalKey, SiteId, PartitionId) values (newid(), 'AAAA-BBBB', 'S1', 2), (newid(), 'AAAA-BBBB', 'S1', 3);
+                insert into belnetia.Clients (Id, PartitionId, StatusId) values (201, 2, 2), (301, 3, 2);
+                insert into belnetia.PortalApiSettings (PartitionId, ApiEnabled, GsmKey) values (2, 0, 'GSM1'), (3, 1, null);
+                insert into belnetia.ClientStatus (Id, ClientId, HostName, PolicyName) values (newid(), 101, 'PC1', 'Old'), (newid(), 102, 'PC2', 'Old'), (newid(), 201, 'PC1', 'Old'), (newid(), 301, 'PC1', 'Old')");
             Run(new UpdateEndpointsFromConsoleJob());
-            Assert.Equal("101:Strict,102:Default,201:Old", Q("select string_agg(ClientId || ':' || PolicyName, ',' order by ClientId) from belnetia.ClientStatus"));
+            Assert.Equal("101:Strict,102:Default,201:Old,301:Old", Q("select string_agg(ClientId || ':' || PolicyName, ',' order by ClientId) from belnetia.ClientStatus"));
         }
 
         [Fact]
