@@ -91,9 +91,16 @@ namespace Belnetia.Pridavex.Tasks.Jobs
                         Logger.Info("Started updating endpoints for SiteId: {0}", siteId);
                         foreach (EndpointSummary endpoint in endpointList)
                         {
-							// Any exception from an endpoint reaches the outer catch, so the rest
-							// of the sites and partitions are not processed.
-							belnetiaApiHelper.UpdateEndpointPolicy(endpoint, partitionId);
+							// A failing endpoint is logged and skipped, so the rest of the
+							// endpoints, sites and partitions are still processed.
+							try
+							{
+								belnetiaApiHelper.UpdateEndpointPolicy(endpoint, partitionId);
+							}
+							catch (Exception ex)
+							{
+								Logger.Error(ex, "Failed to update the policy of endpoint {0} of partition[{1}]", endpoint.HostName, partitionId);
+							}
                         }
 
                         Logger.Info("Finished updating endpoints for SiteId: {0}", siteId);
