@@ -156,7 +156,7 @@ namespace Belnetia.Pridavex.Tasks.Jobs
             //  for each site in the Portalinfo
             // if the siteId is in the siteIdList
             // the siteId is still valid so we add this site to PortalInfoList
-            foreach (PortalInfo item in GetPortalInfoList(partitionId))
+            foreach (PortalInfo item in GetPortalInfoList(partitionId) ?? new List<PortalInfo>())
             {
                 // Records with an empty portal key are neither updated nor invalidated.
                 if (!string.IsNullOrEmpty(item.PortalKey))
