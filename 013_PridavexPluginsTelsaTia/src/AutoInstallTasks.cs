@@ -42,9 +42,9 @@ namespace Pridavex.Plugins.TelsaTia
                     return true;
                 }
                 //iterate through the list of portals.
-                ArrayList agentsList = new ArrayList();
                 foreach (DataRow dr in dt.Rows)
                 {
+                    ArrayList agentsList = new ArrayList();
                     // Portals without a portal key are skipped entirely, even when autoinstall is
                     // set.
                     if (dr["portalkey"].ToString().Length > 0)
