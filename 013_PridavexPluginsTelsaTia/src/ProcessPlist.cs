@@ -119,10 +119,9 @@ namespace Pridavex.Plugins.TelsaTia
                     var prevActiveThreats = ADOGateway.ExecuteScalarInt(
                         $"SELECT ActiveThreats FROM belnetia.clientstatus WHERE ClientId = {Decimal.Parse(applePlist.AgentGuid)}");
 
-                    // An alert is queued only when the current report says infected and the stored
-                    // row already had active threats; a newly inserted row or one with zero
-                    // threats never alerts on this pass.
-                    if (endpoint.Infected > 0 && prevActiveThreats > 0)
+                    // An alert is queued whenever the current report says infected, also for a
+                    // newly inserted row or one that had zero threats.
+                    if (endpoint.Infected > 0)
                     {
                         // Passed to the alert call so a change in the threat count can be told
                         // apart from a repeat of the same count, e.g. stored 2 and reported 3

@@ -136,14 +136,15 @@ namespace Backend.Tests.Consumers
         }
 
         [Fact]
-        public void MacPlistStatusIsStored()
+        public void MacPlistStatusIsStoredAndANewInfectionQueuesAlert6203()
         {
             Client(102, 2);
-            Put(102, "GetFiles/belnetia/wragentdata.plist", "<plist><dict><key>PRODUCTSTATUS</key><dict><key>ActiveThreats</key><integer>2</integer><key>LastScan</key><integer>1700000000</integer>" +
-                "<key>Version</key><string>9.1</string></dict><key>HOSTINFO</key><dict><key>Hostname</key><string>mac1</string><key>InstanceMID</key><string>I1</string></dict></dict></plist>");
+            Put(102, "GetFiles/belnetia/wragentdata.plist", "<plist><dict><key>PRODUCTSTATUS</key><dict><key>Infected</key><integer>1</integer><key>ActiveThreats</key><integer>2</integer><key>LastScan</key><integer>1700000000</integer>" +
+                "<key>LatestThreat</key><string>Trojan</string><key>Version</key><string>9.1</string></dict><key>HOSTINFO</key><dict><key>Hostname</key><string>mac1</string><key>InstanceMID</key><string>I1</string></dict></dict></plist>");
             Assert.True(Run("BelnetiaMacPlistStatusConsumer", 102));
             Assert.Equal("2|2023-11-14 22:13:20|9.1|mac1|11|100", Q("select ActiveThreats || '|' || LastScan || '|' || Version || '|' || HostName || '|' || GroupGuid || '|' || DataStatus from belnetia.ClientStatus where ClientId = 102"));
             Assert.Equal("2|I1", Q("select ThreatCount || '|' || InstanceMID from belnetia.Clients where Id = 102 and LastStatusDate is not null"));
+            Assert.Equal("102", Q("select AgentGuid from belnetia.AlertJobQueue where AlertId = 6203"));
         }
 
         [Fact]
