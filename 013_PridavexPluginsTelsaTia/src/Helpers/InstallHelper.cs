@@ -53,14 +53,13 @@ namespace Pridavex.Plugins.TelsaTia.Helpers
                     param = new DbParameter[]{ADOGateway.CreateParameter("@agentguid", DbType.Decimal, row["agentguid"]),
                     ADOGateway.CreateParameter("@partitionId", DbType.Decimal, partitionId)};
                     // Existing rows only get status 1; new rows get status 1 with install and
-                    // status dates in UTC. This writes giaddigy.clients, while the select filters
-                    // on belnetia.clients.
-                    ADOGateway.ExecuteNonQuery(@"if exists(select id from giaddigy.clients where id=@agentguid)
-                                update giaddigy.clients set status=1 where id=@agentguid
+                    // status dates in UTC, in the belnetia.clients table the select filters on.
+                    ADOGateway.ExecuteNonQuery(@"if exists(select id from belnetia.clients where id=@agentguid)
+                                update belnetia.clients set statusid=1 where id=@agentguid
                             else
-                                INSERT INTO [giAddigy].[Clients]
+                                INSERT INTO [belnetia].[Clients]
                                        ([Id]
-                                       ,[Status]
+                                       ,[StatusId]
                                        ,[LastStatusDate]
                                        ,[InstallDate]
                                        ,[PartitionId])
