@@ -69,7 +69,7 @@ namespace Pridavex.Plugins.TelsaTia
             }
             catch (Exception e)
             {
-                Logger.Error("[{0}]: Failed - processing belnetia discovery for agent[{1}]. Error [{2}]", MethodBase.GetCurrentMethod().Name, reqDataObj.AgentGuid, e.Message);
+                Logger.Error("[{0}]: Failed - processing belnetia discovery for agent[{1}]. Error [{2}]", MethodBase.GetCurrentMethod().Name, reqDataObj?.AgentGuid, e.Message);
                 return false;       //Terminate with an error.
             }
         }

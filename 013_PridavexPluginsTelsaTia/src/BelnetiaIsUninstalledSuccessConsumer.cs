@@ -47,7 +47,7 @@ namespace Pridavex.Plugins.TelsaTia
             }
             catch (Exception e)
             {
-                Logger.Error("[{0}]: Failed - uninstall problem for agent[{1}]. Error {2}", MethodBase.GetCurrentMethod().Name, reqDataObj.AgentGuid, e.Message);
+                Logger.Error("[{0}]: Failed - uninstall problem for agent[{1}]. Error {2}", MethodBase.GetCurrentMethod().Name, reqDataObj?.AgentGuid, e.Message);
                 return false;       //Terminate with an error.
             }
         }

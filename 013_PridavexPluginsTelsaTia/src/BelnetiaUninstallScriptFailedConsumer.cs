@@ -20,8 +20,7 @@ namespace Pridavex.Plugins.TelsaTia
         /// <inheritdoc />
         public override bool Process()
         {
-            // If deserialization returns null, the try fails at once, and the catch then throws
-            // again when it reads reqDataObj.AgentGuid.
+            // If deserialization returns null, the try fails at once and the catch returns false.
             RequestData reqDataObj = Deserializer.DeserializeToRequestDataObject(this.hermes.MTTransaction.Request.Data);
 
             try
@@ -48,7 +47,7 @@ namespace Pridavex.Plugins.TelsaTia
             }
             catch (Exception ex)
             {
-                Logger.Error("[{0}]: Failed to Uninstall Script Failed for agent[{1}]. Error: [{2}]", MethodBase.GetCurrentMethod().Name, reqDataObj.AgentGuid, ex.Message);
+                Logger.Error("[{0}]: Failed to Uninstall Script Failed for agent[{1}]. Error: [{2}]", MethodBase.GetCurrentMethod().Name, reqDataObj?.AgentGuid, ex.Message);
                 return false;
             }
         }

@@ -14,8 +14,8 @@ namespace Pridavex.Plugins.TelsaTia
     {
         /// <summary>
         /// Any parse error, including a non-integer scriptId or BelnetiaIsInstalled, gives null for
-        /// the whole request. Callers then fail with a NullReferenceException when they read
-        /// AgentGuid.
+        /// the whole request. Callers that read AgentGuid before their try then fail with a
+        /// NullReferenceException; the others return false.
         /// </summary>
         public static RequestData DeserializeToRequestDataObject(string data)
         {
