@@ -13,15 +13,15 @@ namespace Backend.Tests
     {
         public readonly Belnetia.Pridavex.Common.Models.ResultInfo FirstApply;
 
-        /// <summary>SQL that leaves one admin session: admin ann (7) in the Master scope (3), app session 1234 in partition 1,
-        /// sessions extended by 600 s.</summary>
+        /// <summary>SQL that leaves one admin session: admin ann (7) in the Master scope (3), app session 1234 in partition 1
+        /// that expires in an hour, sessions extended by 600 s.</summary>
         public const string AdminSession = @"delete from siteParams; delete from appSession; delete from wsSession; delete from adminIdTab;
             delete from administrators; delete from adminScope; delete from adminDefaults;
             insert into siteParams (sessionPeriod) values (600);
             insert into adminScope (id, ref) values (3, 'Master');
             insert into adminIdTab (adminId, adminName) values (7, 'ann');
             insert into administrators (adminName) values ('ann');
-            insert into appSession (appSessionId, adminId, partitionId, adminScopeFK) values (1234, 7, 1, 3);
+            insert into appSession (appSessionId, adminId, partitionId, adminScopeFK, sessionExpiration) values (1234, 7, 1, 3, localtimestamp + interval '1 hour');
             ";
 
         public Db()

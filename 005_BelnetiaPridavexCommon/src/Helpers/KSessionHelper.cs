@@ -212,7 +212,8 @@ namespace Belnetia.Pridavex.Common.Helpers
                 string sessionQuery = "";
 
                 DbParameter[] parameters = new DbParameter[1];
-                // Set query based on the range of the session id given
+                // Set query based on the range of the session id given. Both queries only accept a session
+                // whose expiration is still ahead, so one ended by logout or by timeout yields no row.
                 if (decimal.Parse(sessionId) <= int.MaxValue)
                 {
                     parameters[0] = ADOGateway.CreateParameter("@sessionId", DbType.Int32, sessionId);
@@ -227,7 +228,8 @@ namespace Belnetia.Pridavex.Common.Helpers
                         left outer join admindefaults ad ON ad.adminname=at.adminname
                         left outer join wsSession ws ON ws.appSessionId=a.appsessionid
                         left outer join belnetia.appadmindefaults gap ON gap.adminid=a.adminid
-                        where a.appsessionid=@sessionId";
+                        where a.appsessionid=@sessionId
+                        and a.sessionExpiration > CURRENT_TIMESTAMP";
                 }
                 else
                 {
@@ -244,7 +246,8 @@ namespace Belnetia.Pridavex.Common.Helpers
                         join adminScope sc ON a.adminScopeFK=sc.id
                         left outer join admindefaults ad ON ad.adminname=at.adminname 
                         left outer join belnetia.appadmindefaults gap ON gap.adminid=a.adminid
-                        where ws.sessionId=@sessionId";
+                        where ws.sessionId=@sessionId
+                        and a.sessionExpiration > CURRENT_TIMESTAMP";
                 }
 
                 DataTable dt = ADOGateway.FillDataTable(sessionQuery, parameters);

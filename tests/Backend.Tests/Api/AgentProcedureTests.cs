@@ -21,7 +21,7 @@ namespace Backend.Tests.Api
                 delete from scriptIdTab; delete from scriptIf; delete from tree.treeNode; delete from scriptAssignment; delete from scriptStatus; delete from scriptLog;
                 insert into adminScope (id, ref) values (3, 'Master');
                 insert into adminIdTab (adminId, adminName) values (7, 'ann');
-                insert into appSession (appSessionId, adminId, partitionId, adminGroupId, adminScopeFK) values (1234, 7, 1, 2, 3);
+                insert into appSession (appSessionId, adminId, partitionId, adminGroupId, adminScopeFK, sessionExpiration) values (1234, 7, 1, 2, 3, localtimestamp + interval '1 hour');
                 insert into adminGroupFunction values (2, 8009), (2, 8010);
                 insert into scriptIdTab values (10, 'Reboot'), (11, 'Flush DNS'), (12, 'Mine'), (13, 'Not shared with me');
                 insert into scriptIf (scriptId, scriptDescription) values (10, 'Restarts'), (11, 'Flushes');

@@ -60,7 +60,8 @@ namespace Backend.Tests.Api
             Assert.Equal("0", Scalar("select count(*) from wsSession"));
             Assert.Equal("-1", c.GetWebServiceSessionInfo("1234").SessionId);
 
-            ADOGateway.ExecuteNonQuery("insert into wsSession (sessionId, appSessionId) values (98765432105555, 1234)");
+            // Logged in again: the ended session 1234 is live once more, with a new web-service session.
+            ADOGateway.ExecuteNonQuery("insert into wsSession (sessionId, appSessionId) values (98765432105555, 1234); update appSession set sessionExpiration = localtimestamp + interval '1 hour'");
             Assert.True(c.ExpireAdminSession("7", "1234").Success);
             Assert.Equal("0", Scalar("select count(*) from wsSession"));
             Assert.Equal("1", Scalar("select count(*) from appSession where sessionExpiration <= localtimestamp"));

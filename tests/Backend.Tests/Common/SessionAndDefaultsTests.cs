@@ -50,6 +50,16 @@ namespace Backend.Tests.Common
         }
 
         [Fact]
+        public void SessionEndedByLogoutIsRefused()
+        {
+            var helper = new KSessionHelper();
+            Assert.True(helper.ExpireSession("98765432101234").Success);
+            Assert.Equal("-1", helper.GetSessionInfo("1234").SessionId);
+            ADOGateway.ExecuteNonQuery("insert into wsSession (sessionId, appSessionId) values (98765432105555, 1234)");
+            Assert.Equal("-1", helper.GetSessionInfo("98765432105555").SessionId);
+        }
+
+        [Fact]
         public void MachineGroupOfAgentOrZero()
         {
             ADOGateway.ExecuteNonQuery("delete from machNameTab; insert into machNameTab (agentGuid, machGroupGuid) values (111222333444555666777888, 42)");
