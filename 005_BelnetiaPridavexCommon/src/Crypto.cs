@@ -73,7 +73,7 @@ namespace Belnetia.Pridavex.Common
                 using (var provider = GetProvider(Encoding.Default.GetBytes(KEY_PHRASE)))
                 {
                     //*****************************************************Encrypt                    
-                    var bRaw = Encoding.ASCII.GetBytes(data);
+                    var bRaw = Encoding.UTF8.GetBytes(data);
                     var EncTr = provider.CreateEncryptor();
                     var msEncrypt = new MemoryStream();
                     var csEncrypt = new CryptoStream(msEncrypt, EncTr, CryptoStreamMode.Write);

@@ -18,7 +18,8 @@ namespace Backend.Tests.Web
     public class ConsoleSettingsTests : IDisposable
     {
         const string Data = @"{'Accounts':[{'ClientId':'c1','ClientSecret':'s1','UserName':'u1','Password':'p1','GsmKeys':['GSM1']},
-            {'ClientId':'c1','ClientSecret':'s1','UserName':'ann@x','Password':'sso','GsmKeys':['GSM1']}],
+            {'ClientId':'c1','ClientSecret':'s1','UserName':'ann@x','Password':'sso','GsmKeys':['GSM1']},
+            {'ClientId':'c1','ClientSecret':'s1','UserName':'u2','Password':'pässwört','GsmKeys':['GSM1']}],
           'Sites':[{'GsmKey':'GSM1','SiteId':'S1','SiteName':'One','AccountKeyCode':'AAAABBBB'}],'Endpoints':[],'Threats':[]}";
 
         readonly ConsoleServer _console;
@@ -74,6 +75,15 @@ namespace Backend.Tests.Web
             Assert.Equal("0 u1", Scalar("select ApiEnabled from belnetia.PortalApiSettings") + " " + _c.GetBelnetiaApiConfig("1234").Result.UserName);
             Assert.Equal("belnetia.TelsaTia.BelnetiaTasks 1 HOUR", Events());
             Assert.Equal("2", Scalar("select sum(IsValid) from belnetia.PortalInfo"));
+        }
+
+        [Fact]
+        public void ApiPasswordWithAccentsStillSignsIn()
+        {
+            var api = Api("pässwört");
+            api.UserName = "u2";
+            Assert.True(_c.SetBelnetiaApiConfig(api).Success);
+            Assert.Equal("S1", _c.GetSites("0").Sites[0].SiteId);
         }
 
         [Fact]
