@@ -20,10 +20,10 @@ namespace Belnetia.Pridavex.Common.Helpers
                 /// </summary>
                 public static Models.RSession GetRSession(AdminSessionInfo userInfo, int adminId)
                 {
-                        // ISNULL maps missing group and view ids to 0, so the conversions below
-                        // never see DBNull for those two columns. filterName and sessionId are not
-                        // wrapped and can still be null.
-                        string query = @"SELECT ISNULL(filterGroupId, 0) as filterGroupId, ISNULL(filterViewId,0) as filterViewId, filterName, sessionId FROM belnetia.rSession WHERE adminId = @adminId";
+                        // ISNULL maps missing group, view and session ids to 0, so the conversions
+                        // below never see DBNull for those columns. filterName is not wrapped and
+                        // can still be null, which reads as "".
+                        string query = @"SELECT ISNULL(filterGroupId, 0) as filterGroupId, ISNULL(filterViewId,0) as filterViewId, filterName, ISNULL(sessionId, 0) as sessionId FROM belnetia.rSession WHERE adminId = @adminId";
 
                         DbParameter[] parameters =
                         {
@@ -35,14 +35,12 @@ namespace Belnetia.Pridavex.Common.Helpers
                                 var dt = ADOGateway.FillDataTable(query, parameters);
                                 if (dt.Rows.Count < 1)
                                 {
-                                        // The write uses userInfo's admin and session, not the
-                                        // adminId argument. If the two differ, the row is created
-                                        // for the session's admin while the lookup was made for
-                                        // adminId. The result of the write is ignored.
-                                        SetRSession(userInfo, "", "0", 0);
+                                        // The blank row is written for the adminId argument, with
+                                        // userInfo's session. The result of the write is ignored.
+                                        SetRSession(new AdminSessionInfo { AdminId = adminId, SessionId = userInfo.SessionId }, "", "0", 0);
                                         return new RSession
                                         {
-                                                AdminId = userInfo.AdminId,
+                                                AdminId = adminId,
                                                 FilterGroupId = "0",
                                                 FilterViewId = 0,
                                                 FilterName = "",
