@@ -55,6 +55,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 sql =
                     string.Format(
                         @"select sum(value) from (select top 14 sum(value) as value from [belnetia].[DashboardStats] 
+                        inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on groupguid=sc.machgroupguid
                         where statid=@dashId 
                         {0}
                         group by eventtime
@@ -83,8 +84,15 @@ namespace Belnetia.Pridavex.Web.Controllers
 
         #region + Get Active Threat Count for PC filter +
 
-        public int GetActiveThreat(string groupId, string type = null)
+        public int GetActiveThreat(string groupId, string type = null, string sessionId = "0")
         {
+            var userInfo = _sh.GetCookieSessionInfo(sessionId);
+            if (userInfo.SessionId == "-1")
+            {
+                Logger.Error("Please log back into application and try again.");
+                return 0;
+            }
+
             string strSql = String.Empty;
             bool isPcFilter = Convert.ToDecimal(groupId) > 0;
 
@@ -93,6 +101,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 //Sum all the active threats for single pc case
                 strSql = string.Format(@"SELECT Sum(ActiveThreats) AS ActiveThreats
                   FROM belnetia.ClientStatus AS CS
+                  inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on CS.groupGuid=sc.machgroupguid
                 WHERE CS.[groupGuid] {0}", (type == "o") ? "in (select machGroupGuid from machgroup where orgFK=@groupId)" : "= @groupId");
             }
             else
@@ -100,12 +109,15 @@ namespace Belnetia.Pridavex.Web.Controllers
                 //Sum all the active threats
                 strSql =
                     @"SELECT Sum(ActiveThreats) AS ActiveThreats
-                  FROM belnetia.ClientStatus AS CS";
+                  FROM belnetia.ClientStatus AS CS
+                  inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on CS.groupGuid=sc.machgroupguid";
             }
 
             DbParameter[] dbparams =
             {
-                ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId)
+                ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId),
+                ADOGateway.CreateParameter("@partitionId", DbType.Decimal, userInfo.PartitionId),
+                ADOGateway.CreateParameter("@scopeName", DbType.String, userInfo.ScopeName)
             };
 
             return ADOGateway.ExecuteScalarInt(strSql, dbparams);
@@ -115,8 +127,15 @@ namespace Belnetia.Pridavex.Web.Controllers
 
         #region + Get the Threats Removed for the PC filter +
         
-        public int GetThreatsRemoved(string groupId, string type = null)
+        public int GetThreatsRemoved(string groupId, string type = null, string sessionId = "0")
         {
+            var userInfo = _sh.GetCookieSessionInfo(sessionId);
+            if (userInfo.SessionId == "-1")
+            {
+                Logger.Error("Please log back into application and try again.");
+                return 0;
+            }
+
             string strSql = string.Empty;
             bool isPcFilter = Convert.ToDecimal(groupId) > 0;
 
@@ -125,6 +144,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 //Sum all the TotalThreats for single pc
                 strSql = string.Format(@"SELECT Sum(ThreatsRemoved) AS ThreatsRemoved
                   FROM belnetia.ClientStatus AS CS
+                  inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on CS.groupGuid=sc.machgroupguid
                 WHERE CS.[groupGuid] {0}", (type == "o") ? "in (select machGroupGuid from machgroup where orgFK=@groupId)" : "= @groupId");
             }
             else
@@ -132,12 +152,15 @@ namespace Belnetia.Pridavex.Web.Controllers
                 //No filter: Sum TotalThreats all times
                 strSql =
                     @"SELECT Sum(ThreatsRemoved) AS ThreatsRemoved
-                  FROM belnetia.ClientStatus AS CS";
+                  FROM belnetia.ClientStatus AS CS
+                  inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on CS.groupGuid=sc.machgroupguid";
             }
 
             DbParameter[] dbparams =
             {
-                ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId)
+                ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId),
+                ADOGateway.CreateParameter("@partitionId", DbType.Decimal, userInfo.PartitionId),
+                ADOGateway.CreateParameter("@scopeName", DbType.String, userInfo.ScopeName)
             };
 
             return ADOGateway.ExecuteScalarInt(strSql, dbparams);
@@ -197,6 +220,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 sql =
                     string.Format(
                         @"select top {0} eventtime, sum(value) as value from [belnetia].[DashboardStats] 
+                                            inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on groupguid=sc.machgroupguid
                                             where statid = @dashId 
                                             and partitionId=@partitionId
                                             and groupGuid in (select machGroupGuid from machgroup where orgFK=@groupId)
@@ -208,6 +232,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 sql =
                     string.Format(
                         @"select top {0} eventtime, value from [belnetia].[DashboardStats]
+                                            inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on groupguid=sc.machgroupguid
                                             where statid = @dashId 
                                             and partitionId=@partitionId
                                             and groupGuid=@groupId 
@@ -254,8 +279,10 @@ namespace Belnetia.Pridavex.Web.Controllers
 
             #region + Total Try Now +
 
-            string actualSql = @"SELECT COUNT(*) FROM machNameTab mt INNER JOIN belnetia.clients wr ON wr.id=mt.agentguid";
+            string actualSql = @"SELECT COUNT(*) FROM machNameTab mt INNER JOIN belnetia.clients wr ON wr.id=mt.agentguid
+                                            inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on mt.machgroupguid=sc.machgroupguid";
             string failSql = @"SELECT COUNT(*) FROM machNameTab mt INNER JOIN belnetia.clients wr ON wr.id=mt.agentguid
+                                            inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on mt.machgroupguid=sc.machgroupguid
                                             WHERE wr.StatusId = 3";
             if (isPcFilter)
             {
@@ -264,19 +291,25 @@ namespace Belnetia.Pridavex.Web.Controllers
                     : "mt.machGroupGuid = @groupId";
                 actualSql = string.Format(
                     @"SELECT COUNT(*) FROM machNameTab mt INNER JOIN belnetia.clients wr ON wr.id=mt.agentguid
+                                            inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on mt.machgroupguid=sc.machgroupguid
                                             WHERE {0}", groupFilter);
                 failSql = string.Format(
                     @"SELECT COUNT(*) FROM machNameTab mt INNER JOIN belnetia.clients wr ON wr.id=mt.agentguid
+                                            inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on mt.machgroupguid=sc.machgroupguid
                                             WHERE {0} AND wr.StatusId = 3", groupFilter);
             }
 
             var actualActiveClientInstalls = ADOGateway.ExecuteScalarInt(actualSql,
-                new DbParameter[] { ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId) });
+                new DbParameter[] { ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId),
+                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, userInfo.PartitionId),
+                    ADOGateway.CreateParameter("@scopeName", DbType.String, userInfo.ScopeName) });
 
             var totalInstalls14DaysStat = GetTopStatsTotals(userInfo, groupId, type,
                 (int) AgentStatsTypes.TryNowInstall);
             var failedInstallsCountInt = ADOGateway.ExecuteScalarInt(failSql,
-                new DbParameter[] { ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId) });
+                new DbParameter[] { ADOGateway.CreateParameter("@groupId", DbType.Decimal, groupId),
+                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, userInfo.PartitionId),
+                    ADOGateway.CreateParameter("@scopeName", DbType.String, userInfo.ScopeName) });
 
             decimal failedInstalls = 0;
             if (actualActiveClientInstalls > 0)
@@ -287,13 +320,13 @@ namespace Belnetia.Pridavex.Web.Controllers
 
             #region + Total Threats Removed +
 
-            var removalCountInt = GetThreatsRemoved(groupId, type);
+            var removalCountInt = GetThreatsRemoved(groupId, type, sessionId);
 
             #endregion
 
             #region + Get Active Threat +
 
-            var activeThreats = GetActiveThreat(groupId, type);
+            var activeThreats = GetActiveThreat(groupId, type, sessionId);
 
             #endregion  
 
@@ -320,11 +353,12 @@ namespace Belnetia.Pridavex.Web.Controllers
             if (isPcFilter)
             {
                 var groupFilter = (type == "o")
-                    ? " machgroupGuid in (select machGroupGuid from machgroup where orgFK=@groupId) "
-                    : " machgroupGuid=@groupId ";
+                    ? " mt.machgroupGuid in (select machGroupGuid from machgroup where orgFK=@groupId) "
+                    : " mt.machgroupGuid=@groupId ";
                 machinesCountSql =
                     string.Format(
-                        @"select count(agentguid) from dbo.machNameTab
+                        @"select count(mt.agentguid) from dbo.machNameTab mt
+                                        inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on mt.machgroupguid=sc.machgroupguid
                                         where {0}", groupFilter);
             }
 
@@ -380,6 +414,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                     sqlMini =
                         string.Format(
                             @"select top 14 sum(value) as value from [belnetia].[DashboardStats] 
+                        inner join dbo.fn_GetScopedMachGroupsForFilter(@partitionId, @scopeName, null) sc on groupguid=sc.machgroupguid
                         where statid=@dashId 
                         {0}
                         group by eventtime

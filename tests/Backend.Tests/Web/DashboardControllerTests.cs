@@ -13,7 +13,7 @@ namespace Backend.Tests.Web
         public DashboardControllerTests()
         {
             ADOGateway.ExecuteNonQuery(Db.AdminSession + @"delete from kasadmin.org; delete from machGroup; delete from machNameTab; delete from belnetia.clients;
-                delete from belnetia.ClientStatus; delete from belnetia.DashboardStats;
+                delete from belnetia.ClientStatus; delete from belnetia.DashboardStats; delete from scopeMachGroup;
                 insert into machGroup (machGroupGuid, groupName, orgFK, partitionId) values (100, 'a', 10, 1), (101, 'a.sub', 10, 1), (110, 'b', 11, 1);
                 insert into machNameTab (agentGuid, machName, machGroupGuid, partitionId) values (500, 'pc1', 101, 1), (501, 'pc2', 110, 1), (502, 'pc3', 100, 1), (503, 'pc4', 101, 1);
                 insert into belnetia.clients (id, partitionId, statusId) values (500, 1, 2), (501, 1, 3), (502, 1, 3);
@@ -53,13 +53,41 @@ namespace Backend.Tests.Web
         }
 
         [Fact]
-        public void ThreatTotalsForAllGroupsOrOneGroup()
+        public void ThreatTotalsForAllGroupsOrOneGroupOnlyWithASession()
         {
             var c = new DashboardController();
-            Assert.Equal(4, c.GetActiveThreat("0"));
-            Assert.Equal(3, c.GetActiveThreat("110"));
-            Assert.Equal(12, c.GetThreatsRemoved("0"));
-            Assert.Equal(4, c.GetThreatsRemoved("101"));
+            Assert.Equal(4, c.GetActiveThreat("0", null, "1234"));
+            Assert.Equal(3, c.GetActiveThreat("110", null, "1234"));
+            Assert.Equal(12, c.GetThreatsRemoved("0", null, "1234"));
+            Assert.Equal(4, c.GetThreatsRemoved("101", null, "1234"));
+            Assert.Equal(0, c.GetActiveThreat("0", null, "999"));
+            Assert.Equal(0, c.GetThreatsRemoved("0", null, "999"));
+        }
+
+        [Fact]
+        public void AnotherPartitionsGroupIsLeftOut()
+        {
+            ADOGateway.ExecuteNonQuery(@"insert into machGroup (machGroupGuid, groupName, orgFK, partitionId) values (200, 'x', 20, 2);
+                insert into machNameTab (agentGuid, machName, machGroupGuid, partitionId) values (600, 'px1', 200, 2);
+                insert into belnetia.clients (id, partitionId, statusId) values (600, 2, 3);
+                insert into belnetia.ClientStatus (id, clientId, groupGuid, threatsRemoved, activeThreats) values (gen_random_uuid(), 600, 200, 50, 7);
+                insert into belnetia.DashboardStats (statId, eventTime, value, partitionId, groupGuid) values (2, '2026-01-02', 40, 2, 200)");
+            var c = new DashboardController();
+            var all = c.Get("1234", "0", "g");
+            Assert.Equal(new[] { 12, 4, 3, 75, 67 }, new[] { all.TotalThreatsRemoved, all.ActiveThreads, all.TotalInstalls, all.PercentInstalls, all.PercentFailedInstalls });
+            var other = c.GetQuickCharts("1234", "200", "g");
+            Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, new[] { other.TotalThreatsRemoved, other.ActiveThreads, other.TotalMachines, other.TotalInstalls,
+                other.Installs14, other.InstallsPerDay.Sum() });
+        }
+
+        [Fact]
+        public void GroupOutsideTheAdminsScopeIsLeftOut()
+        {
+            ADOGateway.ExecuteNonQuery(@"insert into adminScope (id, ref) values (4, 'Team'); insert into scopeMachGroup (adminScopeFK, machGroupGuid) values (4, 100);
+                update appSession set adminScopeFK = 4");
+            var c = new DashboardController();
+            Assert.Empty(c.GetStatsDataForChart("1234", 2, "101", "g", 14).Data);
+            Assert.Equal(new[] { 2 }, c.GetStatsDataForChart("1234", 2, "10", "o", 14).Data.Select(p => p.Value));
         }
     }
 }
