@@ -4,7 +4,7 @@ namespace Belnetia.Pridavex.Web.App_Helpers
     {
          public static string UnDash(this object value)
          {
-             return UnDash(value as string ?? string.Empty);
+             return UnDash(value?.ToString() ?? string.Empty);
          }
          public static string UnDash(this string value)
          {

@@ -634,9 +634,10 @@ namespace Belnetia.Pridavex.Web.Controllers
                 var dbResult = whapiHelper.GetSites(authInfo);
 				return dbResult;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // Errors are swallowed without logging, and the caller receives null.
+                // Errors are logged, and the caller receives null.
+                Logger.Error("Error:{0}", e);
                 return null;
             }
         }
