@@ -626,6 +626,8 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 var thisMonth = "nteventlog" + agentLog.StartTime.Year + agentLog.StartTime.Month.ToString("00") + agentLog.StartTime.Day.ToString("00");
                 var filter = "";
+                // The log type and category lists are passed as one parameter per value.
+                var listParams = new List<DbParameter>();
 
                 if (agentLog.Search.Length > 0)
                 {
@@ -651,11 +653,15 @@ namespace Belnetia.Pridavex.Api.Helpers
 
                 if (agentLog.EventLogType.Length > 0)
                 {
-                    filter += " AND nt.logtype in (" + SqlUtility.SqlSanitize(agentLog.EventLogType) + ") ";
+                    var logTypes = agentLog.EventLogType.Split(',');
+                    filter += " AND nt.logtype in (" + string.Join(",", logTypes.Select((t, i) => "@logType" + i)) + ") ";
+                    listParams.AddRange(logTypes.Select((t, i) => ADOGateway.CreateParameter("@logType" + i, DbType.Int32, t)));
                 }
                 if (agentLog.EventLogCategory.Length > 0)
                 {
-                    filter += " AND nt.eventtype in (" + SqlUtility.SqlSanitize(agentLog.EventLogCategory) + ") ";
+                    var eventTypes = agentLog.EventLogCategory.Split(',');
+                    filter += " AND nt.eventtype in (" + string.Join(",", eventTypes.Select((t, i) => "@eventType" + i)) + ") ";
+                    listParams.AddRange(eventTypes.Select((t, i) => ADOGateway.CreateParameter("@eventType" + i, DbType.Int32, t)));
                 }
 
                 var sql = string.Format(@"SELECT TOP 7 name FROM sys.tables WHERE name <= '{0}' ORDER BY name DESC", thisMonth);
@@ -695,7 +701,7 @@ namespace Belnetia.Pridavex.Api.Helpers
                     ADOGateway.CreateParameter("@startTime",DbType.DateTime, agentLog.StartTime)
                 };
 
-                result = ADOGateway.FillDataTable(sql, param);
+                result = ADOGateway.FillDataTable(sql, param.Concat(listParams).ToArray());
 
                 var models = result.Rows.Cast<DataRow>().Select(row => new WindowsEventLog
                 {
