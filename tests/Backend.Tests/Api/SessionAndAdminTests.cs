@@ -67,7 +67,7 @@ namespace Backend.Tests.Api
             Assert.Equal("1", Scalar("select count(*) from appSession where sessionExpiration <= localtimestamp"));
 
             // By cookie ("0"): the cookie session's web-service session goes too, whichever admin's sessions are expired.
-            ADOGateway.ExecuteNonQuery("insert into wsSession (sessionId, appSessionId) values (98765432106666, 1234)");
+            ADOGateway.ExecuteNonQuery("insert into wsSession (sessionId, appSessionId) values (98765432106666, 1234); update appSession set sessionExpiration = localtimestamp + interval '1 hour'");
             Assert.True(c.ExpireAdminSession("8", "0").Success);
             Assert.Equal("0", Scalar("select count(*) from wsSession"));
         }
