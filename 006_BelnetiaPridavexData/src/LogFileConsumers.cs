@@ -105,8 +105,8 @@ namespace Belnetia.Pridavex.Data
         }
 
         /// <summary>
-        /// Only the last line of the file is checked. The log is archived and the client rows are
-        /// deleted whether or not that line shows success.
+        /// Only the last line of the file is checked. The log is archived whether or not that line
+        /// shows success; the client rows are deleted only when it does.
         /// </summary>
         public bool ConsumeMacUninstallInstallLog(string agentGuid, string partitionId, string file)
         {
@@ -128,21 +128,24 @@ namespace Belnetia.Pridavex.Data
                     File.Move(file, file.Replace(".log",
                         $"-{DateTime.UtcNow.ToString("yyyyMMddHHmm")}.log"));
 
-                    // delete client record since it was uninstalled
-                    const string sql = "delete belnetia.clients where id=@agentguid";
-                    var ps = new DbParameter[] { ADOGateway.CreateParameter("@agentGuid", System.Data.DbType.Decimal, agentGuid) };
-                    ADOGateway.ExecuteNonQuery(sql, ps);
+                    if (retVal)
+                    {
+                        // delete client record since it was uninstalled
+                        const string sql = "delete belnetia.clients where id=@agentguid";
+                        var ps = new DbParameter[] { ADOGateway.CreateParameter("@agentGuid", System.Data.DbType.Decimal, agentGuid) };
+                        ADOGateway.ExecuteNonQuery(sql, ps);
 
-                    // reset client status also since uninstalled
-                    var statusPs = new DbParameter[] { ADOGateway.CreateParameter("@agentGuid", System.Data.DbType.Decimal, agentGuid) };
-                    ADOGateway.ExecuteNonQuery("DELETE belnetia.ClientStatus WHERE ClientId=@agentGuid", statusPs);
+                        // reset client status also since uninstalled
+                        var statusPs = new DbParameter[] { ADOGateway.CreateParameter("@agentGuid", System.Data.DbType.Decimal, agentGuid) };
+                        ADOGateway.ExecuteNonQuery("DELETE belnetia.ClientStatus WHERE ClientId=@agentGuid", statusPs);
+                    }
                 }
             }
             catch (Exception exc)
             {
                 // This statement is outside any try, so an error here propagates to the caller
                 // instead of being logged.
-                const string sql = "update belnetia.clients set statusid=4 where agentguid=@agentguid";
+                const string sql = "update belnetia.clients set statusid=4 where id=@agentguid";
                 var ps = new DbParameter[] { ADOGateway.CreateParameter("@agentGuid", System.Data.DbType.Decimal, agentGuid) };
                 ADOGateway.ExecuteNonQuery(sql, ps);
 
@@ -156,8 +159,8 @@ namespace Belnetia.Pridavex.Data
         }
 
         /// <summary>
-        /// The last line decides success, but the client status is set to 2 after archiving either
-        /// way. Only an exception leads to status 3.
+        /// The last line decides success; the log is archived either way, and the client status is
+        /// set to 2 only on success. Only an exception leads to status 3.
         /// </summary>
         public bool ConsumeMacInstallLog(string agentGuid, string partitionId, string file)
         {
@@ -183,14 +186,17 @@ namespace Belnetia.Pridavex.Data
                     //Now archive log file after consuming
                     File.Move(file, file.Replace(".log", $"-{DateTime.UtcNow.ToString("yyyyMMddHHmm")}.log"));
 
-                    const string sql = "update belnetia.clients set statusid=2 where id=@agentguid";
-                    var ps = new DbParameter[] { ADOGateway.CreateParameter("@agentGuid", System.Data.DbType.Decimal, agentGuid) };
-                    ADOGateway.ExecuteNonQuery(sql, ps);
+                    if (retVal)
+                    {
+                        const string sql = "update belnetia.clients set statusid=2 where id=@agentguid";
+                        var ps = new DbParameter[] { ADOGateway.CreateParameter("@agentGuid", System.Data.DbType.Decimal, agentGuid) };
+                        ADOGateway.ExecuteNonQuery(sql, ps);
+                    }
                 }
             }
             catch (Exception exc)
             {
-                const string sql = "update belnetia.clients set statusid=3 where agentguid=@agentguid";
+                const string sql = "update belnetia.clients set statusid=3 where id=@agentguid";
                 var ps = new DbParameter[] { ADOGateway.CreateParameter("@agentGuid", System.Data.DbType.Decimal, agentGuid) };
                 ADOGateway.ExecuteNonQuery(sql, ps);
 

@@ -98,6 +98,15 @@ namespace Backend.Tests.Consumers
         }
 
         [Fact]
+        public void EmptyMacInstallLogMarksTheInstallFailed()
+        {
+            Client(102, 1);
+            Put(102, "getfiles/belnetia/belnetiainstall.log", "");
+            Assert.True(Run("BelnetiaMacInstallConsumer", 102));
+            Assert.Equal("3", Q("select StatusId from belnetia.Clients where Id = 102"));
+        }
+
+        [Fact]
         public void UninstallResultsRemoveTheClientOrCheckAgain()
         {
             Client(101, 5);

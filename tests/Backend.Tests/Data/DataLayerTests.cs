@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Belnetia.Pridavex.Common.Models;
 using Belnetia.Pridavex.Data;
@@ -109,6 +110,23 @@ namespace Backend.Tests.Data
             Assert.Equal("0", Scalar("select IsValid || coalesce(SiteId, '') from belnetia.PortalInfo"));
             sh.RemovePortalInfo(1, new PortalInfo { OrgId = "1" });
             Assert.Equal(0, sh.GetSiteKeyList(1).recordsTotal);
+        }
+
+        [Fact]
+        public void MacLogsWithoutSuccessLeaveTheClientAndAnEmptyOneMarksTheUninstallFailed()
+        {
+            ADOGateway.ExecuteNonQuery(@"insert into belnetia.Clients (Id, PartitionId, StatusId) values (101, 1, 5), (102, 1, 1), (103, 1, 5);
+                insert into belnetia.ClientStatus (Id, ClientId) values (newid(), 101)");
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(dir, "u.log"), "Removing /usr/local/bin/WSDaemon\nRemoval failed");
+            File.WriteAllText(Path.Combine(dir, "i.log"), "Install failed");
+            File.WriteAllText(Path.Combine(dir, "e.log"), "");
+            var lfc = new LogFileConsumers();
+            Assert.False(lfc.ConsumeMacUninstallInstallLog("101", "1", Path.Combine(dir, "u.log")));
+            Assert.False(lfc.ConsumeMacInstallLog("102", "1", Path.Combine(dir, "i.log")));
+            Assert.False(lfc.ConsumeMacUninstallInstallLog("103", "1", Path.Combine(dir, "e.log")));
+            Assert.Equal("101:5 102:1 103:4 1", Scalar("select string_agg(Id || ':' || StatusId, ' ' order by Id) || ' ' || (select count(*) from belnetia.ClientStatus) from belnetia.Clients"));
+            Directory.Delete(dir, true);
         }
 
         [Fact]
