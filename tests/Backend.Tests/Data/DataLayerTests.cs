@@ -136,7 +136,11 @@ namespace Backend.Tests.Data
                 insert into siteParams (vsaversion, servername, kserverguid) values (9, 'kserver', 42)");
             var db = new PridavexDatabase();
             Assert.Equal("1:3 2:2 3:2 4:1", string.Join(" ", db.GetPridavexDatabaseCounts("1").Select(c => c.Key + ":" + c.Value)));
+            const string connections = "select count(*) from pg_stat_activity where datname = current_database()";
+            var before = int.Parse(Scalar(connections));
             Assert.Matches("^[1-9][0-9]* KB$", db.GetPridavexServerInfo("1").SqlDbSize);
+            Assert.Matches("^[1-9][0-9]* KB$", db.GetPridavexServerInfo("1").SqlDbSize);
+            Assert.InRange(int.Parse(Scalar(connections)), 0, before);
         }
     }
 }

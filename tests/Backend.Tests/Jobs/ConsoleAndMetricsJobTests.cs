@@ -116,10 +116,13 @@ namespace Backend.Tests.Jobs
             ADOGateway.ExecuteNonQuery(@"delete from partnerPartitions; delete from siteParams; delete from serverInfo; delete from belnetia.Notifications;
                 insert into partnerPartitions (partitionId, partitionType) values (1, 'client');
                 insert into siteParams (servername, vsaversion, kserverguid) values ('srv', 9, 777);
-                insert into belnetia.Notifications (KeyName, Message) values ('old', 'gone')");
+                insert into belnetia.Notifications (KeyName, Message) values ('old', 'gone');
+                update belnetia.Clients set DeviceMID = 'D1', InstanceMID = 'I1';
+                insert into belnetia.Clients (Id, PartitionId, StatusId, DeviceMID, InstanceMID) values (201, 2, 2, 'D2', 'I2'), (202, 2, 2, 'D2', 'I2')");
             Run(new ProductMetricsJob());
             Assert.Contains("\"CustomerId\":777", Posted("createplugininfo"));
             Assert.Contains("\"Installed\":2", Posted("createplugininfo"));
+            Assert.Contains("\"MIDCollisions\":1", Posted("createplugininfo"));
 
             File.WriteAllText(Path.Combine(_dir, "notifications.json"), @"{'Messages':[{'KeyName':'version','KeyValue':'99.0.0','Message':'newer'},
                 {'KeyName':'Version','KeyValue':'0.1.0','Message':'older'},{'KeyName':'info','Message':'hello','ExpireDate':'2030-01-01'}]}");

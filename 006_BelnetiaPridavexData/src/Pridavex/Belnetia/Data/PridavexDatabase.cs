@@ -236,11 +236,10 @@ namespace Pridavex.Belnetia.Data
                     ADOGateway.CreateParameter("@partitionId", DbType.Decimal, partitionId)
                 };
 
-                // Check for MID/IID collisions
+                // Check for MID/IID collisions: the number of MID pairs that more than one client
+                // of this partition holds.
                 sql =
-                    "SELECT COUNT(*) FROM belnetia.Clients C GROUP BY C.DeviceMID, C.InstanceMID, C.PartitionId HAVING COUNT(*) > 1";
-                // This query ignores the partition parameter. It returns the first group's
-                // duplicate count, not the number of colliding groups.
+                    "SELECT COUNT(*) FROM (SELECT C.DeviceMID FROM belnetia.Clients C WHERE C.PartitionId=@partitionId GROUP BY C.DeviceMID, C.InstanceMID HAVING COUNT(*) > 1) M";
                 pluginInfo.MIDCollisions = ADOGateway.ExecuteScalarInt(sql, parameters);
                 Logger.Info("Found {0} MID Collisions.", pluginInfo.MIDCollisions);
 
@@ -312,22 +311,23 @@ namespace Pridavex.Belnetia.Data
         /// </summary>
         private string GetPridavexDbSize()
         {
-            var conn = ADOGateway.CreateConnection();
-            var reader = ADOGateway.ExecuteDbDataReader("sp_helpdb ksubscribers", conn);
-
-            var size = "";
-            // The first result set must have rows before the method moves on to the second. If it
-            // has none, or the file name is not found, the result is an empty string.
-            if (reader.HasRows && reader.NextResult())
+            using (var conn = ADOGateway.CreateConnection())
+            using (var reader = ADOGateway.ExecuteDbDataReader("sp_helpdb ksubscribers", conn))
             {
-                while (reader.Read())
+                var size = "";
+                // The first result set must have rows before the method moves on to the second. If it
+                // has none, or the file name is not found, the result is an empty string.
+                if (reader.HasRows && reader.NextResult())
                 {
-                    if (reader.GetString(0) == "ksubscribers_dat")
-                        size = reader.GetString(4);
+                    while (reader.Read())
+                    {
+                        if (reader.GetString(0) == "ksubscribers_dat")
+                            size = reader.GetString(4);
+                    }
                 }
-            }
 
-            return size;
+                return size;
+            }
         }
 
         /// <summary>
