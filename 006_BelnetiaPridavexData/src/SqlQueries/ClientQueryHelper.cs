@@ -16,7 +16,7 @@ namespace Belnetia.Pridavex.Data.SqlQueries
             {
                 DbParameter[] dbParams = new DbParameter[]
                 {
-                    ADOGateway.CreateParameter("@displayName", System.Data.DbType.String, name.Replace('*', '%') + "%"),
+                    ADOGateway.CreateParameter("@displayName", System.Data.DbType.String, name?.Replace('*', '%') + "%"),
                     ADOGateway.CreateParameter("@partitionId", System.Data.DbType.Decimal, partionId),
                     ADOGateway.CreateParameter("@scopeName", System.Data.DbType.String, scopeName),
                     ADOGateway.CreateParameter("@GroupId", System.Data.DbType.String, group),
@@ -65,7 +65,7 @@ namespace Belnetia.Pridavex.Data.SqlQueries
             {
                 DbParameter[] dbParams = new DbParameter[]
                 {
-                    ADOGateway.CreateParameter("@displayName", System.Data.DbType.String, name.Replace('*', '%') + "%"),
+                    ADOGateway.CreateParameter("@displayName", System.Data.DbType.String, name?.Replace('*', '%') + "%"),
                     ADOGateway.CreateParameter("@partitionId", System.Data.DbType.Decimal, partionId),
                     ADOGateway.CreateParameter("@scopeName", System.Data.DbType.String, scopeName),
                     ADOGateway.CreateParameter("@GroupId", System.Data.DbType.String, group),
@@ -100,7 +100,7 @@ namespace Belnetia.Pridavex.Data.SqlQueries
             {
                 DbParameter[] dbParams = new DbParameter[]
                 {
-                    ADOGateway.CreateParameter("@displayName", System.Data.DbType.String, name.Replace('*', '%') + "%"),
+                    ADOGateway.CreateParameter("@displayName", System.Data.DbType.String, name?.Replace('*', '%') + "%"),
                     ADOGateway.CreateParameter("@partitionId", System.Data.DbType.Decimal, partionId),
                     ADOGateway.CreateParameter("@scopeName", System.Data.DbType.String, scopeName),
                     ADOGateway.CreateParameter("@GroupId", System.Data.DbType.String, group),

@@ -47,6 +47,9 @@ namespace Backend.Tests.Data
             Assert.Equal("3 2 pc-a 4", $"{page.draw} {page.recordsTotal} {page.data.Single().DisplayName} {page.data.Single().ThreatsRemoved}");
             Assert.Equal("mac-b pc-a", string.Join(" ", _h.GetFilteredAgents(_user, 3).data.Select(a => a.DisplayName)));
             Assert.Equal("101:2 102:0", string.Join(" ", _h.GetFilteredAgents(_user, 0, "1", "").Select(a => a.AgentGuid + ":" + a.StatusId)));
+            // A null name is the refresh call: no group or name filter.
+            Assert.Equal("101 102 103", string.Join(" ", _h.GetFilteredAgents(_user, 0, "1", null).Select(a => a.AgentGuid).OrderBy(g => g)));
+            Assert.Equal("101 102 103|101", string.Join(" ", _h.GetFilteredAgentGuids(_user, 0, "1", null).OrderBy(g => g)) + "|" + string.Join(" ", _h.GetFilteredAgentGuids(_user, 0, "1", null, "statusid=2")));
         }
 
         [Fact]
