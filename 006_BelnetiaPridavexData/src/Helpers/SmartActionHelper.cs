@@ -95,11 +95,10 @@ namespace Belnetia.Pridavex.Data.Helpers
 
                 if (string.IsNullOrEmpty(columns))
                 {
-                    // Columns whose SQL text is empty are left out of the select, while their ids
-                    // still go into columnIDs below.
+                    // Columns whose SQL text is empty are left out of the select and of columnIDs.
                     columnParams = MachineColumnList.Columns.Where(column => column.Value.Length > 0)
                                                             .Aggregate(columnParams, (current, column) => current + (column.Value + ","));
-                    columnIDs.AddRange(MachineColumnList.Columns.Select(col => col.Key.ToString()));
+                    columnIDs.AddRange(MachineColumnList.Columns.Where(col => col.Value.Length > 0).Select(col => col.Key.ToString()));
                 }
                 else
                 {
@@ -110,8 +109,8 @@ namespace Belnetia.Pridavex.Data.Helpers
                     foreach (var col in columnIDs)
                     {
                         int columnId = Convert.ToInt32(col);
-                        // Ids of 3000 and up add nothing to the select and are never removed from
-                        // columnIDs.
+                        // Unknown ids, ids with empty SQL text and ids of 3000 and up add nothing to
+                        // the select and are removed from columnIDs.
                         if (columnId < 2000)
                         {
                             if (MachineColumnList.Columns.ContainsKey(columnId))
@@ -122,7 +121,9 @@ namespace Belnetia.Pridavex.Data.Helpers
                                 {
                                     columnParams += desiredColumn + ",";
                                 }
+                                else { itemsToRemove.Add(col); }
                             }
+                            else { itemsToRemove.Add(col); }
                         }
                         else if (columnId >= 2000 && columnId < 3000)
                         {
@@ -134,6 +135,7 @@ namespace Belnetia.Pridavex.Data.Helpers
                             }
                             else { itemsToRemove.Add(col); }
                         }
+                        else { itemsToRemove.Add(col); }
                     }
 
                     foreach (var item in itemsToRemove)

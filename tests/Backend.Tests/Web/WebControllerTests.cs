@@ -104,6 +104,15 @@ namespace Backend.Tests.Web
         }
 
         [Fact]
+        public void MachineQuickViewOfTheAdminsSavedLayoutSkipsIdsWithoutAColumn()
+        {
+            ADOGateway.ExecuteNonQuery("insert into adminHomeDefaults (adminId, agentDashCol) values (7, '3,19,3001,6')");
+            var r = new SmartActionController().GetMachineInfo("1234", 500);
+            ADOGateway.ExecuteNonQuery("delete from adminHomeDefaults");
+            Assert.Equal("Computer Name:PC1 IP Address:10.0.0.5", string.Join(" ", r.Data.Where(d => !d.Key.StartsWith("req_")).Select(d => d.Label + ":" + d.Value)));
+        }
+
+        [Fact]
         public void ThreatCountsAndLogOfAnOrganisation()
         {
             ADOGateway.ExecuteNonQuery(@"insert into belnetia.threathistory (id, clientId, eventTime, fileName, infection) values
