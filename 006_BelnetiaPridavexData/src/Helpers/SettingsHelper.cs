@@ -974,7 +974,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 		/// <summary>
 		/// The checks run in order: the API must be enabled, the admin id must be positive, SSO
 		/// must be enabled, and a user name must be stored. Only then is a link requested. If
-		/// GetAdminSsoSettings returns null on a load error, reading SsoEnabled throws.
+		/// GetAdminSsoSettings returns null on a load error, the result is a failure.
 		/// </summary>
 		public PortalSsoLinkInfo GetAdminSsoLink(decimal partitionId, int adminId)
 		{
@@ -993,7 +993,18 @@ namespace Belnetia.Pridavex.Data.Helpers
 			{
 				var belnetiaApiHelper = new BelnetiaApiHelper();
 				var settings = GetAdminSsoSettings(partitionId, adminId, true);
-				if (settings.SsoEnabled == 0)
+				if (settings == null)
+				{
+					return new PortalSsoLinkInfo
+					{
+						Success = false,
+						ApiEnabled = true,
+						LogMessage = "SSOSettingsNotLoaded",
+						UserMessage = "The Belnetia Console Single Sign On settings could not be loaded.",
+						WebConsoleUrl = ""
+					};
+				}
+				else if (settings.SsoEnabled == 0)
 				{
 					return new PortalSsoLinkInfo
 					{

@@ -108,6 +108,10 @@ namespace Backend.Tests.Web
 
             Assert.True(_c.ResetSsoSettings("0").Success);
             Assert.Equal("SSODisabled", _c.GetAdminSsoLink("1234").LogMessage);
+
+            // Settings that cannot be read back (a user name stored unencrypted) give a failure result.
+            ADOGateway.ExecuteNonQuery("delete from belnetia.PortalSsoSettings; insert into belnetia.PortalSsoSettings (PridavexAdminId, UserName, Password, SsoEnabled) values (7, 'ann@x', '', 1)");
+            Assert.Equal("SSOSettingsNotLoaded", _c.GetAdminSsoLink("1234").LogMessage);
         }
 
         [Fact]
