@@ -15,9 +15,8 @@ namespace Belnetia.Pridavex.Data.Helpers
       {
         ErrorLog errorLog = new ErrorLog();
         errorLog.KServerGuid = serverGuid;
-        // RemoveEmptyEntries drops empty fields, so the fields after an empty one move into
-        // earlier positions.
-        string[] logSplit = logLine.Split(new[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
+        // Empty fields are kept, so each field stays in its own position.
+        string[] logSplit = logLine.Split(new[] { "|" }, StringSplitOptions.None);
         for (int iCount = 0; iCount < logSplit.Length; iCount++)
         {
           switch (iCount)

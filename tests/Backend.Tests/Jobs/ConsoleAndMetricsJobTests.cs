@@ -133,10 +133,12 @@ namespace Backend.Tests.Jobs
             Directory.CreateDirectory(logs);
             File.WriteAllLines(Path.Combine(logs, "KServer.log"), new[] {
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "|Error|KServer.Agents.Checkin|42|lost",
+                DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "||KServer.Agents.Mid|43|no level",
                 DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd HH:mm:ss") + "|Error|KServer.Old|7|old" });
             Run(new ErrorLogStatsJob());
             Assert.Contains("\"KServerGuid\":777", Posted("adderrors"));
             Assert.Contains("\"Caller\":\"KServer.Agents.Checkin\",\"LineNumber\":42", Posted("adderrors"));
+            Assert.Contains("\"Level\":\"\",\"Caller\":\"KServer.Agents.Mid\",\"LineNumber\":43", Posted("adderrors"));
             Assert.DoesNotContain("KServer.Old", Posted("adderrors"));
         }
     }
