@@ -1715,8 +1715,8 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
         }
         /// <summary>
         /// Reads a value from the add-on's appconfig table. The default is bound into the SQL
-        /// ISNULL, so a NULL value returns the default, while a key with no row gives the scalar
-        /// helper's result for no row. Errors return the default.
+        /// ISNULL, so a NULL value returns the default, and a key with no row returns it too.
+        /// Errors return the default.
         /// </summary>
         public static string GetSingleAppConfig(string key, string defaultVal)
         {
@@ -1730,7 +1730,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
                     ADOGateway.CreateParameter("@default", DbType.String, defaultVal),
                 };
 
-                return ADOGateway.ExecuteScalarString(query, parameters);
+                return ADOGateway.ExecuteScalarString(query, parameters) ?? defaultVal;
             }
             catch (Exception ex)
             {

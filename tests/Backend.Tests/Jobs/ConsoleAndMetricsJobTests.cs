@@ -77,6 +77,11 @@ namespace Backend.Tests.Jobs
                 delete from belnetia.AppConfig; insert into belnetia.AppConfig (KeyId, Value) values ('healthcheck-stale', '3')");
             Run(new EndpointStatushHealthCheckJob());
             Assert.Equal("101:9.1", Q("select string_agg(ClientId || ':' || Version, ',') from belnetia.ClientStatus where Version is not null"));
+
+            // Without the setting the default of 3 days holds: both clients are fresh now.
+            ADOGateway.ExecuteNonQuery("update belnetia.ClientStatus set Version = null; delete from belnetia.AppConfig");
+            Run(new EndpointStatushHealthCheckJob());
+            Assert.Null(Q("select string_agg(ClientId || ':' || Version, ',') from belnetia.ClientStatus where Version is not null"));
         }
 
         [Fact]
