@@ -37,7 +37,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
 
         public virtual string GetUnityApiToken(decimal partitionId)
         {
-            return GetCacheAuthToken(partitionId).AccessToken;
+            return GetCacheAuthToken(partitionId)?.AccessToken;
         }
 
         private PortalApiSettings GetPortalApiSettings(decimal partitionId)
@@ -140,6 +140,10 @@ namespace Belnetia.Pridavex.Data.UnityApi
             {
                 // If this is not an authentication error, fail
                 ProcessUnityApiWebException(exc, partitionId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                if ((exc.Response as HttpWebResponse)?.StatusCode != HttpStatusCode.Unauthorized)
+                {
+                    throw;
+                }
                 return null;
             }
         }
