@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Belnetia.Pridavex.Common.Models;
 using Belnetia.Pridavex.Data;
@@ -46,6 +47,9 @@ namespace Backend.Tests.Data
             Assert.Equal("3 2 pc-a 4", $"{page.draw} {page.recordsTotal} {page.data.Single().DisplayName} {page.data.Single().ThreatsRemoved}");
             Assert.Equal("mac-b pc-a", string.Join(" ", _h.GetFilteredAgents(_user, 3).data.Select(a => a.DisplayName)));
             Assert.Equal("101:2 102:0", string.Join(" ", _h.GetFilteredAgents(_user, 0, "1", "").Select(a => a.AgentGuid + ":" + a.StatusId)));
+            // A null name is the refresh call: no group or name filter.
+            Assert.Equal("101 102 103", string.Join(" ", _h.GetFilteredAgents(_user, 0, "1", null).Select(a => a.AgentGuid).OrderBy(g => g)));
+            Assert.Equal("101 102 103|101", string.Join(" ", _h.GetFilteredAgentGuids(_user, 0, "1", null).OrderBy(g => g)) + "|" + string.Join(" ", _h.GetFilteredAgentGuids(_user, 0, "1", null, "statusid=2")));
         }
 
         [Fact]
@@ -112,13 +116,34 @@ namespace Backend.Tests.Data
         }
 
         [Fact]
+        public void MacLogsWithoutSuccessLeaveTheClientAndAnEmptyOneMarksTheUninstallFailed()
+        {
+            ADOGateway.ExecuteNonQuery(@"insert into belnetia.Clients (Id, PartitionId, StatusId) values (101, 1, 5), (102, 1, 1), (103, 1, 5);
+                insert into belnetia.ClientStatus (Id, ClientId) values (newid(), 101)");
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(dir, "u.log"), "Removing /usr/local/bin/WSDaemon\nRemoval failed");
+            File.WriteAllText(Path.Combine(dir, "i.log"), "Install failed");
+            File.WriteAllText(Path.Combine(dir, "e.log"), "");
+            var lfc = new LogFileConsumers();
+            Assert.False(lfc.ConsumeMacUninstallInstallLog("101", "1", Path.Combine(dir, "u.log")));
+            Assert.False(lfc.ConsumeMacInstallLog("102", "1", Path.Combine(dir, "i.log")));
+            Assert.False(lfc.ConsumeMacUninstallInstallLog("103", "1", Path.Combine(dir, "e.log")));
+            Assert.Equal("101:5 102:1 103:4 1", Scalar("select string_agg(Id || ':' || StatusId, ' ' order by Id) || ' ' || (select count(*) from belnetia.ClientStatus) from belnetia.Clients"));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void HostDatabaseCountsAndSize()
         {
             ADOGateway.ExecuteNonQuery(@"delete from administrators; delete from siteParams; insert into administrators (adminName, currentpartitionId) values ('ann', 1);
                 insert into siteParams (vsaversion, servername, kserverguid) values (9, 'kserver', 42)");
             var db = new PridavexDatabase();
             Assert.Equal("1:3 2:2 3:2 4:1", string.Join(" ", db.GetPridavexDatabaseCounts("1").Select(c => c.Key + ":" + c.Value)));
+            const string connections = "select count(*) from pg_stat_activity where datname = current_database()";
+            var before = int.Parse(Scalar(connections));
             Assert.Matches("^[1-9][0-9]* KB$", db.GetPridavexServerInfo("1").SqlDbSize);
+            Assert.Matches("^[1-9][0-9]* KB$", db.GetPridavexServerInfo("1").SqlDbSize);
+            Assert.InRange(int.Parse(Scalar(connections)), 0, before);
         }
     }
 }

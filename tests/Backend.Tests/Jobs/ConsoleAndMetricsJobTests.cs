@@ -77,6 +77,11 @@ namespace Backend.Tests.Jobs
                 delete from belnetia.AppConfig; insert into belnetia.AppConfig (KeyId, Value) values ('healthcheck-stale', '3')");
             Run(new EndpointStatushHealthCheckJob());
             Assert.Equal("101:9.1", Q("select string_agg(ClientId || ':' || Version, ',') from belnetia.ClientStatus where Version is not null"));
+
+            // Without the setting the default of 3 days holds: both clients are fresh now.
+            ADOGateway.ExecuteNonQuery("update belnetia.ClientStatus set Version = null; delete from belnetia.AppConfig");
+            Run(new EndpointStatushHealthCheckJob());
+            Assert.Null(Q("select string_agg(ClientId || ':' || Version, ',') from belnetia.ClientStatus where Version is not null"));
         }
 
         [Fact]
@@ -116,10 +121,13 @@ namespace Backend.Tests.Jobs
             ADOGateway.ExecuteNonQuery(@"delete from partnerPartitions; delete from siteParams; delete from serverInfo; delete from belnetia.Notifications;
                 insert into partnerPartitions (partitionId, partitionType) values (1, 'client');
                 insert into siteParams (servername, vsaversion, kserverguid) values ('srv', 9, 777);
-                insert into belnetia.Notifications (KeyName, Message) values ('old', 'gone')");
+                insert into belnetia.Notifications (KeyName, Message) values ('old', 'gone');
+                update belnetia.Clients set DeviceMID = 'D1', InstanceMID = 'I1';
+                insert into belnetia.Clients (Id, PartitionId, StatusId, DeviceMID, InstanceMID) values (201, 2, 2, 'D2', 'I2'), (202, 2, 2, 'D2', 'I2')");
             Run(new ProductMetricsJob());
             Assert.Contains("\"CustomerId\":777", Posted("createplugininfo"));
             Assert.Contains("\"Installed\":2", Posted("createplugininfo"));
+            Assert.Contains("\"MIDCollisions\":1", Posted("createplugininfo"));
 
             File.WriteAllText(Path.Combine(_dir, "notifications.json"), @"{'Messages':[{'KeyName':'version','KeyValue':'99.0.0','Message':'newer'},
                 {'KeyName':'Version','KeyValue':'0.1.0','Message':'older'},{'KeyName':'info','Message':'hello','ExpireDate':'2030-01-01'}]}");
@@ -130,10 +138,12 @@ namespace Backend.Tests.Jobs
             Directory.CreateDirectory(logs);
             File.WriteAllLines(Path.Combine(logs, "KServer.log"), new[] {
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "|Error|KServer.Agents.Checkin|42|lost",
+                DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "||KServer.Agents.Mid|43|no level",
                 DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd HH:mm:ss") + "|Error|KServer.Old|7|old" });
             Run(new ErrorLogStatsJob());
             Assert.Contains("\"KServerGuid\":777", Posted("adderrors"));
             Assert.Contains("\"Caller\":\"KServer.Agents.Checkin\",\"LineNumber\":42", Posted("adderrors"));
+            Assert.Contains("\"Level\":\"\",\"Caller\":\"KServer.Agents.Mid\",\"LineNumber\":43", Posted("adderrors"));
             Assert.DoesNotContain("KServer.Old", Posted("adderrors"));
         }
     }
