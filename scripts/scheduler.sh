@@ -3,4 +3,4 @@
 set -e
 source "$(dirname "$0")/env.sh"
 "$REPO/scripts/install.sh"
-exec mono "$REPO/012_BelnetiaRMMQScheduler/Start/bin/Debug/net48/Belnetia.RMM.QScheduler.Start.exe"
+exec mono "$REPO/Belnetia.RMM.QScheduler/Start/bin/Debug/net48/Belnetia.RMM.QScheduler.Start.exe"

@@ -1,7 +1,7 @@
 -- Stand-in for the RMM host's own database objects (SQL Server database ksubscribers) that the plug-in
 -- reads and writes: only the tables, columns, views and functions the code uses, in PostgreSQL form
 -- (ids numeric(26,0), strings citext, bits int). The plug-in's own belnetia.* schema is not here: 004's
--- ApplySchema job creates it from 004_BelnetiaPridavexApi/DBinstall.
+-- ApplySchema job creates it from Belnetia.Pridavex.Api/DBinstall.
 CREATE EXTENSION IF NOT EXISTS citext;
 CREATE SCHEMA IF NOT EXISTS dbo;
 CREATE SCHEMA IF NOT EXISTS hermes;

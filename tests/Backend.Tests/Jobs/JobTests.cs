@@ -128,7 +128,7 @@ namespace Backend.Tests.Jobs
             ADOGateway.ExecuteNonQuery("delete from belnetia.ProductInfo");
             var dir = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "Backend.slnx"))) dir = Path.GetDirectoryName(dir);
-            using (var start = Process.Start(new ProcessStartInfo("mono", Path.Combine(dir, "012_BelnetiaRMMQScheduler/Start/bin/Debug/net48/Belnetia.RMM.QScheduler.Start.exe")) { UseShellExecute = false }))
+            using (var start = Process.Start(new ProcessStartInfo("mono", Path.Combine(dir, "Belnetia.RMM.QScheduler/Start/bin/Debug/net48/Belnetia.RMM.QScheduler.Start.exe")) { UseShellExecute = false }))
             {
                 try
                 {
