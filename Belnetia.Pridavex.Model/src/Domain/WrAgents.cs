@@ -202,31 +202,31 @@ namespace Belnetia.Pridavex.Model.Domain
             get
             {
                 if (OnlineStatus == null) return null;
-                var et = "";
+                var iconFile = "";
                 switch (int.Parse(OnlineStatus))
                 {
                     case (int)Client.Online.Offline:
-                        et = "stop_offline.png";
+                        iconFile = "stop_offline.png";
                         break;
                     case (int)Client.Online.LoggedIn:
                         // Only an empty CurrentUser selects the plain icon; a null user still gets
                         // the logged-in icon.
-                        et = CurrentUser == "" ? "go.png" : "go_login.png";
+                        iconFile = CurrentUser == "" ? "go.png" : "go_login.png";
                         break;
                     case (int)Client.Online.Idle:
-                        et = CurrentUser == "" ? "go.png" : "go_login_idle.png";
+                        iconFile = CurrentUser == "" ? "go.png" : "go_login_idle.png";
                         break;
                     case (int)Client.Online.NoActivity:
-                        et = "SymbolStop2.png";
+                        iconFile = "SymbolStop2.png";
                         break;
                     case (int)Client.Online.NoActivity2:
-                        et = "stop_offline.png";
+                        iconFile = "stop_offline.png";
                         break;
                     case (int)Client.Online.NotInstalled: 
-                        et = "stop_disabled.png";
+                        iconFile = "stop_disabled.png";
                         break;
                 }
-                return et;
+                return iconFile;
             }
         }
     }
