@@ -113,12 +113,12 @@ namespace Belnetia.RMM.Common.Paths
 
         public static string GetCommonDirectory()
         {
-            string pridavexPath = GetBelnetiaRootPath();
+            string rootPath = GetBelnetiaRootPath();
 
             // An empty root means the agent was not found, so no Common path is built from it.
-            if (!string.IsNullOrEmpty(pridavexPath))
+            if (!string.IsNullOrEmpty(rootPath))
             {
-                return string.Format("{0}\\Common", pridavexPath);
+                return string.Format("{0}\\Common", rootPath);
             }
             return string.Empty;
         }
