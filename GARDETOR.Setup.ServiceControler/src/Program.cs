@@ -12,7 +12,7 @@ namespace GARDETOR.Setup.ServiceControler
         {
             if (args != null && args.Length >= 2)
             {
-                string oprations = args[0];
+                string operation = args[0];
                 // Empty entries are dropped, so "a,,b" handles two services.
                 string[] services = args[1].Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string service in services)
@@ -23,7 +23,7 @@ namespace GARDETOR.Setup.ServiceControler
                         ServiceHandler sh = new ServiceHandler(service);
                         // Any other operation word is ignored for every service, and the return
                         // value of Start or Stop is not checked.
-                        switch (oprations)
+                        switch (operation)
                         {
                             case "stop":
                                 sh.Stop();
