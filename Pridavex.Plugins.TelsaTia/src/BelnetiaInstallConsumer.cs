@@ -8,6 +8,7 @@ using Pridavex.Plugins.TelsaTia.Helpers;
 using Pridavex.Plugins.TelsaTia.Models;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
+using Belnetia.Pridavex.Model;
 using Belnetia.Pridavex.Utlity.Helpers;
 using DataTasks = Belnetia.Pridavex.Data.DataTasks; // 006 and 013 Helpers both have a DataTasks; the data layer's, as the uninstall consumers use
 
@@ -114,16 +115,16 @@ namespace Pridavex.Plugins.TelsaTia
                 {
                     // Status 2 marks a successful install, and status 3 a failed one. A failed
                     // install also raises alert 6201.
-                    dt.SetClientStatus(reqDataObj.AgentGuid, 2);
+                    dt.SetClientStatus(reqDataObj.AgentGuid, (int)Status.Installed);
                     DoBelnetiaInstalledFinalize(reqDataObj.AdminName, reqDataObj.AgentGuid, reqDataObj.PartitionId, "windows");
                 }
                 else
                 {
-                    dt.SetClientStatus(reqDataObj.AgentGuid, 3);
+                    dt.SetClientStatus(reqDataObj.AgentGuid, (int)Status.InstallOrReinstallFailed);
                     var alertHelper = new AlertHelperEx();
                     // decimal.Parse throws on a non-numeric partition or agent ID, which lands in
                     // the catch and returns false.
-                    alertHelper.TryCreateBelnetiaAlert(decimal.Parse(reqDataObj.PartitionId), 6201, decimal.Parse(reqDataObj.AgentGuid));
+                    alertHelper.TryCreateBelnetiaAlert(decimal.Parse(reqDataObj.PartitionId), BelnetiaAlerts.InstallFailedId, decimal.Parse(reqDataObj.AgentGuid));
                 }
 
                 Logger.Debug("Finished Install Log for Agent[{0}]", reqDataObj.AgentGuid);

@@ -9,6 +9,7 @@ using Pridavex.Plugins.TelsaTia.Helpers;
 using Pridavex.Plugins.TelsaTia.Models;
 using NLog;
 using Belnetia.Pridavex.Data;
+using Belnetia.Pridavex.Model;
 
 namespace Pridavex.Plugins.TelsaTia
 {
@@ -37,7 +38,7 @@ namespace Pridavex.Plugins.TelsaTia
                 ADOGateway.ExecuteNonQuery($"UPDATE belnetia.Clients SET StatusId = {(int)Status.InstallOrReinstallFailed} WHERE Id = @agentGuid", prms);
 
                 var ah = new AlertHelperEx(null);
-                ah.TryCreateBelnetiaAlert(decimal.Parse(reqDataObj.PartitionId), 6201, decimal.Parse(reqDataObj.AgentGuid), true, null, false);
+                ah.TryCreateBelnetiaAlert(decimal.Parse(reqDataObj.PartitionId), BelnetiaAlerts.InstallFailedId, decimal.Parse(reqDataObj.AgentGuid), true, null, false);
                 
                 Logger.Debug("Finished - belnetiaInstallScriptFailedConsumer for agent[{0}]", reqDataObj.AgentGuid);
                 return true;        //Terminate and coding has completed successfully.

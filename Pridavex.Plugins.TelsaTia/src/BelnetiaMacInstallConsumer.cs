@@ -9,6 +9,7 @@ using Pridavex.Plugins.TelsaTia.Models;
 using Microsoft.SqlServer.Server;
 using NLog;
 using Belnetia.Pridavex.Data;
+using Belnetia.Pridavex.Model;
 using DataTasks = Belnetia.Pridavex.Data.DataTasks; // 006 and 013 Helpers both have a DataTasks; the data layer's, as the uninstall consumers use
 using System.IO;
 using System.Text.RegularExpressions;
@@ -95,7 +96,7 @@ namespace Pridavex.Plugins.TelsaTia
                     dt.SetClientStatus(reqDataObj.AgentGuid, (int)Status.InstallOrReinstallFailed);
 
                     var ah = new AlertHelperEx(null);
-                    ah.TryCreateBelnetiaAlert(decimal.Parse(reqDataObj.PartitionId), 6201, decimal.Parse(reqDataObj.AgentGuid), true, null, false);
+                    ah.TryCreateBelnetiaAlert(decimal.Parse(reqDataObj.PartitionId), BelnetiaAlerts.InstallFailedId, decimal.Parse(reqDataObj.AgentGuid), true, null, false);
                 }
 
                 Logger.Debug("[{0}]: Finished Install Log for Agent[{1}]", MethodBase.GetCurrentMethod().Name, reqDataObj.AgentGuid);

@@ -124,7 +124,7 @@ namespace Pridavex.Plugins.TelsaTia
                     Logger.Warn($"[{MethodBase.GetCurrentMethod().Name}]: Site Key not valid for agent[{this.reqDataObj.AgentGuid}].");
                     // The invalid-key status uses -2 as its base status, not the helper's current
                     // StatusId.
-                    var statusSetting = new SubStatus(-2, "apiDataErrorSiteKeyInvalid");
+                    var statusSetting = new SubStatus(StatusId_InvalidSiteKey, "apiDataErrorSiteKeyInvalid");
                     this.erh.UpdateClientStatus(statusSetting.StatusId, statusSetting.GetStatusText());
                 }
 

@@ -5,6 +5,7 @@ using Pridavex.Plugins.TelsaTia.Helpers;
 using Pridavex.Plugins.TelsaTia.Models;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
+using Belnetia.Pridavex.Model;
 
 namespace Pridavex.Plugins.TelsaTia
 {
@@ -39,7 +40,7 @@ namespace Pridavex.Plugins.TelsaTia
 
                 // creating the alert
                 AlertHelperEx ah = new AlertHelperEx();
-                ah.TryCreateBelnetiaAlert(decimal.Parse(reqDataObj.PartitionId), 6202, decimal.Parse(reqDataObj.AgentGuid));
+                ah.TryCreateBelnetiaAlert(decimal.Parse(reqDataObj.PartitionId), BelnetiaAlerts.UninstallFailedId, decimal.Parse(reqDataObj.AgentGuid));
 
 
                 Logger.Debug("Finished - belnetiaUninstallScriptFailedConsumer for agent[{0}]", reqDataObj.AgentGuid);

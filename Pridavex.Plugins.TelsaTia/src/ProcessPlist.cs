@@ -10,6 +10,7 @@ using Belnetia.Pridavex.Common;
 using Belnetia.Pridavex.Common.Managers;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
+using Belnetia.Pridavex.Model;
 
 using Pridavex.Plugins.TelsaTia.Helpers;
 using Pridavex.Plugins.TelsaTia.Models;
@@ -82,7 +83,7 @@ namespace Pridavex.Plugins.TelsaTia
                 ApplePlist applePlist = ParseStatus(file);
                 if (applePlist == null)
                 {
-                    BelnetiaHelper.SetDataStatus(agentGuid, 101, 1m);
+                    BelnetiaHelper.SetDataStatus(agentGuid, AppConstants.EndpointLocalDataError, 1m);
                     Logger.Error($"Failed to consume MAC plist Status Log File: {file}");
                 }
                 else
@@ -134,7 +135,7 @@ namespace Pridavex.Plugins.TelsaTia
                                 { "wr-lt", endpoint.LatestThreat }
                             };
                         alertHelperEx.TryQueueBelnetiaAlert(
-                            Decimal.Parse(partitionId), 6203, Decimal.Parse(applePlist.AgentGuid), alertVariables, threatCountChanged);
+                            Decimal.Parse(partitionId), BelnetiaAlerts.ActiveThreatsId, Decimal.Parse(applePlist.AgentGuid), alertVariables, threatCountChanged);
                     }
 
                     // Overwrites the stored status with this report, so after it runs the next
@@ -221,12 +222,12 @@ namespace Pridavex.Plugins.TelsaTia
                     // Success status is written only after all updates have completed, so a
                     // failure part way leaves status 101 from the catch.
                     returnedResult = true;
-                    BelnetiaHelper.SetDataStatus(applePlist.AgentGuid, 100, 1m);
+                    BelnetiaHelper.SetDataStatus(applePlist.AgentGuid, AppConstants.EndpointLocalDataOk, 1m);
                 }
             }
             catch (Exception ex)
             {
-                BelnetiaHelper.SetDataStatus(agentGuid, 101, 1m);
+                BelnetiaHelper.SetDataStatus(agentGuid, AppConstants.EndpointLocalDataError, 1m);
                 Logger.Error("Failed to consume MAC plist Status Log File. Error {0}", ex.Message);
             }
             return returnedResult;

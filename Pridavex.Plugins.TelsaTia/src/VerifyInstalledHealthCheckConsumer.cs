@@ -13,6 +13,7 @@ using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
 using Belnetia.Pridavex.Alerts;
 using static Belnetia.Pridavex.Model.Domain.Client;
+using static Belnetia.Pridavex.Model.BelnetiaAlerts;
 
 namespace Pridavex.Plugins.TelsaTia
 {
@@ -138,14 +139,14 @@ namespace Pridavex.Plugins.TelsaTia
         private bool CreateAlert(decimal agentGuid, decimal partitionId)
         {
             var ah = new AlertHelper(null);
-            if (HasRecentBelnetiaUninstalledAlert(agentGuid, partitionId, 6205))
+            if (HasRecentBelnetiaUninstalledAlert(agentGuid, partitionId, BelnetiaUninstalledId))
             {
                 // Don't get a new event ID, same issue with different AG should have same event ID
-                return ah.TryQueueBelnetiaAlert(partitionId, 6205, agentGuid, null, false);
+                return ah.TryQueueBelnetiaAlert(partitionId, BelnetiaUninstalledId, agentGuid, null, false);
             }
             else
             {
-                return ah.TryQueueBelnetiaAlert(partitionId, 6205, agentGuid, null, true);
+                return ah.TryQueueBelnetiaAlert(partitionId, BelnetiaUninstalledId, agentGuid, null, true);
             }
             
         }
