@@ -31,7 +31,7 @@ namespace Pridavex.Plugins.TelsaTia
             try
             {
                 Logger.Debug("Started Auto-Install Tasks ....");
-                BelnetiaHelper wrh = new BelnetiaHelper();
+                BelnetiaHelper belnetiaHelper = new BelnetiaHelper();
                 string qry = @"SELECT id, portalkey, name, orgid, isnull(installtype, 0) as installType, partitionId
                                             from belnetia.portalinfo where autoinstall=1";
                 // No rows or a null table means there is nothing to install, which counts as
@@ -88,7 +88,7 @@ namespace Pridavex.Plugins.TelsaTia
                         {
                             string[] agentsToInstall = (string[])agentsList.ToArray(typeof(string));
                             //Install belnetia on each agent.
-                            wrh.InsertBelnetiaByClientIdArray(agentsToInstall, partitionId, "*system*");
+                            belnetiaHelper.InsertBelnetiaByClientIdArray(agentsToInstall, partitionId, "*system*");
                         }
                     }
                 }

@@ -54,23 +54,23 @@ namespace Pridavex.Plugins.TelsaTia
                 //began installing it.
                 if (File.Exists(pathWasInstalled))
                 {
-                    string wasCnt = File.ReadAllText(pathWasInstalled);
-                    if (!string.IsNullOrEmpty(wasCnt))
+                    string wasInstalledText = File.ReadAllText(pathWasInstalled);
+                    if (!string.IsNullOrEmpty(wasInstalledText))
                     {
                         // Tabs and line breaks are removed, then the first run of digits is
                         // parsed. For example "1\r\n" gives 1. Content with no digits makes
                         // int.Parse throw, and the whole consumer returns false.
-                        wasInstalled = int.Parse(Regex.Match(Regex.Replace(wasCnt, @"\t|\n|\r", ""), @"\d+").Value, NumberStyles.None, CultureInfo.InvariantCulture);
+                        wasInstalled = int.Parse(Regex.Match(Regex.Replace(wasInstalledText, @"\t|\n|\r", ""), @"\d+").Value, NumberStyles.None, CultureInfo.InvariantCulture);
                     }
                 }
 
                 //check to see if contents of log file shows it is installed
                 if (File.Exists(pathIsInstalled))
                 {
-                    string isCnt = File.ReadAllText(pathIsInstalled);
-                    if (!string.IsNullOrEmpty(isCnt))
+                    string isInstalledText = File.ReadAllText(pathIsInstalled);
+                    if (!string.IsNullOrEmpty(isInstalledText))
                     {
-                        isInstalled = int.Parse(Regex.Match(Regex.Replace(isCnt, @"\t|\n|\r", ""), @"\d+").Value, NumberStyles.None, CultureInfo.InvariantCulture);
+                        isInstalled = int.Parse(Regex.Match(Regex.Replace(isInstalledText, @"\t|\n|\r", ""), @"\d+").Value, NumberStyles.None, CultureInfo.InvariantCulture);
                     }
                 }
 

@@ -43,10 +43,10 @@ namespace Pridavex.Plugins.TelsaTia
                 // property makes SetValue throw, which the caller's catch records as a failure.
                 foreach (var key in plist["PRODUCTSTATUS"])
                 {
-                    var statusValue = status.GetType().GetProperty(key.Key);
-                    if (statusValue != null)
+                    var statusProperty = status.GetType().GetProperty(key.Key);
+                    if (statusProperty != null)
                     {
-                        statusValue.SetValue(status, key.Value, null);
+                        statusProperty.SetValue(status, key.Value, null);
                     }
                 }
 
@@ -56,10 +56,10 @@ namespace Pridavex.Plugins.TelsaTia
                 // Same name-matching copy as above, applied to HOSTINFO onto EndpointInfo.
                 foreach (var key in plist["HOSTINFO"])
                 {
-                    var endpointValue = endpoint.GetType().GetProperty(key.Key);
-                    if (endpointValue != null)
+                    var endpointProperty = endpoint.GetType().GetProperty(key.Key);
+                    if (endpointProperty != null)
                     {
-                        endpointValue.SetValue(endpoint, key.Value, null);
+                        endpointProperty.SetValue(endpoint, key.Value, null);
                     }
                 }
 

@@ -86,8 +86,8 @@ namespace Pridavex.Plugins.TelsaTia
             }
             else
             {
-                var sstat = new SubStatus((int)Status.Installing, "reinstalling");
-                erh.UpdateClientStatus(sstat.StatusId, sstat.GetStatusText());
+                var subStatus = new SubStatus((int)Status.Installing, "reinstalling");
+                erh.UpdateClientStatus(subStatus.StatusId, subStatus.GetStatusText());
             }
         }
 
@@ -122,8 +122,8 @@ namespace Pridavex.Plugins.TelsaTia
         {
             if (isInstalled)
             {
-                var sstat = new SubStatus((int)Status.Uninstalling, "reuninstalling");
-                erh.UpdateClientStatus(sstat.StatusId, sstat.GetStatusText());
+                var subStatus = new SubStatus((int)Status.Uninstalling, "reuninstalling");
+                erh.UpdateClientStatus(subStatus.StatusId, subStatus.GetStatusText());
             }
             else
             {

@@ -38,7 +38,7 @@ namespace Pridavex.Plugins.TelsaTia.Helpers
             GetEnablesEffective(alertProfile, out bool createEmail, out bool runScript);
             
 
-            CreateAlert(map: alertProfile, agentGuid: agentGuid, alertId: alertId, additionalTemplateParameters: additionalTemplateParameters,
+            CreateAlert(alertProfile: alertProfile, agentGuid: agentGuid, alertId: alertId, additionalTemplateParameters: additionalTemplateParameters,
                 createAlarm: alertProfile.CreateAlarm, createTicket: alertProfile.CreateTicket, createEmail: createEmail, runScript: runScript);
             return true;
         }
@@ -65,7 +65,7 @@ namespace Pridavex.Plugins.TelsaTia.Helpers
         /// The alert is dispatched before it is recorded, so if the insert or upsert throws, the
         /// alert has still gone out but no record or last-alert time is stored.
         /// </summary>
-        private void CreateAlert(MonitorAlertProfile map, decimal agentGuid, int alertId, IReadOnlyDictionary<string, string> additionalTemplateParameters,
+        private void CreateAlert(MonitorAlertProfile alertProfile, decimal agentGuid, int alertId, IReadOnlyDictionary<string, string> additionalTemplateParameters,
             bool createAlarm, bool createTicket, bool createEmail, bool runScript)
         {
             try
@@ -91,15 +91,15 @@ namespace Pridavex.Plugins.TelsaTia.Helpers
 
                 // When e-mail or script is off, the record stores an empty address list and script
                 // id 0, not the profile's values.
-                var emailAddresses = createEmail ? map.EmailAddresses : string.Empty;
-                var scriptId = runScript ? map.ScriptId : 0; 
+                var emailAddresses = createEmail ? alertProfile.EmailAddresses : string.Empty;
+                var scriptId = runScript ? alertProfile.ScriptId : 0; 
                 var scriptAgentGuid = agentGuid; 
 
                 // The same timestamp is written to the alert record and the last-alert row so both
                 // agree.
                 var eventDateTime = DateTime.UtcNow;
                 GenerateAlert(alertId, agentGuid, tps, createAlarm, createTicket, createEmail, emailAddresses, scriptId, scriptAgentGuid);
-                var ma = new MonitorAlert
+                var monitorAlert = new MonitorAlert
                 {
                     AlertId = alertId,
                     AgentGuid = agentGuid,
@@ -110,12 +110,12 @@ namespace Pridavex.Plugins.TelsaTia.Helpers
                     EventDateTime = eventDateTime,
                     RunScript = runScript,
                     ScriptId = scriptId,
-                    PartitionId = map.PartitionId,
-                    AlertSubject = map.AlertDetails[alertId].EmailSubjectTemplate,
-                    AlertBody = map.AlertDetails[alertId].EmailBodyTemplate
+                    PartitionId = alertProfile.PartitionId,
+                    AlertSubject = alertProfile.AlertDetails[alertId].EmailSubjectTemplate,
+                    AlertBody = alertProfile.AlertDetails[alertId].EmailBodyTemplate
                 };
-                _repo.InsertMonitorAlert(ma);
-                _repo.UpsertLastAlert(map.PartitionId, alertId, agentGuid, eventDateTime);
+                _repo.InsertMonitorAlert(monitorAlert);
+                _repo.UpsertLastAlert(alertProfile.PartitionId, alertId, agentGuid, eventDateTime);
                 Logger.Info("Created new alert request AlertId[{0}]; Agent[{1}-{2}]; TemplateParams[{3}]",
                     alertId, agentGuid, AgentInfo.GetDisplayNameOrUnknown(agentInfo), TemplateParametersToLoggingString(tps));
             }
@@ -180,11 +180,11 @@ namespace Pridavex.Plugins.TelsaTia.Helpers
         {
             var param = ADOGateway.CreateParameter("@agentGuid", System.Data.DbType.Decimal, agentGuid);
             const string query = "select displayname from machnametab where agentGuid=@agentGuid";
-            AgentInfo returnval = null;
+            AgentInfo agentInfo = null;
             try
             {
                 // Only the first matching row is used; no row yields null.
-                returnval = ADOGateway.FillDataTable(query, param).Rows.Cast<System.Data.DataRow>().Select(row => new AgentInfo
+                agentInfo = ADOGateway.FillDataTable(query, param).Rows.Cast<System.Data.DataRow>().Select(row => new AgentInfo
                 {
                     AgentGuid = agentGuid,
                     DisplayName = row["displayname"].ToString()
@@ -194,7 +194,7 @@ namespace Pridavex.Plugins.TelsaTia.Helpers
             {
                 Logger.Error("[{0}]: Failed get agent info for Agent: [{1}]; Error: [{2}]", System.Reflection.MethodBase.GetCurrentMethod().Name, agentGuid, ex.Message);
             }
-            return returnval;
+            return agentInfo;
         }
     }
 }
