@@ -33,8 +33,7 @@ namespace Pridavex.Plugins.TelsaTia
             var deleteClientsSql = deleteClientsClientStatusRecord
                 ? "DELETE belnetia.Clients WHERE Id=@agentGuid;\r\nDELETE belnetia.ClientStatus WHERE ClientId=@agentGuid;"
                 : string.Empty;
-            var sQLStatement = deleteClientsSql + " " + deleteExistingScheduledScriptsSql;
-            ADOGateway.ExecuteNonQuery(sQLStatement, sqlParams);
+            ADOGateway.ExecuteNonQuery(deleteClientsSql + " " + deleteExistingScheduledScriptsSql, sqlParams);
         }
 
         private static bool IsInsideFolder(string baseFolder, string path)

@@ -28,8 +28,7 @@ namespace Pridavex.Plugins.TelsaTia.Helpers
         /// </summary>
         public bool TryCreateBelnetiaAlert(decimal partitionId, int alertId, decimal agentGuid, bool checkAlertQueue = true, IReadOnlyDictionary<string, string> additionalTemplateParameters = null, bool forceAlert = false)
         {
-            var realPartitionId = partitionId;
-            var alertProfile = GetAlertProfile(realPartitionId);
+            var alertProfile = GetAlertProfile(partitionId);
             var shouldRaiseAlert = ShouldRaiseAlert(alertProfile, alertId, agentGuid, checkAlertQueue, forceAlert);
             if (!shouldRaiseAlert)
                 return false;
