@@ -93,15 +93,13 @@ namespace Belnetia.Pridavex.Common
                 param[2] = ADOGateway.CreateParameter("@partitionId", DbType.Decimal, partitionId);
                 var funcRolesTable = "dbo.vdb_FuncRoleTypeAccessNew";
                 if (partitionId > 1) funcRolesTable = "vdb_FuncRoleTypeTenantAccessNew";
-                return (ADOGateway.ExecuteScalarInt(
+                return ADOGateway.ExecuteScalarInt(
                     string.Format(
                         @"select count(funcListId) from {0} rt 
                             LEFT JOIN dbo.FuncAccess fa ON (rt.roleId = fa.adminGroupId AND rt.funcListId = fa.id) 
                             where rt.roleId = (select admingroupid from appSession where appSessionId=@sessionId)
                             AND ISNULL(fa.id,'') = '' AND rt.funcListId=@funcListId and rt.partitionId=@partitionId", funcRolesTable),
-                    param) > 0
-                    ? 1
-                    : 0) != 0;
+                    param) > 0;
             }
             catch (Exception e)
             {

@@ -101,8 +101,7 @@ namespace Belnetia.Pridavex.Common.Helpers
                                 // When no row matches, the value comes from
                                 // ADOGateway.ExecuteScalarString as it stands; callers should not
                                 // assume it is an empty string.
-                                string response = ADOGateway.ExecuteScalarString(query, parameters);
-                                return response;
+                                return ADOGateway.ExecuteScalarString(query, parameters);
                         }
                         catch (Exception e)
                         {
