@@ -39,7 +39,7 @@ namespace Belnetia.Pridavex.Alerts
         public virtual MonitorAlertProfile GetMonitorAlertProfile(decimal partitionId)
         {
             DbParameter[] p = {
-                    ADOGateway.CreateParameter("@moduleId", DbType.Int32, ((int)ModuleId)),
+                    ADOGateway.CreateParameter("@moduleId", DbType.Int32, ModuleId),
                     ADOGateway.CreateParameter("@partitionId", DbType.Decimal, partitionId)
             };
             DataTable dt = ADOGateway.FillDataTable(@"
@@ -338,7 +338,7 @@ WHERE AgentGuid = @agentGuid AND
             }
             
             // The query yields 1 only when a matching row exists.
-            return ((int) ADOGateway.ExecuteScalarInt(sql, p) >= 1);
+            return (ADOGateway.ExecuteScalarInt(sql, p) >= 1);
         }
 
         /// <summary>
@@ -360,7 +360,7 @@ WHERE AgentGuid = @agentGuid AND
     AlertId = @alertId
 ";
 
-            return ((int)ADOGateway.ExecuteScalarInt(sql, p) >= 1);
+            return (ADOGateway.ExecuteScalarInt(sql, p) >= 1);
         }
 
 
