@@ -23,13 +23,13 @@ namespace Belnetia.Pridavex.Alerts
         /// exactly. An empty string means the alert has no rearm setting.
         /// </summary>
         public static readonly Dictionary<int, string> RearmMinutesFieldNames = new Dictionary<int, string> {
-            { 6201, string.Empty },
-            { 6202, string.Empty },
-            { 6203, "activeThreatsRearmMinutes" },
-            { 6204, "scanRegistryFailedRearmMinutes" },
-            { 6205, "belnetiaUninstalledRearmMinutes" },
-            { 6206, "midCollisionRearmMinutes" },
-            { 6207, "unityApiFailedRearmMinutes" },
+            { Model.BelnetiaAlerts.InstallFailedId, string.Empty },
+            { Model.BelnetiaAlerts.UninstallFailedId, string.Empty },
+            { Model.BelnetiaAlerts.ActiveThreatsId, "activeThreatsRearmMinutes" },
+            { Model.BelnetiaAlerts.ScanRegistryFailedId, "scanRegistryFailedRearmMinutes" },
+            { Model.BelnetiaAlerts.BelnetiaUninstalledId, "belnetiaUninstalledRearmMinutes" },
+            { Model.BelnetiaAlerts.DuplicateMidDetectedId, "midCollisionRearmMinutes" },
+            { Model.BelnetiaAlerts.UnityApiFailedId, "unityApiFailedRearmMinutes" },
         };
 
         /// <summary>
@@ -71,18 +71,18 @@ WHERE mp.moduleId=@moduleId AND mp.partitionId=@partitionId", p);
                 ScriptId = Convert.ToInt32(row["scriptid"]),
                 EmailAddresses = Convert.ToString(row["emailaddresses"])
             };
-            ap.SetAlertEnabled(6201, Convert.ToBoolean(row["installFailed"]));
-            ap.SetAlertEnabled(6202, Convert.ToBoolean(row["uninstallFailed"]));
-            ap.SetAlertEnabled(6203, Convert.ToBoolean(row["activeThreats"]));
-            ap.SetAlertEnabled(6204, Convert.ToBoolean(row["scanRegistryFailed"]));
-            ap.SetAlertEnabled(6205, Convert.ToBoolean(row["belnetiaUninstalled"]));
-            ap.SetAlertEnabled(6206, Convert.ToBoolean(row["midCollision"]));
-            ap.SetAlertEnabled(6207, Convert.ToBoolean(row["unityApiFailed"]));
-            ap.SetAlertRearmMinutes(6203, Convert.ToInt32(row["activeThreatsRearmMinutes"]));
-            ap.SetAlertRearmMinutes(6204, Convert.ToInt32(row["scanRegistryFailedRearmMinutes"]));
-            ap.SetAlertRearmMinutes(6205, Convert.ToInt32(row["belnetiaUninstalledRearmMinutes"]));
-            ap.SetAlertRearmMinutes(6206, Convert.ToInt32(row["midCollisionRearmMinutes"]));
-            ap.SetAlertRearmMinutes(6207, Convert.ToInt32(row["unityApiFailedRearmMinutes"]));
+            ap.SetAlertEnabled(Model.BelnetiaAlerts.InstallFailedId, Convert.ToBoolean(row["installFailed"]));
+            ap.SetAlertEnabled(Model.BelnetiaAlerts.UninstallFailedId, Convert.ToBoolean(row["uninstallFailed"]));
+            ap.SetAlertEnabled(Model.BelnetiaAlerts.ActiveThreatsId, Convert.ToBoolean(row["activeThreats"]));
+            ap.SetAlertEnabled(Model.BelnetiaAlerts.ScanRegistryFailedId, Convert.ToBoolean(row["scanRegistryFailed"]));
+            ap.SetAlertEnabled(Model.BelnetiaAlerts.BelnetiaUninstalledId, Convert.ToBoolean(row["belnetiaUninstalled"]));
+            ap.SetAlertEnabled(Model.BelnetiaAlerts.DuplicateMidDetectedId, Convert.ToBoolean(row["midCollision"]));
+            ap.SetAlertEnabled(Model.BelnetiaAlerts.UnityApiFailedId, Convert.ToBoolean(row["unityApiFailed"]));
+            ap.SetAlertRearmMinutes(Model.BelnetiaAlerts.ActiveThreatsId, Convert.ToInt32(row["activeThreatsRearmMinutes"]));
+            ap.SetAlertRearmMinutes(Model.BelnetiaAlerts.ScanRegistryFailedId, Convert.ToInt32(row["scanRegistryFailedRearmMinutes"]));
+            ap.SetAlertRearmMinutes(Model.BelnetiaAlerts.BelnetiaUninstalledId, Convert.ToInt32(row["belnetiaUninstalledRearmMinutes"]));
+            ap.SetAlertRearmMinutes(Model.BelnetiaAlerts.DuplicateMidDetectedId, Convert.ToInt32(row["midCollisionRearmMinutes"]));
+            ap.SetAlertRearmMinutes(Model.BelnetiaAlerts.UnityApiFailedId, Convert.ToInt32(row["unityApiFailedRearmMinutes"]));
             
 
             //get the alert detail emails
@@ -142,13 +142,13 @@ WHERE id BETWEEN 6201 AND 6207 AND partitionId=@partitionId
                     ADOGateway.CreateParameter("@modifyUserId", DbType.Int32, alertProfile.ModifyUserId),
                     ADOGateway.CreateParameter("@scriptId", DbType.Int32, alertProfile.ScriptId),
                     ADOGateway.CreateParameter("@emailAddresses", DbType.String, (string.IsNullOrEmpty(alertProfile.EmailAddresses) ? string.Empty : alertProfile.EmailAddresses)),
-                    ADOGateway.CreateParameter("@installFailed", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(6201))),
-                    ADOGateway.CreateParameter("@uninstallFailed", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(6202))),
-                    ADOGateway.CreateParameter("@activeThreats", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(6203))),
-                    ADOGateway.CreateParameter("@scanRegistryFailed", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(6204))),
-                    ADOGateway.CreateParameter("@belnetiaUninstalled", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(6205))),
-                    ADOGateway.CreateParameter("@midCollision", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(6206))),
-                    ADOGateway.CreateParameter("@unityApiFailed", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(6207)))
+                    ADOGateway.CreateParameter("@installFailed", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(Model.BelnetiaAlerts.InstallFailedId))),
+                    ADOGateway.CreateParameter("@uninstallFailed", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(Model.BelnetiaAlerts.UninstallFailedId))),
+                    ADOGateway.CreateParameter("@activeThreats", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(Model.BelnetiaAlerts.ActiveThreatsId))),
+                    ADOGateway.CreateParameter("@scanRegistryFailed", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(Model.BelnetiaAlerts.ScanRegistryFailedId))),
+                    ADOGateway.CreateParameter("@belnetiaUninstalled", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(Model.BelnetiaAlerts.BelnetiaUninstalledId))),
+                    ADOGateway.CreateParameter("@midCollision", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(Model.BelnetiaAlerts.DuplicateMidDetectedId))),
+                    ADOGateway.CreateParameter("@unityApiFailed", DbType.Byte, Convert.ToByte(alertProfile.GetAlertEnabled(Model.BelnetiaAlerts.UnityApiFailedId)))
                 };
 
             string sql;
