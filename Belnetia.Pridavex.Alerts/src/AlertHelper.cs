@@ -61,10 +61,10 @@ namespace Belnetia.Pridavex.Alerts
 
             // The queue check is always on here, so an alert already waiting for this tenant,
             // alert and agent is never added twice.
-            var successfullyQueued = ShouldRaiseAlert(map, alertId, agentGuid, true, forceAlert);
-            if (!successfullyQueued)
+            var raiseAlert = ShouldRaiseAlert(map, alertId, agentGuid, true, forceAlert);
+            if (!raiseAlert)
             {
-                return successfullyQueued;
+                return raiseAlert;
             }
 
             QueueBelnetiaAlert(partitionId, agentGuid, alertId, additionalTemplateParameters);
@@ -132,8 +132,7 @@ namespace Belnetia.Pridavex.Alerts
             // For standard monitors, avoid spamming the alert queue with duplicates.
             if (checkAlertQueue && _repo.HasQueuedAlert(partitionId, alertId, agentGuid))
             {
-                string alreadyInQueue = string.Format($"Alert condition ignored due to already being in queue for AlertId: {alertId} AgentGuid: {agentGuid}; PartitionId: {partitionId}; MethodName: {System.Reflection.MethodBase.GetCurrentMethod().Name}");
-                Logger.Info(alreadyInQueue);
+                Logger.Info($"Alert condition ignored due to already being in queue for AlertId: {alertId} AgentGuid: {agentGuid}; PartitionId: {partitionId}; MethodName: {System.Reflection.MethodBase.GetCurrentMethod().Name}");
                 return false;
             }
 
@@ -147,8 +146,7 @@ namespace Belnetia.Pridavex.Alerts
 
             if (_repo.HasLastAlert(partitionId, alertId, agentGuid, thresholdMinutes))
             {
-                string recentlySentEmail = string.Format($"Alert condition ignored due to suppression interval for AlertId: {alertId} AgentGuid: {agentGuid}; PartitionId: {partitionId}; MethodName: {System.Reflection.MethodBase.GetCurrentMethod().Name}");
-                Logger.Info(recentlySentEmail);
+                Logger.Info($"Alert condition ignored due to suppression interval for AlertId: {alertId} AgentGuid: {agentGuid}; PartitionId: {partitionId}; MethodName: {System.Reflection.MethodBase.GetCurrentMethod().Name}");
                 return false;
             }
 
