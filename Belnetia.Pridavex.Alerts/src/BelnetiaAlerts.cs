@@ -18,7 +18,7 @@ namespace Belnetia.Pridavex.Alerts
 
         private const int ALERT_INSTALL_FAILED = 6201;
         private const int ALERT_UNINSTALL_FAILED = 6202;
-        private const int ALERT_ActiveThreats_FAILED = 6203;
+        private const int ALERT_ACTIVE_THREATS = 6203;
 
         /// <summary>
         /// One alert profile row merged with its config row, plus the alert id being raised;
@@ -103,7 +103,7 @@ namespace Belnetia.Pridavex.Alerts
                 {
                     case ALERT_INSTALL_FAILED: isAlertEnabled = alertConfig.InstallFailed; break;
                     case ALERT_UNINSTALL_FAILED: isAlertEnabled = alertConfig.UninstallFailed; break;
-                    case ALERT_ActiveThreats_FAILED: isAlertEnabled = alertConfig.ActiveThreats; break;
+                    case ALERT_ACTIVE_THREATS: isAlertEnabled = alertConfig.ActiveThreats; break;
                     // Alert ids other than the three known ones are always enabled once a profile
                     // exists.
                     default: isAlertEnabled = true; break;
@@ -266,7 +266,7 @@ namespace Belnetia.Pridavex.Alerts
         {
             public static readonly AlertType InstallFailed = new AlertType(ALERT_INSTALL_FAILED, "InstallFailed");
             public static readonly AlertType UninstallFailed = new AlertType(ALERT_UNINSTALL_FAILED, "UninstallFailed");
-            public static readonly AlertType ActiveThreats = new AlertType(ALERT_ActiveThreats_FAILED, "ActiveThreats");
+            public static readonly AlertType ActiveThreats = new AlertType(ALERT_ACTIVE_THREATS, "ActiveThreats");
             /// <summary>
             /// These four stay null because they have no initializer.
             /// </summary>
