@@ -46,12 +46,12 @@ namespace Belnetia.RMM.QScheduler.Core
 
 							// Only public parameterless-constructor IJob types are kept; each is
 							// instantiated once just to get its type.
-							var jobTypes = Assembly.LoadFrom(Path.Combine(rootPath, assemblyPath, assemblyName))
+							var jobs = Assembly.LoadFrom(Path.Combine(rootPath, assemblyPath, assemblyName))
 								.GetTypes()
 								.Where(t => t.GetInterfaces().Contains(typeof(IJob)) && t.GetConstructor(Type.EmptyTypes) != null)
 								.Select(t => Activator.CreateInstance(t) as IJob);
 
-							foreach (var job in jobTypes)
+							foreach (var job in jobs)
 							{
 								ITask task = new Task(job);
 
