@@ -22,8 +22,8 @@ namespace Belnetia.Pridavex.Tasks.Jobs
                 // GetCurrentMethod is read on every log call and always gives "Execute" here.
                 Logger.Debug("[{0}]: Started Auto-Installation Task...", MethodBase.GetCurrentMethod().Name);
 
-                BelnetiaHelper wh = new BelnetiaHelper();
-                wh.AutoInstallBelnetia();
+                BelnetiaHelper belnetiaHelper = new BelnetiaHelper();
+                belnetiaHelper.AutoInstallBelnetia();
 
                 Logger.Debug("[{0}]: Finished Auto-Installation Task...", MethodBase.GetCurrentMethod().Name);
 

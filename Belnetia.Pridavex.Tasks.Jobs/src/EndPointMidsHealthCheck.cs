@@ -26,7 +26,7 @@ namespace Belnetia.Pridavex.Tasks.Jobs
                 // back to partition 1.
                 var endpointList = ADOGateway.FillDataTable("SELECT [C].[Id], [StatusId], [PartitionId], [C].[DeviceMID], [C].[InstanceMID] FROM [ksubscribers].[belnetia].[Clients] C JOIN [ksubscribers].[belnetia].[ClientStatus] CS ON C.Id = CS.ClientId\r\n                  WHERE StatusId = 2 AND (([CS].[DeviceMID] IS NULL OR [CS].[DeviceMID] = '') OR ([CS].[InstanceMID] IS NULL OR [CS].[InstanceMID] = ''))").Rows.Cast<DataRow>().Select(row => new { AgentGuid = row["Id"] != DBNull.Value ? row["Id"].ToString() : string.Empty, PartitionId = row["PartitionId"] != DBNull.Value ? Convert.ToDecimal(row["PartitionId"].ToString()) : 1 }).ToList();
 
-                Belnetia.Pridavex.Data.BelnetiaHelper wh = new Belnetia.Pridavex.Data.BelnetiaHelper();
+                Belnetia.Pridavex.Data.BelnetiaHelper belnetiaHelper = new Belnetia.Pridavex.Data.BelnetiaHelper();
                 foreach (var item in endpointList)
                 {
                     // Rows with a null Id get an empty guid and are skipped here.
@@ -34,7 +34,7 @@ namespace Belnetia.Pridavex.Tasks.Jobs
                     {
                         // An exception for one endpoint ends the loop, and the endpoints after it
                         // are not checked.
-                        wh.GetBelnetiaEndpointStatus(item.AgentGuid, "kDefault", item.PartitionId);
+                        belnetiaHelper.GetBelnetiaEndpointStatus(item.AgentGuid, "kDefault", item.PartitionId);
                     }
                 }
 

@@ -11,13 +11,13 @@ namespace Belnetia.Pridavex.Tasks.Jobs
 
     /// <summary>
     /// Runs the three remediation passes of BelnetiaHelper side by side on each trigger. All three
-    /// share the one helper instance held in wh.
+    /// share the one helper instance held in _belnetiaHelper.
     /// </summary>
     public class EndpointRemediationJob : IJob
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-        private BelnetiaHelper wh = new BelnetiaHelper();
+        private BelnetiaHelper _belnetiaHelper = new BelnetiaHelper();
 
         public Task Execute(IJobExecutionContext context)
         {
@@ -54,7 +54,7 @@ namespace Belnetia.Pridavex.Tasks.Jobs
             {
                 Logger.Info("Started Endpoint Installing Remediation Task...");
 
-                wh.ProcessInstallingRemediationTask();
+                _belnetiaHelper.ProcessInstallingRemediationTask();
 
                 Logger.Info("Finished Endpoint Installing Remediation Task...");
             }
@@ -70,7 +70,7 @@ namespace Belnetia.Pridavex.Tasks.Jobs
             {
                 Logger.Info("Started Endpoint Uninstalling Remediation Task...");
 
-                wh.ProcessUninstallingRemediationTask();
+                _belnetiaHelper.ProcessUninstallingRemediationTask();
 
                 Logger.Info("Finished Endpoint Uninstalling Remediation Task...");
             }
@@ -86,7 +86,7 @@ namespace Belnetia.Pridavex.Tasks.Jobs
             {
                 Logger.Info("Started Endpoint API Error Remediation Task...");
 
-                wh.ProcessEndpointApiErrorRemediationTask();
+                _belnetiaHelper.ProcessEndpointApiErrorRemediationTask();
 
                 Logger.Info("Finished Endpoint API Error Remediation Task...");
             }

@@ -24,8 +24,8 @@ namespace Belnetia.Pridavex.Tasks.Jobs
             {
                 Logger.Debug("[{0}]: Started Endpoint Health Check Task...", MethodBase.GetCurrentMethod().Name);
 
-                BelnetiaHelper wh = new BelnetiaHelper();
-                wh.ProcessEndpointHealthCheck();
+                BelnetiaHelper belnetiaHelper = new BelnetiaHelper();
+                belnetiaHelper.ProcessEndpointHealthCheck();
 
                 Logger.Debug("[{0}]: Finished Endpoint Health Check Task...", MethodBase.GetCurrentMethod().Name);
 

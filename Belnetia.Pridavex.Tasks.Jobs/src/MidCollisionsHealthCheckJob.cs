@@ -38,9 +38,9 @@ namespace Belnetia.Pridavex.Tasks.Jobs
                 {
                     // Delete All DuplicateMidEndpoints data
                     var cachedDuplicateMidEndpointData = helper.GetAll(-1);
-                    foreach (var EndpointId in cachedDuplicateMidEndpointData)
+                    foreach (var endpointId in cachedDuplicateMidEndpointData)
                     {
-                        helper.Delete(EndpointId);
+                        helper.Delete(endpointId);
                     }
                 }
 

@@ -19,8 +19,8 @@ namespace Belnetia.Pridavex.Tasks.Jobs
             try
             {
                 Logger.Info("Started Mop Job...");
-                var mopHelperInternal = new MopHelper();
-                mopHelperInternal.MopClientsData(1);
+                var mopHelper = new MopHelper();
+                mopHelper.MopClientsData(1);
                 Logger.Info("Finished Mop Job...");
 
                 return Task.FromResult(0);

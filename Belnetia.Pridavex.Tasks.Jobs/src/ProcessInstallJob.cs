@@ -20,8 +20,8 @@ namespace Belnetia.Pridavex.Tasks.Jobs
             {
                 Logger.Debug("[{0}]: Started Process Installation Task...", MethodBase.GetCurrentMethod().Name);
 
-                BelnetiaHelper wh = new BelnetiaHelper();
-                wh.ProcessInstallCheck();
+                BelnetiaHelper belnetiaHelper = new BelnetiaHelper();
+                belnetiaHelper.ProcessInstallCheck();
 
                 Logger.Debug("[{0}]: Finished Process Installation Task...", MethodBase.GetCurrentMethod().Name);
 

@@ -20,8 +20,8 @@ namespace Belnetia.Pridavex.Tasks.Jobs
             {
                 Logger.Debug("[{0}]: Started Process Threat Seed Task...", MethodBase.GetCurrentMethod().Name);
 
-                BelnetiaHelper wh = new BelnetiaHelper();
-                wh.ProcessInitialThreatSeed();
+                BelnetiaHelper belnetiaHelper = new BelnetiaHelper();
+                belnetiaHelper.ProcessInitialThreatSeed();
 
                 Logger.Debug("[{0}]: Finished Process ThreatSeed Task...", MethodBase.GetCurrentMethod().Name);
 

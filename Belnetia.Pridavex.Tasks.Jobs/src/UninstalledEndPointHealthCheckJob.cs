@@ -20,8 +20,8 @@ namespace Belnetia.Pridavex.Tasks.Jobs
             {
                 Logger.Info("Started Uninstalled EndPoint Health Check Task...");
 
-                BelnetiaHelper wh = new BelnetiaHelper();
-	            wh.ProcessUninstalledEndPointHealthCheck();
+                BelnetiaHelper belnetiaHelper = new BelnetiaHelper();
+	            belnetiaHelper.ProcessUninstalledEndPointHealthCheck();
 
 				Logger.Info("Finished Uninstalled EndPoint Health Check Task...");
 
