@@ -70,8 +70,8 @@ namespace Belnetia.Pridavex.Web.Controllers
                         // The five groups of four are joined with dashes. For example, a
                         // 20-character key becomes 4-4-4-4-4 characters with four dashes, 24
                         // characters in all.
-                        var ary = orgPortalDto.PortalId.Split(4);
-                        orgPortalDto.PortalId = $"{ary[0]}-{ary[1]}-{ary[2]}-{ary[3]}-{ary[4]}";
+                        var keyGroups = orgPortalDto.PortalId.Split(4);
+                        orgPortalDto.PortalId = $"{keyGroups[0]}-{keyGroups[1]}-{keyGroups[2]}-{keyGroups[3]}-{keyGroups[4]}";
                     }                    
                 }
 
@@ -90,8 +90,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 {
                     var helper = new SettingsHelper();
 
-                    var dbResult = helper.SetPortalSettings(authInfo, orgPortalDto);
-                    return dbResult;
+                    return helper.SetPortalSettings(authInfo, orgPortalDto);
                 }
             }
             catch (Exception ex)
@@ -124,8 +123,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 }
                 
                 var helper = new SettingsHelper();
-                var dbResult = helper.RemovePortalConfig(authInfo, installType, id);
-                return dbResult;
+                return helper.RemovePortalConfig(authInfo, installType, id);
 			}
 			catch (Exception exc)
 			{
@@ -167,10 +165,9 @@ namespace Belnetia.Pridavex.Web.Controllers
                 }
                 else
                 {
-                    var helperstuff = new SettingsHelper();
+                    var settingsHelper = new SettingsHelper();
 
-                    var dbResult = helperstuff.GetPortalSettingsList(authInfo, draw, start, length, limit, sortingProperty, sortingDir);
-                    return dbResult;
+                    return settingsHelper.GetPortalSettingsList(authInfo, draw, start, length, limit, sortingProperty, sortingDir);
                 }
             }
             catch (Exception e)
@@ -211,8 +208,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 {
                     var helper = new ExclusionsHelper();
 
-                    var dbResult = helper.GetExclusionsList(authInfo, draw, start, length, limit, sortingProperty, sortingDir);
-                    return dbResult;
+                    return helper.GetExclusionsList(authInfo, draw, start, length, limit, sortingProperty, sortingDir);
                 }
             }
             catch (Exception e)
@@ -243,8 +239,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 else
                 {
                     var helper = new ExclusionsHelper();
-                    var dbResult = helper.GetExclusionRule(authInfo, exclRuleId);
-                    return dbResult;
+                    return helper.GetExclusionRule(authInfo, exclRuleId);
                 }
             }
             catch (Exception e)
@@ -341,8 +336,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 				}
 				var settingsHelper = new SettingsHelper();
 
-				PortalSsoLinkInfo dbResult = settingsHelper.GetAdminSsoLink(authInfo.PartitionId, authInfo.AdminId);
-				return dbResult;
+				return settingsHelper.GetAdminSsoLink(authInfo.PartitionId, authInfo.AdminId);
 			}
 			catch (Exception exc)
 			{
@@ -395,8 +389,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 
 				var settingsHelper = new SettingsHelper();
 
-				var dbResult = settingsHelper.SetBelnetiaApiSettings(apiSettings, deleteSetting);
-				return dbResult;
+				return settingsHelper.SetBelnetiaApiSettings(apiSettings, deleteSetting);
 			}
 			catch (Exception exc)
 			{
@@ -433,9 +426,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 // ModifyUserId in the body.
                 excRule.ModifyUserId = authInfo.AdminId;
                 var helper = new ExclusionsHelper();
-                var dbResult = helper.SetExclusionRule(authInfo, excRule);
-
-                return dbResult;
+                return helper.SetExclusionRule(authInfo, excRule);
             }
             catch (Exception exc)
             {
@@ -471,7 +462,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 				}
 				// Only these fields are copied from the DTO. The admin id comes from the session,
 				// so an administrator can only change their own SSO entry.
-				var v = new PortalSsoSettings()
+				var adminSsoSettings = new PortalSsoSettings()
 				{
 					PridavexAdminId = authInfo.AdminId,
 					UserName = ssoSettings.UserName,
@@ -481,11 +472,10 @@ namespace Belnetia.Pridavex.Web.Controllers
 				};
 
                 //deletes settings if either the username or password are blank or if enabled = 0
-                var deleteSetting = v.SsoEnabled == 0 || string.IsNullOrEmpty(v.UserName) || string.IsNullOrEmpty(v.Password);
+                var deleteSetting = adminSsoSettings.SsoEnabled == 0 || string.IsNullOrEmpty(adminSsoSettings.UserName) || string.IsNullOrEmpty(adminSsoSettings.Password);
 
 				var settingsHelper = new SettingsHelper();
-				var dbResult = settingsHelper.SetAdminSsoSettings(v, deleteSetting);
-				return dbResult;
+				return settingsHelper.SetAdminSsoSettings(adminSsoSettings, deleteSetting);
 			}
 			catch (Exception exc)
 			{
@@ -521,9 +511,8 @@ namespace Belnetia.Pridavex.Web.Controllers
                 // Only the user name is trimmed. The password is tested exactly as typed.
                 ssoSettings.UserName = ssoSettings.UserName.Trim();
 
-				var whh = new BelnetiaApiHelper();
-				var dbResult = whh.TestBelnetiaSsoSettings(authInfo.PartitionId, ssoSettings);
-				return dbResult;
+				var belnetiaApiHelper = new BelnetiaApiHelper();
+				return belnetiaApiHelper.TestBelnetiaSsoSettings(authInfo.PartitionId, ssoSettings);
 			}
 			catch (Exception exc)
 			{
@@ -560,9 +549,8 @@ namespace Belnetia.Pridavex.Web.Controllers
                 apiSettings.ClientId = apiSettings.ClientId.Trim();
                 apiSettings.UserName = apiSettings.UserName.Trim();
 
-				var whh = new BelnetiaApiHelper();
-				var dbResult = whh.TestBelnetiaApiSettings(authInfo.PartitionId, apiSettings);
-				return dbResult;
+				var belnetiaApiHelper = new BelnetiaApiHelper();
+				return belnetiaApiHelper.TestBelnetiaApiSettings(authInfo.PartitionId, apiSettings);
 			}
 			catch (Exception exc)
 			{
@@ -599,8 +587,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 				}
 
 				var settingsHelper = new SettingsHelper();
-				var dbResult = settingsHelper.GetTelsaTiaInfo(authInfo.PartitionId);
-				return dbResult;
+				return settingsHelper.GetTelsaTiaInfo(authInfo.PartitionId);
 			}
 			catch (Exception exc)
 			{
@@ -629,10 +616,9 @@ namespace Belnetia.Pridavex.Web.Controllers
                     return null;
                 }
 
-                var whapiHelper = new BelnetiaApiHelper();
+                var belnetiaApiHelper = new BelnetiaApiHelper();
 
-                var dbResult = whapiHelper.GetSites(authInfo);
-				return dbResult;
+                return belnetiaApiHelper.GetSites(authInfo);
             }
             catch (Exception e)
             {
@@ -665,8 +651,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 				var helper = new ProductNotificationHelper();
 				// The notification list is the same for every caller. The session only gates
 				// access.
-				var dbResult = helper.GetNotificationList();
-				return dbResult;
+				return helper.GetNotificationList();
 			}
 			catch (Exception exc)
 			{
@@ -705,8 +690,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 
 				// The reset is keyed by the session's partition, so it clears the API settings for
 				// the whole partition.
-				var dbResult = settingsHelper.ResetApiSettings(authInfo.PartitionId);
-				return dbResult;
+				return settingsHelper.ResetApiSettings(authInfo.PartitionId);
 			}
 			catch (Exception exc)
 			{
@@ -745,8 +729,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 
 				// The reset is keyed by the session's admin id, so it clears only the calling
 				// administrator's SSO settings.
-				var dbResult = settingsHelper.ResetSsoSettings(authInfo.AdminId);
-				return dbResult;
+				return settingsHelper.ResetSsoSettings(authInfo.AdminId);
 			}
 			catch (Exception exc)
 			{
@@ -784,9 +767,8 @@ namespace Belnetia.Pridavex.Web.Controllers
                 apiSettings.UserName = apiSettings.UserName.Trim();
                 apiSettings.GsmKey = apiSettings.GsmKey.Trim();
 
-				var whh = new BelnetiaApiHelper();
-				var dbResult = whh.TestBelnetiaApiSGsmKey(authInfo.PartitionId, apiSettings);
-				return dbResult;
+				var belnetiaApiHelper = new BelnetiaApiHelper();
+				return belnetiaApiHelper.TestBelnetiaApiSGsmKey(authInfo.PartitionId, apiSettings);
 			}
 			catch (Exception exc)
 			{
@@ -838,8 +820,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 
 				var settingsHelper = new SettingsHelper();
 
-				var dbResult = settingsHelper.DeleteExclusionRule(authInfo, exclRuleId);
-				return dbResult;
+				return settingsHelper.DeleteExclusionRule(authInfo, exclRuleId);
 			}
 			catch (Exception exc)
 			{
