@@ -320,7 +320,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 
             #region + Total Threats Removed +
 
-            var removalCountInt = GetThreatsRemoved(groupId, type, sessionId);
+            var removalCount = GetThreatsRemoved(groupId, type, sessionId);
 
             #endregion
 
@@ -331,9 +331,6 @@ namespace Belnetia.Pridavex.Web.Controllers
             #endregion  
 
             #region + Total Opts +
-
-            var removalCount = removalCountInt;
-            
 
             // Total Opts
             var optTotalAndOptFailStat8Days = GetTopStatsTotals(userInfo, groupId, type,
