@@ -5,6 +5,7 @@ using System.Web.Http;
 using Belnetia.Pridavex.Common.Helpers;
 using Belnetia.Pridavex.Data;
 using Belnetia.Pridavex.Data.Helpers;
+using Belnetia.Pridavex.Model;
 using Belnetia.Pridavex.Model.Domain;
 using Belnetia.Pridavex.Model.DTO;
 using NLog;
@@ -60,7 +61,7 @@ namespace Belnetia.Pridavex.Web.Controllers
 
                 var helper = new WRTempDataHelper();
                 helper.Insert("supportLogs", supportLogsClient.ClientId, supportLogsClient.EmailAddress, DateTime.UtcNow.AddDays(7), decimal.One);
-                BelnetiaHelper.RunBelnetiaScriptNow(PridavexSystemAdmin.SystemAdminId, supportLogsClient.ClientId, 1601600162);
+                BelnetiaHelper.RunBelnetiaScriptNow(PridavexSystemAdmin.SystemAdminId, supportLogsClient.ClientId, ScriptId.WR_Win_Customer_Support_Diagnostics);
 
                 return new ClientStatusResult()
                 {
