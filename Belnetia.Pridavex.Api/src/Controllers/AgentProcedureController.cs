@@ -59,7 +59,7 @@ namespace Belnetia.Pridavex.Api.Controllers
             }
 
             var pHelper = new AgentProcedureHelper();
-            return pHelper.ExecuteHighProirityAgentProcedureNow(scriptId, agentGuid, sessionInfo);
+            return pHelper.ExecuteHighPriorityAgentProcedureNow(scriptId, agentGuid, sessionInfo);
         }
 
         [HttpGet]
@@ -73,7 +73,7 @@ namespace Belnetia.Pridavex.Api.Controllers
             }
 
             var pHelper = new AgentProcedureHelper();
-            return pHelper.SceduleHighProirityAgentProcedure(scriptId, agentGuid, sessionInfo, execTime);
+            return pHelper.ScheduleHighPriorityAgentProcedure(scriptId, agentGuid, sessionInfo, execTime);
         }
 
         // GET api/GetAgentProcedureListByFolder?SessionId&folderName

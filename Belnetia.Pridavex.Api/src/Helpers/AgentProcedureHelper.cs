@@ -37,8 +37,8 @@ namespace Belnetia.Pridavex.Api.Helpers
                 // An existing scriptassignment row for this script and agent counts as already
                 // queued. Nothing more is queued, and the call still reports success, with a
                 // message saying so.
-                string sql2 = "select count(*) from scriptassignment where scriptId=@scriptId and agentguid=@agentguid;";
-                int count = ADOGateway.ExecuteScalarInt(sql2, paramItems);
+                string sql = "select count(*) from scriptassignment where scriptId=@scriptId and agentguid=@agentguid;";
+                int count = ADOGateway.ExecuteScalarInt(sql, paramItems);
                 if(count == 0)
                 {
                     ScriptDbHelper.ExecuteScriptNow(scriptId, agentGuid, 0, userInfo.AdminName);
@@ -90,8 +90,8 @@ namespace Belnetia.Pridavex.Api.Helpers
                     ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, agentGuid),
                     ADOGateway.CreateParameter("@scriptId", DbType.Int32, scriptId)
                 };
-                string sql2 = "select count(*) from scriptassignment where scriptId=@scriptId and agentGuid=@agentGuid";
-                int count = ADOGateway.ExecuteScalarInt(sql2, paramItems);
+                string sql = "select count(*) from scriptassignment where scriptId=@scriptId and agentGuid=@agentGuid";
+                int count = ADOGateway.ExecuteScalarInt(sql, paramItems);
                 return count > 0;
             }
             catch (Exception exc)
@@ -101,7 +101,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             }
         }
 
-        public ResultInfo ExecuteHighProirityAgentProcedureNow(int scriptId, string agentGuid, AdminSessionInfo userInfo)
+        public ResultInfo ExecuteHighPriorityAgentProcedureNow(int scriptId, string agentGuid, AdminSessionInfo userInfo)
         {
             try
             {
@@ -117,7 +117,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             }
         }
 
-        public ResultInfo SceduleHighProirityAgentProcedure(int scriptId, string agentGuid, AdminSessionInfo userInfo, DateTime execTime)
+        public ResultInfo ScheduleHighPriorityAgentProcedure(int scriptId, string agentGuid, AdminSessionInfo userInfo, DateTime execTime)
         {
             try
             {
@@ -145,9 +145,8 @@ namespace Belnetia.Pridavex.Api.Helpers
                     ADOGateway.CreateParameter("@scriptId", DbType.Int32, scriptId),
                     ADOGateway.CreateParameter("@adminId", DbType.Int32, adminId)
                 };
-                string sql2 = "SELECT recurrenceLstr FROM fn_GetScheduledScriptLocalizedInfo(@scriptId, @agentGuid, @adminId)";
-                string recurrenceval = ADOGateway.ExecuteScalarString(sql2, paramItems);
-                return recurrenceval;
+                string sql = "SELECT recurrenceLstr FROM fn_GetScheduledScriptLocalizedInfo(@scriptId, @agentGuid, @adminId)";
+                return ADOGateway.ExecuteScalarString(sql, paramItems);
             }
             catch(Exception ex)
             {
@@ -166,9 +165,8 @@ namespace Belnetia.Pridavex.Api.Helpers
                     ADOGateway.CreateParameter("@scriptId", DbType.Int32, scriptId),
                     ADOGateway.CreateParameter("@adminId", DbType.Int32, adminId)
                 };
-                string sql2 = "SELECT recurrenceLstr FROM fn_GetScheduledTaskLocalizedInfo(@scriptId, @agentGuid, @adminId)";
-                string recurrenceval = ADOGateway.ExecuteScalarString(sql2, paramItems);
-                return recurrenceval;
+                string sql = "SELECT recurrenceLstr FROM fn_GetScheduledTaskLocalizedInfo(@scriptId, @agentGuid, @adminId)";
+                return ADOGateway.ExecuteScalarString(sql, paramItems);
             }
             catch(Exception ex)
             {
