@@ -60,9 +60,7 @@ namespace Belnetia.Pridavex.Api.Controllers
             {
                 var ah = new AgentHelper();
 
-                var results = ah.GetFilteredAgents(sessionInfo, view, group, name, draw, start, limit,"DisplayName","ASC");
-
-                return results;
+                return ah.GetFilteredAgents(sessionInfo, view, group, name, draw, start, limit,"DisplayName","ASC");
             }
             catch (Exception ex)
             {
@@ -107,9 +105,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
                 var ah = new AgentHelper();
 
-                var results = ah.GetFilteredAgents(sessionInfo, view, group, name, draw, start, limit,"DisplayName","ASC");
-
-                return results;
+                return ah.GetFilteredAgents(sessionInfo, view, group, name, draw, start, limit,"DisplayName","ASC");
             }
             catch (Exception ex)
             {
@@ -578,7 +574,7 @@ namespace Belnetia.Pridavex.Api.Controllers
                        }
                    ).Skip(start).Take(length);
 
-            var jsonData = new JqueryDataTablePager
+            return new JqueryDataTablePager
             {
                 sEcho = sEcho,
                 iTotalRecords = ds.Rows.Count,
@@ -586,8 +582,6 @@ namespace Belnetia.Pridavex.Api.Controllers
                 GridTitle = name,
                 aaData = results.ToList()
             };
-
-            return jsonData;
         }
 
         public AgentResult GetAgentList(string sessionId, string page="1", string start="0", string limit="10", string search="", string sortCol="displayName", string sortDir="DESC")
@@ -699,9 +693,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetAgentProcedureHistory(agentGuid, numRows);
-
-            return results;
+            return ah.GetAgentProcedureHistory(agentGuid, numRows);
         }
 
         public AgentProcedureLogResult GetAgentProcedureLog(string sessionId, decimal agentGuid, int numRows)
@@ -719,9 +711,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetAgentProcedureLog(agentGuid, numRows);
-
-            return results;
+            return ah.GetAgentProcedureLog(agentGuid, numRows);
         }
 
         public AgentProcedureLogResult GetLastAgentProcedureLog(string sessionId, decimal agentGuid, int scriptId)
@@ -739,9 +729,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetLastAgentProcedureLog(agentGuid, scriptId);
-
-            return results;
+            return ah.GetLastAgentProcedureLog(agentGuid, scriptId);
         }
 
         public AgentProcedurePendingResult GetAgentPendingProcedures(string sessionId, decimal agentGuid)
@@ -759,9 +747,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetAgentPendingProcedures(agentGuid, sessionInfo);
-
-            return results;
+            return ah.GetAgentPendingProcedures(agentGuid, sessionInfo);
         }
 
         [HttpPost]
@@ -780,9 +766,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetAgentLog(sessionInfo, agentLog);
-
-            return results;
+            return ah.GetAgentLog(sessionInfo, agentLog);
         }
         [HttpPost]
         public WindowsEventLogResult GetAgentWindowsEventLogLog(AgentEventLogSearch agentLog, string sessionId)
@@ -800,9 +784,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetAgentEventLog(sessionInfo, agentLog);
-
-            return results;
+            return ah.GetAgentEventLog(sessionInfo, agentLog);
         }
 
         [HttpPost]
@@ -821,9 +803,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetAgentConfigLog(sessionInfo, agentLog);
-
-            return results;
+            return ah.GetAgentConfigLog(sessionInfo, agentLog);
         }
 
         [HttpPost]
@@ -842,9 +822,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetAgentRemoteControlLog(sessionInfo, agentLog);
-
-            return results;
+            return ah.GetAgentRemoteControlLog(sessionInfo, agentLog);
         }
 
         [HttpPost]
@@ -863,9 +841,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetAgentLegacyRemoteControlLog(sessionInfo, agentLog);
-
-            return results;
+            return ah.GetAgentLegacyRemoteControlLog(sessionInfo, agentLog);
         }
 
         [HttpPost]
@@ -884,9 +860,7 @@ namespace Belnetia.Pridavex.Api.Controllers
 
             var ah = new AgentHelper();
 
-            var results = ah.GetAgentAdminNotes(sessionInfo, agentLog);
-
-            return results;
+            return ah.GetAgentAdminNotes(sessionInfo, agentLog);
         }
 
        
@@ -914,9 +888,7 @@ namespace Belnetia.Pridavex.Api.Controllers
             }
 
             var ah = new AgentHelper();
-            var results = ah.DeleteUserProfileItem(agentFiles.AgentGuid, agentFiles.RelativePath, agentFiles.ItemToDelete);
-
-            return results;
+            return ah.DeleteUserProfileItem(agentFiles.AgentGuid, agentFiles.RelativePath, agentFiles.ItemToDelete);
         }
     }
 }

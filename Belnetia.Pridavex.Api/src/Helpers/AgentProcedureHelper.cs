@@ -213,15 +213,13 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 // On failure the result carries the query text and stack trace, and Total and Data
                 // are left unset.
-                var result = new AgentProcedureResult
+                return new AgentProcedureResult
                 {
                     UserMessage = string.Format("Error trying to retrieve the agent procedure folder for adminId[{0}]: folderName[{1}]", userInfo.AdminId, folderName),
                     LogMessage = string.Format("Error Message: {0}", ex.Message),
                     CallStack = string.Format("Call Stack: {0}", ex.StackTrace),
                     ExecSql = string.Format("Query: {0}", sql)
                 };
-
-                return result;
             }
         }
 
@@ -271,15 +269,13 @@ namespace Belnetia.Pridavex.Api.Helpers
             }
             catch (Exception ex)
             {
-                var result = new AdminRunNowProcAgentStatusResult
+                return new AdminRunNowProcAgentStatusResult
                 {
                     UserMessage = string.Format("Error trying to retrieve the agent procedure folder for adminId[{0}]: folderName[{1}]", userInfo.AdminId, folderName),
                     LogMessage = string.Format("Error Message: {0}", ex.Message),
                     CallStack = string.Format("Call Stack: {0}", ex.StackTrace),
                     ExecSql = string.Format("Query: {0}", sql)
                 };
-
-                return result;
             }
         }
 
@@ -505,13 +501,12 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 var logEntry = string.Format("{0} - Failure.  Agent:[{1}]; Error:[{2}]", System.Reflection.MethodBase.GetCurrentMethod().Name, agentLog.AgentGuid, ex.Message);
                 Logger.Error(logEntry);
-                var result = new AgentProcedureHistoryResult
+                return new AgentProcedureHistoryResult
                 {
                     Success = false,
                     Total = 0,
                     LogMessage = logEntry
                 };
-                return result;
             }
         }
 
@@ -580,13 +575,12 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 string logEntry = string.Format("{0} - Failure.  Agent:[{1}]; Error:[{2}]", System.Reflection.MethodBase.GetCurrentMethod().Name, agentLog.AgentGuid, ex.Message);
                 Logger.Error(logEntry);
-                var result = new AgentProcedureLogResult
+                return new AgentProcedureLogResult
                 {
                     Success = false,
                     Total = 0,
                     LogMessage = logEntry
                 };
-                return result;
             }
         }
 

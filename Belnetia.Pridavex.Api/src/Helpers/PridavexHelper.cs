@@ -245,8 +245,7 @@ namespace Belnetia.Pridavex.Api.Helpers
                 // This returns the view's machine filter only when the view has useMachFil set
                 // above 0. Otherwise the query returns no row.
                 const string sql = "SELECT [overMachFil] FROM [dbo].[viewDef] where viewid=@viewId and useMachFil > 0";
-                var result = ADOGateway.ExecuteScalarString(sql, sqlParameters);
-                return result;
+                return ADOGateway.ExecuteScalarString(sql, sqlParameters);
             }
             catch (Exception e)
             {
@@ -340,7 +339,7 @@ namespace Belnetia.Pridavex.Api.Helpers
                 // The view id passed in is used rather than the column value. A view that does not
                 // exist yields null, and so does any conversion error, such as a DBNull in a
                 // non-nullable column.
-                var viewInfo = (from DataRow row in dataTable.Rows
+                return (from DataRow row in dataTable.Rows
                     select new PridavexView
                     {
                         ViewId = viewId,
@@ -416,7 +415,6 @@ namespace Belnetia.Pridavex.Api.Helpers
                         UsePatchInstallFailures = Convert.ToInt32(row["UsePatchInstallFailures"]),
                         AndMachineLabelsFlag = Convert.ToBoolean(row["AndMachineLabelsFlag"])
                     }).FirstOrDefault();
-                return viewInfo;
             }
             catch (Exception e)
             {

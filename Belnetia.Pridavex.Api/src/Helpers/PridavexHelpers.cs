@@ -568,15 +568,13 @@ namespace Belnetia.Pridavex.Api.Helpers
 
                 // SessionId "-1" marks a failed lookup. ValidateSession and other callers test for
                 // this value rather than for null.
-                var sessionData = new AdminSessionInfo
+                return new AdminSessionInfo
                 {
                     AdminId = 0,
                     AdminName = "",
                     SessionId = "-1",
                     SessionInfo = string.Format("Authentication failure SessionId[{0}], please log back into application and try again.", sessionId)
                 };
-
-            return sessionData;            
         }
 
         /// <summary>
@@ -594,15 +592,13 @@ namespace Belnetia.Pridavex.Api.Helpers
             catch (Exception e)
             {
                 Logger.Debug(e.Message);
-                var sessionData = new AdminSessionInfo
+                return new AdminSessionInfo
                 {
                     AdminId = 0,
                     AdminName = "",
                     SessionId = "-1",
                     SessionInfo = "Authentication failure invalid cookie, please log back into application and try again."
                 };
-
-                return sessionData;
             }
         }
 
