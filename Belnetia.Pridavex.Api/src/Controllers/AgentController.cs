@@ -299,10 +299,10 @@ namespace Belnetia.Pridavex.Api.Controllers
         public AdminScriptCollection GetAgentProcedureList()
         {
             var sessionId = 0;
-            var appSesisonIdCookie = HttpContext.Current.Request.Cookies["sessionId"];
-            if (appSesisonIdCookie != null)
+            var appSessionIdCookie = HttpContext.Current.Request.Cookies["sessionId"];
+            if (appSessionIdCookie != null)
             {
-                sessionId = int.Parse(appSesisonIdCookie.Value);
+                sessionId = int.Parse(appSessionIdCookie.Value);
             }
             return GetAgentProcedureList(sessionId.ToString());
         }

@@ -153,7 +153,7 @@ namespace Belnetia.Pridavex.Api.Helpers
                                      ? models.OrderBy(x => propInfo.GetValue(x, null)).ToList()
                                      : models.OrderByDescending(x => propInfo.GetValue(x, null)).ToList();
 
-                sortedList.ForEach(x => x.AgentStatus = string.Format((x.AgentStatus).ToString(CultureInfo.InvariantCulture), x.StatusIcon));
+                sortedList.ForEach(x => x.AgentStatus = string.Format(x.AgentStatus, x.StatusIcon));
 
                 var resultModels = sortedList.Skip(start).Take(limit).ToList();
                 

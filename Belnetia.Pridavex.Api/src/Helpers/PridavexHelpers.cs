@@ -406,8 +406,8 @@ namespace Belnetia.Pridavex.Api.Helpers
         /// </summary>
         public ResultInfo ExpireAdminSession(string adminId, string sessionId)
         {
-            var wsdbParameters = new DbParameter[] { ADOGateway.CreateParameter("@adminId", DbType.String, adminId) };
             var appdbParameters = new DbParameter[] { ADOGateway.CreateParameter("@adminId", DbType.String, adminId) };
+            var wsdbParameters = new DbParameter[] { ADOGateway.CreateParameter("@adminId", DbType.String, adminId) };
             var sdbParameters = new DbParameter[] { ADOGateway.CreateParameter("@sessionId", DbType.String, sessionId) };
 
             string appSessionQuery = "UPDATE [ksubscribers].[dbo].[appSession] SET sessionExpiration = GETDATE() WHERE adminId = @adminId;";
@@ -416,8 +416,8 @@ namespace Belnetia.Pridavex.Api.Helpers
 
             try
             {
-                ADOGateway.ExecuteNonQuery(appSessionQuery, wsdbParameters);
-                ADOGateway.ExecuteNonQuery(appwsSessionQuery, appdbParameters);
+                ADOGateway.ExecuteNonQuery(appSessionQuery, appdbParameters);
+                ADOGateway.ExecuteNonQuery(appwsSessionQuery, wsdbParameters);
                 ADOGateway.ExecuteNonQuery(wsSessionQuery, sdbParameters);
                 return new ResultInfo
                 {
@@ -502,11 +502,11 @@ namespace Belnetia.Pridavex.Api.Helpers
             var sqlStatement = string.Empty;
 
             var dbParameters = new DbParameter[1];
-            decimal result = decimal.Parse(sessionId);
+            decimal numericSessionId = decimal.Parse(sessionId);
 
             // Both queries only accept sessions whose expiration is still in the future, so an
             // expired session yields no row.
-            if (result <= int.MaxValue)
+            if (numericSessionId <= int.MaxValue)
             {              
                 dbParameters[0] = ADOGateway.CreateParameter("@sessionId", DbType.Int32, sessionId);
                 sqlStatement = @"select a.adminid, a.partitionid, at.adminname, a.appSessionId, a.adminScopeFK,

@@ -43,15 +43,15 @@ namespace Belnetia.Pridavex.Api.Models
                 {
                     // Each read queries the helper for this row, so serializing many rows makes
                     // one lookup per row.
-                    var agent = new AgentProcedureHelper();
+                    var helper = new AgentProcedureHelper();
                     // ScriptId 0 marks a task, whose recurrence text comes from the task
                     // scheduler.
-                    return agent.GetTaskSchedulerRecurrenceValue(AgentGuid, ScriptId, 0);
+                    return helper.GetTaskSchedulerRecurrenceValue(AgentGuid, ScriptId, 0);
                 }
                 if (ScheduleType == 1 && ScriptId > 0)
                 {
-                    var agent = new AgentProcedureHelper();
-                    return agent.GetScriptSchedulerRecurrenceValue(AgentGuid, ScriptId, 0);
+                    var helper = new AgentProcedureHelper();
+                    return helper.GetScriptSchedulerRecurrenceValue(AgentGuid, ScriptId, 0);
                 }
                 if (ScheduleType == 2) return "Run Now";
                 return "Weekly";
