@@ -1,3 +1,5 @@
+using Belnetia.Pridavex.Model.Domain;
+
 namespace Belnetia.Pridavex.Api.Models
 {
     public class Agent
@@ -28,25 +30,25 @@ namespace Belnetia.Pridavex.Api.Models
                 // FormatException.
                 switch (int.Parse(OnlineStatus))
                 {
-                    case 0:
+                    case (int)Client.Online.Offline:
                         statusIcon = "GrayDot.png";
                         break;
-                    case 1:
+                    case (int)Client.Online.LoggedIn:
                         // An empty CurrentUser means online with nobody logged in, so the plain
                         // green dot is shown; a null user does not match "" and gets the agent
                         // icon.
                         statusIcon = CurrentUser == "" ? "GreenDot1.png" : "BlueAgent1.png";
                         break;
-                    case 2:
+                    case (int)Client.Online.Idle:
                         statusIcon = CurrentUser == "" ? "GreenDot1.png" : "YellowAgent1.png";
                         break;
-                    case 198:
+                    case (int)Client.Online.NoActivity:
                         statusIcon = "suspended.png";
                         break;
-                    case 199:
+                    case (int)Client.Online.NoActivity2:
                         statusIcon = "FrontGlobe58.png";
                         break;
-                    case -1:
+                    case (int)Client.Online.NotInstalled:
                         statusIcon = "agentAlarm-Recovery1.png";
                         break;
 

@@ -5,6 +5,7 @@ using Pridavex.Commons.Utility.Globalization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Belnetia.Pridavex.Common.Models;
+using Belnetia.Pridavex.Model.Domain;
 
 namespace Belnetia.Pridavex.Api.Models
 {
@@ -295,13 +296,13 @@ namespace Belnetia.Pridavex.Api.Models
                     case 0:
                         statusLabel = "";
                         break;
-                    case 1:
+                    case Client.StatusId_Installing:
                         statusLabel = "Installing";
                         break;
-                    case 2:
+                    case Client.StatusId_Installed:
                         statusLabel = "Installed";
                         break;
-                    case 3:
+                    case Client.StatusId_InstallFailure:
                         statusLabel = "Failed Install";
                         break;
                 }
@@ -323,27 +324,27 @@ namespace Belnetia.Pridavex.Api.Models
                 // is turned into a null icon, so an empty string also throws here.
                 switch (int.Parse(OnlineStatus))
                 {
-                    case 0:
+                    case (int)Client.Online.Offline:
                         status = "GrayDot.png";
                         break;
-                    case 1:
+                    case (int)Client.Online.LoggedIn:
                         // An empty CurrentUser means nobody is logged on, so the green dot is
                         // shown; a null CurrentUser is not equal to "" and gets the agent icon
                         // instead.
                         status = CurrentUser == "" ? "GreenDot1.png" : "BlueAgent1.png";
                         break;
-                    case 2:
+                    case (int)Client.Online.Idle:
                         status = CurrentUser == "" ? "GreenDot1.png" : "YellowAgent1.png";
                         break;
-                    case 198:
+                    case (int)Client.Online.NoActivity:
                         status = "suspended.png";
                         break;
-                    case 199:
+                    case (int)Client.Online.NoActivity2:
                         status = "FrontGlobe58.png";
                         break;
                     // Negative status codes other than -1 fall to the default and yield an empty
                     // file name, not null.
-                    case -1:
+                    case (int)Client.Online.NotInstalled:
                         status = "agentAlarm-Recovery1.png";
                         break;
                     // Unknown codes return an empty string, which callers can tell apart from the
