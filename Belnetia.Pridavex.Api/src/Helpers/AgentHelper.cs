@@ -14,7 +14,6 @@ using NLog;
 using System.IO;
 using Pridavex.Commons.Utility;
 using System.Web.Http;
-using System.Globalization;
 
 namespace Belnetia.Pridavex.Api.Helpers
 {
