@@ -37,8 +37,8 @@ namespace Belnetia.Pridavex.Api.Helpers
                 // An existing scriptassignment row for this script and agent counts as already
                 // queued. Nothing more is queued, and the call still reports success, with a
                 // message saying so.
-                string sql2 = "select count(*) from scriptassignment where scriptId=@scriptId and agentguid=@agentguid;";
-                int count = ADOGateway.ExecuteScalarInt(sql2, paramItems);
+                string sql = "select count(*) from scriptassignment where scriptId=@scriptId and agentguid=@agentguid;";
+                int count = ADOGateway.ExecuteScalarInt(sql, paramItems);
                 if(count == 0)
                 {
                     ScriptDbHelper.ExecuteScriptNow(scriptId, agentGuid, 0, userInfo.AdminName);
@@ -90,8 +90,8 @@ namespace Belnetia.Pridavex.Api.Helpers
                     ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, agentGuid),
                     ADOGateway.CreateParameter("@scriptId", DbType.Int32, scriptId)
                 };
-                string sql2 = "select count(*) from scriptassignment where scriptId=@scriptId and agentGuid=@agentGuid";
-                int count = ADOGateway.ExecuteScalarInt(sql2, paramItems);
+                string sql = "select count(*) from scriptassignment where scriptId=@scriptId and agentGuid=@agentGuid";
+                int count = ADOGateway.ExecuteScalarInt(sql, paramItems);
                 return count > 0;
             }
             catch (Exception exc)
@@ -101,7 +101,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             }
         }
 
-        public ResultInfo ExecuteHighProirityAgentProcedureNow(int scriptId, string agentGuid, AdminSessionInfo userInfo)
+        public ResultInfo ExecuteHighPriorityAgentProcedureNow(int scriptId, string agentGuid, AdminSessionInfo userInfo)
         {
             try
             {
@@ -117,7 +117,7 @@ namespace Belnetia.Pridavex.Api.Helpers
             }
         }
 
-        public ResultInfo SceduleHighProirityAgentProcedure(int scriptId, string agentGuid, AdminSessionInfo userInfo, DateTime execTime)
+        public ResultInfo ScheduleHighPriorityAgentProcedure(int scriptId, string agentGuid, AdminSessionInfo userInfo, DateTime execTime)
         {
             try
             {
@@ -145,9 +145,8 @@ namespace Belnetia.Pridavex.Api.Helpers
                     ADOGateway.CreateParameter("@scriptId", DbType.Int32, scriptId),
                     ADOGateway.CreateParameter("@adminId", DbType.Int32, adminId)
                 };
-                string sql2 = "SELECT recurrenceLstr FROM fn_GetScheduledScriptLocalizedInfo(@scriptId, @agentGuid, @adminId)";
-                string recurrenceval = ADOGateway.ExecuteScalarString(sql2, paramItems);
-                return recurrenceval;
+                string sql = "SELECT recurrenceLstr FROM fn_GetScheduledScriptLocalizedInfo(@scriptId, @agentGuid, @adminId)";
+                return ADOGateway.ExecuteScalarString(sql, paramItems);
             }
             catch(Exception ex)
             {
@@ -166,9 +165,8 @@ namespace Belnetia.Pridavex.Api.Helpers
                     ADOGateway.CreateParameter("@scriptId", DbType.Int32, scriptId),
                     ADOGateway.CreateParameter("@adminId", DbType.Int32, adminId)
                 };
-                string sql2 = "SELECT recurrenceLstr FROM fn_GetScheduledTaskLocalizedInfo(@scriptId, @agentGuid, @adminId)";
-                string recurrenceval = ADOGateway.ExecuteScalarString(sql2, paramItems);
-                return recurrenceval;
+                string sql = "SELECT recurrenceLstr FROM fn_GetScheduledTaskLocalizedInfo(@scriptId, @agentGuid, @adminId)";
+                return ADOGateway.ExecuteScalarString(sql, paramItems);
             }
             catch(Exception ex)
             {
@@ -215,15 +213,13 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 // On failure the result carries the query text and stack trace, and Total and Data
                 // are left unset.
-                var result = new AgentProcedureResult
+                return new AgentProcedureResult
                 {
                     UserMessage = string.Format("Error trying to retrieve the agent procedure folder for adminId[{0}]: folderName[{1}]", userInfo.AdminId, folderName),
                     LogMessage = string.Format("Error Message: {0}", ex.Message),
                     CallStack = string.Format("Call Stack: {0}", ex.StackTrace),
                     ExecSql = string.Format("Query: {0}", sql)
                 };
-
-                return result;
             }
         }
 
@@ -273,15 +269,13 @@ namespace Belnetia.Pridavex.Api.Helpers
             }
             catch (Exception ex)
             {
-                var result = new AdminRunNowProcAgentStatusResult
+                return new AdminRunNowProcAgentStatusResult
                 {
                     UserMessage = string.Format("Error trying to retrieve the agent procedure folder for adminId[{0}]: folderName[{1}]", userInfo.AdminId, folderName),
                     LogMessage = string.Format("Error Message: {0}", ex.Message),
                     CallStack = string.Format("Call Stack: {0}", ex.StackTrace),
                     ExecSql = string.Format("Query: {0}", sql)
                 };
-
-                return result;
             }
         }
 
@@ -507,13 +501,12 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 var logEntry = string.Format("{0} - Failure.  Agent:[{1}]; Error:[{2}]", System.Reflection.MethodBase.GetCurrentMethod().Name, agentLog.AgentGuid, ex.Message);
                 Logger.Error(logEntry);
-                var result = new AgentProcedureHistoryResult
+                return new AgentProcedureHistoryResult
                 {
                     Success = false,
                     Total = 0,
                     LogMessage = logEntry
                 };
-                return result;
             }
         }
 
@@ -582,13 +575,12 @@ namespace Belnetia.Pridavex.Api.Helpers
             {
                 string logEntry = string.Format("{0} - Failure.  Agent:[{1}]; Error:[{2}]", System.Reflection.MethodBase.GetCurrentMethod().Name, agentLog.AgentGuid, ex.Message);
                 Logger.Error(logEntry);
-                var result = new AgentProcedureLogResult
+                return new AgentProcedureLogResult
                 {
                     Success = false,
                     Total = 0,
                     LogMessage = logEntry
                 };
-                return result;
             }
         }
 
