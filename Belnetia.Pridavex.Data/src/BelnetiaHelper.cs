@@ -102,9 +102,9 @@ namespace Belnetia.Pridavex.Data
             var pridavexHelper = new PridavexHelper();
             // The group filter saved in the session is resolved to a group or organization guid
             // before it is passed on as the group argument.
-            var groudId = pridavexHelper.GetGroupOrOrgGuid(userInfo.PartitionId, session.GroupIdFilter).ToString();
+            var groupId = pridavexHelper.GetGroupOrOrgGuid(userInfo.PartitionId, session.GroupIdFilter).ToString();
 
-            return GetFilteredAgents(userInfo, session.ViewIdFilter, groudId, session.MachineIdFilter, draw, start, limit, sortingProperty, sortingDir);
+            return GetFilteredAgents(userInfo, session.ViewIdFilter, groupId, session.MachineIdFilter, draw, start, limit, sortingProperty, sortingDir);
         }
 
         /// <summary>
@@ -164,7 +164,7 @@ namespace Belnetia.Pridavex.Data
                     DataStatus = Convert.ToInt32(row["datastatus"]),
 
 
-                    AgentStatus = $"<button class=\"btn btn-link\" onmouseover=\"myMouseOver('{decimal.Parse(row["id"].ToString())}', event)\" onmouseout=\"exitIcon()\" onclick=\"return parent.Pridavex.web.widgets.form.field.KStatus.launchLiveConnect(event, '' + {decimal.Parse(row["id"].ToString())} + '');\" href=\"#{decimal.Parse(row["id"].ToString())}\"><span style=\"white-space:nowrap; margin-right: 4px\" onclick=\"hideAgentDash();\" ><img style=\"position:relative; margin-top:2px; height: 16px; width: 16px\" src=\"/vsaPres/App_Themes/0/images/SIZE16/General/{string.Format("{0}", "{0}")}\"></span></button>"
+                    AgentStatus = $"<button class=\"btn btn-link\" onmouseover=\"myMouseOver('{decimal.Parse(row["id"].ToString())}', event)\" onmouseout=\"exitIcon()\" onclick=\"return parent.Pridavex.web.widgets.form.field.KStatus.launchLiveConnect(event, '' + {decimal.Parse(row["id"].ToString())} + '');\" href=\"#{decimal.Parse(row["id"].ToString())}\"><span style=\"white-space:nowrap; margin-right: 4px\" onclick=\"hideAgentDash();\" ><img style=\"position:relative; margin-top:2px; height: 16px; width: 16px\" src=\"/vsaPres/App_Themes/0/images/SIZE16/General/{{0}}\"></span></button>"
                 }).ToList();
 
                 // This count is taken before paging, so it reflects every agent that matched the
@@ -207,7 +207,7 @@ namespace Belnetia.Pridavex.Data
 
                 // Sorting happens in memory after the full filtered set is loaded, using
                 // reflection on the WR_Agent property named by sort.property. An unknown name
-                // falls back to DisplayName through line 171, so a bad sort column from the client
+                // falls back to DisplayName through the lookup above, so a bad sort column from the client
                 // never throws. Only "asc" in any case sorts ascending; every other value,
                 // including empty, sorts descending.
                 var sortedResults = sort.direction.ToLower() == "asc" ? results.OrderBy(x => prop.GetValue(x, null)).ToList() : results.OrderByDescending(x => prop.GetValue(x, null)).ToList();
@@ -273,11 +273,9 @@ namespace Belnetia.Pridavex.Data
             }
             try
             {
-                var results = ADOGateway.FillDataTable(query.Query, query.DbParameters)
+                return ADOGateway.FillDataTable(query.Query, query.DbParameters)
                 .AsEnumerable()
                 .Select(r => r.Field<decimal>("id").ToString()).ToList();
-
-                return results;
             }
             catch (Exception ex)
             {
@@ -297,7 +295,7 @@ namespace Belnetia.Pridavex.Data
 
             try
             {
-                var results = ADOGateway.FillDataTable(query.Query, query.DbParameters)
+                return ADOGateway.FillDataTable(query.Query, query.DbParameters)
                 .Rows.Cast<DataRow>()
                 .Select(row => new WR_Agent()
                 {
@@ -332,8 +330,6 @@ namespace Belnetia.Pridavex.Data
                         Common.Utility.ToUnixTime(Convert.ToDateTime(row["lastseendate"].ToString())),
                     AgentStatus = string.Format("<a onclick=\"exitIcon(); hideAgentDash(); return singleMach(event, '' + {0} + '');\" href=\"#", decimal.Parse(row["id"].ToString())) + decimal.Parse(row["id"].ToString()) + "\"><span style=\"white-space:nowrap; margin-right: 4px\" onclick=\"hideAgentDash();\" onmouseover=\"myMouseOver('" + decimal.Parse(row["id"].ToString()) + "', event)\" onmouseout=\"exitIcon()\"><img style=\"position:relative; margin-top:2px; height: 16px; width: 16px\" src=\"/vsaPres/App_Themes/0/images/SIZE16/General/{0}\"></span></a>"
                 }).ToList();
-
-                return results;
             }
             catch (Exception ex)
             {
@@ -821,7 +817,7 @@ namespace Belnetia.Pridavex.Data
             try
             {
                 var clientIdArray = new string[] { };
-                var emptyClientIdArray = new string[] { };
+                var excludedClientIdArray = new string[] { };
                 if (clientList.SelectAll)
                 {
                     var rSession = RSessionHelper.GetRSession(userInfo, userInfo.AdminId);
@@ -830,7 +826,7 @@ namespace Belnetia.Pridavex.Data
 
                     if (clientList.ClientIds != null)
                     {
-                        emptyClientIdArray = clientList.ClientIds.Split(',');
+                        excludedClientIdArray = clientList.ClientIds.Split(',');
                     }
 
                     if (agents != null)
@@ -838,7 +834,7 @@ namespace Belnetia.Pridavex.Data
                         var agentGuidLimitedList = new List<string>();
                         foreach (var r in agents)
                         {
-                            var index = Array.IndexOf(emptyClientIdArray, r.AgentGuid);
+                            var index = Array.IndexOf(excludedClientIdArray, r.AgentGuid);
                             //Check the table for a specific index
                             if (index <= -1)
                             {
@@ -1070,7 +1066,7 @@ namespace Belnetia.Pridavex.Data
         /// are given. An OS type that is neither constant resolves to no script and throws unless
         /// throwIfUnresolved is false.
         /// </summary>
-        public static void RunScriptForOs(string systemAdminId, string agentGuid, string endPointOsType, int? macScript, int? win64OrBothScript, int? win32Script = null, double incSecs = 0, bool throwIfUnresolved = true)
+        public static void RunScriptForOs(string adminName, string agentGuid, string endPointOsType, int? macScript, int? win64OrBothScript, int? win32Script = null, double incSecs = 0, bool throwIfUnresolved = true)
         {
             if (!macScript.HasValue && !win64OrBothScript.HasValue) { throw new ArgumentException("Must specify one or both of macScript and win64OrBothScript"); }
             if (!win64OrBothScript.HasValue && win32Script.HasValue) { throw new ArgumentException("This routine cannot be used to only run a win32Script"); }
@@ -1100,11 +1096,11 @@ namespace Belnetia.Pridavex.Data
             {
                 if (incSecs == 0)
                 {
-                    RunBelnetiaScriptNow(systemAdminId, agentGuid, scriptId.Value);
+                    RunBelnetiaScriptNow(adminName, agentGuid, scriptId.Value);
                 }
                 else
                 {
-                    StaggerBelnetiaScript(systemAdminId, agentGuid, scriptId.Value, incSecs);
+                    StaggerBelnetiaScript(adminName, agentGuid, scriptId.Value, incSecs);
                 }
                 return;
             }
@@ -1762,7 +1758,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
         public string[] GetClientIdSelArray(ClientListDTO clientList, AdminSessionInfo userInfo, string wrFilter = "")
         {
             var clientIdArray = new string[] { };
-            var emptyClientIdArray = new string[] { };
+            var excludedClientIdArray = new string[] { };
             if (clientList.SelectAll)
             {
                 var rSession = RSessionHelper.GetRSession(userInfo, userInfo.AdminId);
@@ -1771,7 +1767,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
 
                 if (clientList.ClientIds != null)
                 {
-                    emptyClientIdArray = clientList.ClientIds.Split(',');
+                    excludedClientIdArray = clientList.ClientIds.Split(',');
                 }
 
                 if (agents != null)
@@ -1780,7 +1776,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
                     foreach (var r in agents)
                     {
                         //Check the table for a specific index
-                        if (Array.IndexOf(emptyClientIdArray, r) <= -1)
+                        if (Array.IndexOf(excludedClientIdArray, r) <= -1)
                         {
                             agentGuidLimitedList.Add(r);
                         }
@@ -1808,7 +1804,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
             {
                 return;
             }
-            var uninstalledEndpoints = result.Rows.Cast<DataRow>()
+            var installedEndpoints = result.Rows.Cast<DataRow>()
                 .Select(row => new InstalledEndPoint
                 {
                     Id = row["Id"].ToString(),
@@ -1816,16 +1812,16 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
                     PartitionId = Convert.ToDecimal(row["PartitionId"])
                 }).ToList();
 
-            foreach (var uninstalledEndpoint in uninstalledEndpoints)
+            foreach (var installedEndpoint in installedEndpoints)
             {
-                var endPointOsType = PridavexHelper.ParseOsType(uninstalledEndpoint.OsType);
+                var endPointOsType = PridavexHelper.ParseOsType(installedEndpoint.OsType);
                 switch (endPointOsType)
                 {
                     case OsType_Windows:
-                        StaggerBelnetiaScript("*system*", uninstalledEndpoint.Id, 1601600153, 10);
+                        StaggerBelnetiaScript("*system*", installedEndpoint.Id, 1601600153, 10);
                         break;
                     case OsType_MacOs:
-                        StaggerBelnetiaScript("*system*", uninstalledEndpoint.Id, 1601600157, 10);
+                        StaggerBelnetiaScript("*system*", installedEndpoint.Id, 1601600157, 10);
                         break;
                 }
             }
