@@ -149,13 +149,13 @@ namespace Belnetia.Pridavex.Data
                     IpAddress = row["ipaddress"].ToString(),
                     OsInfo = row["osinfo"].ToString(),
                     OsType = row["ostype"].ToString(),
-                    ThreatCount = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["threatcount"]),
-                    AttentionRequired = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["attentionrequired"]),
-                    Expired = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["isexpired"]),
+                    ThreatCount = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["threatcount"]),
+                    AttentionRequired = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["attentionrequired"]),
+                    Expired = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["isexpired"]),
                     Hostname = row["hostname"].ToString(),
-                    ThreatsRemoved = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["threatsremoved"]),
-                    Infected = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["infected"]),
-                    Managed = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["managed"]),
+                    ThreatsRemoved = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["threatsremoved"]),
+                    Infected = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["infected"]),
+                    Managed = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["managed"]),
                     PolicyId = row["PolicyId"] != DBNull.Value ? row["PolicyId"].ToString() : "",
                     PolicyName = row["PolicyName"] != DBNull.Value ? row["PolicyName"].ToString() : "",
                     IsApiEnabled = apiEnabled,
@@ -575,14 +575,14 @@ namespace Belnetia.Pridavex.Data
                             // 1401400103 then 1401400105.
                             var is64 = SQLHelper.IsOS64bit(clientId);
                             RunBelnetiaScriptNow(userInfo.AdminName, clientId,
-                            !is64 ? 1401400103 : 1401400102);
+                            !is64 ? ScriptId.Belnetia_Registry_Status_32 : ScriptId.Belnetia_Registry_Status_64);
 
                             RunBelnetiaScriptNow(userInfo.AdminName, clientId,
-                                is64 ? 1401400104 : 1401400105);
+                                is64 ? ScriptId.Belnetia_Registry_Active_Threats_64 : ScriptId.Belnetia_Registry_Active_Threats_32);
 
                             break;
                         case OsType_MacOs:
-                            RunBelnetiaScriptNow(userInfo.AdminName, clientId, 1601600115);
+                            RunBelnetiaScriptNow(userInfo.AdminName, clientId, ScriptId.Belnetia_Mac_Get_Scan_Status);
                             break;
                     }
                 }
@@ -616,14 +616,14 @@ namespace Belnetia.Pridavex.Data
                     case OsType_Windows:
                         var is64 = SQLHelper.IsOS64bit(clientId);
                         RunBelnetiaScriptNow(adminName, clientId,
-                            !is64 ? 1401400103 : 1401400102);
+                            !is64 ? ScriptId.Belnetia_Registry_Status_32 : ScriptId.Belnetia_Registry_Status_64);
 
                         RunBelnetiaScriptNow(adminName, clientId,
-                            is64 ? 1401400104 : 1401400105);
+                            is64 ? ScriptId.Belnetia_Registry_Active_Threats_64 : ScriptId.Belnetia_Registry_Active_Threats_32);
 
                         break;
                     case OsType_MacOs:
-                        RunBelnetiaScriptNow(adminName, clientId, 1601600115);
+                        RunBelnetiaScriptNow(adminName, clientId, ScriptId.Belnetia_Mac_Get_Scan_Status);
                         break;
                 }
             }
@@ -675,7 +675,7 @@ namespace Belnetia.Pridavex.Data
                         if (osType.ToLower().Contains(OsType_MacOs))
                         {
                             //Mac 
-                            RunBelnetiaScriptNow(userInfo.AdminName, agentGuid, 1601600122);
+                            RunBelnetiaScriptNow(userInfo.AdminName, agentGuid, ScriptId.Belnetia_Mac_Discovery);
                             Logger.Debug("Check Install MAC client of Agent[{0}]", agentGuid);
                             continue;
                         }
@@ -684,7 +684,7 @@ namespace Belnetia.Pridavex.Data
                             //Windows
                             var is64 = SQLHelper.IsOS64bit(Convert.ToDecimal(agentGuid));
                             RunBelnetiaScriptNow(userInfo.AdminName, agentGuid,
-                                (is64) ? 1601600119 : 1601600120);
+                                (is64) ? ScriptId.Belnetia_Discovery_64 : ScriptId.Belnetia_Discovery_32);
                             Logger.Debug("Check Install Windows client of Agent[{0}]", agentGuid);
                             continue;
                         }
@@ -746,19 +746,19 @@ namespace Belnetia.Pridavex.Data
                 {
                     case "deep-scan":
                         RunBelnetiaScriptNowIfInstalled(userInfo.AdminName, agentCommand.ClientId,
-                            !is64 ? 1601600105 : 1601600101);
+                            !is64 ? ScriptId.Belnetia_Deep_Scan_32 : ScriptId.Belnetia_Deep_Scan_64);
                         break;
                     case "update":
                         RunBelnetiaScriptNowIfInstalled(userInfo.AdminName, agentCommand.ClientId,
-                           is64 ? 1601600103 : 1601600107);
+                           is64 ? ScriptId.Belnetia_Update_64 : ScriptId.Belnetia_Update_32);
                         break;
                     case "run-cleanup":
                         RunBelnetiaScriptNowIfInstalled(userInfo.AdminName, agentCommand.ClientId,
-                           !is64 ? 1601600104 : 1601600100);
+                           !is64 ? ScriptId.Belnetia_Run_Cleanup_32 : ScriptId.Belnetia_Run_Cleanup_64);
                         break;
                     case "full-scan":
                         RunBelnetiaScriptNowIfInstalled(userInfo.AdminName, agentCommand.ClientId,
-                        !is64 ? 1601600106 : 1601600102);
+                        !is64 ? ScriptId.Belnetia_Full_Scan_32 : ScriptId.Belnetia_Full_Scan_64);
                         break;
                     default:
                         break;
@@ -789,7 +789,7 @@ namespace Belnetia.Pridavex.Data
             {
                 var is64 = SQLHelper.IsOS64bit(clientId);
                 RunBelnetiaScriptNow(userInfo.AdminName, clientId,
-                    is64 ? 1401400104 : 1401400105);
+                    is64 ? ScriptId.Belnetia_Registry_Active_Threats_64 : ScriptId.Belnetia_Registry_Active_Threats_32);
 
                 return new ResultInfo()
                 {
@@ -872,13 +872,13 @@ namespace Belnetia.Pridavex.Data
                     
                     // An uninstall is scheduled only for installed clients (status 2) with a known
                     // OS. A failure for one agent is logged and the loop moves on to the others.
-                    if(statusId == 2 && osType.Length > 0)
+                    if(statusId == Client.StatusId_Installed && osType.Length > 0)
                     {
                         try
                         {
                             // Mac runs 1601600114. Windows always runs 1401400101 whatever the
                             // bitness, because no 32-bit script is given.
-                            RunScriptForOs(userInfo.AdminName, clientId, osType, 1601600114, 1401400101);
+                            RunScriptForOs(userInfo.AdminName, clientId, osType, ScriptId.Belnetia_Mac_Uninstall, ScriptId.Belnetia_Uninstall_Script);
                             parameters = new DbParameter[]
                             {
                                 ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, clientId)
@@ -1030,7 +1030,7 @@ namespace Belnetia.Pridavex.Data
         {
             try
             {
-                if (GetBelnetiaInstallStatus(agentGuid) == 2)
+                if (GetBelnetiaInstallStatus(agentGuid) == Client.StatusId_Installed)
                 {
                     RunBelnetiaScriptNow(admin, agentGuid, scriptId);
                 }
@@ -1193,7 +1193,7 @@ namespace Belnetia.Pridavex.Data
 
                         if (endPointOsType.ToLower().Contains(OsType_MacOs))
                         {
-                            RunBelnetiaScriptNow(adminName, clientId, 1601600118);
+                            RunBelnetiaScriptNow(adminName, clientId, ScriptId.Belnetia_Mac_Check_Install);
                             Logger.Debug("Check Install MAC client of Agent[{0}]", clientId);
                             counterInstall++;
                             continue;
@@ -1204,7 +1204,7 @@ namespace Belnetia.Pridavex.Data
                             //Windows
                             var is64 = SQLHelper.IsOS64bit(Convert.ToDecimal(clientId));
                             RunBelnetiaScriptNow(adminName, clientId,
-                                (is64) ? 1601600108 : 1601600110);
+                                (is64) ? ScriptId.Belnetia_Check_Install_64 : ScriptId.Belnetia_Check_Install_32);
                             Logger.Debug("Check Install Windows client of Agent[{0}]", clientId);
                             counterInstall++;
                             continue;
@@ -1456,13 +1456,13 @@ namespace Belnetia.Pridavex.Data
                             if (endPointOsType.Contains(OsType_MacOs))
                             {
                                 //Mac
-                                StaggerBelnetiaScript("*system*", ci.TempValue, 1601600113, 10.0);
+                                StaggerBelnetiaScript("*system*", ci.TempValue, ScriptId.WR_Mac_Install_01, 10.0);
                                 Logger.Debug("Install MAC client on Agent[{0}]", ci.TempValue);
                             }
                             else if (!endPointOsType.Contains("linux"))
                             {
                                 //Windows
-                                StaggerBelnetiaScript("*system*", ci.TempValue, 1401400100, 10.0);
+                                StaggerBelnetiaScript("*system*", ci.TempValue, ScriptId.Belnetia_Install_Script, 10.0);
                                 Logger.Debug("Install Windows client on Agent[{0}]", ci.TempValue);
                             }
                             else
@@ -1497,7 +1497,7 @@ namespace Belnetia.Pridavex.Data
                                 if (endPointOsType.ToLower().Contains(OsType_MacOs))
                                 {
                                     //Mac
-                                    StaggerBelnetiaScript("*system*", ci.TempValue, 1601600115, 10.0);
+                                    StaggerBelnetiaScript("*system*", ci.TempValue, ScriptId.Belnetia_Mac_Get_Scan_Status, 10.0);
                                     Logger.Debug("Check MAC plist Agent[{0}]", ci.TempValue);
                                 }
                                 else if (!endPointOsType.ToLower().Contains("linux"))
@@ -1505,7 +1505,7 @@ namespace Belnetia.Pridavex.Data
                                     //Windows
                                     var is64 = SQLHelper.IsOS64bit(Convert.ToDecimal(ci.TempValue));
                                     StaggerBelnetiaScript("*system*", ci.TempValue,
-                                        (is64) ? 1401400102 : 1401400103, 10.0);
+                                        (is64) ? ScriptId.Belnetia_Registry_Status_64 : ScriptId.Belnetia_Registry_Status_32, 10.0);
                                     Logger.Debug("Check Windows registry status for Agent[{0}]", ci.TempValue);
                                 }
                                 else
@@ -1582,7 +1582,7 @@ namespace Belnetia.Pridavex.Data
         {
             try
             {
-                ScriptDbHelper.ExecuteScriptNow(1601600115, agentGuid, 0, userInfo.AdminName);
+                ScriptDbHelper.ExecuteScriptNow(ScriptId.Belnetia_Mac_Get_Scan_Status, agentGuid, 0, userInfo.AdminName);
             }
             catch (Exception ex)
             {
@@ -1630,25 +1630,25 @@ BEGIN
 END; 
 UPDATE belnetia.clientstatus
 SET datastatus=@dataStatus
-WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
+WHERE clientid=@agentGuid;", Client.StatusId_Installed, Client.SubStatus.ApiDataErrorPrefix, BelnetiaApiHelper.DataStatus_ApiError);
 
                 ADOGateway.ExecuteNonQuery(query, parameters);
 
                 if (status == 201 || status == 101 || status == 202)
                 {
                     var agentGuidDec = decimal.Parse(agentGuid);
-                    var failedScanAlert = HasRecentScanRegistryFailedAlert(agentGuidDec, partitionId, 6204);
+                    var failedScanAlert = HasRecentScanRegistryFailedAlert(agentGuidDec, partitionId, BelnetiaAlerts.ScanRegistryFailedId);
                     var alertHelper = new Alerts.AlertHelper(null);
                     // The last flag is true only when there has been no 6204 alert since the
                     // client's last event date. That flag seems to decide whether a new alert is
                     // raised, so repeats are avoided.
                     if (failedScanAlert)
                     {
-                        alertHelper.TryQueueBelnetiaAlert(BelnetiaAlerts.DefaultPartitionId, 6204, agentGuidDec, null, false);
+                        alertHelper.TryQueueBelnetiaAlert(BelnetiaAlerts.DefaultPartitionId, BelnetiaAlerts.ScanRegistryFailedId, agentGuidDec, null, false);
                     }
                     else
                     {
-                        alertHelper.TryQueueBelnetiaAlert(BelnetiaAlerts.DefaultPartitionId, 6204, agentGuidDec, null, true);
+                        alertHelper.TryQueueBelnetiaAlert(BelnetiaAlerts.DefaultPartitionId, BelnetiaAlerts.ScanRegistryFailedId, agentGuidDec, null, true);
                     }
                 }
             }
@@ -1818,10 +1818,10 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
                 switch (endPointOsType)
                 {
                     case OsType_Windows:
-                        StaggerBelnetiaScript("*system*", installedEndpoint.Id, 1601600153, 10);
+                        StaggerBelnetiaScript("*system*", installedEndpoint.Id, ScriptId.WR_Install_HealthCheck_6432, 10);
                         break;
                     case OsType_MacOs:
-                        StaggerBelnetiaScript("*system*", installedEndpoint.Id, 1601600157, 10);
+                        StaggerBelnetiaScript("*system*", installedEndpoint.Id, ScriptId.WR_Mac_HealthCheck_IsInstalled, 10);
                         break;
                 }
             }
@@ -1855,7 +1855,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
         public void ProcessInstallingRemediationTask()
         {
             var ageBefore = EndpointRemediationHelper.InstallingGraceDelay;
-            var statusId = 1;
+            var statusId = Client.StatusId_Installing;
 
             var table = GetClientsForStatus(statusId, ageBefore);
 
@@ -1890,7 +1890,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
         public void ProcessUninstallingRemediationTask()
         {
             var ageBefore = EndpointRemediationHelper.UninstallingGraceDelay;
-            var statusId = 5;
+            var statusId = Client.StatusId_Uninstalling;
 
             var table = GetClientsForStatus(statusId, ageBefore);
 
@@ -1933,8 +1933,8 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
             }
 
             var ageBefore = TimeSpan.Zero;
-            var statusId = 2;
-            var statusIds = new[] { 201 };
+            var statusId = Client.StatusId_Installed;
+            var statusIds = new[] { BelnetiaApiHelper.DataStatus_ApiError };
 
             var table = GetClientsForStatus(statusId, ageBefore, statusIds);
 

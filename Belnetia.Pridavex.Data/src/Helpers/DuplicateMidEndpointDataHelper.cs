@@ -70,7 +70,7 @@ IF NOT EXISTS(SELECT 1 FROM [belnetia].[DuplicatedMidEndPoints] WHERE [EndpointA
 
         // The flag is set only after queueing succeeds, so a failed queue gets retried on the next
         // call.
-        if (alertHelper.TryQueueBelnetiaAlert(partitionId, 6206, agentGuid) == true)
+        if (alertHelper.TryQueueBelnetiaAlert(partitionId, Model.BelnetiaAlerts.DuplicateMidDetectedId, agentGuid) == true)
         {
 
           query = @"UPDATE [belnetia].[DuplicatedMidEndPoints] SET [CreatedAlert] = 1 WHERE [EndpointAgentGuid] = @agentGuid AND [PartitionId] = @partitionId";

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 using Pridavex.Commons.DataAccess.ADO;
+using Belnetia.Pridavex.Model;
 using Belnetia.Pridavex.Model.Domain;
 
 namespace Belnetia.Pridavex.Data.Helpers
@@ -70,21 +71,21 @@ namespace Belnetia.Pridavex.Data.Helpers
         public void ProcessInstallingRemediationTask()
         {
             Retry(Client.SubStatus.ReInstallingStatus, Client.StatusId_InstallFailure, Client.SubStatus.ReInstallingFailed,
-                () => RunScriptForOs(1601600157, 1601600153));
+                () => RunScriptForOs(ScriptId.WR_Mac_HealthCheck_IsInstalled, ScriptId.WR_Install_HealthCheck_6432));
         }
 
         /// <summary>Uninstalling too long: check again whether it is gone (VerifyInstalledHealthCheckConsumer answers).</summary>
         public void ProcessUninstallingRemediationTask()
         {
             Retry(Client.SubStatus.ReUninstallingStatus, Client.StatusId_UninstallFailure, Client.SubStatus.ReUninstallingFailed,
-                () => RunScriptForOs(1601600157, 1601600153));
+                () => RunScriptForOs(ScriptId.WR_Mac_HealthCheck_IsInstalled, ScriptId.WR_Install_HealthCheck_6432));
         }
 
         /// <summary>Installed, but the console doesn't know the endpoint: ask the endpoint for its status and site key again.</summary>
         public void ProcessEndpointApiErrorRemediationTask()
         {
             Retry(Client.SubStatus.SiteKeyValidatingStatus, StatusId, Client.SubStatus.SiteKeyValidatingFailed,
-                () => RunScriptForOs(1601600115, 1401400102, 1401400103));
+                () => RunScriptForOs(ScriptId.Belnetia_Mac_Get_Scan_Status, ScriptId.Belnetia_Registry_Status_64, ScriptId.Belnetia_Registry_Status_32));
         }
 
         /// <summary>Counts the tries in the status text; runs the check again, or marks the client failed after MaxAttempts.</summary>

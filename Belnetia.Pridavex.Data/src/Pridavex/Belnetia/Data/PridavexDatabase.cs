@@ -9,6 +9,7 @@ using Pridavex.Commons.DataAccess.ADO;
 using System.Collections.Generic;
 using Belnetia.Pridavex.Common.Models;
 using Belnetia.Pridavex.Common;
+using Belnetia.Pridavex.Model.Domain;
 
 namespace Pridavex.Belnetia.Data
 {
@@ -149,38 +150,38 @@ namespace Pridavex.Belnetia.Data
 
                 foreach (DataRow dr in rows)
                 {
-                    var count1 = Convert.ToInt32(dr[0]);
+                    var count = Convert.ToInt32(dr[0]);
                     var status = Convert.ToInt16(dr[1]);
                     // Status ids that are not listed here are ignored and not counted anywhere. A
                     // NULL StatusId makes Convert.ToInt16 throw.
                     switch (status)
                     {
-                        case -2:
-                            pluginInfo.InvalidSiteKeys = count1;
+                        case Client.StatusId_InvalidSiteKey:
+                            pluginInfo.InvalidSiteKeys = count;
                             break;
-                        case -1:
-                            pluginInfo.NoSiteKeys = count1;
+                        case Client.StatusId_NoSiteKey:
+                            pluginInfo.NoSiteKeys = count;
                             break;
-                        case 1:
-                            pluginInfo.Installing = count1;
+                        case Client.StatusId_Installing:
+                            pluginInfo.Installing = count;
                             break;
-                        case 2:
-                            pluginInfo.Installed = count1;
+                        case Client.StatusId_Installed:
+                            pluginInfo.Installed = count;
                             break;
-                        case 3:
-                            pluginInfo.InstallFailures = count1;
+                        case Client.StatusId_InstallFailure:
+                            pluginInfo.InstallFailures = count;
                             break;
-                        case 4:
-                            pluginInfo.UninstallFailures = count1;
+                        case Client.StatusId_UninstallFailure:
+                            pluginInfo.UninstallFailures = count;
                             break;
-                        case 5:
-                            pluginInfo.Uninstalling = count1;
+                        case Client.StatusId_Uninstalling:
+                            pluginInfo.Uninstalling = count;
                             break;
-                        case 11:
-                            pluginInfo.Uninstalled = count1;
+                        case Client.StatusId_Uninstalled:
+                            pluginInfo.Uninstalled = count;
                             break;
-                        case 12:
-                            pluginInfo.RegistryFailures = count1;
+                        case Client.StatusId_RegistryFailure:
+                            pluginInfo.RegistryFailures = count;
                             break;
                     }
                 }
