@@ -33,7 +33,7 @@ namespace Belnetia.Pridavex.Data
                     return false;
                 }
 
-                var severInstallation =
+                var serverInstallation =
                     "Product: Belnetia SecureAnywhere -- Removal completed successfully";
                 var workstationInstallation = "Removal success or error status: 0.";
                 var macInstallation = "Successfully removed /usr/local/bin/WSDaemon";
@@ -44,7 +44,7 @@ namespace Belnetia.Pridavex.Data
                     // Blank lines are skipped before the substring checks run.
                     if(string.IsNullOrEmpty(line)) {continue;}
 
-                    if (line.Contains(severInstallation) || line.Contains(workstationInstallation) || line.Contains(macInstallation))
+                    if (line.Contains(serverInstallation) || line.Contains(workstationInstallation) || line.Contains(macInstallation))
                     {
                         retVal = true;
                         break;
@@ -78,7 +78,7 @@ namespace Belnetia.Pridavex.Data
                     return false;
                 }
 
-                var severInstallation =
+                var serverInstallation =
                     "Product: Belnetia SecureAnywhere -- Installation operation completed successfully";
                 var workstationInstallation = "Configuration completed successfully";
 
@@ -87,7 +87,7 @@ namespace Belnetia.Pridavex.Data
                 {
                     if (string.IsNullOrEmpty(line)) { continue; }
 
-                    if (line.Contains(severInstallation) || line.Contains(workstationInstallation))
+                    if (line.Contains(serverInstallation) || line.Contains(workstationInstallation))
                     {
                         retVal = true;
                         break;

@@ -10,14 +10,14 @@ namespace Belnetia.Pridavex.Data.SqlQueries
     {
         private static readonly NLog.ILogger Logger = NLog.LogManager.GetCurrentClassLogger();
 
-        public static QueryObject Select(string name, decimal view, string group, decimal partionId, string scopeName)
+        public static QueryObject Select(string name, decimal view, string group, decimal partitionId, string scopeName)
         {
             try
             {
                 DbParameter[] dbParams = new DbParameter[]
                 {
                     ADOGateway.CreateParameter("@displayName", System.Data.DbType.String, name?.Replace('*', '%') + "%"),
-                    ADOGateway.CreateParameter("@partitionId", System.Data.DbType.Decimal, partionId),
+                    ADOGateway.CreateParameter("@partitionId", System.Data.DbType.Decimal, partitionId),
                     ADOGateway.CreateParameter("@scopeName", System.Data.DbType.String, scopeName),
                     ADOGateway.CreateParameter("@GroupId", System.Data.DbType.String, group),
                 };
@@ -59,14 +59,14 @@ namespace Belnetia.Pridavex.Data.SqlQueries
         /// contains filtersto be applied in SQL
         /// </summary>
         /// <param name="wrFilter">this is the additional filter condition that would be appended to the wrcondition variable that is used after joining belnetia.client tables</param>
-        public static QueryObject SelectBelnetiaFiltered(string name, decimal view, string group, decimal partionId, string scopeName, string wrFilter = "")
+        public static QueryObject SelectBelnetiaFiltered(string name, decimal view, string group, decimal partitionId, string scopeName, string wrFilter = "")
         {
             try
             {
                 DbParameter[] dbParams = new DbParameter[]
                 {
                     ADOGateway.CreateParameter("@displayName", System.Data.DbType.String, name?.Replace('*', '%') + "%"),
-                    ADOGateway.CreateParameter("@partitionId", System.Data.DbType.Decimal, partionId),
+                    ADOGateway.CreateParameter("@partitionId", System.Data.DbType.Decimal, partitionId),
                     ADOGateway.CreateParameter("@scopeName", System.Data.DbType.String, scopeName),
                     ADOGateway.CreateParameter("@GroupId", System.Data.DbType.String, group),
                 };
@@ -94,14 +94,14 @@ namespace Belnetia.Pridavex.Data.SqlQueries
             }
         }
 
-        public static QueryObject SelectMin(string name, decimal view, string group, decimal partionId, string scopeName)
+        public static QueryObject SelectMin(string name, decimal view, string group, decimal partitionId, string scopeName)
         {
             try
             {
                 DbParameter[] dbParams = new DbParameter[]
                 {
                     ADOGateway.CreateParameter("@displayName", System.Data.DbType.String, name?.Replace('*', '%') + "%"),
-                    ADOGateway.CreateParameter("@partitionId", System.Data.DbType.Decimal, partionId),
+                    ADOGateway.CreateParameter("@partitionId", System.Data.DbType.Decimal, partitionId),
                     ADOGateway.CreateParameter("@scopeName", System.Data.DbType.String, scopeName),
                     ADOGateway.CreateParameter("@GroupId", System.Data.DbType.String, group),
                 };
@@ -146,13 +146,13 @@ namespace Belnetia.Pridavex.Data.SqlQueries
             //If name is null, its the refresh call
             if (name == null) return condition;
 
-            decimal[] arrayGroup = new decimal[0];
+            decimal[] groupIds = new decimal[0];
             if (!String.IsNullOrEmpty(group))
             {
-                arrayGroup = Array.ConvertAll(group.Split(','), decimal.Parse);
+                groupIds = Array.ConvertAll(group.Split(','), decimal.Parse);
             }
 
-            if (arrayGroup.Length > 0 && arrayGroup[0] > 0)
+            if (groupIds.Length > 0 && groupIds[0] > 0)
             {
                 condition += String.Format(" AND (mt.machGroupGuid in (select mg.machGroupGuid from dbo.machGroup mg where mg.orgFK in ({0})) " +
                                         "OR mt.machGroupGuid in (select machGroupGuid FROM [dbo].[fn_GetChildMachGroups]('{0}'))) ", Belnetia.Pridavex.Common.SqlUtility.SqlSanitize(group));

@@ -19,8 +19,8 @@ namespace Belnetia.Pridavex.Data.UnityApi
             _unitySess = new SessionManager();
             _unityApi = new Belnetia.Pridavex.Model.API.UnityApi();
             _unityApi.Url = BelnetiaHelper.GetAppConfigSetting("UnityApi-Url", _unityApi.Url);
-            UnityApiHelper _unityHelper = new UnityApiHelper();
-            _userAgent = _unityHelper.GetUserAgentValue();
+            UnityApiHelper unityHelper = new UnityApiHelper();
+            _userAgent = unityHelper.GetUserAgentValue();
         }
 
         public string RunUnityGet(decimal partitionId, string url)

@@ -7,7 +7,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
         #region Singleton implementation
 
         private static AuthTokenSingleton _instance = null;
-        private static readonly object _initilizationLock = new Object();
+        private static readonly object _initializationLock = new Object();
 
         private AuthTokenSingleton() { }
 
@@ -17,7 +17,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
             {
                 if (_instance == null)
                 {
-                    lock (_initilizationLock)
+                    lock (_initializationLock)
                     {
                         if (_instance == null)
                         {

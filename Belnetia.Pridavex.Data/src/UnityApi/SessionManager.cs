@@ -31,8 +31,8 @@ namespace Belnetia.Pridavex.Data.UnityApi
         {
             Belnetia.Pridavex.Model.API.UnityApi unityApi = new Belnetia.Pridavex.Model.API.UnityApi();
             _apiUrl = BelnetiaHelper.GetAppConfigSetting("UnityApi-Url", unityApi.Url);
-            UnityApiHelper _unityHelper = new UnityApiHelper();
-            _userAgent = _unityHelper.GetUserAgentValue();
+            UnityApiHelper unityHelper = new UnityApiHelper();
+            _userAgent = unityHelper.GetUserAgentValue();
         }
 
         public virtual string GetUnityApiToken(decimal partitionId)
@@ -110,14 +110,13 @@ namespace Belnetia.Pridavex.Data.UnityApi
                     settings = apiSettings;
                 }
 
-                PortalApiSettings portalApiSettings = settings;
-                if (portalApiSettings.ClientId.Length > 0)
+                if (settings.ClientId.Length > 0)
                 {
                     string postData = String.Format("Client_id={0}&Client_secret={1}&Username={2}&Password={3}&grant_type=password&scope=*",
-                                    HttpUtility.UrlEncode(portalApiSettings.ClientId),
-                                    HttpUtility.UrlEncode(portalApiSettings.ClientSecret),
-                                    HttpUtility.UrlEncode(portalApiSettings.UserName),
-                                    HttpUtility.UrlEncode(portalApiSettings.Password));
+                                    HttpUtility.UrlEncode(settings.ClientId),
+                                    HttpUtility.UrlEncode(settings.ClientSecret),
+                                    HttpUtility.UrlEncode(settings.UserName),
+                                    HttpUtility.UrlEncode(settings.Password));
                     string tokenUrl = String.Format("{0}/auth/token", _apiUrl);
 
                     using (WebClient webClient = new WebClient())
@@ -132,7 +131,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
                 }
                 else
                 {
-                    Logger.Error("[{0}]: *** Failed - Couldn't find api settings for client[{1}]", System.Reflection.MethodBase.GetCurrentMethod().Name, portalApiSettings.ClientId);
+                    Logger.Error("[{0}]: *** Failed - Couldn't find api settings for client[{1}]", System.Reflection.MethodBase.GetCurrentMethod().Name, settings.ClientId);
                     return null;
                 }
             }
@@ -229,8 +228,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
             }
             catch (WebException exc)
             {
-                int statusValue = Convert.ToInt32(exc.Status);
-                if (statusValue == (int)WebExceptionStatus.ProtocolError)
+                if (exc.Status == WebExceptionStatus.ProtocolError)
                 {
                     Logger.Debug("[{0}]: Refresh Token failed - calling full authentication[{1}]; Error[{2}]", System.Reflection.MethodBase.GetCurrentMethod().Name, apiSettings.ClientId, exc.Message);
                     return  GetBelnetiaApiToken(partitionId);
@@ -259,9 +257,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
                 string tokenUrl = "/auth/token";
 
                 ApiRequest apiRequest = new ApiRequest();
-                AuthToken unityToken = JsonConvert.DeserializeObject<AuthToken>(apiRequest.RunUnityPost(partitionId, tokenUrl, postData));
-
-                return unityToken;
+                return JsonConvert.DeserializeObject<AuthToken>(apiRequest.RunUnityPost(partitionId, tokenUrl, postData));
             }
             catch (Exception exc)
             {

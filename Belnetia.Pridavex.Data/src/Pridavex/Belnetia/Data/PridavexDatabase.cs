@@ -66,13 +66,13 @@ namespace Pridavex.Belnetia.Data
 
                     // The suffix defaults to the separate-machine text and is switched only when
                     // the helper reports that the machine is the database server.
-                    var seperatePridavexDBMachine = " (Seperate machine from KServer)";
+                    var separatePridavexDbMachine = " (Seperate machine from KServer)";
                     if (SQLHelper.IsMachinePridavexDbServer("123456789"))
                     {
-                        seperatePridavexDBMachine = " (Same machine from KServer)";
+                        separatePridavexDbMachine = " (Same machine from KServer)";
                     }
 
-                    kServerInfo.SqlServerName = SQLHelper.GetDatabaseServerName() + seperatePridavexDBMachine;
+                    kServerInfo.SqlServerName = SQLHelper.GetDatabaseServerName() + separatePridavexDbMachine;
 
                     sql = @"select top 1 activedesks, serverip, listenport, kserverpath, maxdesks, kserverlanipaddr,
                             kserverlancomputername, expiration from serverInfo";
