@@ -61,7 +61,7 @@ namespace Belnetia.Pridavex.Data
         /// Same paging as GetThreatHistories, for one endpoint, with the window set as the last
         /// days days.
         /// </summary>
-        public IList<ThreatHistory> GetEndpoinThreatHistories(ref IList<ThreatHistory> threatHistories, string gsmKey, string siteId, string endpointId, decimal partitionId, int days, int pageNr)
+        public IList<ThreatHistory> GetEndpointThreatHistories(ref IList<ThreatHistory> threatHistories, string gsmKey, string siteId, string endpointId, decimal partitionId, int days, int pageNr)
         {
             try
             {
@@ -78,7 +78,7 @@ namespace Belnetia.Pridavex.Data
                 var result = JsonConvert.DeserializeObject<ThreatHistoryResultList>(api.RunUnityGet(partitionId, apiUrl, queryParams));
                 Logger.Info("Loaded Endpoint Threat History: Page {0} with {1} ThreatHistories. Page Size is: {2}, and More Available is: {3}", pageNr, result.ThreatHistoryResults.Count, pageSize, result.MoreAvailable);
                 threatHistories = threatHistories.Concat(result.ThreatHistoryResults).ToList();
-                return result.MoreAvailable ? GetEndpoinThreatHistories(ref threatHistories, gsmKey, siteId, endpointId, partitionId, days, pageNr + 1) : threatHistories;
+                return result.MoreAvailable ? GetEndpointThreatHistories(ref threatHistories, gsmKey, siteId, endpointId, partitionId, days, pageNr + 1) : threatHistories;
             }
             catch (WebException webex)
             {

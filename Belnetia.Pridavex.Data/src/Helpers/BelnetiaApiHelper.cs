@@ -61,7 +61,7 @@ namespace Belnetia.Pridavex.Data.Helpers
         }
 
         /// <summary>Succeeds when these credentials get a token and the console lists the sites of their GSM key.</summary>
-        public ResultInfo TestBelnetiaApiSGsmKey(decimal partitionId, PortalApiSettings settings)
+        public ResultInfo TestBelnetiaApiGsmKey(decimal partitionId, PortalApiSettings settings)
         {
             var token = GetToken(partitionId, settings);
             if (string.IsNullOrEmpty(token))
@@ -201,7 +201,7 @@ END", parameters.ToArray());
                 }
 
                 IList<ThreatHistory> threats = new List<ThreatHistory>();
-                new ThreatHistoryApiHelper().GetEndpoinThreatHistories(ref threats, gsmKey, siteId, endpoint.EndpointId, partitionId, days, 1);
+                new ThreatHistoryApiHelper().GetEndpointThreatHistories(ref threats, gsmKey, siteId, endpoint.EndpointId, partitionId, days, 1);
                 var stored = threats.Count(t => StoreThreat(clientId, t));
                 return new ResultInfo { Success = true, LogMessage = $"Stored {stored} of {threats.Count} threats of agent[{clientId}]" };
             }

@@ -147,7 +147,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 		/// This is used when the API is switched off, so that no row is left flagged by a
 		/// validation that can no longer run.
 		/// </summary>
-		public void ResetPortalInfoToValididation(decimal partitionId)
+		public void ResetPortalInfoValidation(decimal partitionId)
 		{
 			try
 			{
@@ -571,7 +571,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 				}
 				else
 				{
-					ResetPortalInfoToValididation(apiSettings.PartitionId);
+					ResetPortalInfoValidation(apiSettings.PartitionId);
 					RemovePluginAlertJobConsumer();
 				}
 

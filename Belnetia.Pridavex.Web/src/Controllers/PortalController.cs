@@ -785,7 +785,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 apiSettings.GsmKey = apiSettings.GsmKey.Trim();
 
 				var whh = new BelnetiaApiHelper();
-				var dbResult = whh.TestBelnetiaApiSGsmKey(authInfo.PartitionId, apiSettings);
+				var dbResult = whh.TestBelnetiaApiGsmKey(authInfo.PartitionId, apiSettings);
 				return dbResult;
 			}
 			catch (Exception exc)

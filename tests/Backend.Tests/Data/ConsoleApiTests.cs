@@ -74,11 +74,11 @@ namespace Backend.Tests.Data
             Assert.Equal("working", new SettingsHelper().GetBelnetiaApiSettings(1, false, true).CredStatus);
             var wrong = new PortalApiSettings { ClientId = "c1", ClientSecret = "s1", UserName = "u1", Password = "bad", GsmKey = "GSM1" };
             Assert.False(_api.TestBelnetiaApiSettings(1, wrong).Success);
-            Assert.False(_api.TestBelnetiaApiSGsmKey(1, wrong).Success);
+            Assert.False(_api.TestBelnetiaApiGsmKey(1, wrong).Success);
             wrong.Password = "p1";
-            Assert.True(_api.TestBelnetiaApiSGsmKey(1, wrong).Success);
+            Assert.True(_api.TestBelnetiaApiGsmKey(1, wrong).Success);
             wrong.GsmKey = "GSM2";
-            Assert.False(_api.TestBelnetiaApiSGsmKey(1, wrong).Success);
+            Assert.False(_api.TestBelnetiaApiGsmKey(1, wrong).Success);
         }
 
         [Fact]
