@@ -1685,7 +1685,7 @@ WHERE clientid=@agentGuid;", Client.StatusId_Installed, Client.SubStatus.ApiData
                 {
                     return;
                 }
-                var clientIdArray = dataTable.Rows.Cast<DataRow>()
+                var clientStatuses = dataTable.Rows.Cast<DataRow>()
                     .Select(row => new AgentDataStatus()
                     {
                         Id = row["clientid"].ToString(),
@@ -1698,7 +1698,7 @@ WHERE clientid=@agentGuid;", Client.StatusId_Installed, Client.SubStatus.ApiData
 
                 var wrApi = new BelnetiaApiHelper();
 
-                foreach (var clientStatus in clientIdArray)
+                foreach (var clientStatus in clientStatuses)
                 {
                     Logger.Debug("[{0}]: Execute Endpoint Health Check for [{1}]", MethodBase.GetCurrentMethod().Name, clientStatus.Id);
                     wrApi.GetCurrentClientStatusApi(clientStatus.Id, clientStatus.PartitionId);

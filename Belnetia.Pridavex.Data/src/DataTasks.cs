@@ -20,15 +20,15 @@ namespace Belnetia.Pridavex.Data
             try
             {
                 // Parse errors on any of the three ids are rethrown like database errors.
-                decimal guid = Decimal.Parse(agentGuid);
-                decimal id = Decimal.Parse(partitionId);
-                Guid pId = Guid.Parse(portalId);
+                decimal parsedAgentGuid = Decimal.Parse(agentGuid);
+                decimal parsedPartitionId = Decimal.Parse(partitionId);
+                Guid parsedPortalId = Guid.Parse(portalId);
 
                 var parameters = new DbParameter[]
                 {
-                    ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, guid),
-                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, id),
-                    ADOGateway.CreateParameter("@portalId", DbType.Guid, pId)
+                    ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, parsedAgentGuid),
+                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, parsedPartitionId),
+                    ADOGateway.CreateParameter("@portalId", DbType.Guid, parsedPortalId)
                 };
 
                 // The insert is idempotent per agent. An existing row is left untouched, including

@@ -74,12 +74,12 @@ IF NOT EXISTS(SELECT 1 FROM [belnetia].[DuplicatedMidEndPoints] WHERE [EndpointA
         {
 
           query = @"UPDATE [belnetia].[DuplicatedMidEndPoints] SET [CreatedAlert] = 1 WHERE [EndpointAgentGuid] = @agentGuid AND [PartitionId] = @partitionId";
-          DbParameter[] dbParameters2 =
+          DbParameter[] updateParameters =
           {
               ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, agentGuid),
               ADOGateway.CreateParameter("@partitionId", DbType.Decimal, partitionId),
           };
-          ADOGateway.ExecuteNonQuery(query, dbParameters2);
+          ADOGateway.ExecuteNonQuery(query, updateParameters);
           return true;
         }
         return false;

@@ -17,27 +17,27 @@ namespace Belnetia.Pridavex.Data.Helpers
         errorLog.KServerGuid = serverGuid;
         // Empty fields are kept, so each field stays in its own position.
         string[] logSplit = logLine.Split(new[] { "|" }, StringSplitOptions.None);
-        for (int iCount = 0; iCount < logSplit.Length; iCount++)
+        for (int index = 0; index < logSplit.Length; index++)
         {
-          switch (iCount)
+          switch (index)
           {
             case 0:
               {
                 var errUtil = new ErrorLogUtility();
                 // A timestamp that cannot be read gives -1 rather than throwing.
-                var unixTimeStamp = errUtil.ConvertToUnixTimeStampSeconds(logSplit[iCount]);
+                var unixTimeStamp = errUtil.ConvertToUnixTimeStampSeconds(logSplit[index]);
                 errorLog.UnixTimeStampSeconds = unixTimeStamp;
               }
 
               break;
             case 1:
-              errorLog.Level = logSplit[iCount];
+              errorLog.Level = logSplit[index];
               break;
             case 2:
-              errorLog.Caller = logSplit[iCount];
+              errorLog.Caller = logSplit[index];
               break;
             case 3:
-              errorLog.LineNumber = Convert.ToInt32(logSplit[iCount]);
+              errorLog.LineNumber = Convert.ToInt32(logSplit[index]);
               break;
           }
         }
@@ -67,10 +67,10 @@ namespace Belnetia.Pridavex.Data.Helpers
       try
       {
         // Strings without an offset are read as local time and then converted to UTC.
-        var dateTimeTicks = Convert.ToDateTime(logEventTimeStamp).ToUniversalTime();
-        DateTimeOffset ticks = DateTimeOffset.FromFileTime(dateTimeTicks.ToFileTimeUtc());
+        var utcDateTime = Convert.ToDateTime(logEventTimeStamp).ToUniversalTime();
+        DateTimeOffset dateTimeOffset = DateTimeOffset.FromFileTime(utcDateTime.ToFileTimeUtc());
 
-        return ticks.ToUnixTimeSeconds();
+        return dateTimeOffset.ToUnixTimeSeconds();
       }
       catch
       {

@@ -126,7 +126,7 @@ namespace Belnetia.Pridavex.Data.Helpers
                     ADOGateway.CreateParameter("@partitionId", DbType.Decimal, userInfo.PartitionId)
                 };
 
-                var rule = ADOGateway.FillDataTable(@"select Id, Name, Description, viewId, isActive from belnetia.exclusionRules WHERE id = @id and partitionId = @partitionId", dbParams).Rows
+                return ADOGateway.FillDataTable(@"select Id, Name, Description, viewId, isActive from belnetia.exclusionRules WHERE id = @id and partitionId = @partitionId", dbParams).Rows
                     .Cast<DataRow>().Select(row => new ExclusionRule
                     {
                         Id = row["Id"] != DBNull.Value ? Guid.Parse(row["Id"].ToString()) : Guid.Empty,
@@ -136,8 +136,6 @@ namespace Belnetia.Pridavex.Data.Helpers
                         IsActive = Convert.ToBoolean(row["isActive"]),
                     })
                     .FirstOrDefault();
-
-                return rule;
             }
             catch (Exception exc)
             {

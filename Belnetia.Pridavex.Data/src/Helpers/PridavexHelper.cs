@@ -126,7 +126,7 @@ namespace Belnetia.Pridavex.Data.Helpers
             {
                 if (groupFilter.Contains("."))
                 {
-                    var p1 = new[]
+                    var groupParams = new[]
                   {
                     ADOGateway.CreateParameter("@groupName", DbType.String, groupFilter),
                     ADOGateway.CreateParameter("@partitionId", DbType.Decimal, partitionId),
@@ -134,10 +134,10 @@ namespace Belnetia.Pridavex.Data.Helpers
 
                     const string queryGroup = @"select machgroupguid from dbo.machgroup where groupname=@groupName and partitionId=@partitionId";
 
-                    return ADOGateway.ExecuteScalarDecimal(queryGroup, p1);
+                    return ADOGateway.ExecuteScalarDecimal(queryGroup, groupParams);
                 }
 
-                var p2 = new[]
+                var orgParams = new[]
                 {
                     ADOGateway.CreateParameter("@orgName", DbType.String, groupFilter),
                     ADOGateway.CreateParameter("@partitionId", DbType.Decimal, partitionId),
@@ -145,7 +145,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 
                 const string queryOrg = @"select id from kasadmin.org where ref=@orgName and partitionId=@partitionId";
 
-                return ADOGateway.ExecuteScalarDecimal(queryOrg, p2);
+                return ADOGateway.ExecuteScalarDecimal(queryOrg, orgParams);
             }
             catch (Exception exc)
             {
@@ -166,7 +166,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 
                 // find it in the group table
                 // if it doesn't exist the dbo.machgroup table, try the org table
-                var p1 = new[]
+                var groupParams = new[]
                 {
                     ADOGateway.CreateParameter("@id", DbType.Decimal, id),
                     ADOGateway.CreateParameter("@partitionId", DbType.Decimal, partitionId),
@@ -174,11 +174,11 @@ namespace Belnetia.Pridavex.Data.Helpers
 
                 const string queryGroup = @"select groupName from dbo.machgroup where machgroupguid=@id and partitionId=@partitionId";
 
-                groupName = ADOGateway.ExecuteScalarString(queryGroup, p1);
+                groupName = ADOGateway.ExecuteScalarString(queryGroup, groupParams);
 
                 if (string.IsNullOrEmpty(groupName))
                 {
-                    var p2 = new[]
+                    var orgParams = new[]
                     {
                         ADOGateway.CreateParameter("@id", DbType.Decimal, id),
                         ADOGateway.CreateParameter("@partitionId", DbType.Decimal, partitionId),
@@ -186,7 +186,7 @@ namespace Belnetia.Pridavex.Data.Helpers
 
                     const string queryOrg = @"select ref from kasadmin.org where id=@id and partitionId=@partitionId";
 
-                    groupName = ADOGateway.ExecuteScalarString(queryOrg, p2);
+                    groupName = ADOGateway.ExecuteScalarString(queryOrg, orgParams);
                 }
 
                 return groupName;

@@ -53,7 +53,7 @@ namespace Belnetia.Pridavex.Data.Helpers
         };
 
         var jSerializer = new JavaScriptSerializer();
-        var data2 = jSerializer.Serialize(metrics);
+        var json = jSerializer.Serialize(metrics);
 
         var wc = new WebClient
         {
@@ -62,7 +62,7 @@ namespace Belnetia.Pridavex.Data.Helpers
         };
         // The third argument is passed to GetAppConfigSetting alongside the key and fallback URL.
         var url = BelnetiaHelper.GetAppConfigSetting("product-metrics-server-url", @"https://metrics.example/rmm.metrics/api/plugins/createplugininfo", 120);
-        wc.UploadString(url, data2);
+        wc.UploadString(url, json);
         // Skipped when UploadString throws; the client is then left to the garbage collector.
         wc.Dispose();
         Logger.Debug("Finish - Upload customer metrics for: PartitionId[{0}]", partitionId);

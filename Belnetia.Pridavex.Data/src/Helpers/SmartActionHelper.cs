@@ -70,15 +70,15 @@ namespace Belnetia.Pridavex.Data.Helpers
         /// </summary>
         public GenericNamedValuesResult GetMachineInfo(AdminSessionInfo userInfo, decimal agentGuid, bool allColumns, string columns)
         {
-            IList<GenericNamedValues> lst = new List<GenericNamedValues>();
+            IList<GenericNamedValues> namedValues = new List<GenericNamedValues>();
             // The key joins agent and admin ids with no separator, so agent 12 with admin 34 and
             // agent 1 with admin 234 both give "qvmachineinfo-1234".
-            string MachineInfo_Key = "qvmachineinfo-" + agentGuid + userInfo.AdminId;
-            object j = MemoryCache.Default.Get(MachineInfo_Key, null);
-            if (j != null)
+            string machineInfoKey = "qvmachineinfo-" + agentGuid + userInfo.AdminId;
+            object cachedValues = MemoryCache.Default.Get(machineInfoKey, null);
+            if (cachedValues != null)
             {
                 // The list is only ever read from the cache here; this method adds nothing to it.
-                lst = j as List<GenericNamedValues>;
+                namedValues = cachedValues as List<GenericNamedValues>;
             }
             else
             {
@@ -86,7 +86,7 @@ namespace Belnetia.Pridavex.Data.Helpers
                 // falls through to all known columns.
                 if (string.IsNullOrEmpty(columns))
                     columns = ADOGateway.ExecuteScalarString("select isnull(agentdashcol, '') as agentdashcol from adminhomedefaults where adminid=@adminid", new DbParameter[] { ADOGateway.CreateParameter("@adminId", DbType.Int32, userInfo.AdminId) });
-                var MachineColumnList = new MachineColumnList(userInfo.LangId);
+                var machineColumnList = new MachineColumnList(userInfo.LangId);
 
                 string columnParams = "";
                 string symbiosJoins = "";
@@ -96,9 +96,9 @@ namespace Belnetia.Pridavex.Data.Helpers
                 if (string.IsNullOrEmpty(columns))
                 {
                     // Columns whose SQL text is empty are left out of the select and of columnIDs.
-                    columnParams = MachineColumnList.Columns.Where(column => column.Value.Length > 0)
+                    columnParams = machineColumnList.Columns.Where(column => column.Value.Length > 0)
                                                             .Aggregate(columnParams, (current, column) => current + (column.Value + ","));
-                    columnIDs.AddRange(MachineColumnList.Columns.Where(col => col.Value.Length > 0).Select(col => col.Key.ToString()));
+                    columnIDs.AddRange(machineColumnList.Columns.Where(col => col.Value.Length > 0).Select(col => col.Key.ToString()));
                 }
                 else
                 {
@@ -113,10 +113,10 @@ namespace Belnetia.Pridavex.Data.Helpers
                         // the select and are removed from columnIDs.
                         if (columnId < 2000)
                         {
-                            if (MachineColumnList.Columns.ContainsKey(columnId))
+                            if (machineColumnList.Columns.ContainsKey(columnId))
                             {
                                 string desiredColumn;
-                                MachineColumnList.Columns.TryGetValue(columnId, out desiredColumn);
+                                machineColumnList.Columns.TryGetValue(columnId, out desiredColumn);
                                 if (!string.IsNullOrEmpty(desiredColumn))
                                 {
                                     columnParams += desiredColumn + ",";
@@ -185,18 +185,18 @@ namespace Belnetia.Pridavex.Data.Helpers
                             // Column expressions whose alias contains "req_" would shift this
                             // position.
                             int columnId = Convert.ToInt32(columnIDs[colCounter++]);
-                            if (MachineColumnList.ColumnLabel.ContainsKey(columnId))
+                            if (machineColumnList.ColumnLabel.ContainsKey(columnId))
                             {
-                                lst.Add(new GenericNamedValues
+                                namedValues.Add(new GenericNamedValues
                                 {
                                     Key = dataColumn.ColumnName,
-                                    Label = MachineColumnList.ColumnLabel[columnId],
+                                    Label = machineColumnList.ColumnLabel[columnId],
                                     Value = dt.Rows[0][dataColumn.ColumnName].ToString()
                                 });
                             }
                             else if (columnId >= 2000 && columnId < 3000)
                             {
-                                lst.Add(new GenericNamedValues
+                                namedValues.Add(new GenericNamedValues
                                 {
                                     Key = dataColumn.ColumnName,
                                     Label = GetSymbiosFieldLabel(columnId),
@@ -208,15 +208,15 @@ namespace Belnetia.Pridavex.Data.Helpers
                         {
                             // Only the req_ columns get date formatting; list columns use plain
                             // ToString.
-                            var myVal = ((dt.Rows[0][dataColumn.ColumnName]) is DateTime) ?
+                            var displayValue = ((dt.Rows[0][dataColumn.ColumnName]) is DateTime) ?
                                         Util.DateTimeToDisplayStr(Convert.ToDateTime(dt.Rows[0][dataColumn.ColumnName])) :
                                         dt.Rows[0][dataColumn.ColumnName].ToString();
 
-                            lst.Add(new GenericNamedValues
+                            namedValues.Add(new GenericNamedValues
                             {
                                 Key = dataColumn.ColumnName,
                                 Label = dataColumn.ColumnName,
-                                Value = myVal
+                                Value = displayValue
                             });
                         }
                     }
@@ -224,7 +224,7 @@ namespace Belnetia.Pridavex.Data.Helpers
             }
 
             // An agent with no row gives an empty list and a Total of zero.
-            return new GenericNamedValuesResult { Total = lst.Count, Data = lst.ToList() };
+            return new GenericNamedValuesResult { Total = namedValues.Count, Data = namedValues.ToList() };
         }
 
         private IList<SymbiosManualData> GetSymbiosManualList(decimal partitionId)

@@ -14,9 +14,9 @@ namespace Belnetia.Pridavex.Data.Helpers
         public static string[] Split(this string str, int size)
         {
             List<string> chunks = new List<string>();
-            for (int jj = 0; jj < str.Length; jj += size)
+            for (int start = 0; start < str.Length; start += size)
             {
-                chunks.Add(str.Substring(jj, Math.Min(size, str.Length - jj)));
+                chunks.Add(str.Substring(start, Math.Min(size, str.Length - start)));
             }
             return chunks.ToArray();
         }

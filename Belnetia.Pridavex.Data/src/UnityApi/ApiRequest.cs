@@ -10,13 +10,13 @@ namespace Belnetia.Pridavex.Data.UnityApi
     public class ApiRequest
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private readonly SessionManager _unitySess;
+        private readonly SessionManager _sessionManager;
         private readonly Belnetia.Pridavex.Model.API.UnityApi _unityApi;
         private readonly string _userAgent;
 
         public ApiRequest()
         {
-            _unitySess = new SessionManager();
+            _sessionManager = new SessionManager();
             _unityApi = new Belnetia.Pridavex.Model.API.UnityApi();
             _unityApi.Url = BelnetiaHelper.GetAppConfigSetting("UnityApi-Url", _unityApi.Url);
             UnityApiHelper unityHelper = new UnityApiHelper();
@@ -33,7 +33,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
             try
             {
                 // Get Authtoken from the session manager
-                string authToken = _unitySess.GetUnityApiToken(partitionId);
+                string authToken = _sessionManager.GetUnityApiToken(partitionId);
 
                 // Build the endpoint url
                 Uri siteUrl = new Uri(_unityApi.Url);
@@ -65,7 +65,7 @@ namespace Belnetia.Pridavex.Data.UnityApi
             catch (WebException exc)
             {
                 // A refused token is dropped, so the next call gets a new one.
-                _unitySess.ProcessUnityApiWebException(exc, partitionId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                _sessionManager.ProcessUnityApiWebException(exc, partitionId, System.Reflection.MethodBase.GetCurrentMethod().Name);
                 throw;
             }
         }
