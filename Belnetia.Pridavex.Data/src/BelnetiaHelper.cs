@@ -218,7 +218,7 @@ namespace Belnetia.Pridavex.Data
                     // Format call fills that slot with the row's StatusIcon. It must run after
                     // sorting and exactly once per row; formatting again would fail or mangle the
                     // markup once the placeholder is gone.
-                    c.AgentStatus = string.Format(c.AgentStatus.ToString(System.Globalization.CultureInfo.InvariantCulture), c.StatusIcon);
+                    c.AgentStatus = string.Format(c.AgentStatus, c.StatusIcon);
                 });
 
                 // A start offset at or past the end of the sorted list resets to the first page
@@ -1488,7 +1488,7 @@ namespace Belnetia.Pridavex.Data
                                 DbParameter[] parameters =
                                 {
                                     ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, Convert.ToDecimal(ci.TempValue)),
-                                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, Convert.ToDecimal(ci.PartitionId)),
+                                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, ci.PartitionId),
                                     ADOGateway.CreateParameter("@portalId", DbType.Guid, new Guid(agentPortalKey))
                                 };
                                 Logger.Debug("Belnetia client already installed on Agent[{0}]", ci.TempValue);
@@ -1528,7 +1528,7 @@ namespace Belnetia.Pridavex.Data
                                 DbParameter[] parameters =
                                 {
                                     ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, Convert.ToDecimal(ci.TempValue)),
-                                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, Convert.ToDecimal(ci.PartitionId)),
+                                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, ci.PartitionId),
                                     ADOGateway.CreateParameter("@portalId", DbType.Guid, Guid.Empty)
                                 };
                                 Logger.Debug("Belnetia client install failure - no portal assigned on Agent[{0}]", ci.TempValue);

@@ -41,10 +41,10 @@ namespace Belnetia.Pridavex.Data.Models
     /// Size is divided by 1048576 and rounded to one decimal, e.g. 2147483648 gives 2048 MB, which
     /// then shows as "2 GB".
     /// </summary>
-    private static string DisplayBytes(long kiloBytes)
+    private static string DisplayBytes(long bytes)
     {
-      var megaBytes = Math.Round(kiloBytes / (double)(1024 * 1024), 1);
-      var gBytes = Math.Round(megaBytes / (double)1024, 1);
+      var megaBytes = Math.Round(bytes / (double)(1024 * 1024), 1);
+      var gBytes = Math.Round(megaBytes / 1024, 1);
       // The MB-versus-GB test uses the already rounded megabyte value.
       if (megaBytes <= 1024)
       {
