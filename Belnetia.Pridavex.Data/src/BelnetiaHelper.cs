@@ -662,8 +662,8 @@ namespace Belnetia.Pridavex.Data
                     and mt.machgroupguid in (select machgroupguid from dbo.machgroup where orgfk in (select orgid from fn_getchildorgs(@id)));";
                 }
 
-                var idArray = ADOGateway.FillDataTable(query, parameters);
-                foreach (var row in idArray.Rows)
+                var agentTable = ADOGateway.FillDataTable(query, parameters);
+                foreach (var row in agentTable.Rows)
                 {
                     var agentGuid = ((DataRow)row)["agentguid"].ToString();
                     if (agentGuid.Length > 0)
@@ -694,7 +694,7 @@ namespace Belnetia.Pridavex.Data
                 return new ResultInfo()
                 {
                     Success = true,
-                    UserMessage = $"Scheduled discovery on {idArray.Rows.Count} agents."
+                    UserMessage = $"Scheduled discovery on {agentTable.Rows.Count} agents."
                 };
             }
             catch (Exception ex)
@@ -1138,12 +1138,12 @@ namespace Belnetia.Pridavex.Data
                     {
                         ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, Convert.ToDecimal(clientId))
                     };
-                    var portalObject = ADOGateway.FillDataTable(q, sqlParameters);
+                    var portalTable = ADOGateway.FillDataTable(q, sqlParameters);
 
-                    if (portalObject.Rows.Count > 0)
+                    if (portalTable.Rows.Count > 0)
                     {
-                        portalId = portalObject.Rows[0]["id"].ToString();
-                        portalKey = portalObject.Rows[0]["portalkey"].ToString();
+                        portalId = portalTable.Rows[0]["id"].ToString();
+                        portalKey = portalTable.Rows[0]["portalkey"].ToString();
                     }
 
                     if (string.IsNullOrEmpty(portalKey))

@@ -10,7 +10,7 @@ namespace Belnetia.Pridavex.Data.Helpers
     /// <summary>
     /// One client's row (belnetia.Clients with its data status, OS type, site key and online state) and the
     /// remediation of a client stuck installing or uninstalling, or whose endpoint the console doesn't know:
-    /// the agent procedure that checks the endpoint runs again, its answer (013) sets the status, and after
+    /// the agent procedure that checks the endpoint runs again, its answer (a consumer in Pridavex.Plugins.TelsaTia) sets the status, and after
     /// MaxAttempts tries the client is marked failed.
     /// </summary>
     public class EndpointRemediationHelper
