@@ -102,9 +102,9 @@ namespace Belnetia.Pridavex.Data
             var pridavexHelper = new PridavexHelper();
             // The group filter saved in the session is resolved to a group or organization guid
             // before it is passed on as the group argument.
-            var groudId = pridavexHelper.GetGroupOrOrgGuid(userInfo.PartitionId, session.GroupIdFilter).ToString();
+            var groupId = pridavexHelper.GetGroupOrOrgGuid(userInfo.PartitionId, session.GroupIdFilter).ToString();
 
-            return GetFilteredAgents(userInfo, session.ViewIdFilter, groudId, session.MachineIdFilter, draw, start, limit, sortingProperty, sortingDir);
+            return GetFilteredAgents(userInfo, session.ViewIdFilter, groupId, session.MachineIdFilter, draw, start, limit, sortingProperty, sortingDir);
         }
 
         /// <summary>
@@ -149,13 +149,13 @@ namespace Belnetia.Pridavex.Data
                     IpAddress = row["ipaddress"].ToString(),
                     OsInfo = row["osinfo"].ToString(),
                     OsType = row["ostype"].ToString(),
-                    ThreatCount = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["threatcount"]),
-                    AttentionRequired = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["attentionrequired"]),
-                    Expired = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["isexpired"]),
+                    ThreatCount = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["threatcount"]),
+                    AttentionRequired = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["attentionrequired"]),
+                    Expired = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["isexpired"]),
                     Hostname = row["hostname"].ToString(),
-                    ThreatsRemoved = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["threatsremoved"]),
-                    Infected = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["infected"]),
-                    Managed = Convert.ToInt32(row["wrstatusid"]) != 2 ? -1 : Convert.ToInt32(row["managed"]),
+                    ThreatsRemoved = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["threatsremoved"]),
+                    Infected = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["infected"]),
+                    Managed = Convert.ToInt32(row["wrstatusid"]) != Client.StatusId_Installed ? -1 : Convert.ToInt32(row["managed"]),
                     PolicyId = row["PolicyId"] != DBNull.Value ? row["PolicyId"].ToString() : "",
                     PolicyName = row["PolicyName"] != DBNull.Value ? row["PolicyName"].ToString() : "",
                     IsApiEnabled = apiEnabled,
@@ -164,7 +164,7 @@ namespace Belnetia.Pridavex.Data
                     DataStatus = Convert.ToInt32(row["datastatus"]),
 
 
-                    AgentStatus = $"<button class=\"btn btn-link\" onmouseover=\"myMouseOver('{decimal.Parse(row["id"].ToString())}', event)\" onmouseout=\"exitIcon()\" onclick=\"return parent.Pridavex.web.widgets.form.field.KStatus.launchLiveConnect(event, '' + {decimal.Parse(row["id"].ToString())} + '');\" href=\"#{decimal.Parse(row["id"].ToString())}\"><span style=\"white-space:nowrap; margin-right: 4px\" onclick=\"hideAgentDash();\" ><img style=\"position:relative; margin-top:2px; height: 16px; width: 16px\" src=\"/vsaPres/App_Themes/0/images/SIZE16/General/{string.Format("{0}", "{0}")}\"></span></button>"
+                    AgentStatus = $"<button class=\"btn btn-link\" onmouseover=\"myMouseOver('{decimal.Parse(row["id"].ToString())}', event)\" onmouseout=\"exitIcon()\" onclick=\"return parent.Pridavex.web.widgets.form.field.KStatus.launchLiveConnect(event, '' + {decimal.Parse(row["id"].ToString())} + '');\" href=\"#{decimal.Parse(row["id"].ToString())}\"><span style=\"white-space:nowrap; margin-right: 4px\" onclick=\"hideAgentDash();\" ><img style=\"position:relative; margin-top:2px; height: 16px; width: 16px\" src=\"/vsaPres/App_Themes/0/images/SIZE16/General/{{0}}\"></span></button>"
                 }).ToList();
 
                 // This count is taken before paging, so it reflects every agent that matched the
@@ -207,7 +207,7 @@ namespace Belnetia.Pridavex.Data
 
                 // Sorting happens in memory after the full filtered set is loaded, using
                 // reflection on the WR_Agent property named by sort.property. An unknown name
-                // falls back to DisplayName through line 171, so a bad sort column from the client
+                // falls back to DisplayName through the lookup above, so a bad sort column from the client
                 // never throws. Only "asc" in any case sorts ascending; every other value,
                 // including empty, sorts descending.
                 var sortedResults = sort.direction.ToLower() == "asc" ? results.OrderBy(x => prop.GetValue(x, null)).ToList() : results.OrderByDescending(x => prop.GetValue(x, null)).ToList();
@@ -218,7 +218,7 @@ namespace Belnetia.Pridavex.Data
                     // Format call fills that slot with the row's StatusIcon. It must run after
                     // sorting and exactly once per row; formatting again would fail or mangle the
                     // markup once the placeholder is gone.
-                    c.AgentStatus = string.Format(c.AgentStatus.ToString(System.Globalization.CultureInfo.InvariantCulture), c.StatusIcon);
+                    c.AgentStatus = string.Format(c.AgentStatus, c.StatusIcon);
                 });
 
                 // A start offset at or past the end of the sorted list resets to the first page
@@ -273,11 +273,9 @@ namespace Belnetia.Pridavex.Data
             }
             try
             {
-                var results = ADOGateway.FillDataTable(query.Query, query.DbParameters)
+                return ADOGateway.FillDataTable(query.Query, query.DbParameters)
                 .AsEnumerable()
                 .Select(r => r.Field<decimal>("id").ToString()).ToList();
-
-                return results;
             }
             catch (Exception ex)
             {
@@ -297,7 +295,7 @@ namespace Belnetia.Pridavex.Data
 
             try
             {
-                var results = ADOGateway.FillDataTable(query.Query, query.DbParameters)
+                return ADOGateway.FillDataTable(query.Query, query.DbParameters)
                 .Rows.Cast<DataRow>()
                 .Select(row => new WR_Agent()
                 {
@@ -332,8 +330,6 @@ namespace Belnetia.Pridavex.Data
                         Common.Utility.ToUnixTime(Convert.ToDateTime(row["lastseendate"].ToString())),
                     AgentStatus = string.Format("<a onclick=\"exitIcon(); hideAgentDash(); return singleMach(event, '' + {0} + '');\" href=\"#", decimal.Parse(row["id"].ToString())) + decimal.Parse(row["id"].ToString()) + "\"><span style=\"white-space:nowrap; margin-right: 4px\" onclick=\"hideAgentDash();\" onmouseover=\"myMouseOver('" + decimal.Parse(row["id"].ToString()) + "', event)\" onmouseout=\"exitIcon()\"><img style=\"position:relative; margin-top:2px; height: 16px; width: 16px\" src=\"/vsaPres/App_Themes/0/images/SIZE16/General/{0}\"></span></a>"
                 }).ToList();
-
-                return results;
             }
             catch (Exception ex)
             {
@@ -579,14 +575,14 @@ namespace Belnetia.Pridavex.Data
                             // 1401400103 then 1401400105.
                             var is64 = SQLHelper.IsOS64bit(clientId);
                             RunBelnetiaScriptNow(userInfo.AdminName, clientId,
-                            !is64 ? 1401400103 : 1401400102);
+                            !is64 ? ScriptId.Belnetia_Registry_Status_32 : ScriptId.Belnetia_Registry_Status_64);
 
                             RunBelnetiaScriptNow(userInfo.AdminName, clientId,
-                                is64 ? 1401400104 : 1401400105);
+                                is64 ? ScriptId.Belnetia_Registry_Active_Threats_64 : ScriptId.Belnetia_Registry_Active_Threats_32);
 
                             break;
                         case OsType_MacOs:
-                            RunBelnetiaScriptNow(userInfo.AdminName, clientId, 1601600115);
+                            RunBelnetiaScriptNow(userInfo.AdminName, clientId, ScriptId.Belnetia_Mac_Get_Scan_Status);
                             break;
                     }
                 }
@@ -620,14 +616,14 @@ namespace Belnetia.Pridavex.Data
                     case OsType_Windows:
                         var is64 = SQLHelper.IsOS64bit(clientId);
                         RunBelnetiaScriptNow(adminName, clientId,
-                            !is64 ? 1401400103 : 1401400102);
+                            !is64 ? ScriptId.Belnetia_Registry_Status_32 : ScriptId.Belnetia_Registry_Status_64);
 
                         RunBelnetiaScriptNow(adminName, clientId,
-                            is64 ? 1401400104 : 1401400105);
+                            is64 ? ScriptId.Belnetia_Registry_Active_Threats_64 : ScriptId.Belnetia_Registry_Active_Threats_32);
 
                         break;
                     case OsType_MacOs:
-                        RunBelnetiaScriptNow(adminName, clientId, 1601600115);
+                        RunBelnetiaScriptNow(adminName, clientId, ScriptId.Belnetia_Mac_Get_Scan_Status);
                         break;
                 }
             }
@@ -666,8 +662,8 @@ namespace Belnetia.Pridavex.Data
                     and mt.machgroupguid in (select machgroupguid from dbo.machgroup where orgfk in (select orgid from fn_getchildorgs(@id)));";
                 }
 
-                var idArray = ADOGateway.FillDataTable(query, parameters);
-                foreach (var row in idArray.Rows)
+                var agentTable = ADOGateway.FillDataTable(query, parameters);
+                foreach (var row in agentTable.Rows)
                 {
                     var agentGuid = ((DataRow)row)["agentguid"].ToString();
                     if (agentGuid.Length > 0)
@@ -679,7 +675,7 @@ namespace Belnetia.Pridavex.Data
                         if (osType.ToLower().Contains(OsType_MacOs))
                         {
                             //Mac 
-                            RunBelnetiaScriptNow(userInfo.AdminName, agentGuid, 1601600122);
+                            RunBelnetiaScriptNow(userInfo.AdminName, agentGuid, ScriptId.Belnetia_Mac_Discovery);
                             Logger.Debug("Check Install MAC client of Agent[{0}]", agentGuid);
                             continue;
                         }
@@ -688,7 +684,7 @@ namespace Belnetia.Pridavex.Data
                             //Windows
                             var is64 = SQLHelper.IsOS64bit(Convert.ToDecimal(agentGuid));
                             RunBelnetiaScriptNow(userInfo.AdminName, agentGuid,
-                                (is64) ? 1601600119 : 1601600120);
+                                (is64) ? ScriptId.Belnetia_Discovery_64 : ScriptId.Belnetia_Discovery_32);
                             Logger.Debug("Check Install Windows client of Agent[{0}]", agentGuid);
                             continue;
                         }
@@ -698,7 +694,7 @@ namespace Belnetia.Pridavex.Data
                 return new ResultInfo()
                 {
                     Success = true,
-                    UserMessage = $"Scheduled discovery on {idArray.Rows.Count} agents."
+                    UserMessage = $"Scheduled discovery on {agentTable.Rows.Count} agents."
                 };
             }
             catch (Exception ex)
@@ -750,19 +746,19 @@ namespace Belnetia.Pridavex.Data
                 {
                     case "deep-scan":
                         RunBelnetiaScriptNowIfInstalled(userInfo.AdminName, agentCommand.ClientId,
-                            !is64 ? 1601600105 : 1601600101);
+                            !is64 ? ScriptId.Belnetia_Deep_Scan_32 : ScriptId.Belnetia_Deep_Scan_64);
                         break;
                     case "update":
                         RunBelnetiaScriptNowIfInstalled(userInfo.AdminName, agentCommand.ClientId,
-                           is64 ? 1601600103 : 1601600107);
+                           is64 ? ScriptId.Belnetia_Update_64 : ScriptId.Belnetia_Update_32);
                         break;
                     case "run-cleanup":
                         RunBelnetiaScriptNowIfInstalled(userInfo.AdminName, agentCommand.ClientId,
-                           !is64 ? 1601600104 : 1601600100);
+                           !is64 ? ScriptId.Belnetia_Run_Cleanup_32 : ScriptId.Belnetia_Run_Cleanup_64);
                         break;
                     case "full-scan":
                         RunBelnetiaScriptNowIfInstalled(userInfo.AdminName, agentCommand.ClientId,
-                        !is64 ? 1601600106 : 1601600102);
+                        !is64 ? ScriptId.Belnetia_Full_Scan_32 : ScriptId.Belnetia_Full_Scan_64);
                         break;
                     default:
                         break;
@@ -793,7 +789,7 @@ namespace Belnetia.Pridavex.Data
             {
                 var is64 = SQLHelper.IsOS64bit(clientId);
                 RunBelnetiaScriptNow(userInfo.AdminName, clientId,
-                    is64 ? 1401400104 : 1401400105);
+                    is64 ? ScriptId.Belnetia_Registry_Active_Threats_64 : ScriptId.Belnetia_Registry_Active_Threats_32);
 
                 return new ResultInfo()
                 {
@@ -821,7 +817,7 @@ namespace Belnetia.Pridavex.Data
             try
             {
                 var clientIdArray = new string[] { };
-                var emptyClientIdArray = new string[] { };
+                var excludedClientIdArray = new string[] { };
                 if (clientList.SelectAll)
                 {
                     var rSession = RSessionHelper.GetRSession(userInfo, userInfo.AdminId);
@@ -830,7 +826,7 @@ namespace Belnetia.Pridavex.Data
 
                     if (clientList.ClientIds != null)
                     {
-                        emptyClientIdArray = clientList.ClientIds.Split(',');
+                        excludedClientIdArray = clientList.ClientIds.Split(',');
                     }
 
                     if (agents != null)
@@ -838,7 +834,7 @@ namespace Belnetia.Pridavex.Data
                         var agentGuidLimitedList = new List<string>();
                         foreach (var r in agents)
                         {
-                            var index = Array.IndexOf(emptyClientIdArray, r.AgentGuid);
+                            var index = Array.IndexOf(excludedClientIdArray, r.AgentGuid);
                             //Check the table for a specific index
                             if (index <= -1)
                             {
@@ -876,13 +872,13 @@ namespace Belnetia.Pridavex.Data
                     
                     // An uninstall is scheduled only for installed clients (status 2) with a known
                     // OS. A failure for one agent is logged and the loop moves on to the others.
-                    if(statusId == 2 && osType.Length > 0)
+                    if(statusId == Client.StatusId_Installed && osType.Length > 0)
                     {
                         try
                         {
                             // Mac runs 1601600114. Windows always runs 1401400101 whatever the
                             // bitness, because no 32-bit script is given.
-                            RunScriptForOs(userInfo.AdminName, clientId, osType, 1601600114, 1401400101);
+                            RunScriptForOs(userInfo.AdminName, clientId, osType, ScriptId.Belnetia_Mac_Uninstall, ScriptId.Belnetia_Uninstall_Script);
                             parameters = new DbParameter[]
                             {
                                 ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, clientId)
@@ -1034,7 +1030,7 @@ namespace Belnetia.Pridavex.Data
         {
             try
             {
-                if (GetBelnetiaInstallStatus(agentGuid) == 2)
+                if (GetBelnetiaInstallStatus(agentGuid) == Client.StatusId_Installed)
                 {
                     RunBelnetiaScriptNow(admin, agentGuid, scriptId);
                 }
@@ -1070,7 +1066,7 @@ namespace Belnetia.Pridavex.Data
         /// are given. An OS type that is neither constant resolves to no script and throws unless
         /// throwIfUnresolved is false.
         /// </summary>
-        public static void RunScriptForOs(string systemAdminId, string agentGuid, string endPointOsType, int? macScript, int? win64OrBothScript, int? win32Script = null, double incSecs = 0, bool throwIfUnresolved = true)
+        public static void RunScriptForOs(string adminName, string agentGuid, string endPointOsType, int? macScript, int? win64OrBothScript, int? win32Script = null, double incSecs = 0, bool throwIfUnresolved = true)
         {
             if (!macScript.HasValue && !win64OrBothScript.HasValue) { throw new ArgumentException("Must specify one or both of macScript and win64OrBothScript"); }
             if (!win64OrBothScript.HasValue && win32Script.HasValue) { throw new ArgumentException("This routine cannot be used to only run a win32Script"); }
@@ -1100,11 +1096,11 @@ namespace Belnetia.Pridavex.Data
             {
                 if (incSecs == 0)
                 {
-                    RunBelnetiaScriptNow(systemAdminId, agentGuid, scriptId.Value);
+                    RunBelnetiaScriptNow(adminName, agentGuid, scriptId.Value);
                 }
                 else
                 {
-                    StaggerBelnetiaScript(systemAdminId, agentGuid, scriptId.Value, incSecs);
+                    StaggerBelnetiaScript(adminName, agentGuid, scriptId.Value, incSecs);
                 }
                 return;
             }
@@ -1142,12 +1138,12 @@ namespace Belnetia.Pridavex.Data
                     {
                         ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, Convert.ToDecimal(clientId))
                     };
-                    var portalObject = ADOGateway.FillDataTable(q, sqlParameters);
+                    var portalTable = ADOGateway.FillDataTable(q, sqlParameters);
 
-                    if (portalObject.Rows.Count > 0)
+                    if (portalTable.Rows.Count > 0)
                     {
-                        portalId = portalObject.Rows[0]["id"].ToString();
-                        portalKey = portalObject.Rows[0]["portalkey"].ToString();
+                        portalId = portalTable.Rows[0]["id"].ToString();
+                        portalKey = portalTable.Rows[0]["portalkey"].ToString();
                     }
 
                     if (string.IsNullOrEmpty(portalKey))
@@ -1197,7 +1193,7 @@ namespace Belnetia.Pridavex.Data
 
                         if (endPointOsType.ToLower().Contains(OsType_MacOs))
                         {
-                            RunBelnetiaScriptNow(adminName, clientId, 1601600118);
+                            RunBelnetiaScriptNow(adminName, clientId, ScriptId.Belnetia_Mac_Check_Install);
                             Logger.Debug("Check Install MAC client of Agent[{0}]", clientId);
                             counterInstall++;
                             continue;
@@ -1208,7 +1204,7 @@ namespace Belnetia.Pridavex.Data
                             //Windows
                             var is64 = SQLHelper.IsOS64bit(Convert.ToDecimal(clientId));
                             RunBelnetiaScriptNow(adminName, clientId,
-                                (is64) ? 1601600108 : 1601600110);
+                                (is64) ? ScriptId.Belnetia_Check_Install_64 : ScriptId.Belnetia_Check_Install_32);
                             Logger.Debug("Check Install Windows client of Agent[{0}]", clientId);
                             counterInstall++;
                             continue;
@@ -1460,13 +1456,13 @@ namespace Belnetia.Pridavex.Data
                             if (endPointOsType.Contains(OsType_MacOs))
                             {
                                 //Mac
-                                StaggerBelnetiaScript("*system*", ci.TempValue, 1601600113, 10.0);
+                                StaggerBelnetiaScript("*system*", ci.TempValue, ScriptId.WR_Mac_Install_01, 10.0);
                                 Logger.Debug("Install MAC client on Agent[{0}]", ci.TempValue);
                             }
                             else if (!endPointOsType.Contains("linux"))
                             {
                                 //Windows
-                                StaggerBelnetiaScript("*system*", ci.TempValue, 1401400100, 10.0);
+                                StaggerBelnetiaScript("*system*", ci.TempValue, ScriptId.Belnetia_Install_Script, 10.0);
                                 Logger.Debug("Install Windows client on Agent[{0}]", ci.TempValue);
                             }
                             else
@@ -1492,7 +1488,7 @@ namespace Belnetia.Pridavex.Data
                                 DbParameter[] parameters =
                                 {
                                     ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, Convert.ToDecimal(ci.TempValue)),
-                                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, Convert.ToDecimal(ci.PartitionId)),
+                                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, ci.PartitionId),
                                     ADOGateway.CreateParameter("@portalId", DbType.Guid, new Guid(agentPortalKey))
                                 };
                                 Logger.Debug("Belnetia client already installed on Agent[{0}]", ci.TempValue);
@@ -1501,7 +1497,7 @@ namespace Belnetia.Pridavex.Data
                                 if (endPointOsType.ToLower().Contains(OsType_MacOs))
                                 {
                                     //Mac
-                                    StaggerBelnetiaScript("*system*", ci.TempValue, 1601600115, 10.0);
+                                    StaggerBelnetiaScript("*system*", ci.TempValue, ScriptId.Belnetia_Mac_Get_Scan_Status, 10.0);
                                     Logger.Debug("Check MAC plist Agent[{0}]", ci.TempValue);
                                 }
                                 else if (!endPointOsType.ToLower().Contains("linux"))
@@ -1509,7 +1505,7 @@ namespace Belnetia.Pridavex.Data
                                     //Windows
                                     var is64 = SQLHelper.IsOS64bit(Convert.ToDecimal(ci.TempValue));
                                     StaggerBelnetiaScript("*system*", ci.TempValue,
-                                        (is64) ? 1401400102 : 1401400103, 10.0);
+                                        (is64) ? ScriptId.Belnetia_Registry_Status_64 : ScriptId.Belnetia_Registry_Status_32, 10.0);
                                     Logger.Debug("Check Windows registry status for Agent[{0}]", ci.TempValue);
                                 }
                                 else
@@ -1532,7 +1528,7 @@ namespace Belnetia.Pridavex.Data
                                 DbParameter[] parameters =
                                 {
                                     ADOGateway.CreateParameter("@agentGuid", DbType.Decimal, Convert.ToDecimal(ci.TempValue)),
-                                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, Convert.ToDecimal(ci.PartitionId)),
+                                    ADOGateway.CreateParameter("@partitionId", DbType.Decimal, ci.PartitionId),
                                     ADOGateway.CreateParameter("@portalId", DbType.Guid, Guid.Empty)
                                 };
                                 Logger.Debug("Belnetia client install failure - no portal assigned on Agent[{0}]", ci.TempValue);
@@ -1586,7 +1582,7 @@ namespace Belnetia.Pridavex.Data
         {
             try
             {
-                ScriptDbHelper.ExecuteScriptNow(1601600115, agentGuid, 0, userInfo.AdminName);
+                ScriptDbHelper.ExecuteScriptNow(ScriptId.Belnetia_Mac_Get_Scan_Status, agentGuid, 0, userInfo.AdminName);
             }
             catch (Exception ex)
             {
@@ -1634,25 +1630,25 @@ BEGIN
 END; 
 UPDATE belnetia.clientstatus
 SET datastatus=@dataStatus
-WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
+WHERE clientid=@agentGuid;", Client.StatusId_Installed, Client.SubStatus.ApiDataErrorPrefix, BelnetiaApiHelper.DataStatus_ApiError);
 
                 ADOGateway.ExecuteNonQuery(query, parameters);
 
                 if (status == 201 || status == 101 || status == 202)
                 {
                     var agentGuidDec = decimal.Parse(agentGuid);
-                    var failedScanAlert = HasRecentScanRegistryFailedAlert(agentGuidDec, partitionId, 6204);
+                    var failedScanAlert = HasRecentScanRegistryFailedAlert(agentGuidDec, partitionId, BelnetiaAlerts.ScanRegistryFailedId);
                     var alertHelper = new Alerts.AlertHelper(null);
                     // The last flag is true only when there has been no 6204 alert since the
                     // client's last event date. That flag seems to decide whether a new alert is
                     // raised, so repeats are avoided.
                     if (failedScanAlert)
                     {
-                        alertHelper.TryQueueBelnetiaAlert(BelnetiaAlerts.DefaultPartitionId, 6204, agentGuidDec, null, false);
+                        alertHelper.TryQueueBelnetiaAlert(BelnetiaAlerts.DefaultPartitionId, BelnetiaAlerts.ScanRegistryFailedId, agentGuidDec, null, false);
                     }
                     else
                     {
-                        alertHelper.TryQueueBelnetiaAlert(BelnetiaAlerts.DefaultPartitionId, 6204, agentGuidDec, null, true);
+                        alertHelper.TryQueueBelnetiaAlert(BelnetiaAlerts.DefaultPartitionId, BelnetiaAlerts.ScanRegistryFailedId, agentGuidDec, null, true);
                     }
                 }
             }
@@ -1689,7 +1685,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
                 {
                     return;
                 }
-                var clientIdArray = dataTable.Rows.Cast<DataRow>()
+                var clientStatuses = dataTable.Rows.Cast<DataRow>()
                     .Select(row => new AgentDataStatus()
                     {
                         Id = row["clientid"].ToString(),
@@ -1702,7 +1698,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
 
                 var wrApi = new BelnetiaApiHelper();
 
-                foreach (var clientStatus in clientIdArray)
+                foreach (var clientStatus in clientStatuses)
                 {
                     Logger.Debug("[{0}]: Execute Endpoint Health Check for [{1}]", MethodBase.GetCurrentMethod().Name, clientStatus.Id);
                     wrApi.GetCurrentClientStatusApi(clientStatus.Id, clientStatus.PartitionId);
@@ -1762,7 +1758,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
         public string[] GetClientIdSelArray(ClientListDTO clientList, AdminSessionInfo userInfo, string wrFilter = "")
         {
             var clientIdArray = new string[] { };
-            var emptyClientIdArray = new string[] { };
+            var excludedClientIdArray = new string[] { };
             if (clientList.SelectAll)
             {
                 var rSession = RSessionHelper.GetRSession(userInfo, userInfo.AdminId);
@@ -1771,7 +1767,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
 
                 if (clientList.ClientIds != null)
                 {
-                    emptyClientIdArray = clientList.ClientIds.Split(',');
+                    excludedClientIdArray = clientList.ClientIds.Split(',');
                 }
 
                 if (agents != null)
@@ -1780,7 +1776,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
                     foreach (var r in agents)
                     {
                         //Check the table for a specific index
-                        if (Array.IndexOf(emptyClientIdArray, r) <= -1)
+                        if (Array.IndexOf(excludedClientIdArray, r) <= -1)
                         {
                             agentGuidLimitedList.Add(r);
                         }
@@ -1808,7 +1804,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
             {
                 return;
             }
-            var uninstalledEndpoints = result.Rows.Cast<DataRow>()
+            var installedEndpoints = result.Rows.Cast<DataRow>()
                 .Select(row => new InstalledEndPoint
                 {
                     Id = row["Id"].ToString(),
@@ -1816,16 +1812,16 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
                     PartitionId = Convert.ToDecimal(row["PartitionId"])
                 }).ToList();
 
-            foreach (var uninstalledEndpoint in uninstalledEndpoints)
+            foreach (var installedEndpoint in installedEndpoints)
             {
-                var endPointOsType = PridavexHelper.ParseOsType(uninstalledEndpoint.OsType);
+                var endPointOsType = PridavexHelper.ParseOsType(installedEndpoint.OsType);
                 switch (endPointOsType)
                 {
                     case OsType_Windows:
-                        StaggerBelnetiaScript("*system*", uninstalledEndpoint.Id, 1601600153, 10);
+                        StaggerBelnetiaScript("*system*", installedEndpoint.Id, ScriptId.WR_Install_HealthCheck_6432, 10);
                         break;
                     case OsType_MacOs:
-                        StaggerBelnetiaScript("*system*", uninstalledEndpoint.Id, 1601600157, 10);
+                        StaggerBelnetiaScript("*system*", installedEndpoint.Id, ScriptId.WR_Mac_HealthCheck_IsInstalled, 10);
                         break;
                 }
             }
@@ -1859,7 +1855,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
         public void ProcessInstallingRemediationTask()
         {
             var ageBefore = EndpointRemediationHelper.InstallingGraceDelay;
-            var statusId = 1;
+            var statusId = Client.StatusId_Installing;
 
             var table = GetClientsForStatus(statusId, ageBefore);
 
@@ -1894,7 +1890,7 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
         public void ProcessUninstallingRemediationTask()
         {
             var ageBefore = EndpointRemediationHelper.UninstallingGraceDelay;
-            var statusId = 5;
+            var statusId = Client.StatusId_Uninstalling;
 
             var table = GetClientsForStatus(statusId, ageBefore);
 
@@ -1937,8 +1933,8 @@ WHERE clientid=@agentGuid;", 2, "apiDataError", 201);
             }
 
             var ageBefore = TimeSpan.Zero;
-            var statusId = 2;
-            var statusIds = new[] { 201 };
+            var statusId = Client.StatusId_Installed;
+            var statusIds = new[] { BelnetiaApiHelper.DataStatus_ApiError };
 
             var table = GetClientsForStatus(statusId, ageBefore, statusIds);
 

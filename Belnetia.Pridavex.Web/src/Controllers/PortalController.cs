@@ -768,7 +768,7 @@ namespace Belnetia.Pridavex.Web.Controllers
                 apiSettings.GsmKey = apiSettings.GsmKey.Trim();
 
 				var belnetiaApiHelper = new BelnetiaApiHelper();
-				return belnetiaApiHelper.TestBelnetiaApiSGsmKey(authInfo.PartitionId, apiSettings);
+				return belnetiaApiHelper.TestBelnetiaApiGsmKey(authInfo.PartitionId, apiSettings);
 			}
 			catch (Exception exc)
 			{
